@@ -349,7 +349,7 @@ namespace SnakewaySurfer
         }
 
         // A hit's voice: the weapon's impact samples when it has any, else its swing sounds.
-        private void AttackSound(CreatureAttack attack, bool impact, float volume)
+        private void AttackSound(CreatureAttack attack, bool impact = false, float volume = 1f)
         {
             if (attack == null) return;
             // Impact sounds are only used when asked for and present; otherwise start sounds are

@@ -82,10 +82,10 @@ namespace SnakewaySurfer
                 // Giants are taken out of the ordinary monster pool so they never spawn as regular
                 // monsters. The built-in walkers, minus giants, are used only when that removal
                 // emptied the list; a list that started empty stays empty.
-                if (rt.Monsters.RemoveAll(m => rt.Giants.Exists(g => g.Prefab == m.Prefab)) > 0
+                if (rt.Monsters.RemoveAll(m => rt.Giants.Exists(g => g.Item1 == m.Prefab)) > 0
                     && rt.Monsters.Count == 0)
                     rt.Monsters.AddRange(SpawnTables.Parse(Biomes.Defaults[i].FallbackMonsters, missing)
-                        .FindAll(m => !m.Flying && !rt.Giants.Exists(g => g.Prefab == m.Prefab)));
+                        .FindAll(m => !m.Flying && !rt.Giants.Exists(g => g.Item1 == m.Prefab)));
                 if (autoFlyers && !autoMonsters) rt.Flyers.AddRange(table.FindAll(e => e.Flying));
                 // Auto flyers in the Swamp always include a bat at weight 1, if the game has the
                 // prefab.

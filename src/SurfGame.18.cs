@@ -493,7 +493,7 @@ namespace SnakewaySurfer
         // view, then eases back to the chase behind the hero.
         private void PlaceCamera(float dt)
         {
-            bool chasing = m_chase && m_boss != null && m_bossSink < DreamPortalTime && m_state != State.Setup;
+            bool chasing = m_chase && m_boss != null && m_bossSink < DreamPortalTime && m_state != State.Menu;
             m_camBack = Mathf.MoveTowards(m_camBack, chasing ? 1f : 0f, dt / BlinkOpen);
             // m_camBack from 0 to 1 sweeps the phase from 0 to π. At 0 the camera is behind, at
             // π/2 it is to the side, and at π it is ahead looking back. The sine terms peak

@@ -764,7 +764,7 @@ namespace SnakewaySurfer
 			// Without looping every run stays on lap 0.
 			int lap = Plugin.LoopBiomes.Value <= 0 ? 0 : m_startStars;
 			// With crossings on, a start in biome 4 begins at the shore when starting at sea, without a player, or when the player hasn't landed there yet.
-			Segment first = Crossing && start == 4 && (m_startSea || m_player == null || !Progress.Landed(m_player, lap, 4)) ? ShoreSegment(lap) : NewSegment(0f, start, lap);
+			Segment first = Crossing && start == 4 && (m_startSea || m_player == null || !Progress.Landed(m_player, lap, 4)) ? ShoreSegment(lap) : NewSegment(0f, start, lap, false, false);
 			// The first segment counts as its own predecessor.
 			first.PrevBiome = first.Biome;
 			first.PrevLevel = first.Level;

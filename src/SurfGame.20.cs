@@ -579,7 +579,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             {
                 // The ring matches the mooring radius used below: 0.8 R + 10.
                 float rs = isl.R * 0.8f + 10f;
-                PlaceWaterMarker(isl.Ring, isl.C, rs * 2f, rs * 2f);
+                PlaceWaterMarker(isl.Ring, isl.C, rs * 2f, rs * 2f, 0f);
                 bool near = Vector2.Distance(sc, isl.C) < isl.R * 0.8f + 10f;
                 float a = m_moored == isl ? MenuCloseTime : m_hull < 6f
                     ? 0.45f + 0.3f * Mathf.Abs(Mathf.Sin(m_repairPulse * (near ? 6f : 2.5f))) : 0.18f;

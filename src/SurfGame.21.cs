@@ -28,7 +28,7 @@ namespace SnakewaySurfer
             if (on == m_hammerOut) return;
             if (on)
             {
-                Wield("Hammer", bump: false);
+                Wield("Hammer", false);
                 m_hammerOut = true;
             }
             else
@@ -415,7 +415,7 @@ namespace SnakewaySurfer
             m_menuPicked = (-1, -1);
             m_menuAfter = null;
             m_menuHover.Clear();
-            m_audio.Play(WaveSound, volume: 0.45f, pitch: MenuCloseTime, varyPitch: false);
+            m_audio.Play(WaveSound, volume: 0.45f, pitch: MenuCloseTime, step: false);
         }
 
         // Worth the menu: the menu is enabled and there is more than one
@@ -493,7 +493,7 @@ namespace SnakewaySurfer
         }
 
         void MenuHoverSound() =>
-            m_audio.Play("sfx_gui_select|sfx_gui_button", volume: 0.3f, pitch: UnityEngine.Random.Range(0.92f, 1.08f), varyPitch: false);
+            m_audio.Play("sfx_gui_select|sfx_gui_button", volume: 0.3f, pitch: UnityEngine.Random.Range(0.92f, 1.08f), step: false);
 
         void PickMenu(int c, int r)
         {

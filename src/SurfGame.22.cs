@@ -5,12 +5,6 @@ namespace SnakewaySurfer
 {
     internal sealed partial class SurfGame : MonoBehaviour
     {
-        private readonly List<MineDrop> m_drops = new List<MineDrop>();
-        private readonly List<(Thing, float)> m_dropping = new List<(Thing, float)>();
-        private readonly Dictionary<string, List<SpawnEntry>> m_cryptDroppers = new Dictionary<string, List<SpawnEntry>>();
-        private readonly List<IceShard> m_shards = new List<IceShard>();
-        private readonly List<IceCrystal> m_crystals = new List<IceCrystal>();
-
         private void MenuCell(Rect rect, int c, int r, bool unlocked, Vector2 centre,
             float t, float k, float close, float baseAlpha)
         {

@@ -186,7 +186,7 @@ namespace SnakewaySurfer
                 }
                 m_things.Add(new Thing
                 {
-                    Go = strip, Kind = lob.Kind == "tar" ? Kind.Tar : Kind.Block, Lane = hitLane, Z = lob.Z, HalfLength = 1f,
+                    Go = strip, Kind = lob.Kind == "tar" ? Kind.Slow : Kind.Block, Lane = hitLane, Z = lob.Z, HalfLength = 1f,
                     Label = lob.Label,
                     CrashText = lob.Kind == "lob" ? "You tripped over a " + lob.Label + "'s rock in the " + biome + "!"
                                                   : "You ran into a " + lob.Label + "'s fire in the " + biome + "!",

@@ -65,13 +65,13 @@ namespace SnakewaySurfer
             if (afloat && canInput)
             {
                 // One step per press. Pressing W and S together counts only W. The ++ and --
-                // assume Sail runs in consecutive values from Furled to Full.
+                // assume Sail runs in consecutive values from Oars to Full.
                 if (KeyDown(KeyCode.W, KeyCode.UpArrow) && m_sail != Sail.Full)
                 {
                     m_sail++;
                     SailSound();
                 }
-                else if (KeyDown(KeyCode.S, KeyCode.DownArrow, KeyCode.LeftControl, KeyCode.C) && m_sail != Sail.Furled)
+                else if (KeyDown(KeyCode.S, KeyCode.DownArrow, KeyCode.LeftControl, KeyCode.C) && m_sail != Sail.Oars)
                 {
                     m_sail--;
                     SailSound();
@@ -110,9 +110,9 @@ namespace SnakewaySurfer
                 float wind = Mathf.Lerp(TurnPoint, 1f, m_windStrength) * (1f + LoadFadeIn * m_storm);
                 float speed = Plugin.SailSpeed.Value * WindAngleFactor() * wind
                             * (m_sail == Sail.Full ? 1f : 0.62f);
-                // Furled is a fixed 3. With any sail set the floor is 3.5, so setting sail is
-                // never slower than furled before the multipliers below.
-                ws = m_sail == Sail.Furled ? 3f : Mathf.Max(3.5f, speed);
+                // Oars is a fixed 3. With any sail set the floor is 3.5, so setting sail is
+                // never slower than oars before the multipliers below.
+                ws = m_sail == Sail.Oars ? 3f : Mathf.Max(3.5f, speed);
                 ws *= spd;
                 if (m_moored != null && m_hull < 6f) ws = 0f;
                 // Surf and scrape scale after the floor, so she can drop under 3.5.
@@ -640,12 +640,12 @@ namespace SnakewaySurfer
             if (hud == null) return;
             m_hudWind = hud.m_shipWindIcon != null ? hud.m_shipWindIcon.sprite : null;
             // The compass is the sprite under the wind indicator, unless that is the wind icon itself.
-            m_hudCompass = hud.m_shipWindIndicatorRoot != null ? bs(hud.m_shipWindIndicatorRoot.gameObject) : null;
+            m_hudCompass = hud.m_shipWindIndicatorRoot != null ? SpriteOf(hud.m_shipWindIndicatorRoot.gameObject) : null;
             if (m_hudCompass == m_hudWind) m_hudCompass = null;
             m_hudShip = hud.m_shipRudderIcon != null ? hud.m_shipRudderIcon.sprite : null;
-            m_hudFull = bs(hud.m_fullSail);
-            m_hudHalf = bs(hud.m_halfSail);
-            m_hudOars = bs(hud.m_rudderSlow);
+            m_hudFull = SpriteOf(hud.m_fullSail);
+            m_hudHalf = SpriteOf(hud.m_halfSail);
+            m_hudOars = SpriteOf(hud.m_rudderSlow);
             LogShipHud(hud);
         }
 

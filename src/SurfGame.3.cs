@@ -209,8 +209,8 @@ namespace SnakewaySurfer
                 var d = m_dividers[i];
                 // Dividers that start at or after the end are dropped, and dividers crossing it
                 // are clipped.
-                if (d.Start >= end) m_dividers.RemoveAt(i);
-                else if (d.End > end) m_dividers[i] = (d.Start, end, d.Rotation);
+                if (d.Item1 >= end) m_dividers.RemoveAt(i);
+                else if (d.Item2 > end) m_dividers[i] = (d.Item1, end, d.Item3);
             }
         }
 
@@ -548,7 +548,7 @@ namespace SnakewaySurfer
             m_totems = 0;
             foreach (var meteor in m_meteors)
             {
-                if (meteor.Go != null) Object.Destroy(meteor.Go);
+                if (meteor.Item1 != null) Object.Destroy(meteor.Item1);
             }
             m_meteors.Clear();
             if (m_bossGo != null) Object.Destroy(m_bossGo);

@@ -567,7 +567,7 @@ namespace SnakewaySurfer
             m_audio.Play("sfx_coins_placed|sfx_coins_pile_destroyed|sfx_gui_craftitem_end", 0.7f, 1f, false);
             Flash(new Color(1f, 0.82f, 0.35f), 0.5f);
             GameObject fx = FindFx("vfx_Potion_health_medium|vfx_HealthUpgrade|vfx_Potion_health_minor");
-            if (fx != null) PlayFx(fx, new Vector3(m_x, RoadY(m_z) + m_y + 0.2f, m_z), Quaternion.identity, 2.5f, volume: 1f);
+            if (fx != null) PlayFx(fx, new Vector3(m_x, RoadY(m_z) + m_y + 0.2f, m_z), Quaternion.identity, 2.5f, scale: 1f);
             if (t.Lamp != null) t.Lamp.intensity = 2.6f;
         }
 
@@ -641,7 +641,7 @@ namespace SnakewaySurfer
             for (int i = 0; i < 2 && z < m_lurker.Z - 6f; i++, z += UnityEngine.Random.Range(6f, 9f))
             {
                 int lane = i == 0 ? m_lane : UnityEngine.Random.Range(0, 3);
-                if (LaneClear(lane, z)) SpawnIcicle(lane, z);
+                if (LaneClear(lane, z, null)) SpawnIcicle(lane, z);
             }
         }
     }

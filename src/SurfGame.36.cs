@@ -173,7 +173,7 @@ namespace SnakewaySurfer
         /// to native code. It only pairs two object references.
         /// </summary>
         [StructLayout(LayoutKind.Auto)]
-        private struct PrefabInstance
+        private struct PrefabCopy
         {
             public GameObject prefab;
             public GameObject go;

@@ -291,7 +291,7 @@ namespace SnakewaySurfer
             // This only applies to strikes: a Thing with no creature Info, no Special, and a shape
             // to reveal. Once FireIn reaches zero this block never runs again, so the effects play
             // once.
-            if (t.FireIn > 0f && t.Moving != null && t.Info == null && t.Special == Kind.None)
+            if (t.FireIn > 0f && t.Moving != null && t.Info == null && t.Special == Special.None)
             {
                 t.FireIn -= dt;
                 if (t.FireIn <= 0f)

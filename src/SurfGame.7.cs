@@ -392,7 +392,7 @@ namespace SnakewaySurfer
                 float at = t + 0.30f + i * 0.7f;
                 m_campSteps.Add((at, () =>
                 {
-                    AvatarSwing(m_wieldShared);
+                    AvatarSwing(m_wieldShared, 0);
                     m_audio.Play("sfx_build_hammer_wood|sfx_wood_hit", 0.8f, UnityEngine.Random.Range(0.9f, 1.1f));
                 }));
             }
@@ -435,7 +435,7 @@ namespace SnakewaySurfer
             // Bite, Sip and the hammer strikes add steps out of time order, so the list is sorted
             // here. List.Sort is not stable, so steps that share a time, such as the sit and the
             // reward, must not depend on each other's order.
-            m_campSteps.Sort((a, b) => a.At.CompareTo(b.At));
+            m_campSteps.Sort((a, b) => a.Item1.CompareTo(b.Item1));
         }
 
         private void Bite(ref float t, string food, int bites)

@@ -278,7 +278,6 @@ internal sealed partial class SurfGame : MonoBehaviour
     Vector3 m_leapFrom;
     float m_leapToZ;
     bool m_atSea;
-    bool m_startSea;
     Segment m_shipSeg;
     float m_seaBlend;
     float m_heading;
@@ -569,55 +568,15 @@ internal sealed partial class SurfGame : MonoBehaviour
     float m_wetTime;
     float m_forkTurnFade;
 
-    static readonly CryptTheme s_burialChamber = new()
-    {
-        ModelScale = 4.2f,
-        Colors = new Color[] { new(0.34f, 0.34f, 0.38f), new(0.30f, 0.30f, 0.32f), new(0.38f, 0.38f, 0.42f), new(0.24f, 0.28f, 0.24f) },
-        Variant = 3,
-        MossCharacters = true,
-        Light = new Color(0.65f, 0.70f, 0.80f),
-        End = new[] { "mistlands_wall" },
-    };
+    static readonly CryptTheme s_burialChamber;
 
-    static readonly CryptTheme s_sunkenCrypt = new()
-    {
-        ModelScale = 4.4f,
-        Colors = new Color[] { new(0.20f, 0.22f, 0.26f), new(0.16f, 0.21f, 0.20f), new(0.26f, 0.28f, 0.32f), new(0.22f, 0.15f, 0.13f) },
-        Variant = 1,
-        MossCharacters = true,
-        Light = new Color(0.55f, 0.75f, 0.85f),
-        End = new[] { "stone_wall_1x1", "civilian_wall_1x1", "darkwood_wall_1x1" },
-    };
+    static readonly CryptTheme s_sunkenCrypt;
 
-    static readonly CryptTheme s_frostCave = new()
-    {
-        ModelScale = 4.6f,
-        Colors = new Color[] { new(0.48f, 0.54f, 0.66f), new(0.40f, 0.45f, 0.58f), new(0.26f, 0.31f, 0.41f), new(0.66f, 0.70f, 0.78f) },
-        Variant = 3,
-        MossCharacters = true,
-        Light = new Color(0.7f, 0.85f, 1f),
-        End = new[] { "icewall_66x8" },
-    };
+    static readonly CryptTheme s_frostCave;
 
-    static readonly CryptTheme s_infestedMine = new()
-    {
-        ModelScale = 4.3f,
-        Colors = new Color[] { new(0.24f, 0.18f, 0.13f), new(0.29f, 0.22f, 0.16f), new(0.19f, 0.14f, 0.10f), new(0.43f, 0.31f, 0.20f) },
-        Variant = 1,
-        MossCharacters = false,
-        Light = new Color(1f, 0.78f, 0.55f),
-        End = new[] { "mine_wall_1x1", "darkwood_wall_1x1" },
-    };
+    static readonly CryptTheme s_infestedMine;
 
-    static readonly CryptTheme s_charredFortress = new()
-    {
-        ModelScale = 4.6f,
-        Colors = new Color[] { new(0.20f, 0.17f, 0.14f), new(0.23f, 0.19f, 0.16f), new(0.17f, 0.15f, 0.13f), new(0.40f, 0.22f, 0.12f) },
-        Variant = 2,
-        MossCharacters = true,
-        Light = new Color(0.7f, 0.85f, 1f),
-        End = new[] { "charredstone_wall_40x1", "darkwood_wall_1x1" },
-    };
+    static readonly CryptTheme s_charredFortress;
 
     float m_wade;
 
@@ -669,15 +628,7 @@ internal sealed partial class SurfGame : MonoBehaviour
     ItemDrop.ItemData.SharedData m_comboWeapon;
     float m_recede;
 
-    static readonly CryptTheme s_trollCave = new()
-    {
-        ModelScale = 3.6f,
-        Colors = new Color[] { new(0.26f, 0.23f, 0.20f), new(0.21f, 0.18f, 0.16f), new(0.31f, 0.28f, 0.24f), new(0.13f, 0.18f, 0.15f) },
-        Variant = 0,
-        MossCharacters = true,
-        Light = new Color(0.75f, 0.65f, 0.50f),
-        End = new[] { "stone_wall_1x1" },
-    };
+    static readonly CryptTheme s_trollCave;
 
     static readonly Dictionary<string, GameObject> s_fx = new();
 

@@ -1,0 +1,191 @@
+// Stand-in for the Unity engine: Time, Input and KeyCode, Screen, Cursor, Application, Debug and Resources.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        static float s_delta, s_unscaledDelta;
+        internal static float s_fixedTime;
+        internal static bool s_inFixed;
+
+        public static float time { get; private set; }
+        public static float deltaTime => s_inFixed ? fixedDeltaTime : s_delta;
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime => s_unscaledDelta;
+        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime => s_fixedTime;
+        public static int frameCount { get; private set; }
+        /// <summary>Seconds of frames stepped so far (the host's clock, not the machine's).</summary>
+        public static float realtimeSinceStartup { get; private set; }
+
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            s_unscaledDelta = dt;
+            s_delta = dt * timeScale;
+            unscaledTime += dt;
+            realtimeSinceStartup += dt;
+            time += s_delta;
+        }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Quote = 39, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Semicolon = 59, Equals = 61, LeftBracket = 91, Backslash = 92, RightBracket = 93, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+    }
+
+    /// <summary>Keys and mouse as the host sets them; a frame sees the state at its start.</summary>
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+        static HashSet<KeyCode> s_now = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
+
+        // ---- the host's side ----
+        public static void HostSetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
+        public static void HostSetMouseButton(int button, bool down) => HostSetKey(KeyCode.Mouse0 + button, down);
+        public static void HostSetMouse(Vector3 position) => mousePosition = position;
+        /// <summary>Sets a mouse axis ("Mouse X", "Mouse Y") for the following frames.</summary>
+        public static void HostSetAxis(string axis, float value) => s_axes[axis] = value;
+
+        internal static void BeginFrame()
+        {
+            var prev = s_now;
+            s_now = new HashSet<KeyCode>(s_held);
+            s_down = new HashSet<KeyCode>(s_now);
+            s_down.ExceptWith(prev);
+            s_up = prev;
+            s_up.ExceptWith(s_now);
+        }
+
+        // ---- the game's side ----
+        public static Vector3 mousePosition { get; private set; }
+        public static bool GetKey(KeyCode key) => s_now.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+        public static bool GetKey(string name) => GetKey(Parse(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool anyKey => s_now.Count > 0;
+        public static bool anyKeyDown => s_down.Count > 0;
+
+        static KeyCode Parse(string name)
+        {
+            string n = name.Replace(" ", "");
+            if (n.Length == 1 && char.IsDigit(n[0])) n = "Alpha" + n;
+            if (n.Equals("enter", StringComparison.OrdinalIgnoreCase)) n = "Return";
+            if (n.Equals("esc", StringComparison.OrdinalIgnoreCase)) n = "Escape";
+            if (Enum.TryParse(n, true, out KeyCode k) || Enum.TryParse(n + "Arrow", true, out k)) return k;
+            throw new ArgumentException($"Input Key named: {name} is unknown");
+        }
+
+        /// <summary>"Horizontal"/"Vertical" from arrows and WASD; other axes as the host set them. Like the engine,
+        /// an axis nobody defined throws.</summary>
+        public static float GetAxis(string axis)
+        {
+            switch (axis)
+            {
+                case "Horizontal":
+                    return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
+                case "Vertical":
+                    return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
+                case "Mouse X": case "Mouse Y": case "Mouse ScrollWheel":
+                    return s_axes.TryGetValue(axis, out float v) ? v : 0f;
+            }
+            if (s_axes.TryGetValue(axis, out float w)) return w;
+            throw new ArgumentException($"Input Axis {axis} is not setup.");
+        }
+        public static float GetAxisRaw(string axis) => GetAxis(axis);
+    }
+
+    public static class Screen
+    {
+        public static int width => 1920;
+        public static int height => 1080;
+        public static float dpi => 96f;
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+    }
+
+    public static class Application
+    {
+        public static bool isPlaying => true;
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    /// <summary>Writes to the console (errors and exceptions to standard error).</summary>
+    public static class Debug
+    {
+        static void Write(LogType type, string text)
+        {
+            if (type == LogType.Error || type == LogType.Exception) Console.Error.WriteLine(text);
+            else Console.WriteLine(text);
+        }
+        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogException(Exception e) => Write(LogType.Exception, e.ToString());
+        public static void LogException(Exception e, Object context) => LogException(e);
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
+        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
+        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
+    }
+
+    public static class Resources
+    {
+        /// <summary>All live objects of the type: inactive ones and assets included.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            var l = new List<T>();
+            foreach (Object o in new List<Object>(Object.s_live)) if (o is T t && !o.m_destroyed) l.Add(t);
+            return l.ToArray();
+        }
+        public static Object[] FindObjectsOfTypeAll(Type type)
+        {
+            var l = new List<Object>();
+            foreach (Object o in new List<Object>(Object.s_live)) if (type.IsInstanceOfType(o) && !o.m_destroyed) l.Add(o);
+            return l.ToArray();
+        }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    /// <summary>The one scene the game runs in.</summary>
+    public struct Scene
+    {
+        public string name => "main";
+    }
+
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() => default;
+    }
+}

@@ -1,0 +1,779 @@
+// Stand-in for the Unity engine: vectors, quaternions, matrices, colours, rects, bounds, Mathf and Random.
+using System;
+
+namespace UnityEngine
+{
+    public struct Vector2 : IEquatable<Vector2>
+    {
+        public float x, y;
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public static Vector2 zero => new Vector2(0, 0);
+        public static Vector2 one => new Vector2(1, 1);
+        public static Vector2 up => new Vector2(0, 1);
+        public static Vector2 down => new Vector2(0, -1);
+        public static Vector2 right => new Vector2(1, 0);
+        public static Vector2 left => new Vector2(-1, 0);
+        public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
+        public float sqrMagnitude => x * x + y * y;
+        public float magnitude => (float)Math.Sqrt(x * x + y * y);
+        public Vector2 normalized { get { var v = this; v.Normalize(); return v; } }
+        public void Normalize() { float m = magnitude; if (m > 1e-5f) { x /= m; y /= m; } else { x = 0; y = 0; } }
+        public void Set(float nx, float ny) { x = nx; y = ny; }
+        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
+        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+        public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
+        public static Vector2 MoveTowards(Vector2 cur, Vector2 target, float maxDelta)
+        {
+            Vector2 d = target - cur; float m = d.magnitude;
+            return m <= maxDelta || m == 0 ? target : cur + d / m * maxDelta;
+        }
+        public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
+        public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+        public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
+        public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+        public bool Equals(Vector2 o) => x == o.x && y == o.y;
+        public override bool Equals(object o) => o is Vector2 v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y);
+        public override string ToString() => $"({x:F2}, {y:F2})";
+    }
+
+    public struct Vector3 : IEquatable<Vector3>
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
+        public static Vector3 zero => new Vector3(0, 0, 0);
+        public static Vector3 one => new Vector3(1, 1, 1);
+        public static Vector3 up => new Vector3(0, 1, 0);
+        public static Vector3 down => new Vector3(0, -1, 0);
+        public static Vector3 right => new Vector3(1, 0, 0);
+        public static Vector3 left => new Vector3(-1, 0, 0);
+        public static Vector3 forward => new Vector3(0, 0, 1);
+        public static Vector3 back => new Vector3(0, 0, -1);
+        public float this[int i]
+        {
+            get => i == 0 ? x : i == 1 ? y : z;
+            set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; }
+        }
+        public float sqrMagnitude => x * x + y * y + z * z;
+        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+        public Vector3 normalized => Normalize(this);
+        public void Normalize() { this = Normalize(this); }
+        public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
+        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
+        public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
+        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+        public static float Magnitude(Vector3 v) => v.magnitude;
+        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
+        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+        public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
+        public static Vector3 MoveTowards(Vector3 cur, Vector3 target, float maxDelta)
+        {
+            Vector3 d = target - cur; float m = d.magnitude;
+            return m <= maxDelta || m == 0 ? target : cur + d / m * maxDelta;
+        }
+        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
+        public static float Angle(Vector3 a, Vector3 b)
+        {
+            float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
+            return d < 1e-15f ? 0 : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg;
+        }
+        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * Math.Sign(Dot(axis, Cross(a, b)));
+        public static Vector3 Project(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < 1e-15f ? zero : n * (Dot(v, n) / s); }
+        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
+        public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2 * Dot(n, d) * n;
+        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            float ma = a.magnitude, mb = b.magnitude;
+            if (ma < 1e-6f || mb < 1e-6f) return Lerp(a, b, t);
+            Vector3 na = a / ma, nb = b / mb;
+            float ang = (float)Math.Acos(Mathf.Clamp(Dot(na, nb), -1, 1));
+            if (ang < 1e-4f) return Lerp(a, b, t);
+            Vector3 axis = Cross(na, nb);
+            if (axis.sqrMagnitude < 1e-10f) axis = Cross(na, Math.Abs(na.x) < 0.9f ? right : up);
+            Vector3 dir = Quaternion.AngleAxis(ang * t * Mathf.Rad2Deg, axis) * na;
+            return dir * (ma + (mb - ma) * t);
+        }
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
+        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
+        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
+        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+        public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
+        public override bool Equals(object o) => o is Vector3 v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
+        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+        public string ToString(string f) => $"({x.ToString(f)}, {y.ToString(f)}, {z.ToString(f)})";
+    }
+
+    public struct Vector4 : IEquatable<Vector4>
+    {
+        public float x, y, z, w;
+        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public Vector4(float x, float y, float z) : this(x, y, z, 0) { }
+        public static Vector4 zero => new Vector4(0, 0, 0, 0);
+        public static Vector4 one => new Vector4(1, 1, 1, 1);
+        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z + w * w);
+        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
+        public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
+        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
+        public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
+        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0);
+        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+        public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0, 0);
+        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
+        public static bool operator ==(Vector4 a, Vector4 b) => (a - b).magnitude < 1e-5f;
+        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
+        public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
+        public override bool Equals(object o) => o is Vector4 v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2}, {w:F2})";
+    }
+
+    public struct Quaternion : IEquatable<Quaternion>
+    {
+        public float x, y, z, w;
+        public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public static Quaternion identity => new Quaternion(0, 0, 0, 1);
+
+        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
+            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+            a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
+            a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
+            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            // v' = v + 2w(u x v) + 2u x (u x v)
+            Vector3 u = new Vector3(q.x, q.y, q.z);
+            Vector3 t = 2f * Vector3.Cross(u, v);
+            return v + q.w * t + Vector3.Cross(u, t);
+        }
+
+        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
+        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            axis = axis.normalized;
+            if (axis.sqrMagnitude == 0) return identity;
+            float h = angle * Mathf.Deg2Rad * 0.5f, s = (float)Math.Sin(h);
+            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
+        }
+
+        /// <summary>Unity order: z, then x, then y (world axes).</summary>
+        public static Quaternion Euler(float x, float y, float z) =>
+            AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
+
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                float m12 = 2 * (y * z - w * x), m02 = 2 * (x * z + w * y), m22 = 1 - 2 * (x * x + y * y);
+                float m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z);
+                float ex = (float)Math.Asin(Mathf.Clamp(-m12, -1, 1)), ey, ez;
+                if (Math.Abs(m12) < 0.99999f)
+                {
+                    ey = (float)Math.Atan2(m02, m22);
+                    ez = (float)Math.Atan2(m10, m11);
+                }
+                else
+                {
+                    float m20 = 2 * (x * z - w * y), m00 = 1 - 2 * (y * y + z * z);
+                    ey = (float)Math.Atan2(-m20, m00);
+                    ez = 0;
+                }
+                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
+            }
+            set { this = Euler(value); }
+        }
+
+        static float Wrap(float a) { a %= 360f; if (a < 0) a += 360f; return a >= 360f ? 0f : a + 0f; }
+
+        public static Quaternion Inverse(Quaternion q)
+        {
+            float n = Dot(q, q);
+            return n < 1e-12f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
+        }
+
+        public Quaternion normalized => Normalize(this);
+        public static Quaternion Normalize(Quaternion q)
+        {
+            float m = (float)Math.Sqrt(Dot(q, q));
+            return m < 1e-6f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
+        }
+
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float d = Math.Min(Math.Abs(Dot(a.normalized, b.normalized)), 1f);
+            return d > 0.999999f ? 0 : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg;
+        }
+
+        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
+        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+        {
+            if (forward.sqrMagnitude < 1e-12f) return identity;
+            Vector3 f = forward.normalized;
+            Vector3 r = Vector3.Cross(up, f);
+            if (r.sqrMagnitude < 1e-12f) r = Vector3.Cross(Math.Abs(f.y) < 0.9f ? Vector3.up : Vector3.forward, f);
+            r = r.normalized;
+            Vector3 u = Vector3.Cross(f, r);
+            return FromBasis(r, u, f);
+        }
+
+        /// <summary>Quaternion of the rotation matrix whose columns are r, u, f.</summary>
+        internal static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
+        {
+            float m00 = r.x, m10 = r.y, m20 = r.z, m01 = u.x, m11 = u.y, m21 = u.z, m02 = f.x, m12 = f.y, m22 = f.z;
+            float tr = m00 + m11 + m22;
+            Quaternion q;
+            if (tr > 0)
+            {
+                float s = (float)Math.Sqrt(tr + 1) * 2;
+                q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
+            }
+            else if (m00 > m11 && m00 > m22)
+            {
+                float s = (float)Math.Sqrt(1 + m00 - m11 - m22) * 2;
+                q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
+            }
+            else if (m11 > m22)
+            {
+                float s = (float)Math.Sqrt(1 + m11 - m00 - m22) * 2;
+                q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+            }
+            else
+            {
+                float s = (float)Math.Sqrt(1 + m22 - m00 - m11) * 2;
+                q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
+            }
+            return q.normalized;
+        }
+
+        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
+        {
+            Vector3 a = from.normalized, b = to.normalized;
+            float d = Vector3.Dot(a, b);
+            if (d < -0.999999f)
+            {
+                Vector3 ax = Vector3.Cross(Vector3.right, a);
+                if (ax.sqrMagnitude < 1e-6f) ax = Vector3.Cross(Vector3.up, a);
+                return AngleAxis(180, ax);
+            }
+            Vector3 c = Vector3.Cross(a, b);
+            return Normalize(new Quaternion(c.x, c.y, c.z, 1 + d));
+        }
+
+        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            float d = Dot(a, b);
+            if (d < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
+            float wa, wb;
+            if (d > 0.9995f) { wa = 1 - t; wb = t; }
+            else
+            {
+                float th = (float)Math.Acos(d), s = (float)Math.Sin(th);
+                wa = (float)Math.Sin((1 - t) * th) / s; wb = (float)Math.Sin(t * th) / s;
+            }
+            return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
+        }
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
+        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            if (Dot(a, b) < 0) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+            return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
+        }
+        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
+        {
+            float ang = Angle(from, to);
+            return ang == 0 ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegrees / ang));
+        }
+
+        public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
+        public override bool Equals(object o) => o is Quaternion q && Equals(q);
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+        public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
+    }
+
+    /// <summary>Column-major 4x4 matrix: mRC is row R, column C.</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+
+        public float this[int r, int c]
+        {
+            get => this[r + c * 4];
+            set => this[r + c * 4] = value;
+        }
+        public float this[int i]
+        {
+            get => i switch
+            {
+                0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
+                8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, _ => m33
+            };
+            set
+            {
+                switch (i)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; default: m33 = value; break;
+                }
+            }
+        }
+
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+        public static Matrix4x4 zero => new Matrix4x4();
+
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Vector3 r = q * Vector3.right * s.x, u = q * Vector3.up * s.y, f = q * Vector3.forward * s.z;
+            return new Matrix4x4
+            {
+                m00 = r.x, m10 = r.y, m20 = r.z, m01 = u.x, m11 = u.y, m21 = u.z,
+                m02 = f.x, m12 = f.y, m22 = f.z, m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1
+            };
+        }
+        public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
+        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
+        public static Matrix4x4 Scale(Vector3 s) => TRS(Vector3.zero, Quaternion.identity, s);
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var m = new Matrix4x4();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return m;
+        }
+        public static Vector4 operator *(Matrix4x4 a, Vector4 v) => new Vector4(
+            a.m00 * v.x + a.m01 * v.y + a.m02 * v.z + a.m03 * v.w,
+            a.m10 * v.x + a.m11 * v.y + a.m12 * v.z + a.m13 * v.w,
+            a.m20 * v.x + a.m21 * v.y + a.m22 * v.z + a.m23 * v.w,
+            a.m30 * v.x + a.m31 * v.y + a.m32 * v.z + a.m33 * v.w);
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            Vector4 v = this * new Vector4(p.x, p.y, p.z, 1);
+            return v.w != 0 && v.w != 1 ? new Vector3(v.x / v.w, v.y / v.w, v.z / v.w) : (Vector3)v;
+        }
+        public Vector3 MultiplyPoint3x4(Vector3 p) => this * new Vector4(p.x, p.y, p.z, 1);
+        public Vector3 MultiplyVector(Vector3 d) => this * new Vector4(d.x, d.y, d.z, 0);
+        public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
+        public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
+        public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
+        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
+        public Quaternion rotation => Quaternion.FromBasis(((Vector3)GetColumn(0)).normalized, ((Vector3)GetColumn(1)).normalized, ((Vector3)GetColumn(2)).normalized);
+        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+
+        /// <summary>General inverse by Gauss-Jordan elimination.</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                var a = new float[4, 8];
+                for (int r = 0; r < 4; r++) { for (int c = 0; c < 4; c++) a[r, c] = this[r, c]; a[r, r + 4] = 1; }
+                for (int c = 0; c < 4; c++)
+                {
+                    int p = c;
+                    for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+                    if (Math.Abs(a[p, c]) < 1e-12f) return zero;
+                    for (int k = 0; k < 8; k++) (a[c, k], a[p, k]) = (a[p, k], a[c, k]);
+                    float d = a[c, c];
+                    for (int k = 0; k < 8; k++) a[c, k] /= d;
+                    for (int r = 0; r < 4; r++)
+                    {
+                        if (r == c) continue;
+                        float f = a[r, c];
+                        for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+                    }
+                }
+                var m = new Matrix4x4();
+                for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = a[r, c + 4];
+                return m;
+            }
+        }
+        public Matrix4x4 transpose
+        {
+            get { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = this[c, r]; return m; }
+        }
+        public override string ToString() => $"{GetRow(0)}\n{GetRow(1)}\n{GetRow(2)}\n{GetRow(3)}";
+    }
+
+    public struct Color : IEquatable<Color>
+    {
+        public float r, g, b, a;
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1) { }
+        public static Color white => new Color(1, 1, 1, 1);
+        public static Color black => new Color(0, 0, 0, 1);
+        public static Color clear => new Color(0, 0, 0, 0);
+        public static Color red => new Color(1, 0, 0, 1);
+        public static Color green => new Color(0, 1, 0, 1);
+        public static Color blue => new Color(0, 0, 1, 1);
+        public static Color yellow => new Color(1, 0.92156863f, 0.015686275f, 1);
+        public static Color cyan => new Color(0, 1, 1, 1);
+        public static Color magenta => new Color(1, 0, 1, 1);
+        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
+        public static Color grey => gray;
+        public float this[int i]
+        {
+            get => i == 0 ? r : i == 1 ? g : i == 2 ? b : a;
+            set { if (i == 0) r = value; else if (i == 1) g = value; else if (i == 2) b = value; else a = value; }
+        }
+        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
+        public float maxColorComponent => Math.Max(r, Math.Max(g, b));
+        public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
+        public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
+        static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055f) / 1.055f, 2.4);
+        static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * (float)Math.Pow(c, 1 / 2.4) - 0.055f;
+        public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(x, y, t); }
+        public static Color LerpUnclamped(Color x, Color y, float t) =>
+            new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+
+        public static void RGBToHSV(Color c, out float H, out float S, out float V)
+        {
+            float max = Math.Max(c.r, Math.Max(c.g, c.b)), min = Math.Min(c.r, Math.Min(c.g, c.b)), d = max - min;
+            V = max;
+            S = max > 0 ? d / max : 0;
+            if (d <= 0) { H = 0; return; }
+            float h = max == c.r ? (c.g - c.b) / d : max == c.g ? 2 + (c.b - c.r) / d : 4 + (c.r - c.g) / d;
+            h /= 6f;
+            H = h < 0 ? h + 1 : h;
+        }
+        public static Color HSVToRGB(float H, float S, float V)
+        {
+            float h = (H - (float)Math.Floor(H)) * 6f, f = h - (float)Math.Floor(h);
+            float p = V * (1 - S), q = V * (1 - S * f), t = V * (1 - S * (1 - f));
+            return ((int)h % 6) switch
+            {
+                0 => new Color(V, t, p), 1 => new Color(q, V, p), 2 => new Color(p, V, t),
+                3 => new Color(p, q, V), 4 => new Color(t, p, V), _ => new Color(V, p, q)
+            };
+        }
+
+        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
+        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
+        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
+        public static Color operator *(Color x, float f) => new Color(x.r * f, x.g * f, x.b * f, x.a * f);
+        public static Color operator *(float f, Color x) => x * f;
+        public static Color operator /(Color x, float f) => new Color(x.r / f, x.g / f, x.b / f, x.a / f);
+        public static bool operator ==(Color x, Color y) => ((Vector4)x) == ((Vector4)y);
+        public static bool operator !=(Color x, Color y) => !(x == y);
+        public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
+        public override bool Equals(object o) => o is Color c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+    }
+
+    public struct Color32 : IEquatable<Color32>
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
+        public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        public static Color32 Lerp(Color32 x, Color32 y, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color32((byte)(x.r + (y.r - x.r) * t), (byte)(x.g + (y.g - x.g) * t), (byte)(x.b + (y.b - x.b) * t), (byte)(x.a + (y.a - x.a) * t));
+        }
+        public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
+        public override bool Equals(object o) => o is Color32 c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
+    }
+
+    public static class ColorUtility
+    {
+        static string Hex(float f) => ((byte)Math.Round(Mathf.Clamp01(f) * 255f)).ToString("X2");
+        public static string ToHtmlStringRGB(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b);
+        public static string ToHtmlStringRGBA(Color c) => ToHtmlStringRGB(c) + Hex(c.a);
+    }
+
+    public struct Rect : IEquatable<Rect>
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+        public static Rect zero => new Rect(0, 0, 0, 0);
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+        public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
+        public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
+        public Vector2 center
+        {
+            get => new Vector2(x + width / 2, y + height / 2);
+            set { x = value.x - width / 2; y = value.y - height / 2; }
+        }
+        public Vector2 min => new Vector2(xMin, yMin);
+        public Vector2 max => new Vector2(xMax, yMax);
+        public float xMin { get => x; set { float m = xMax; x = value; width = m - x; } }
+        public float yMin { get => y; set { float m = yMax; y = value; height = m - y; } }
+        public float xMax { get => x + width; set => width = value - x; }
+        public float yMax { get => y + height; set => height = value - y; }
+        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
+        public bool Contains(Vector3 p) => Contains((Vector2)p);
+        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
+        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
+        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
+        public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
+        public override bool Equals(object o) => o is Rect r && Equals(r);
+        public override int GetHashCode() => HashCode.Combine(x, y, width, height);
+        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
+    }
+
+    public struct Bounds : IEquatable<Bounds>
+    {
+        public Vector3 center, extents;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
+        public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
+        public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
+        public void SetMinMax(Vector3 mn, Vector3 mx) { extents = (mx - mn) * 0.5f; center = mn + extents; }
+        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
+        public void Expand(Vector3 amount) => extents += amount * 0.5f;
+        public bool Contains(Vector3 p) =>
+            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public bool Intersects(Bounds b) =>
+            min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
+        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
+        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
+        /// <summary>Slab test; distance is 0 when the ray starts inside, negative-free otherwise.</summary>
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+            Vector3 o = ray.origin, d = ray.direction, mn = min, mx = max;
+            distance = 0;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-9f)
+                {
+                    if (o[i] < mn[i] || o[i] > mx[i]) return false;
+                    continue;
+                }
+                float t1 = (mn[i] - o[i]) / d[i], t2 = (mx[i] - o[i]) / d[i];
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                tmin = Math.Max(tmin, t1);
+                tmax = Math.Min(tmax, t2);
+                if (tmin > tmax) return false;
+            }
+            if (tmax < 0) return false;
+            distance = Math.Max(tmin, 0f);
+            return true;
+        }
+        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
+        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
+        public bool Equals(Bounds o) => center.Equals(o.center) && extents.Equals(o.extents);
+        public override bool Equals(object o) => o is Bounds b && Equals(b);
+        public override int GetHashCode() => HashCode.Combine(center, extents);
+        public override string ToString() => $"Center: {center}, Extents: {extents}";
+    }
+
+    public static class Mathf
+    {
+        public const float PI = (float)Math.PI;
+        public const float Infinity = float.PositiveInfinity;
+        public const float NegativeInfinity = float.NegativeInfinity;
+        public const float Deg2Rad = PI / 180f;
+        public const float Rad2Deg = 180f / PI;
+        public static readonly float Epsilon = float.Epsilon;
+
+        public static float Sin(float f) => (float)Math.Sin(f);
+        public static float Cos(float f) => (float)Math.Cos(f);
+        public static float Tan(float f) => (float)Math.Tan(f);
+        public static float Asin(float f) => (float)Math.Asin(f);
+        public static float Acos(float f) => (float)Math.Acos(f);
+        public static float Atan(float f) => (float)Math.Atan(f);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+        public static float Sqrt(float f) => (float)Math.Sqrt(f);
+        public static float Abs(float f) => Math.Abs(f);
+        public static int Abs(int i) => Math.Abs(i);
+        public static float Min(float a, float b) => a < b ? a : b;
+        public static int Min(int a, int b) => a < b ? a : b;
+        public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (var f in v) if (f < m) m = f; return m; }
+        public static int Min(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (var f in v) if (f < m) m = f; return m; }
+        public static float Max(float a, float b) => a > b ? a : b;
+        public static int Max(int a, int b) => a > b ? a : b;
+        public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (var f in v) if (f > m) m = f; return m; }
+        public static int Max(params int[] v) { int m = v.Length > 0 ? v[0] : 0; foreach (var f in v) if (f > m) m = f; return m; }
+        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+        public static float Exp(float p) => (float)Math.Exp(p);
+        public static float Log(float f) => (float)Math.Log(f);
+        public static float Log(float f, float b) => (float)Math.Log(f, b);
+        public static float Log10(float f) => (float)Math.Log10(f);
+        public static float Ceil(float f) => (float)Math.Ceiling(f);
+        public static float Floor(float f) => (float)Math.Floor(f);
+        public static float Round(float f) => (float)Math.Round(f);
+        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+        public static int FloorToInt(float f) => (int)Math.Floor(f);
+        public static int RoundToInt(float f) => (int)Math.Round(f);
+        public static float Sign(float f) => f >= 0 ? 1f : -1f;
+        public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
+        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
+        public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
+        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
+        public static float MoveTowards(float cur, float target, float maxDelta) =>
+            Math.Abs(target - cur) <= maxDelta ? target : cur + Sign(target - cur) * maxDelta;
+        public static float MoveTowardsAngle(float cur, float target, float maxDelta)
+        {
+            float d = DeltaAngle(cur, target);
+            return -maxDelta < d && d < maxDelta ? target : MoveTowards(cur, cur + d, maxDelta);
+        }
+        public static float SmoothStep(float from, float to, float t)
+        {
+            t = Clamp01(t);
+            t = -2f * t * t * t + 3f * t * t;
+            return to * t + from * (1f - t);
+        }
+        public static float SmoothDamp(float cur, float target, ref float vel, float smoothTime, float maxSpeed, float dt)
+        {
+            smoothTime = Max(0.0001f, smoothTime);
+            float o = 2f / smoothTime, x = o * dt, e = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            float ch = cur - target, orig = target, maxCh = maxSpeed * smoothTime;
+            ch = Clamp(ch, -maxCh, maxCh);
+            target = cur - ch;
+            float tmp = (vel + o * ch) * dt;
+            vel = (vel - o * tmp) * e;
+            float res = target + (ch + tmp) * e;
+            if (orig - cur > 0 == res > orig) { res = orig; vel = (res - orig) / dt; }
+            return res;
+        }
+        public static float SmoothDamp(float cur, float target, ref float vel, float smoothTime) =>
+            SmoothDamp(cur, target, ref vel, smoothTime, Infinity, Time.deltaTime);
+        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0, length);
+        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
+        public static float DeltaAngle(float cur, float target)
+        {
+            float d = Repeat(target - cur, 360f);
+            return d > 180f ? d - 360f : d;
+        }
+        public static bool Approximately(float a, float b) =>
+            Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
+        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
+        public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
+
+        static readonly int[] s_perm = BuildPerm();
+        static int[] BuildPerm()
+        {
+            var p = new int[512];
+            var rng = new System.Random(1337);
+            for (int i = 0; i < 256; i++) p[i] = i;
+            for (int i = 255; i > 0; i--) { int j = rng.Next(i + 1); (p[i], p[j]) = (p[j], p[i]); }
+            for (int i = 0; i < 256; i++) p[i + 256] = p[i];
+            return p;
+        }
+        static float Fade(float t) => t * t * t * (t * (t * 6 - 15) + 10);
+        static float Grad(int h, float x, float y)
+        {
+            // eight unit-ish gradient directions
+            switch (h & 7)
+            {
+                case 0: return x + y; case 1: return -x + y; case 2: return x - y; case 3: return -x - y;
+                case 4: return x; case 5: return -x; case 6: return y; default: return -y;
+            }
+        }
+
+        /// <summary>2D gradient noise, about 0..1, 0.5 at integer lattice points.</summary>
+        public static float PerlinNoise(float x, float y)
+        {
+            float fx = (float)Math.Floor(x), fy = (float)Math.Floor(y);
+            int xi = (int)((long)fx & 255), yi = (int)((long)fy & 255);
+            float xf = x - fx, yf = y - fy, u = Fade(xf), v = Fade(yf);
+            int aa = s_perm[s_perm[xi] + yi], ab = s_perm[s_perm[xi] + yi + 1];
+            int ba = s_perm[s_perm[xi + 1] + yi], bb = s_perm[s_perm[xi + 1] + yi + 1];
+            float x1 = LerpUnclamped(Grad(aa, xf, yf), Grad(ba, xf - 1, yf), u);
+            float x2 = LerpUnclamped(Grad(ab, xf, yf - 1), Grad(bb, xf - 1, yf - 1), u);
+            return Clamp01(0.5f + 0.5f * LerpUnclamped(x1, x2, v));
+        }
+    }
+
+    /// <summary>Seedable xorshift128 generator shared by the whole engine.</summary>
+    public static class Random
+    {
+        [Serializable]
+        public struct State { public int s0, s1, s2, s3; }
+
+        static uint s_x, s_y, s_z, s_w;
+        static Random() { InitState(Environment.TickCount); }
+
+        public static void InitState(int seed)
+        {
+            uint s = (uint)seed;
+            s_x = s; s_y = s * 1812433253u + 1; s_z = s_y * 1812433253u + 1; s_w = s_z * 1812433253u + 1;
+            if ((s_x | s_y | s_z | s_w) == 0) s_w = 1;
+        }
+
+        public static State state
+        {
+            get => new State { s0 = (int)s_x, s1 = (int)s_y, s2 = (int)s_z, s3 = (int)s_w };
+            set { s_x = (uint)value.s0; s_y = (uint)value.s1; s_z = (uint)value.s2; s_w = (uint)value.s3; }
+        }
+
+        static uint Next()
+        {
+            uint t = s_x ^ (s_x << 11);
+            s_x = s_y; s_y = s_z; s_z = s_w;
+            return s_w = s_w ^ (s_w >> 19) ^ t ^ (t >> 8);
+        }
+
+        /// <summary>0..1 inclusive.</summary>
+        public static float value => (Next() & 0x7FFFFF) / (float)0x7FFFFF;
+
+        public static float Range(float min, float max) => min + (max - min) * value;
+        public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
+
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                float a = value * 2f * Mathf.PI, r = Mathf.Sqrt(value);
+                return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r);
+            }
+        }
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                float z = Range(-1f, 1f), a = value * 2f * Mathf.PI, r = Mathf.Sqrt(1 - z * z);
+                return new Vector3(Mathf.Cos(a) * r, Mathf.Sin(a) * r, z);
+            }
+        }
+        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Cbrt(value);
+        public static Quaternion rotation => Quaternion.Euler(value * 360f, value * 360f, value * 360f);
+        public static Color ColorHSV(float hMin, float hMax, float sMin, float sMax, float vMin, float vMax) =>
+            Color.HSVToRGB(Range(hMin, hMax), Range(sMin, sMax), Range(vMin, vMax));
+    }
+}
