@@ -63,6 +63,8 @@ namespace Example
             env.m_environments.AddRange(World.Envs);
             env.m_biomes.AddRange(World.BiomeEnvs);
             Make<ZoneSystem>("ZoneSystem").m_locations.AddRange(World.Locations);
+            DungeonDB.m_rooms.Clear();
+            DungeonDB.m_rooms.AddRange(World.Rooms);
             foreach (var (key, text) in World.Words) Localization.instance.AddWord(key, text);
 
             GameObject spawners = new GameObject("SpawnSystemList");
@@ -99,6 +101,31 @@ namespace Example
             Frame();
         }
 
+        /// <summary>
+        /// A fresh start in the same process (for the tests): the plug-in's patches are removed,
+        /// every object goes, and Boot runs again with the given root (whose config file stays).
+        /// </summary>
+        public static void Reboot(string rootFolder = null, string worldFile = null)
+        {
+            if (Booted)
+            {
+                new HarmonyLib.Harmony(s_pluginId).UnpatchAll(s_pluginId);
+                foreach (KeyCode k in s_pressed) Input.HostSetKey(k, false);
+                s_pressed.Clear();
+                EngineLoop.Reset();
+                // The plug-in's lookups of the old world's prefabs, which are gone now.
+                Plugin?.GetType().Assembly.GetType("SnakewaySurfer.Pictures")?.GetMethod("ClearCaches")?.Invoke(null, null);
+                Booted = false;
+                QuitRequested = false;
+                World = null;
+                Player = null;
+                Plugin = null;
+            }
+            Boot(worldFile, rootFolder);
+        }
+
+        static string s_pluginId;
+
         static T Make<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
 
         /// <summary>As BepInEx does: the [BepInPlugin] class of SnakewaySurfer.dll on a kept object.</summary>
@@ -112,6 +139,7 @@ namespace Example
                 GameObject manager = new GameObject("BepInEx_Manager");
                 Object.DontDestroyOnLoad(manager);
                 Out($"[host] loading {attr.Name} {attr.Version} ({attr.GUID})");
+                s_pluginId = attr.GUID;
                 Plugin = (MonoBehaviour)manager.AddComponent(t);
                 return;
             }
@@ -229,11 +257,11 @@ namespace Example
             Out($"[host] walked {new Vector2(moved.x, moved.z).magnitude:0.0} m in {n} frames");
         }
 
-        /// <summary>The nearest thing to use within 3 m in front of the player.</summary>
+        /// <summary>The nearest thing to use within 4 m in front of the player.</summary>
         static void Use()
         {
             Interactable best = null;
-            float bestD = 3f;
+            float bestD = 4f;
             foreach (MonoBehaviour m in Object.FindObjectsOfType<MonoBehaviour>())
             {
                 if (!(m is Interactable i) || m.gameObject == Player.gameObject) continue;
@@ -276,7 +304,9 @@ namespace Example
             {
                 GameObject prefab = ZNetScene.instance.GetPrefab("bed");
                 if (prefab == null) { Out("[host] no bed"); return; }
-                Vector3 at = Player.transform.position + Player.transform.forward * 2f;
+                // Beside the player, off the way ahead (where a built piece may stand).
+                Vector3 at = Player.transform.position + Player.transform.right * 2.5f;
+                at.y = Ground(at);
                 bed = Object.Instantiate(prefab, at, Player.transform.rotation).GetComponent<Bed>();
                 Frame();
             }

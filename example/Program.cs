@@ -20,12 +20,12 @@ namespace Example
                 ended = true;
             }) { IsBackground = true };
             reader.Start();
-            // Lines are applied on the frame thread, between frames.
+            // Lines are applied on the frame thread, one a frame, as if typed.
             while (!Host.QuitRequested)
             {
                 bool wasEnded = ended;
-                while (!Host.QuitRequested && lines.TryDequeue(out string line)) Host.RunLine(line);
-                if (wasEnded && lines.IsEmpty) break;
+                if (lines.TryDequeue(out string line)) Host.RunLine(line);
+                else if (wasEnded) break;
                 if (!Host.QuitRequested) Host.Frame();
             }
             return 0;

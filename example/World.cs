@@ -25,6 +25,7 @@ namespace Example
         public readonly List<EnvSetup> Envs = new List<EnvSetup>();
         public readonly List<BiomeEnvSetup> BiomeEnvs = new List<BiomeEnvSetup>();
         public readonly List<SpawnSystem.SpawnData> Spawns = new List<SpawnSystem.SpawnData>();
+        public readonly List<DungeonDB.RoomData> Rooms = new List<DungeonDB.RoomData>();
         public readonly List<ZoneSystem.ZoneLocation> Locations = new List<ZoneSystem.ZoneLocation>();
         public readonly List<(string key, string text)> Words = new List<(string, string)>();
         public readonly List<(string item, int count)> Start = new List<(string, int)>();
@@ -214,6 +215,10 @@ namespace Example
                     break;
                 case "location":
                     break;
+                case "room":
+                    mesh = null;
+                    go.AddComponent<Room>();
+                    break;
                 case "thing":
                     go.AddComponent<ZNetView>();
                     break;
@@ -224,7 +229,7 @@ namespace Example
                 if (k == "with")
                     foreach (string type in v.Split(','))
                         if (go.GetComponent(TypeOf(type)) == null) go.AddComponent(TypeOf(type));
-            if (kind != "location") Scene.Add(go);
+            if (kind != "location" && kind != "room") Scene.Add(go);
             if (mesh != null) Box(go, mesh, size, color);
             return go;
         }
@@ -274,6 +279,17 @@ namespace Example
                     foreach (string piece in v.Split(',')) table.m_pieces.Add(Find(piece));
                     go.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
                     return;
+                case "theme":
+                    // A dungeon room of the theme; parts=a:x,y,z,... are its drawn pieces.
+                    Rooms.Add(new DungeonDB.RoomData { m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(go), m_theme = (Room.Theme)Enum.Parse(typeof(Room.Theme), v, true) });
+                    return;
+                case "parts":
+                    foreach (string part in v.Split(';'))
+                    {
+                        string[] ps = part.Split(':');
+                        Box(go, ps[0], ps.Length > 1 ? V3(ps[1]) : new Vector3(4f, 4f, 0.5f), new Color(0.4f, 0.4f, 0.38f));
+                    }
+                    return;
                 case "biome":
                     if (kind == "location")
                     {
@@ -310,7 +326,7 @@ namespace Example
 
         static FieldInfo FieldOf(Type t, string name)
         {
-            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase;
+            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase;
             return t.GetField("m_" + name, all) ?? t.GetField(name, all);
         }
 
@@ -386,7 +402,9 @@ namespace Example
             if (typeof(Component).IsAssignableFrom(t)) return Find(v).GetComponent(t);
             if (t.IsArray)
             {
-                string[] parts = v.Split(',');
+                // Elements that are themselves written with commas (icons, colours) are one per ';'.
+                Type e = t.GetElementType();
+                string[] parts = v.Split(e == typeof(Sprite) || e == typeof(Color) || e == typeof(Vector3) ? ';' : ',');
                 Array a = Array.CreateInstance(t.GetElementType(), parts.Length);
                 for (int i = 0; i < parts.Length; i++) a.SetValue(Convert(parts[i], t.GetElementType(), owner), i);
                 return a;

@@ -6,7 +6,7 @@ using System.Text;
 namespace UnityEngine;
 
 public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+public enum AnimatorCullingMode { AlwaysAnimate }
 
 /// <summary>A named event at a time in a clip.</summary>
 public sealed class AnimationEvent

@@ -56,7 +56,7 @@ namespace UnityEngine
         /// <summary>The copy of a GameObject and its children, inactive-looking until the root is switched on.</summary>
         static GameObject CreateGo(GameObject src, Transform parent, Dictionary<object, object> map)
         {
-            var go = new GameObject(src.m_name, false) { layer = src.layer, tag = src.tag, isStatic = src.isStatic };
+            var go = new GameObject(src.m_name, false) { layer = src.layer, tag = src.tag };
             go.m_active = parent == null ? false : src.m_active;
             map[src] = go;
             foreach (Component c in src.m_components)
@@ -100,7 +100,8 @@ namespace UnityEngine
         static bool Copy(object v, bool engine, Dictionary<object, object> map, int depth, out object result)
         {
             result = v;
-            if (v == null || v is string || v.GetType().IsValueType || v is Delegate) return true;
+            if (v is Delegate) return engine;
+            if (v == null || v is string || v.GetType().IsValueType) return true;
             if (v is Object o) { if (map.TryGetValue(o, out object m)) result = m; return true; }
             if (depth > 8) return true;
             Type t = v.GetType();

@@ -7,16 +7,12 @@ namespace UnityEngine
     public static class Time
     {
         static float s_delta, s_unscaledDelta;
-        internal static float s_fixedTime;
-        internal static bool s_inFixed;
 
         public static float time { get; private set; }
-        public static float deltaTime => s_inFixed ? fixedDeltaTime : s_delta;
+        public static float deltaTime => s_delta;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime => s_unscaledDelta;
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => s_fixedTime;
         public static int frameCount { get; private set; }
         /// <summary>Seconds of frames stepped so far (the host's clock, not the machine's).</summary>
         public static float realtimeSinceStartup { get; private set; }
@@ -62,6 +58,16 @@ namespace UnityEngine
         /// <summary>Sets a mouse axis ("Mouse X", "Mouse Y") for the following frames.</summary>
         public static void HostSetAxis(string axis, float value) => s_axes[axis] = value;
 
+        internal static void Reset()
+        {
+            s_held.Clear();
+            s_axes.Clear();
+            s_now.Clear();
+            s_down.Clear();
+            s_up.Clear();
+            mousePosition = Vector3.zero;
+        }
+
         internal static void BeginFrame()
         {
             var prev = s_now;
@@ -77,24 +83,11 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static bool anyKey => s_now.Count > 0;
         public static bool anyKeyDown => s_down.Count > 0;
-
-        static KeyCode Parse(string name)
-        {
-            string n = name.Replace(" ", "");
-            if (n.Length == 1 && char.IsDigit(n[0])) n = "Alpha" + n;
-            if (n.Equals("enter", StringComparison.OrdinalIgnoreCase)) n = "Return";
-            if (n.Equals("esc", StringComparison.OrdinalIgnoreCase)) n = "Escape";
-            if (Enum.TryParse(n, true, out KeyCode k) || Enum.TryParse(n + "Arrow", true, out k)) return k;
-            throw new ArgumentException($"Input Key named: {name} is unknown");
-        }
 
         /// <summary>"Horizontal"/"Vertical" from arrows and WASD; other axes as the host set them. Like the engine,
         /// an axis nobody defined throws.</summary>
@@ -112,14 +105,12 @@ namespace UnityEngine
             if (s_axes.TryGetValue(axis, out float w)) return w;
             throw new ArgumentException($"Input Axis {axis} is not setup.");
         }
-        public static float GetAxisRaw(string axis) => GetAxis(axis);
     }
 
     public static class Screen
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -130,32 +121,14 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public static class Application
-    {
-        public static bool isPlaying => true;
-    }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-
     /// <summary>Writes to the console (errors and exceptions to standard error).</summary>
     public static class Debug
     {
-        static void Write(LogType type, string text)
-        {
-            if (type == LogType.Error || type == LogType.Exception) Console.Error.WriteLine(text);
-            else Console.WriteLine(text);
-        }
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception e) => Write(LogType.Exception, e.ToString());
-        public static void LogException(Exception e, Object context) => LogException(e);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
+        static string Text(object message) => message?.ToString() ?? "Null";
+        public static void Log(object message) => Console.WriteLine(Text(message));
+        public static void LogWarning(object message) => Console.WriteLine(Text(message));
+        public static void LogError(object message) => Console.Error.WriteLine(Text(message));
+        public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 
     public static class Resources

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine: the UnityEngine.EventSystems and UnityEngine.SocialPlatforms namespaces.
-// src/ imports both but names none of their types; a marker type makes each namespace exist.
+// Stand-in for the Unity engine: the EventSystems and SocialPlatforms namespaces, which src/ imports but whose types it never names.
 namespace UnityEngine.EventSystems
 {
     internal static class NamespaceMarker { }

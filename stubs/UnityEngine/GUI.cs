@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseMove = 2, Repaint = 7, Layout = 8, Used = 12 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextClipping { Overflow, Clip }

@@ -23,16 +23,7 @@ namespace UnityEngine
             c.Resume();
             return c;
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo m = Messages.Find(GetType(), methodName);
-            return m == null ? null : StartCoroutine(Messages.Call(this, m) as IEnumerator);
-        }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.m_done = true; }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in EngineLoop.s_coroutines) if (c.m_owner == this && c.m_root == routine) c.m_done = true;
-        }
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in EngineLoop.s_coroutines) if (ReferenceEquals(c.m_owner, this)) c.m_done = true;
@@ -44,11 +35,6 @@ namespace UnityEngine
         public void CancelInvoke() => EngineLoop.s_invokes.RemoveAll(i => ReferenceEquals(i.owner, this));
         public void CancelInvoke(string methodName) =>
             EngineLoop.s_invokes.RemoveAll(i => ReferenceEquals(i.owner, this) && i.method == methodName);
-        public bool IsInvoking(string methodName) =>
-            EngineLoop.s_invokes.Exists(i => ReferenceEquals(i.owner, this) && i.method == methodName);
-        public bool IsInvoking() => EngineLoop.s_invokes.Exists(i => ReferenceEquals(i.owner, this));
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -59,7 +45,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -71,8 +56,7 @@ namespace UnityEngine
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
         float m_until;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; m_until = Time.realtimeSinceStartup + time; }
+        public WaitForSecondsRealtime(float time) { m_until = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
     }
     public sealed class WaitUntil : CustomYieldInstruction
@@ -92,7 +76,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_owner;
-        internal readonly IEnumerator m_root;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         object m_wait;
@@ -102,11 +85,8 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_owner = owner;
-            m_root = routine;
             m_stack.Push(routine);
         }
-
-        internal bool WaitsForEndOfFrame => m_wait is WaitForEndOfFrame;
 
         internal bool Ready(bool endOfFrame)
         {
@@ -194,7 +174,7 @@ namespace UnityEngine
         internal static void Register(MonoBehaviour mb) => s_behaviours.Add(mb);
         internal static void QueueDestroy(Object obj, float t) => s_destroy.Add((obj, t <= 0 ? float.NegativeInfinity : Time.time + t));
 
-        /// <summary>Runs one frame of deltaTime seconds (unscaled): Time, Input, FixedUpdate, Start, Update, Invoke,
+        /// <summary>Runs one frame of deltaTime seconds (unscaled): Time, Input, Start, Update, Invoke,
         /// coroutines, Animators, LateUpdate, OnGUI (Layout and Repaint), end-of-frame coroutines, then pending Destroys.</summary>
         public static void Step(float deltaTime)
         {
@@ -202,14 +182,6 @@ namespace UnityEngine
             Input.BeginFrame();
             s_behaviours.RemoveAll(b => b.m_destroyed);
             MonoBehaviour[] all = s_behaviours.ToArray();
-
-            while (Time.s_fixedTime + Time.fixedDeltaTime <= Time.time)
-            {
-                Time.s_fixedTime += Time.fixedDeltaTime;
-                Time.s_inFixed = true;
-                Run(all, "FixedUpdate", true);
-                Time.s_inFixed = false;
-            }
 
             foreach (MonoBehaviour mb in all)
             {
@@ -222,7 +194,16 @@ namespace UnityEngine
             RunCoroutines(false);
             Animator.StepAll(Time.deltaTime);
             Run(all, "LateUpdate", true);
-            GUI.RunFrame(() => Run(s_behaviours.ToArray(), "OnGUI", false));
+            GUI.RunFrame(() =>
+            {
+                foreach (MonoBehaviour mb in s_behaviours.ToArray())
+                {
+                    MethodInfo m = Messages.Find(mb.GetType(), "OnGUI");
+                    if (m == null || !mb.isActiveAndEnabled) continue;
+                    GUI.BeginCall();
+                    Messages.Call(mb, m);
+                }
+            });
             RunCoroutines(true);
 
             for (int i = 0; i < s_destroy.Count; i++)
@@ -232,6 +213,21 @@ namespace UnityEngine
                 s_destroy.RemoveAt(i--);
                 if (!o.m_destroyed) Object.DestroyNow(o);
             }
+        }
+
+        /// <summary>Destroys every object (calling OnDisable/OnDestroy), drops pending work and lets go of all keys,
+        /// so a host can boot a fresh world in the same process.</summary>
+        public static void Reset()
+        {
+            foreach (Object o in new List<Object>(Object.s_live))
+                if (o is GameObject go && !go.m_destroyed && (object)go.transform.m_parent == null) Object.DestroyNow(go);
+            foreach (Object o in Object.s_live) o.m_destroyed = true;
+            Object.s_live.Clear();
+            s_behaviours.Clear();
+            s_coroutines.Clear();
+            s_invokes.Clear();
+            s_destroy.Clear();
+            Input.Reset();
         }
 
         static void Run(MonoBehaviour[] list, string message, bool startedOnly)

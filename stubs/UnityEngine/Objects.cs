@@ -65,9 +65,6 @@ namespace UnityEngine
             (T)Cloner.Clone(original, null, false, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             (T)Cloner.Clone(original, parent, false, position, rotation);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Cloner.Clone(original, null, false, position, rotation);
 
         /// <summary>Destroyed at the end of the frame (or after t seconds).</summary>
         public static void Destroy(Object obj, float t = 0f)
@@ -76,8 +73,7 @@ namespace UnityEngine
             EngineLoop.QueueDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj)) return;
             DestroyNow(obj);
@@ -90,7 +86,6 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
         public static Object FindObjectOfType(Type type, bool includeInactive = false)
         {
             List<Object> l = Find(type, includeInactive, true);
@@ -99,7 +94,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             Find(typeof(T), includeInactive, false).ConvertAll(o => (T)o).ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Find(type, false, false).ToArray();
 
         /// <summary>Scene objects only (components and GameObjects), active ones unless includeInactive.</summary>
         static List<Object> Find(Type type, bool includeInactive, bool first)
@@ -211,8 +205,6 @@ namespace UnityEngine
                 }
             }
         }
-        public bool isStatic { get; set; }
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -251,20 +243,11 @@ namespace UnityEngine
             return go;
         }
 
+
+        /// <summary>An active GameObject by name.</summary>
         public static GameObject Find(string name)
         {
-            foreach (Object o in new List<Object>(s_live))
-                if (o is GameObject g && !g.m_destroyed && (object)g.transform.m_parent == null && g.activeInHierarchy)
-                {
-                    if (g.m_name == name) return g;
-                    int slash = name.IndexOf('/');
-                    if (slash > 0 && g.m_name == name.Substring(0, slash))
-                    {
-                        Transform t = g.transform.Find(name.Substring(slash + 1));
-                        if (t != null && t.m_go.activeInHierarchy) return t.m_go;
-                    }
-                }
-            foreach (Object o in new List<Object>(s_live))
+            foreach (Object o in s_live)
                 if (o is GameObject g && !g.m_destroyed && g.m_name == name && g.activeInHierarchy) return g;
             return null;
         }
@@ -324,24 +307,12 @@ namespace UnityEngine
             foreach (Component c in m_components) if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_components) if (c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>()
         {
             var l = new List<T>();
             foreach (Component c in m_components) if (c is T t) l.Add(t);
             return l.ToArray();
         }
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-        public Component[] GetComponents(Type type) => Collect(type, false, true).ToArray();
 
         internal List<Component> Collect(Type type, bool children, bool includeInactive)
         {
@@ -363,19 +334,8 @@ namespace UnityEngine
             foreach (Component c in Collect(typeof(T), true, includeInactive)) return (T)(object)c;
             return default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (Component c in Collect(type, true, includeInactive)) return c;
-            return null;
-        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Cast<T>(Collect(typeof(T), true, includeInactive));
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Collect(type, true, includeInactive).ToArray();
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -387,22 +347,6 @@ namespace UnityEngine
                 if (found != null) return found;
             }
             return default;
-        }
-        public Component GetComponentInParent(Type type)
-        {
-            for (Transform t = transform; (object)t != null; t = t.m_parent)
-            {
-                Component found = t.m_go.GetComponent(type);
-                if (found != null && t.m_go.activeInHierarchy) return found;
-            }
-            return null;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<Component>();
-            for (Transform t = transform; (object)t != null; t = t.m_parent)
-                if (includeInactive || t.m_go.activeInHierarchy) l.AddRange(t.m_go.Collect(typeof(T), false, true));
-            return Cast<T>(l);
         }
 
         static T[] Cast<T>(List<Component> l)
@@ -422,21 +366,12 @@ namespace UnityEngine
         public bool CompareTag(string t) => m_go.tag == t;
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_go.GetComponents(type);
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_go.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_go.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_go.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => m_go.GetComponentInParent(type);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_go.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -481,15 +416,6 @@ namespace UnityEngine
         public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
         public IEnumerator GetEnumerator() => new List<Transform>(m_children).GetEnumerator();
-        public int GetSiblingIndex() => (object)m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        public void SetSiblingIndex(int i)
-        {
-            if ((object)m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Math.Max(0, Math.Min(i, m_parent.m_children.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; (object)t != null; t = t.m_parent) if (t == p) return true;
@@ -532,7 +458,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
@@ -557,7 +482,6 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_localPosition = p; localRotation = r; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -565,7 +489,6 @@ namespace UnityEngine
                 p = t.m_localPosition + t.m_localRotation * Vector3.Scale(t.m_localScale, p);
             return p;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if ((object)m_parent != null) p = m_parent.InverseTransformPoint(p);
@@ -574,8 +497,6 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -585,12 +506,6 @@ namespace UnityEngine
                 return (object)m_parent == null ? m : m_parent.localToWorldMatrix * m;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public void Translate(Vector3 t, Space space = Space.Self) =>
-            position += space == Space.Self ? TransformDirection(t) : t;
-        public void Translate(float x, float y, float z, Space space = Space.Self) => Translate(new Vector3(x, y, z), space);
-
         public void Rotate(Vector3 euler, Space space = Space.Self)
         {
             Quaternion q = Quaternion.Euler(euler);
@@ -598,30 +513,5 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
         public void Rotate(float x, float y, float z, Space space = Space.Self) => Rotate(new Vector3(x, y, z), space);
-        public void Rotate(Vector3 axis, float angle, Space space = Space.Self)
-        {
-            if (space == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_children.ToArray()) c.SetParent(null, true);
-        }
     }
 }

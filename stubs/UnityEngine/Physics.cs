@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: colliders, rigidbodies, rays and the physics queries src/ makes (against collider bounds).
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
 public struct Ray
 {

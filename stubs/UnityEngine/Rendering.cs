@@ -6,8 +6,8 @@ using UnityEngine.Rendering;
 namespace UnityEngine;
 
 public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
-public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
-public enum ShadowQuality { Disable, HardOnly, All }
+public enum ColorSpace { Linear = 1 }
+public enum ShadowQuality { All = 2 }
 
 /// <summary>Triangle mesh: its arrays and bounds.</summary>
 public sealed class Mesh : Object

@@ -5,10 +5,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
-public enum LightType { Spot, Directional, Point, Area }
-public enum LightShadows { None, Hard, Soft }
+public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3 }
+public enum RenderingPath { UsePlayerSettings = -1, Forward = 1 }
+public enum LightType { Directional = 1, Point }
+public enum LightShadows { None, Soft = 2 }
 public enum LineAlignment { View, TransformZ }
 
 /// <summary>Holds the mesh a MeshRenderer draws.</summary>

@@ -1,11 +1,11 @@
 // Stand-in for the Unity engine: particle systems (their module settings and play state; no particles are simulated).
 namespace UnityEngine;
 
-public enum ParticleSystemSimulationSpace { Local, World, Custom }
+public enum ParticleSystemSimulationSpace { Local }
 public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10 }
+public enum ParticleSystemShapeType { Cone = 4, Box = 5 }
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
+public enum ParticleSystemRenderMode { Billboard }
 
 /// <summary>Draws a particle system; its settings only.</summary>
 public class ParticleSystemRenderer : Renderer

@@ -12,9 +12,10 @@ internal static class Primitives
 
     internal static void Build(GameObject go, PrimitiveType type)
     {
-        if (!s_meshes.TryGetValue(type, out Mesh mesh)) s_meshes[type] = mesh = Make(type);
+        // A reset engine (EngineLoop.Reset) destroys the cached ones too: build them again then.
+        if (!s_meshes.TryGetValue(type, out Mesh mesh) || mesh == null) s_meshes[type] = mesh = Make(type);
         go.AddComponent<MeshFilter>().sharedMesh = mesh;
-        go.AddComponent<MeshRenderer>().sharedMaterial = s_material ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
+        go.AddComponent<MeshRenderer>().sharedMaterial = s_material = s_material != null ? s_material : new Material(Shader.Find("Standard")) { name = "Default-Material" };
         switch (type)
         {
             case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;

@@ -4,10 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default = 7 }
+public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+public enum TextureWrapMode { Repeat, Clamp }
+public enum FilterMode { Bilinear = 1, Trilinear }
+public enum RenderTextureFormat { ARGB32, Default = 7 }
 public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
 /// <summary>Base of all textures: size and sampling settings over a pixel array (row by row, bottom row first).</summary>

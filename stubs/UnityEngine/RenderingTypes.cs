@@ -2,7 +2,7 @@
 namespace UnityEngine.Rendering;
 
 public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-public enum DefaultReflectionMode { Skybox, Custom }
-public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+public enum AmbientMode { Skybox = 0, Flat = 3 }
+public enum DefaultReflectionMode { Skybox }
+public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
+public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }

@@ -102,20 +102,14 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform), typeof(CanvasRenderer))]
     public abstract class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
 
-        public CanvasRenderer canvasRenderer
-        {
-            get
-            {
-                CanvasRenderer r = GetComponent<CanvasRenderer>();
-                return r != null ? r : gameObject.AddComponent<CanvasRenderer>();
-            }
-        }
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
     }
 
     public class Image : Graphic

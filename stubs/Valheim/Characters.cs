@@ -44,8 +44,6 @@ public class Character : MonoBehaviour
     public float m_currentHealth = -1f;
     public Vector3 m_moveDir;
     public bool m_run;
-    public bool m_jump;
-    public bool m_crouch;
     public bool m_teleporting;
 
     public static List<Character> GetAllCharacters() { return s_characters; }
@@ -91,7 +89,6 @@ public class Character : MonoBehaviour
 
     public virtual float GetMaxHealth() { return m_health; }
     public float GetHealth() { return m_currentHealth; }
-    public void SetHealth(float health) { m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth()); }
     public bool IsDead() { return m_currentHealth <= 0f; }
     public int GetLevel() { return m_level; }
     public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
@@ -142,7 +139,6 @@ public class Player : Humanoid
     public class Food
     {
         public string m_name;
-        public ItemDrop.ItemData m_item;
         public float m_time;
         public float m_health;
         public float m_stamina;
@@ -181,20 +177,27 @@ public class Player : Humanoid
         if (m_stamina < 0f) m_stamina = GetMaxStamina();
     }
 
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
     protected override void Update()
     {
         if (this == m_localPlayer)
         {
             if (TakeInput())
             {
-                SetControls(transform.rotation * m_hostMove, false, false, false, false, false, false, false, false, m_hostRun, false, false);
+                // Held W/A/S/D move the player too, as the game's own controls do.
+                Vector3 keys = new Vector3(Input.GetAxis("Horizontal"), 0f, Input.GetAxis("Vertical"));
+                SetControls(transform.rotation * (m_hostMove + keys), false, false, false, false, false, false, false, false, m_hostRun, false, false);
             }
             else
             {
                 SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
             }
         }
-        UpdateFood(Time.deltaTime);
         base.Update();
         if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false);
     }
@@ -212,8 +215,6 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         m_run = run;
-        m_jump = jump;
-        m_crouch = crouch;
     }
 
     /// <summary>Shows the equipped items on the visible body.</summary>
@@ -241,29 +242,6 @@ public class Player : Humanoid
     }
 
     public float GetStamina() { return m_stamina; }
-
-    /// <summary>Eats a food item: up to three foods, each for its burn time.</summary>
-    public bool EatFood(ItemDrop.ItemData item)
-    {
-        ItemDrop.ItemData.SharedData s = item.m_shared;
-        if (s.m_food <= 0f && s.m_foodStamina <= 0f) return false;
-        if (m_foods.Exists(f => f.m_name == s.m_name) || m_foods.Count >= 3) return false;
-        m_foods.Add(new Food { m_name = s.m_name, m_item = item, m_time = s.m_foodBurnTime, m_health = s.m_food, m_stamina = s.m_foodStamina });
-        m_currentHealth = Mathf.Min(m_currentHealth + s.m_food, GetMaxHealth());
-        m_stamina = Mathf.Min(m_stamina + s.m_foodStamina, GetMaxStamina());
-        return true;
-    }
-
-    void UpdateFood(float dt)
-    {
-        for (int i = m_foods.Count - 1; i >= 0; i--)
-        {
-            m_foods[i].m_time -= dt;
-            if (m_foods[i].m_time <= 0f) m_foods.RemoveAt(i);
-        }
-        m_currentHealth = Mathf.Min(m_currentHealth, GetMaxHealth());
-        m_stamina = Mathf.Min(m_stamina, GetMaxStamina());
-    }
 
     public bool HaveUniqueKey(string name) { return m_uniques.Contains(name); }
 

@@ -43,7 +43,6 @@ public class ItemDrop : MonoBehaviour
 
         public int m_stack = 1;
         public int m_quality = 1;
-        public bool m_equipped;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
 
@@ -187,10 +186,7 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
-        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106,
-        Crafting = 107, Dodge = 108, Ride = 110, All = 999
+        None = 0, Blocking = 6, Run = 102, Dodge = 108
     }
 
     [Serializable]
@@ -241,8 +237,6 @@ public class Skills : MonoBehaviour
         }
         return s;
     }
-
-    public float GetSkillLevel(SkillType type) { return GetSkill(type).m_level; }
 
     public void RaiseSkill(SkillType type, float factor = 1f)
     {
@@ -320,7 +314,6 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
@@ -335,7 +328,6 @@ public class ObjectDB : MonoBehaviour
     public void CopyOtherDB(ObjectDB other)
     {
         m_items = new List<GameObject>(other.m_items);
-        m_recipes = new List<Recipe>(other.m_recipes);
         m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects);
         UpdateRegisters();
     }
@@ -360,13 +352,6 @@ public class ObjectDB : MonoBehaviour
     {
         return m_StatusEffects.Find(s => s != null && s.name.GetStableHashCode() == nameHash);
     }
-}
-
-public class Recipe : ScriptableObject
-{
-    public ItemDrop m_item;
-    public int m_amount = 1;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 /// <summary>What a character shows worn; item names by hash, kept as data.</summary>

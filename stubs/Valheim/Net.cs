@@ -22,8 +22,6 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() { return new DateTime(0L).AddSeconds(m_netTime); }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
-    public bool IsServer() { return true; }
-    public bool IsDedicated() { return false; }
 }
 
 /// <summary>The registry of network prefabs, looked up by name hash.</summary>

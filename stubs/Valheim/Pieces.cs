@@ -45,7 +45,6 @@ public class PieceTable : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 /// <summary>Fades an effect object in and out.</summary>

@@ -1,0 +1,77 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+namespace SnakewaySurfer.Tests
+{
+    public class BossTests
+    {
+        static object F(object o, string n) => o.GetType().GetField(n, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
+        static void S(object o, string n, object v) => o.GetType().GetField(n, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(o, v);
+
+        [Theory]
+        [InlineData("meadows", 0, "")]
+        [InlineData("blackforest", 0, "")]
+        [InlineData("swamp", 0, "")]
+        [InlineData("mountains", 0, "")]
+        [InlineData("plains", 0, "Ocean Crossing = false")]
+        [InlineData("mistlands", 0, "")]
+        [InlineData("ashlands", 0, "")]
+        [InlineData("swamp", 0, "Parry Duel = false")]
+        public void Scratch(string biome, int stars, string extra)
+        {
+            if (Environment.GetEnvironmentVariable("J9") == null) return;
+            var sb = new StringBuilder();
+            Play.Fresh("[9 - Debug]", "Ignore Boss Gate = true", "Game Speed = 8", "Invincible = true", "[1 - Run]", "Biome Length = 100", extra, "[3 - Look]", "First-Run Dream = false");
+            sb.Append(Play.Type("surfsup " + biome + " " + stars));
+            string lastBanner = "";
+            bool released = true; var seen = new System.Collections.Generic.HashSet<object>();
+            for (int f = 0; f < 30 * 150; f++)
+            {
+                var g = SurfGame.Active;
+                if (g == null) { sb.AppendLine("ended at " + f); break; }
+                int lane = (int)F(g, "m_lane");
+                float z = (float)F(g, "m_z");
+                var keys = new System.Collections.Generic.List<KeyCode>();
+                foreach (object t in (IList)F(g, "m_things"))
+                {
+                    string kind = F(t, "Kind").ToString();
+                    if (kind != "Item" && kind != "BossHit") continue;
+                    float tz = (float)F(t, "Z");
+                    if (tz < z - 40 || tz > z + 60) continue;
+                    int tl = (int)F(t, "Lane");
+                    if (seen.Add(t)) sb.AppendLine($"f{f} {kind} at {tz:0} lane {tl} (me {z:0} lane {lane}) speed {F(t, "Speed")} y {F(t, "Y")} coll {F(t, "Collidable")}");
+                    if (f % 2 == 0) { if (tl < lane) keys.Add(KeyCode.A); else if (tl > lane) keys.Add(KeyCode.D); }
+                    break;
+                }
+                if ((int)F(g, "m_spears") > 0 && f % 4 == 2) keys.Add(KeyCode.Mouse0);
+                float duelLand = (float)F(g, "m_duelLand");
+                if (duelLand > 0 && duelLand < 0.15f && f % 2 == 0) keys.Add(KeyCode.Mouse1);
+                if ((float)F(g, "m_aimTime") > 0 && (float)F(g, "m_aimDone") < 0)
+                {
+                    var cam = (Camera)F(g, "m_camera"); var boss = (GameObject)F(g, "m_bossGo"); var def = (BossDef)F(g, "m_boss");
+                    var stage = (Transform)F(g, "m_stage");
+                    Vector3 v = cam.WorldToScreenPoint(boss.transform.position + stage.up * def.MaxHeight * 0.4f); v.x /= Screen.width; v.y /= Screen.height;
+                    Vector2 aim = (Vector2)F(g, "m_aim");
+                    bool near = Mathf.Abs(v.x - aim.x) < 0.02f && Mathf.Abs(v.y - aim.y) < 0.03f;
+                    if (v.x > aim.x + 0.01f) keys.Add(KeyCode.D); else if (v.x < aim.x - 0.01f) keys.Add(KeyCode.A);
+                    if (v.y > aim.y + 0.01f) keys.Add(KeyCode.W); else if (v.y < aim.y - 0.01f) keys.Add(KeyCode.S);
+                    float draw = (float)F(g, "m_draw");
+                    if (released) { if (!(near && draw > 0.9f)) keys.Add(KeyCode.Space); else released = false; } else released = true;
+                    if (f % 10 == 0) sb.AppendLine($"f{f} aim {aim} target {v} draw {draw} arrows {F(g, "m_arrowsLeft")}");
+                }
+                string banner = (string)F(g, "m_banner");
+                if (banner != lastBanner) { sb.AppendLine($"f{f} z{z:0} state {F(g, "m_state")}: {banner.Replace("\n", " / ")}"); lastBanner = banner; }
+                if ((bool)F(g, "m_campMenu")) { sb.AppendLine($"f{f} camp menu; lives {F(g, "m_lives")}"); sb.Append(Play.Type("screen")); break; }
+                if (f % 150 == 0) sb.AppendLine($"f{f} chase {F(g, "m_chase")} hits {F(g, "m_bossHits")} boss {F(g, "m_boss") != null} lives {F(g, "m_lives")} duel {F(g, "m_duelTries")} combo {F(g, "m_comboStep")} summon {F(g, "m_summon")}");
+                sb.Append(Play.Frames(1, keys.ToArray()));
+            }
+            sb.Append(Play.Type("surfprogress"));
+            File.WriteAllText($"/tmp/j9/scratch-{biome}{stars}{extra.Length}.txt", sb.ToString());
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using Example;
+using UnityEngine;
+using Xunit;
+
+// One world at a time: the engine, the game and the plug-in are static, as in the game.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SnakewaySurfer.Tests
+{
+    /// <summary>
+    /// Starts the plug-in through the start's own boot code (Example.Host) and catches everything
+    /// it prints: console output, messages to the player and the plug-in's log lines.
+    /// </summary>
+    internal static class Play
+    {
+        static readonly StringWriter s_out = new StringWriter();
+
+        /// <summary>A fresh world in a fresh folder; <paramref name="config"/> lines go into the .cfg first.</summary>
+        public static Player Fresh(params string[] config)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "surf-tests", Guid.NewGuid().ToString("N"));
+            if (config.Length > 0) WriteConfig(root, config);
+            return Boot(root);
+        }
+
+        /// <summary>Boots again in the same folder, as a second start of the program would.</summary>
+        public static Player Boot(string root)
+        {
+            System.Console.SetOut(s_out);
+            s_out.GetStringBuilder().Clear();
+            Host.Reboot(root);
+            return Host.Player;
+        }
+
+        public static string ConfigPath(string root) => Path.Combine(root, "BepInEx", "config", global::SnakewaySurfer.Plugin.PluginGUID + ".cfg");
+
+        /// <summary>Sets `Key = Value` lines of the .cfg (under their section when new) before a boot.</summary>
+        public static void WriteConfig(string root, params string[] lines)
+        {
+            string path = ConfigPath(root);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var text = File.Exists(path) ? File.ReadAllLines(path).ToList() : new System.Collections.Generic.List<string>();
+            foreach (string line in lines)
+            {
+                string key = line.Split('=')[0].Trim();
+                int at = text.FindIndex(l => l.Split('=')[0].Trim() == key && !l.StartsWith("#"));
+                if (at >= 0) text[at] = line;
+                else text.Add(line);
+            }
+            File.WriteAllLines(path, text);
+        }
+
+        /// <summary>Everything printed since the last call.</summary>
+        public static string Take()
+        {
+            string s = s_out.ToString();
+            s_out.GetStringBuilder().Clear();
+            return s;
+        }
+
+        /// <summary>Types a line at the start's console and returns what it printed.</summary>
+        public static string Type(string line)
+        {
+            Take();
+            Host.RunLine(line);
+            return Take();
+        }
+
+        /// <summary>Runs frames, holding the given keys down throughout.</summary>
+        public static string Frames(int n, params KeyCode[] held)
+        {
+            foreach (KeyCode k in held) Input.HostSetKey(k, true);
+            Host.Frames(n);
+            foreach (KeyCode k in held) Input.HostSetKey(k, false);
+            return Take();
+        }
+    }
+}
