@@ -151,6 +151,38 @@ namespace Example
             return ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(at, out float h, 1000) ? h : 0f;
         }
 
+        /// <summary>The ground as the game has it: a Heightmap a 64 m zone, on the zones around the point, with the terrain material.</summary>
+        static void LayTerrain(Vector3 at)
+        {
+            if (World.Terrain == null) return;
+            const int n = 8;
+            for (int zx = -1; zx <= 1; zx++)
+                for (int zz = -1; zz <= 1; zz++)
+                {
+                    Vector3 c = new Vector3((Mathf.Round(at.x / 64f) + zx) * 64f, 0f, (Mathf.Round(at.z / 64f) + zz) * 64f);
+                    if (Heightmap.FindHeightmap(c) != null) continue;
+                    GameObject go = new GameObject("Heightmap");
+                    go.transform.position = c;
+                    go.AddComponent<Heightmap>().m_material = World.Terrain;
+                    // Its mesh: the world's heights on an 8 m grid.
+                    Vector3[] v = new Vector3[(n + 1) * (n + 1)];
+                    int[] tri = new int[n * n * 6];
+                    for (int i = 0, k = 0; i <= n; i++)
+                        for (int j = 0; j <= n; j++)
+                        {
+                            Vector3 local = new Vector3(j * 8f - 32f, 0f, i * 8f - 32f);
+                            v[i * (n + 1) + j] = new Vector3(local.x, Ground(c + local), local.z);
+                            if (i == n || j == n) continue;
+                            int a = i * (n + 1) + j;
+                            foreach (int d in new[] { 0, n + 1, 1, 1, n + 1, n + 2 }) tri[k++] = a + d;
+                        }
+                    Mesh mesh = new Mesh { name = "Heightmap", vertices = v, triangles = tri };
+                    mesh.RecalculateNormals();
+                    go.AddComponent<MeshFilter>().sharedMesh = mesh;
+                    go.AddComponent<MeshRenderer>().sharedMaterial = World.Terrain;
+                }
+        }
+
         /// <summary>One frame of the player loop; a pressed key goes up after it.</summary>
         public static void Frame()
         {
@@ -160,6 +192,7 @@ namespace Example
                 if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
                 s_nextFrame = (wait > TimeSpan.Zero ? s_nextFrame : DateTime.UtcNow) + TimeSpan.FromSeconds(FrameTime);
             }
+            if (Player != null) LayTerrain(Player.transform.position);
             EngineLoop.Step(FrameTime);
             foreach (KeyCode k in s_pressed) Input.HostSetKey(k, false);
             s_pressed.Clear();

@@ -30,6 +30,9 @@ namespace Example
         public readonly List<(string key, string text)> Words = new List<(string, string)>();
         public readonly List<(string item, int count)> Start = new List<(string, int)>();
         public readonly List<string> Problems = new List<string>();
+        public readonly Dictionary<string, RuntimeAnimatorController> Animators = new Dictionary<string, RuntimeAnimatorController>();
+        /// <summary>The ground's material: the host lays Heightmaps with it around the player.</summary>
+        public Material Terrain;
         public GameObject Holder;
 
         readonly List<(GameObject go, string kind, List<(string k, string v)> keys)> m_todo = new List<(GameObject, string, List<(string, string)>)>();
@@ -136,6 +139,33 @@ namespace Example
                     SetField(sd, "biome", p[1], null);
                     m_spawnTodo.Add((sd, p[2], Keys(p, 3)));
                     Spawns.Add(sd);
+                    return;
+                case "terrain":
+                    // terrain <material> <shader> _Prop=v ...: a float, a colour r,g,b, or colours a;b;... as a texture array.
+                    Terrain = new Material(Shader.Find(p[2])) { name = p[1] };
+                    foreach (var (k, v) in Keys(p, 3))
+                    {
+                        string[] layers = v.Split(';');
+                        if (layers.Length > 1) Terrain.SetTexture(k, Layers(k, layers));
+                        else if (v.Contains(',')) Terrain.SetColor(k, Col(v));
+                        else Terrain.SetFloat(k, F(v));
+                    }
+                    return;
+                case "animator":
+                    // animator <Name> clips=name:seconds[@blow],... params=name:Type,...: a controller whose clips are its
+                    // states (the first the entry); a Trigger starts the clip of its name, which plays once.
+                    RuntimeAnimatorController ctrl = new RuntimeAnimatorController { name = p[1] };
+                    foreach (var (k, v) in Keys(p, 2))
+                        if (k == "params")
+                        {
+                            ctrl.parameters = Array.ConvertAll(v.Split(','), s => new AnimatorControllerParameter
+                            { name = s.Split(':')[0], type = Enum.Parse<AnimatorControllerParameterType>(s.Split(':')[1]) });
+                            foreach (var par in ctrl.parameters)
+                                if (par.type == AnimatorControllerParameterType.Trigger) ctrl.triggerStates[par.name] = par.name;
+                        }
+                        else ctrl.animationClips = Array.ConvertAll(v.Split(','), Clip);
+                    foreach (AnimationClip c in ctrl.animationClips) c.isLooping = !ctrl.triggerStates.ContainsKey(c.name);
+                    Animators[p[1]] = ctrl;
                     return;
             }
             GameObject go = Make(kind, p[1], Keys(p, 2));
@@ -260,6 +290,9 @@ namespace Example
             switch (k)
             {
                 case "height":
+                    return;
+                case "controller":
+                    go.GetComponentInChildren<Animator>(true).runtimeAnimatorController = Animators[v];
                     return;
                 case "cost":
                     // cost=Wood:10,Stone:2: the piece's requirements.
@@ -442,6 +475,28 @@ namespace Example
                     tex.SetPixel(x, y, x < 2 || y < 2 || x > 29 || y > 29 ? c * 0.5f : c);
             tex.Apply();
             return Sprite.Create(tex, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
+        }
+
+        /// <summary>name:seconds[@blow]: a clip, with the game's OnAttackTrigger event at the blow.</summary>
+        static AnimationClip Clip(string v)
+        {
+            string[] p = v.Split(':', '@');
+            AnimationClip clip = new AnimationClip { name = p[0], length = F(p[1]) };
+            if (p.Length > 2) clip.events = new[] { new AnimationEvent { functionName = "OnAttackTrigger", time = F(p[2]) } };
+            return clip;
+        }
+
+        /// <summary>A 16x16 texture array, one plain colour a layer.</summary>
+        static Texture2DArray Layers(string name, string[] colors)
+        {
+            Texture2DArray a = new Texture2DArray(16, 16, colors.Length, TextureFormat.RGBA32, false) { name = name };
+            for (int i = 0; i < colors.Length; i++)
+            {
+                Color[] px = new Color[256];
+                Array.Fill(px, Col(colors[i]));
+                a.SetPixels(px, i);
+            }
+            return a;
         }
 
         /// <summary>clip=hz[:seconds]: a plain sine tone as the sound's sample data.</summary>

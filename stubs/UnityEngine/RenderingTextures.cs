@@ -107,7 +107,7 @@ public sealed class Texture2DArray : Texture
     public TextureFormat format { get; }
     internal override Color[] PixelsRef() => m_layers.Length > 0 ? m_layers[0] : null;
     internal Color[] GetPixels(int arrayElement) => (Color[])m_layers[arrayElement].Clone();
-    internal void SetPixels(Color[] colors, int arrayElement) => m_layers[arrayElement] = (Color[])colors.Clone();
+    public void SetPixels(Color[] colors, int arrayElement) => m_layers[arrayElement] = (Color[])colors.Clone();
 }
 
 /// <summary>A render target. Cameras draw nothing into it; Graphics.Blit copies images into it.</summary>

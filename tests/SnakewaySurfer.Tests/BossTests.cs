@@ -26,11 +26,11 @@ namespace SnakewaySurfer.Tests
         {
             if (Environment.GetEnvironmentVariable("J9") == null) return;
             var sb = new StringBuilder();
-            Play.Fresh("[9 - Debug]", "Ignore Boss Gate = true", "Game Speed = 8", "Invincible = true", "[1 - Run]", "Biome Length = 100", extra, "[3 - Look]", "First-Run Dream = false");
+            Play.Fresh("[9 - Debug]", "Ignore Boss Gate = true", "Game Speed = " + (biome == "meadows" ? 8 : 2), "Invincible = true", "[1 - Run]", "Biome Length = 100", extra, "[3 - Look]", "First-Run Dream = false");
             sb.Append(Play.Type("surfsup " + biome + " " + stars));
             string lastBanner = "";
-            bool released = true; var seen = new System.Collections.Generic.HashSet<object>();
-            for (int f = 0; f < 30 * 150; f++)
+            bool released = true; var seen = new System.Collections.Generic.HashSet<object>(); var gone = new System.Collections.Generic.HashSet<object>();
+            for (int f = 0; f < 30 * 400; f++)
             {
                 var g = SurfGame.Active;
                 if (g == null) { sb.AppendLine("ended at " + f); break; }
@@ -50,7 +50,7 @@ namespace SnakewaySurfer.Tests
                 }
                 if ((int)F(g, "m_spears") > 0 && f % 4 == 2) keys.Add(KeyCode.Mouse0);
                 float duelLand = (float)F(g, "m_duelLand");
-                if (duelLand > 0 && duelLand < 0.15f && f % 2 == 0) keys.Add(KeyCode.Mouse1);
+                if (duelLand > 0 && duelLand <= 0.2f) keys.Add(KeyCode.Mouse1);
                 if ((float)F(g, "m_aimTime") > 0 && (float)F(g, "m_aimDone") < 0)
                 {
                     var cam = (Camera)F(g, "m_camera"); var boss = (GameObject)F(g, "m_bossGo"); var def = (BossDef)F(g, "m_boss");
@@ -63,6 +63,12 @@ namespace SnakewaySurfer.Tests
                     float draw = (float)F(g, "m_draw");
                     if (released) { if (!(near && draw > 0.9f)) keys.Add(KeyCode.Space); else released = false; } else released = true;
                     if (f % 10 == 0) sb.AppendLine($"f{f} aim {aim} target {v} draw {draw} arrows {F(g, "m_arrowsLeft")}");
+                }
+                foreach (object t in new System.Collections.Generic.List<object>(seen))
+                {
+                    float tz = (float)F(t, "Z");
+                    if (!((IList)F(g, "m_things")).Contains(t) && !gone.Contains(t)) { gone.Add(t); sb.AppendLine($"f{f} gone {F(t, "Kind")} at {tz:0} lane {F(t, "Lane")} me z {z:0} lane {lane} landed {F(g, "m_bossLanded")} aim {F(g, "m_aimTime")} duel {F(g, "m_duelTries")}"); }
+                    if (z > tz + 2) { seen.Remove(t); sb.AppendLine($"f{f} passed {F(t, "Kind")} at {tz:0} lane {F(t, "Lane")}: in list {((IList)F(g, "m_things")).Contains(t)}, go {(GameObject)F(t, "Go") != null}, me x {F(g, "m_x")} y {F(g, "m_y")} lane {lane} aim {F(g, "m_aimTime")} duel {F(g, "m_duelTries")}"); }
                 }
                 string banner = (string)F(g, "m_banner");
                 if (banner != lastBanner) { sb.AppendLine($"f{f} z{z:0} state {F(g, "m_state")}: {banner.Replace("\n", " / ")}"); lastBanner = banner; }

@@ -41,12 +41,12 @@ namespace SnakewaySurfer.Tests
         public void BalanceStepsMoveOnlyOldDefaults()
         {
             Play.Fresh("[9 - Debug]", "Balance Version = 0", "[2 - Rewards]", "Run Levels Per Biome = 1", "[3 - Look]", "Monster Height = 5",
-                "[4.1 - Meadows]", "Flyers = Neck", "Landmarks = Greyling: Spawner_GreydwarfNest", "[4.2 - Black Forest]", "Monsters = " + Biomes.Defaults[1].FallbackMonsters,
+                "[4.1 - Meadows]", "Monsters = Boar", "Landmarks = Greyling: Spawner_GreydwarfNest", "[4.4 - Mountains]", "Flyers = " + Biomes.Defaults[3].FallbackFlyers,
                 "[1 - Run]", "Creature Schemas = Leech: hurdle swarm waiter; Wolf: hurdle;Charred_Mage: waiter");
             Assert.Equal(0.08f, Plugin.RunLevelsPerBiome.Value);   // 1 -> 0.25 (step 1) -> 0.08 (step 4)
             Assert.Equal(5f, Plugin.MonsterHeight.Value);
-            Assert.Equal("Neck", Plugin.BiomeConfig(0).Flyers);
-            Assert.Equal("auto", Plugin.BiomeConfig(1).Monsters);
+            Assert.Equal("Boar", Plugin.BiomeConfig(0).Monsters);
+            Assert.Equal("auto", Plugin.BiomeConfig(3).Flyers);
             Assert.Equal(Biomes.Defaults[0].Landmarks, Plugin.BiomeConfig(0).Landmarks);
             Assert.Equal("Leech: hurdle swarm switcher behind; Wolf: hurdle;Charred_Mage: waiter; Fenring_Cultist: fire waiter; Charred_Archer: shooter waiter sideline",
                 Plugin.CreatureSchemas.Value);

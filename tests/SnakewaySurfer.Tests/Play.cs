@@ -18,11 +18,16 @@ namespace SnakewaySurfer.Tests
     {
         static readonly StringWriter s_out = new StringWriter();
 
-        /// <summary>A fresh world in a fresh folder; <paramref name="config"/> lines go into the .cfg first.</summary>
+        /// <summary>
+        /// A fresh world in a fresh folder. With <paramref name="config"/> (`Key = Value` lines) the
+        /// first start writes the .cfg, the lines go into it, and the world starts again with them.
+        /// </summary>
         public static Player Fresh(params string[] config)
         {
             string root = Path.Combine(Path.GetTempPath(), "surf-tests", Guid.NewGuid().ToString("N"));
-            if (config.Length > 0) WriteConfig(root, config);
+            Boot(root);
+            if (config.Length == 0) return Host.Player;
+            WriteConfig(root, config);
             return Boot(root);
         }
 
@@ -37,18 +42,17 @@ namespace SnakewaySurfer.Tests
 
         public static string ConfigPath(string root) => Path.Combine(root, "BepInEx", "config", global::SnakewaySurfer.Plugin.PluginGUID + ".cfg");
 
-        /// <summary>Sets `Key = Value` lines of the .cfg (under their section when new) before a boot.</summary>
+        /// <summary>Sets `Key = Value` lines of a .cfg that a start has written.</summary>
         public static void WriteConfig(string root, params string[] lines)
         {
             string path = ConfigPath(root);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var text = File.Exists(path) ? File.ReadAllLines(path).ToList() : new System.Collections.Generic.List<string>();
-            foreach (string line in lines)
+            string[] text = File.ReadAllLines(path);
+            foreach (string line in lines.Where(l => !l.StartsWith("[")))
             {
                 string key = line.Split('=')[0].Trim();
-                int at = text.FindIndex(l => l.Split('=')[0].Trim() == key && !l.StartsWith("#"));
-                if (at >= 0) text[at] = line;
-                else text.Add(line);
+                int at = Array.FindIndex(text, l => !l.StartsWith("#") && l.Split('=')[0].Trim() == key);
+                Assert.True(at >= 0, "no setting " + key);
+                text[at] = line;
             }
             File.WriteAllLines(path, text);
         }

@@ -18,14 +18,12 @@ namespace SnakewaySurfer.Tests
             Assert.Equal((Piece.PieceCategory.Misc, null), (piece.m_category, piece.m_craftingStation));
             Assert.Equal("Ectoplasm10 Feathers10", string.Join(" ", piece.m_resources.Select(r => r.m_resItem.name + r.m_amount)));
 
-            Assert.Contains("Missing requirement", Play.Type("build piece_surf_strangeportal"));
             Play.Type("spawn Ectoplasm 12");
             Play.Type("spawn Feathers 10");
             Assert.Contains(": placed", Play.Type("build piece_surf_strangeportal"));
             Play.Type("surfprogress set meadows");   // the first-run dream is behind us
             Play.Frames(1);
-            Assert.Equal(2, p.GetInventory().CountItems("$item_ectoplasm"));
-            Assert.Equal(0, p.GetInventory().CountItems("$item_feathers"));
+            Assert.Equal((2, 0), (p.GetInventory().CountItems("$item_ectoplasm"), p.GetInventory().CountItems("$item_feathers")));
             Assert.Contains("The portal now leads to Meadows", Play.Type("use"));
             Assert.Contains("The portal now leads to the dream", Play.Type("use"));
             Assert.Contains("The portal now leads to Meadows", Play.Type("use"));

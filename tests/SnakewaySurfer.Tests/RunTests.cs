@@ -114,18 +114,21 @@ namespace SnakewaySurfer.Tests
         }
 
         [Fact]
-        public void AHitCostsALifeAndTheLastOneCrashes()
+        public void AHitCostsALifeRegenBringsItBackAndTheLastOneCrashes()
         {
             Play.Fresh("[1 - Run]", "Lives = 2", "[3 - Look]", "First-Run Dream = false");
             Play.Type("surfsup");
             Until("Running");
             object thing = Activator.CreateInstance(typeof(SurfGame).GetNestedType("Thing", BindingFlags.NonPublic));
-            void Hit() => typeof(SurfGame).GetMethod("Hit", Any).Invoke(SurfGame.Active, new[] { thing, "a log" });
+            void Call(string method, params object[] args) => typeof(SurfGame).GetMethod(method, Any).Invoke(SurfGame.Active, args);
+            void Hit() { typeof(SurfGame).GetField("m_hurtTime", Any).SetValue(SurfGame.Active, 0f); Call("Hit", thing, "a log"); }
             Hit();
             Assert.Equal(1, Get("m_lives"));
-            Hit();   // the hurt window swallows it
-            Assert.Equal("Running", Get("m_state").ToString());
-            typeof(SurfGame).GetField("m_hurtTime", Any).SetValue(SurfGame.Active, 0f);
+            Call("Hit", thing, "a log");   // the hurt window swallows it
+            Assert.Equal(1, Get("m_lives"));
+            Call("UpdateRegen", 46f);      // a life comes back in 45 s on Normal
+            Assert.Equal(2, Get("m_lives"));
+            Hit();
             Hit();
             Assert.Equal("Crashed", Get("m_state").ToString());
             Assert.Equal("a log", Get("m_crashText"));
