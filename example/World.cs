@@ -141,15 +141,11 @@ namespace Example
                     Spawns.Add(sd);
                     return;
                 case "terrain":
-                    // terrain <material> <shader> _Prop=v ...: a float, a colour r,g,b, or colours a;b;... as a texture array.
+                    // terrain <material> <shader> _Prop=v ...: a float, or colours r,g,b;r,g,b;... as a texture array.
                     Terrain = new Material(Shader.Find(p[2])) { name = p[1] };
                     foreach (var (k, v) in Keys(p, 3))
-                    {
-                        string[] layers = v.Split(';');
-                        if (layers.Length > 1) Terrain.SetTexture(k, Layers(k, layers));
-                        else if (v.Contains(',')) Terrain.SetColor(k, Col(v));
+                        if (v.Contains(';')) Terrain.SetTexture(k, Layers(k, v.Split(';')));
                         else Terrain.SetFloat(k, F(v));
-                    }
                     return;
                 case "animator":
                     // animator <Name> clips=name:seconds[@blow],... params=name:Type,...: a controller whose clips are its

@@ -585,7 +585,7 @@ namespace SnakewaySurfer
                 m_y = 0f; m_vy = 0f;
                 if (m_rollPending) { m_rollPending = false; Roll(); }
             }
-            else if (m_y <= 0.001f)
+            if (m_y <= 0.001f)
             {
                 m_stepTimer -= dt;
                 if (m_stepTimer <= 0f)

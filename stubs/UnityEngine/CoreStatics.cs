@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Time, Input and KeyCode, Screen, Cursor, Application, Debug and Resources.
+// Stand-in for the Unity engine: Time, Input and KeyCode, Screen, Cursor, Debug, Resources and SceneManagement.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the player loop, MonoBehaviour messages, coroutines and Invoke.
+// Stand-in for the Unity engine: the player loop, MonoBehaviour and its messages, coroutines and Invoke.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Object, GameObject, Component, Behaviour, MonoBehaviour, Transform and ScriptableObject.
+// Stand-in for the Unity engine: Object, GameObject, Component, Behaviour, Transform and ScriptableObject.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using UnityEngine;
@@ -20,13 +21,16 @@ namespace SnakewaySurfer.Tests
         [InlineData("mountains", 0, "")]
         [InlineData("plains", 0, "Ocean Crossing = false")]
         [InlineData("mistlands", 0, "")]
-        [InlineData("ashlands", 0, "")]
+        [InlineData("ashlands", 0, "Loop Biomes = 7")]
         [InlineData("swamp", 0, "Parry Duel = false")]
+        [InlineData("mistlands", 3, "")]
+        [InlineData("meadows", -1, "")]
         public void Scratch(string biome, int stars, string extra)
         {
             if (Environment.GetEnvironmentVariable("J9") == null) return;
+            bool eyes = stars < 0; stars = Math.Max(0, stars);
             var sb = new StringBuilder();
-            Play.Fresh("[9 - Debug]", "Ignore Boss Gate = true", "Game Speed = " + (biome == "meadows" ? 8 : 2), "Invincible = true", "[1 - Run]", "Biome Length = 100", extra, "[3 - Look]", "First-Run Dream = false");
+            Play.Fresh(new[] { "Ignore Boss Gate = true", "Game Speed = " + (biome == "meadows" ? 8 : 2), "Invincible = true", "[1 - Run]", "Biome Length = 100", extra, "First-Run Dream = false" }.Where(l => l.Length > 0 && !l.StartsWith("[")).ToArray());
             sb.Append(Play.Type("surfsup " + biome + " " + stars));
             string lastBanner = "";
             bool released = true; var seen = new System.Collections.Generic.HashSet<object>(); var gone = new System.Collections.Generic.HashSet<object>();
@@ -48,7 +52,7 @@ namespace SnakewaySurfer.Tests
                     if (f % 2 == 0) { if (tl < lane) keys.Add(KeyCode.A); else if (tl > lane) keys.Add(KeyCode.D); }
                     break;
                 }
-                if ((int)F(g, "m_spears") > 0 && f % 4 == 2) keys.Add(KeyCode.Mouse0);
+                if ((int)F(g, "m_spears") > 0 && f % 2 == 0 && Mathf.Abs(((GameObject)F(g, "m_bossGo")).transform.localPosition.x - (float)F(g, "m_x")) < 1f) keys.Add(KeyCode.Mouse0);
                 float duelLand = (float)F(g, "m_duelLand");
                 if (duelLand > 0 && duelLand <= 0.2f) keys.Add(KeyCode.Mouse1);
                 if ((float)F(g, "m_aimTime") > 0 && (float)F(g, "m_aimDone") < 0)
@@ -61,7 +65,7 @@ namespace SnakewaySurfer.Tests
                     if (v.x > aim.x + 0.01f) keys.Add(KeyCode.D); else if (v.x < aim.x - 0.01f) keys.Add(KeyCode.A);
                     if (v.y > aim.y + 0.01f) keys.Add(KeyCode.W); else if (v.y < aim.y - 0.01f) keys.Add(KeyCode.S);
                     float draw = (float)F(g, "m_draw");
-                    if (released) { if (!(near && draw > 0.9f)) keys.Add(KeyCode.Space); else released = false; } else released = true;
+                    if (!(bool)F(g, "m_drawArmed")) { } else if (!(near && draw > 0.9f)) keys.Add(KeyCode.Space);
                     if (f % 10 == 0) sb.AppendLine($"f{f} aim {aim} target {v} draw {draw} arrows {F(g, "m_arrowsLeft")}");
                 }
                 foreach (object t in new System.Collections.Generic.List<object>(seen))
@@ -72,12 +76,12 @@ namespace SnakewaySurfer.Tests
                 }
                 string banner = (string)F(g, "m_banner");
                 if (banner != lastBanner) { sb.AppendLine($"f{f} z{z:0} state {F(g, "m_state")}: {banner.Replace("\n", " / ")}"); lastBanner = banner; }
-                if ((bool)F(g, "m_campMenu")) { sb.AppendLine($"f{f} camp menu; lives {F(g, "m_lives")}"); sb.Append(Play.Type("screen")); break; }
+                if ((bool)F(g, "m_campMenu") && (float)F(g, "m_campMenuT") > 1f) { sb.AppendLine($"f{f} camp menu; lives {F(g, "m_lives")}"); sb.Append(Play.Type("player")); if (eyes) { Play.Frames(1, KeyCode.D); Play.Frames(1); } Play.Frames(1, KeyCode.Space); continue; }
                 if (f % 150 == 0) sb.AppendLine($"f{f} chase {F(g, "m_chase")} hits {F(g, "m_bossHits")} boss {F(g, "m_boss") != null} lives {F(g, "m_lives")} duel {F(g, "m_duelTries")} combo {F(g, "m_comboStep")} summon {F(g, "m_summon")}");
                 sb.Append(Play.Frames(1, keys.ToArray()));
             }
-            sb.Append(Play.Type("surfprogress"));
-            File.WriteAllText($"/tmp/j9/scratch-{biome}{stars}{extra.Length}.txt", sb.ToString());
+            sb.Append(Play.Type("surfprogress")); sb.Append(Play.Type("player"));
+            File.WriteAllText($"/tmp/j9/scratch-{biome}{stars}{extra.Length}{eyes}.txt", sb.ToString()); sb.Clear();
         }
     }
 }
