@@ -18,7 +18,7 @@ namespace SnakewaySurfer.Tests
             Assert.Equal(9, Object.FindObjectsOfType<Heightmap>().Length);
             Play.Type("walk 120");
             Assert.NotNull(Heightmap.FindHeightmap(Example.Host.Player.transform.position));
-            Assert.Equal(12, Object.FindObjectsOfType<Heightmap>().Length);   // one new row, none twice
+            Assert.Equal(15, Object.FindObjectsOfType<Heightmap>().Length);   // two new rows, none twice
             // The slices are kept for the process; drop them so this world's are read.
             typeof(SurfGame).GetField("s_slices", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             string run = Play.Type("surfsup") + Play.Frames(2);
