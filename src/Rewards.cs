@@ -33,7 +33,7 @@ namespace SnakewaySurfer
         if (player == null || amount <= 0 || Cooldown(player, key) > TimeSpan.Zero) return null;
         GameObject item = null;
         // The first name that resolves wins; later names are only fallbacks.
-        foreach (string name in Pictures.SplitList(items)) { item = Pictures.Item(name); if (item != null) break; }
+        foreach (string name in Pictures.SplitList(items.Replace('|', ','))) { item = Pictures.Item(name); if (item != null) break; }
         if (item == null || item.GetComponent<ItemDrop>() == null) return null;
 
         Inventory inv = player.GetInventory();

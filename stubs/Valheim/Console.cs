@@ -251,6 +251,17 @@ public class Hud : MonoBehaviour
             m_rootObject = new GameObject("hudroot");
             m_rootObject.transform.SetParent(transform, false);
         }
+        if (m_loadingScreen == null)
+        {
+            // The loading screen, as the game's HUD has it: a canvas group on its own canvas over the three progress panels, hidden.
+            GameObject load = new GameObject("LoadingBlack", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler));
+            load.transform.SetParent(transform, false);
+            m_loadingScreen = load.AddComponent<CanvasGroup>();
+            (m_loadingProgress = new GameObject("LoadingProgress")).transform.SetParent(load.transform, false);
+            (m_sleepingProgress = new GameObject("SleepingProgress")).transform.SetParent(load.transform, false);
+            (m_teleportingProgress = new GameObject("TeleportingProgress")).transform.SetParent(load.transform, false);
+            load.SetActive(false);
+        }
     }
 }
 

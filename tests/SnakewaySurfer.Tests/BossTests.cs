@@ -1,87 +1,143 @@
 using System;
 using System.Collections;
-using System.IO;
-using System.Linq;
+using System.Collections.Generic;
 using System.Reflection;
-using System.Text;
 using UnityEngine;
 using Xunit;
 
 namespace SnakewaySurfer.Tests
 {
+    /// <summary>Issue 9: bosses, camps and checkpoints inside a run.</summary>
     public class BossTests
     {
-        static object F(object o, string n) => o.GetType().GetField(n, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
-        static void S(object o, string n, object v) => o.GetType().GetField(n, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(o, v);
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        static object Get(object o, string f) => o.GetType().GetField(f, Any).GetValue(o);
+        static object Get(string f) => Get(SurfGame.Active, f);
+        static object Call(string m, params object[] a) => typeof(SurfGame).GetMethod(m, Any).Invoke(SurfGame.Active, a);
+        static object Seg0 => ((IList)Get("m_segments"))[0];
+        static readonly string[] Quick = { "Ignore Boss Gate = true", "Game Speed = 8", "Biome Length = 100", "First-Run Dream = false", "Invincible = true" };
 
-        [Theory]
-        [InlineData("meadows", 0, "")]
-        [InlineData("blackforest", 0, "")]
-        [InlineData("swamp", 0, "")]
-        [InlineData("mountains", 0, "")]
-        [InlineData("plains", 0, "Ocean Crossing = false")]
-        [InlineData("mistlands", 0, "")]
-        [InlineData("ashlands", 0, "Loop Biomes = 7")]
-        [InlineData("swamp", 0, "Parry Duel = false")]
-        [InlineData("mistlands", 3, "")]
-        [InlineData("meadows", -1, "")]
-        public void Scratch(string biome, int stars, string extra)
+        static void Start(string line)
         {
-            if (Environment.GetEnvironmentVariable("J9") == null) return;
-            bool eyes = stars < 0; stars = Math.Max(0, stars);
-            var sb = new StringBuilder();
-            Play.Fresh(new[] { "Ignore Boss Gate = true", "Game Speed = " + (biome == "meadows" ? 8 : 2), "Invincible = true", "[1 - Run]", "Biome Length = 100", extra, "First-Run Dream = false" }.Where(l => l.Length > 0 && !l.StartsWith("[")).ToArray());
-            sb.Append(Play.Type("surfsup " + biome + " " + stars));
-            string lastBanner = "";
-            bool released = true; var seen = new System.Collections.Generic.HashSet<object>(); var gone = new System.Collections.Generic.HashSet<object>();
-            for (int f = 0; f < 30 * 400; f++)
+            Play.Type(line);
+            for (int n = 0; n < 300 && Get("m_state").ToString() != "Running"; n++) Play.Frames(1);
+            Play.Frames(1);
+        }
+
+        [Fact]
+        public void EikthyrIsSummonedFoughtAndBeatenFromSurfsup()
+        {
+            Play.Fresh(Quick);
+            Start("surfsup meadows");
+            string seen = "";
+            bool named = false;
+            for (int n = 0; n < 3000 && !(bool)Get("m_campMenu"); n++)
             {
-                var g = SurfGame.Active;
-                if (g == null) { sb.AppendLine("ended at " + f); break; }
-                int lane = (int)F(g, "m_lane");
-                float z = (float)F(g, "m_z");
-                var keys = new System.Collections.Generic.List<KeyCode>();
-                foreach (object t in (IList)F(g, "m_things"))
+                // Into the lane of the next trophy or spear; the spear flies when Eikthyr is in line.
+                var keys = new List<KeyCode>();
+                foreach (object t in (IList)Get("m_things"))
+                    if (Get(t, "Kind").ToString() is "Item" or "BossHit" && Math.Abs((float)Get(t, "Z") - (float)Get("m_z") - 10f) < 50f)
+                    {
+                        int to = (int)Get(t, "Lane"), lane = (int)Get("m_lane");
+                        if (to != lane && n % 2 == 0) keys.Add(to < lane ? KeyCode.A : KeyCode.D);
+                        break;
+                    }
+                if ((int)Get("m_spears") > 0 && n % 2 == 0 && Mathf.Abs(((GameObject)Get("m_bossGo")).transform.localPosition.x - (float)Get("m_x")) < 1f)
                 {
-                    string kind = F(t, "Kind").ToString();
-                    if (kind != "Item" && kind != "BossHit") continue;
-                    float tz = (float)F(t, "Z");
-                    if (tz < z - 40 || tz > z + 60) continue;
-                    int tl = (int)F(t, "Lane");
-                    if (seen.Add(t)) sb.AppendLine($"f{f} {kind} at {tz:0} lane {tl} (me {z:0} lane {lane}) speed {F(t, "Speed")} y {F(t, "Y")} coll {F(t, "Collidable")}");
-                    if (f % 2 == 0) { if (tl < lane) keys.Add(KeyCode.A); else if (tl > lane) keys.Add(KeyCode.D); }
-                    break;
+                    named |= Play.Type("screen").Contains("\"Left mouse\"");
+                    keys.Add(KeyCode.Mouse0);
                 }
-                if ((int)F(g, "m_spears") > 0 && f % 2 == 0 && Mathf.Abs(((GameObject)F(g, "m_bossGo")).transform.localPosition.x - (float)F(g, "m_x")) < 1f) keys.Add(KeyCode.Mouse0);
-                float duelLand = (float)F(g, "m_duelLand");
-                if (duelLand > 0 && duelLand <= 0.2f) keys.Add(KeyCode.Mouse1);
-                if ((float)F(g, "m_aimTime") > 0 && (float)F(g, "m_aimDone") < 0)
-                {
-                    var cam = (Camera)F(g, "m_camera"); var boss = (GameObject)F(g, "m_bossGo"); var def = (BossDef)F(g, "m_boss");
-                    var stage = (Transform)F(g, "m_stage");
-                    Vector3 v = cam.WorldToScreenPoint(boss.transform.position + stage.up * def.MaxHeight * 0.4f); v.x /= Screen.width; v.y /= Screen.height;
-                    Vector2 aim = (Vector2)F(g, "m_aim");
-                    bool near = Mathf.Abs(v.x - aim.x) < 0.02f && Mathf.Abs(v.y - aim.y) < 0.03f;
-                    if (v.x > aim.x + 0.01f) keys.Add(KeyCode.D); else if (v.x < aim.x - 0.01f) keys.Add(KeyCode.A);
-                    if (v.y > aim.y + 0.01f) keys.Add(KeyCode.W); else if (v.y < aim.y - 0.01f) keys.Add(KeyCode.S);
-                    float draw = (float)F(g, "m_draw");
-                    if (!(bool)F(g, "m_drawArmed")) { } else if (!(near && draw > 0.9f)) keys.Add(KeyCode.Space);
-                    if (f % 10 == 0) sb.AppendLine($"f{f} aim {aim} target {v} draw {draw} arrows {F(g, "m_arrowsLeft")}");
-                }
-                foreach (object t in new System.Collections.Generic.List<object>(seen))
-                {
-                    float tz = (float)F(t, "Z");
-                    if (!((IList)F(g, "m_things")).Contains(t) && !gone.Contains(t)) { gone.Add(t); sb.AppendLine($"f{f} gone {F(t, "Kind")} at {tz:0} lane {F(t, "Lane")} me z {z:0} lane {lane} landed {F(g, "m_bossLanded")} aim {F(g, "m_aimTime")} duel {F(g, "m_duelTries")}"); }
-                    if (z > tz + 2) { seen.Remove(t); sb.AppendLine($"f{f} passed {F(t, "Kind")} at {tz:0} lane {F(t, "Lane")}: in list {((IList)F(g, "m_things")).Contains(t)}, go {(GameObject)F(t, "Go") != null}, me x {F(g, "m_x")} y {F(g, "m_y")} lane {lane} aim {F(g, "m_aimTime")} duel {F(g, "m_duelTries")}"); }
-                }
-                string banner = (string)F(g, "m_banner");
-                if (banner != lastBanner) { sb.AppendLine($"f{f} z{z:0} state {F(g, "m_state")}: {banner.Replace("\n", " / ")}"); lastBanner = banner; }
-                if ((bool)F(g, "m_campMenu") && (float)F(g, "m_campMenuT") > 1f) { sb.AppendLine($"f{f} camp menu; lives {F(g, "m_lives")}"); sb.Append(Play.Type("player")); if (eyes) { Play.Frames(1, KeyCode.D); Play.Frames(1); } Play.Frames(1, KeyCode.Space); continue; }
-                if (f % 150 == 0) sb.AppendLine($"f{f} chase {F(g, "m_chase")} hits {F(g, "m_bossHits")} boss {F(g, "m_boss") != null} lives {F(g, "m_lives")} duel {F(g, "m_duelTries")} combo {F(g, "m_comboStep")} summon {F(g, "m_summon")}");
-                sb.Append(Play.Frames(1, keys.ToArray()));
+                if ((bool)Get("m_camping") && (float)Get("m_campT") == 0f) typeof(SurfGame).GetField("m_lives", Any).SetValue(SurfGame.Active, 1);
+                seen += Play.Frames(1, keys.ToArray());
             }
-            sb.Append(Play.Type("surfprogress")); sb.Append(Play.Type("player"));
-            File.WriteAllText($"/tmp/j9/scratch-{biome}{stars}{extra.Length}{eyes}.txt", sb.ToString()); sb.Clear();
+            Assert.True(named);
+            Assert.Contains("Boss fight: Eikthyr (Eikthyr, scale 1.00, 0 stars).", seen);
+            Assert.Contains("Beat Eikthyr; checkpoint 1:0.", seen);
+            Play.Frames(30);
+            Assert.Equal(3, Get("m_lives"));   // restored at the fire
+            Assert.Contains("\"Open your eyes\"", Play.Type("screen"));
+            Play.Type("press d");
+            Play.Frames(2);
+            Play.Type("press space");
+            Play.Frames(3);
+            Assert.Null(SurfGame.Active);
+            Assert.Contains("checkpoints in this world: Meadows, Black Forest.", Play.Type("surfprogress"));
+        }
+
+        [Fact]
+        public void TheGateFollowsTheBossesBeatenInThisWorld()
+        {
+            Player p = Play.Fresh("First-Run Dream = false");
+            Assert.Equal(1, Progress.AllowedBiomes(6));
+            ZoneSystem.instance.m_globalKeys.Add("defeated_gdking");   // Eikthyr's is missing: the furthest counts
+            Assert.Equal(3, Progress.AllowedBiomes(6));
+            Start("surfsup");
+            BossDef Boss(int biome) => (BossDef)Call("BossFor", Call("NewSegment", 0f, biome, 0, false, false));
+            Assert.Equal("The Elder", Boss(1).Name);
+            Assert.Null(Boss(2));   // Bonemass lives on in this world: no fight with her in the run
+            p.m_uniques.Add("defeated_goblinking");   // the player's own key counts too
+            Assert.Equal(6, Progress.AllowedBiomes(6));
+        }
+
+        [Fact]
+        public void TheBossComesOnlyWithAllItsItems()
+        {
+            Play.Fresh(Quick);
+            Start("surfsup swamp");
+            for (int i = 1; i < 10; i++) Call("PickedUpItem");
+            Play.Frames(1);
+            Assert.Equal("Withered bone 9/10", Get("m_banner"));
+            Assert.Equal(float.MaxValue, Get(Seg0, "End"));
+            Call("PickedUpItem");
+            Play.Frames(1);
+            Assert.Equal("Bonemass approaches!", Get("m_banner"));
+            Assert.NotEqual(float.MaxValue, Get(Seg0, "End"));
+            for (int n = 0; n < 300 && (float)Get("m_summon") < 0f; n++) Play.Frames(1);
+            Assert.Equal(6, ((IList)Get("m_summonItems")).Count);   // ten bones, six shown
+        }
+
+        [Fact]
+        public void TheWardStoneIsWhereCStartsAgain()
+        {
+            Player p = Play.Fresh(Quick);
+            Start("surfsup meadows");
+            for (int n = 0; n < 100 && !Progress.Resume(p, out _, out _, out _, out _, out _); n++) Play.Frames(1);
+            Progress.Resume(p, out int biome, out int stars, out bool sea, out int items, out float along);
+            Assert.Equal((0, 0, false, 0, 50f), (biome, stars, sea, items, along));   // lit halfway
+            Progress.SaveResume(p, 1, 0, false, 0, 10f);   // a stone in another biome
+            Call("Crash", "test");
+            Play.Frames(30);
+            Assert.DoesNotContain("C: from the checkpoint", Play.Type("screen"));
+            Play.Type("press c");
+            Play.Frames(2);
+            Assert.Equal("Crashed", Get("m_state").ToString());
+            Progress.SaveResume(p, 0, 0, false, 2, 60f);   // both trophies held
+            Play.Frames(1);
+            Assert.Contains("C: from the checkpoint", Play.Type("screen"));
+            Start("press c");
+            Assert.Equal(-60f, Get(Seg0, "Start"));
+            Assert.Equal(2, Get("m_items"));
+            Assert.True((bool)Get("m_quietToBoss"));
+        }
+
+        [Fact]
+        public void TheThirdHitSavesTheNextCheckpointOrCarriesTheRushOn()
+        {
+            Player p = Play.Fresh(Quick);
+            Start("surfsup mountains 3");
+            string Beat(object seg)
+            {
+                Call("StartBoss", seg);
+                for (int i = 0; i < 3; i++) Call("BossHit");
+                return (string)Get("m_banner");
+            }
+            Assert.Equal("Moder defeated!\nCheckpoint: the Ocean (3 stars)", Beat(Call("NewSegment", 0f, 3, 3, true, false)));
+            Assert.Contains((4, 3), Progress.Checkpoints(p));
+            Assert.True((bool)Get(Call("Following", Call("NewSegment", 0f, 5, 3, true, false)), "Rush"));   // past the lap at 3 stars
+            Assert.Equal("Eikthyr defeated!\nNext: The Elder", Beat(Call("RushSegment", 0f, 0, 0)));
+            Assert.StartsWith("Boss rush complete!\nYou earned the Golden Surfer Shoes!", Beat(Call("RushSegment", 0f, 5, 5)));
+            Assert.Equal(1, p.GetInventory().CountItems("Golden Surfer Shoes"));
+            Assert.Equal(2, Progress.Checkpoints(p).Count);   // a rush saves none
         }
     }
 }
