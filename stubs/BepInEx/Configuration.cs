@@ -27,13 +27,11 @@ public class ConfigDescription
 {
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public object[] Tags { get; }
 
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
         Description = description ?? "";
         AcceptableValues = acceptableValues;
-        Tags = tags ?? new object[0];
     }
 }
 
@@ -115,8 +113,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
         m_value = (T)ClampBoxed(defaultValue);
     }
 
-    public new T DefaultValue => (T)base.DefaultValue;
-
     public override object BoxedValue => m_value;
 
     public T Value
@@ -130,7 +126,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
                 return;
             }
             m_value = v;
-            ConfigFile.OnValueSet();
+            ConfigFile.Save();
         }
     }
 
@@ -153,9 +149,6 @@ public class ConfigFile
     readonly List<(string Section, string Key)> m_readOrder = new List<(string Section, string Key)>();
 
     public string ConfigFilePath { get; }
-
-    /// <summary>Write the file whenever a value is set (on by default).</summary>
-    public bool SaveOnConfigSet { get; set; } = true;
 
     public ConfigFile(string configPath, BepInPlugin owner = null)
     {
@@ -188,14 +181,6 @@ public class ConfigFile
         m_entries.Add(entry);
         Save();
         return entry;
-    }
-
-    internal void OnValueSet()
-    {
-        if (SaveOnConfigSet)
-        {
-            Save();
-        }
     }
 
     void Read(string[] lines)

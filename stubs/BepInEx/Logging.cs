@@ -10,12 +10,6 @@ public class ManualLogSource
     static readonly object s_lock = new object();
     static string s_openedPath;
 
-    /// <summary>Whether lines are echoed to standard output (a host or test may turn this off).</summary>
-    public static bool ConsoleEcho = true;
-
-    /// <summary>Raised with each formatted line as it is written.</summary>
-    public static event Action<string> LineLogged;
-
     /// <summary>The log file: LogOutput.log under the BepInEx root.</summary>
     public static string LogPath => Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
 
@@ -32,13 +26,9 @@ public class ManualLogSource
     void Write(string level, object data)
     {
         string line = "[" + level + ":" + SourceName + "] " + data;
-        Action<string> hook;
         lock (s_lock)
         {
-            if (ConsoleEcho)
-            {
-                Console.WriteLine(line);
-            }
+            Console.WriteLine(line);
             string path = LogPath;
             try
             {
@@ -57,8 +47,6 @@ public class ManualLogSource
             catch (UnauthorizedAccessException)
             {
             }
-            hook = LineLogged;
         }
-        hook?.Invoke(line);
     }
 }

@@ -11,7 +11,6 @@ public sealed class AudioClip : Object
     public int samples { get; private set; }
     public int channels { get; private set; } = 1;
     public int frequency { get; private set; } = 44100;
-    public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
     /// <summary>A clip of lengthSamples samples per channel, silent until SetData.</summary>
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -24,17 +23,9 @@ public sealed class AudioClip : Object
         Array.Copy(data, 0, m_data, at, Math.Min(data.Length, m_data.Length - at));
         return true;
     }
-
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        int at = offsetSamples * channels;
-        if (data == null || at < 0 || at >= m_data.Length) return false;
-        Array.Copy(m_data, at, data, 0, Math.Min(data.Length, m_data.Length - at));
-        return true;
-    }
 }
 
-/// <summary>Plays a clip: keeps its settings and playing state; a clip that does not loop stops at its end.</summary>
+/// <summary>Plays a clip: keeps its settings and playing state.</summary>
 public class AudioSource : Behaviour
 {
     float m_started = -1f;
@@ -46,9 +37,6 @@ public class AudioSource : Behaviour
     public bool playOnAwake { get; set; } = true;
     public float spatialBlend { get; set; }
     public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-
-    public bool isPlaying => m_started >= 0f && clip != null
-        && (loop || (Time.time - m_started) * Mathf.Abs(pitch) < clip.length);
 
     public void Play() => m_started = Time.time;
     public void Stop() => m_started = -1f;

@@ -44,27 +44,20 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
     }
 
-    /// <summary>Keys and mouse as the host sets them; a frame sees the state at its start.</summary>
+    /// <summary>Keys as the host sets them; a frame sees the state at its start.</summary>
     public static class Input
     {
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
-        static HashSet<KeyCode> s_now = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
-        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
+        static HashSet<KeyCode> s_now = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>();
 
         // ---- the host's side ----
         public static void HostSetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
-        public static void HostSetMouseButton(int button, bool down) => HostSetKey(KeyCode.Mouse0 + button, down);
-        public static void HostSetMouse(Vector3 position) => mousePosition = position;
-        /// <summary>Sets a mouse axis ("Mouse X", "Mouse Y") for the following frames.</summary>
-        public static void HostSetAxis(string axis, float value) => s_axes[axis] = value;
 
         internal static void Reset()
         {
             s_held.Clear();
-            s_axes.Clear();
             s_now.Clear();
             s_down.Clear();
-            s_up.Clear();
             mousePosition = Vector3.zero;
         }
 
@@ -74,23 +67,15 @@ namespace UnityEngine
             s_now = new HashSet<KeyCode>(s_held);
             s_down = new HashSet<KeyCode>(s_now);
             s_down.ExceptWith(prev);
-            s_up = prev;
-            s_up.ExceptWith(s_now);
         }
 
         // ---- the game's side ----
         public static Vector3 mousePosition { get; private set; }
         public static bool GetKey(KeyCode key) => s_now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_now.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
 
-        /// <summary>"Horizontal"/"Vertical" from arrows and WASD; other axes as the host set them. Like the engine,
-        /// an axis nobody defined throws.</summary>
+        /// <summary>"Horizontal"/"Vertical" from arrows and WASD; the mouse axes stay 0 (the host moves no mouse).
+        /// Like the engine, an axis nobody defined throws.</summary>
         public static float GetAxis(string axis)
         {
             switch (axis)
@@ -99,10 +84,9 @@ namespace UnityEngine
                     return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1f : 0f) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1f : 0f);
                 case "Vertical":
                     return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1f : 0f) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1f : 0f);
-                case "Mouse X": case "Mouse Y": case "Mouse ScrollWheel":
-                    return s_axes.TryGetValue(axis, out float v) ? v : 0f;
+                case "Mouse X": case "Mouse Y":
+                    return 0f;
             }
-            if (s_axes.TryGetValue(axis, out float w)) return w;
             throw new ArgumentException($"Input Axis {axis} is not setup.");
         }
     }
@@ -113,7 +97,7 @@ namespace UnityEngine
         public static int height => 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -125,7 +109,6 @@ namespace UnityEngine
     public static class Debug
     {
         static string Text(object message) => message?.ToString() ?? "Null";
-        public static void Log(object message) => Console.WriteLine(Text(message));
         public static void LogWarning(object message) => Console.WriteLine(Text(message));
         public static void LogError(object message) => Console.Error.WriteLine(Text(message));
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
@@ -140,25 +123,10 @@ namespace UnityEngine
             foreach (Object o in new List<Object>(Object.s_live)) if (o is T t && !o.m_destroyed) l.Add(t);
             return l.ToArray();
         }
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            var l = new List<Object>();
-            foreach (Object o in new List<Object>(Object.s_live)) if (type.IsInstanceOfType(o) && !o.m_destroyed) l.Add(o);
-            return l.ToArray();
-        }
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    /// <summary>The one scene the game runs in.</summary>
-    public struct Scene
-    {
-        public string name => "main";
-    }
-
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => default;
-    }
+    internal static class NamespaceMarker { }
 }

@@ -7,10 +7,10 @@ using System.Text.RegularExpressions;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseMove = 2, Repaint = 7, Layout = 8, Used = 12 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, LowerLeft, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic }
+    public enum TextClipping { Overflow }
+    public enum ScaleMode { StretchToFill, ScaleToFit }
 
     /// <summary>The GUI event being handled; null outside OnGUI.</summary>
     public class Event

@@ -23,7 +23,6 @@ namespace UnityEngine
             c.Resume();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) routine.m_done = true; }
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in EngineLoop.s_coroutines) if (ReferenceEquals(c.m_owner, this)) c.m_done = true;
@@ -32,55 +31,17 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, 0f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             EngineLoop.s_invokes.Add(new EngineLoop.Invocation { owner = this, method = methodName, at = Time.time + time, repeat = repeatRate });
-        public void CancelInvoke() => EngineLoop.s_invokes.RemoveAll(i => ReferenceEquals(i.owner, this));
-        public void CancelInvoke(string methodName) =>
-            EngineLoop.s_invokes.RemoveAll(i => ReferenceEquals(i.owner, this) && i.method == methodName);
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_until;
-        public WaitForSecondsRealtime(float time) { m_until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
-    /// <summary>A running coroutine: a stack of nested enumerators and what the top one waits for.</summary>
-    public sealed class Coroutine : YieldInstruction
+    /// <summary>A running coroutine: a stack of nested enumerators and what the top one waits for (a next frame
+    /// or another coroutine).</summary>
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         object m_wait;
         int m_waitFrame;
-        float m_waitUntil;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -88,18 +49,7 @@ namespace UnityEngine
             m_stack.Push(routine);
         }
 
-        internal bool Ready(bool endOfFrame)
-        {
-            if (m_done) return false;
-            switch (m_wait)
-            {
-                case WaitForEndOfFrame _: return endOfFrame;
-                case WaitForSeconds _: return !endOfFrame && Time.time >= m_waitUntil;
-                case Coroutine c: return !endOfFrame && c.m_done;
-                case CustomYieldInstruction y: return !endOfFrame && !y.keepWaiting;
-                default: return !endOfFrame && Time.frameCount > m_waitFrame;
-            }
-        }
+        internal bool Ready() => !m_done && (m_wait is Coroutine c ? c.m_done : Time.frameCount > m_waitFrame);
 
         internal void Resume()
         {
@@ -116,10 +66,9 @@ namespace UnityEngine
                     continue;
                 }
                 object y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { m_stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { m_stack.Push(nested); continue; }
                 m_wait = y;
                 m_waitFrame = Time.frameCount;
-                if (y is WaitForSeconds w) m_waitUntil = Time.time + w.m_Seconds;
                 return;
             }
         }
@@ -175,7 +124,7 @@ namespace UnityEngine
         internal static void QueueDestroy(Object obj, float t) => s_destroy.Add((obj, t <= 0 ? float.NegativeInfinity : Time.time + t));
 
         /// <summary>Runs one frame of deltaTime seconds (unscaled): Time, Input, Start, Update, Invoke,
-        /// coroutines, Animators, LateUpdate, OnGUI (Layout and Repaint), end-of-frame coroutines, then pending Destroys.</summary>
+        /// coroutines, Animators, LateUpdate, OnGUI (Layout and Repaint), then pending Destroys.</summary>
         public static void Step(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -191,7 +140,7 @@ namespace UnityEngine
             }
             Run(all, "Update", true);
             RunInvokes();
-            RunCoroutines(false);
+            RunCoroutines();
             Animator.StepAll(Time.deltaTime);
             Run(all, "LateUpdate", true);
             GUI.RunFrame(() =>
@@ -204,7 +153,6 @@ namespace UnityEngine
                     Messages.Call(mb, m);
                 }
             });
-            RunCoroutines(true);
 
             for (int i = 0; i < s_destroy.Count; i++)
             {
@@ -256,11 +204,11 @@ namespace UnityEngine
             }
         }
 
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines()
         {
             s_coroutines.RemoveAll(c => c.m_done || c.m_owner.m_destroyed);
             foreach (Coroutine c in s_coroutines.ToArray())
-                if (!c.m_owner.m_destroyed && c.m_owner.m_go.activeInHierarchy && c.Ready(endOfFrame)) c.Resume();
+                if (!c.m_owner.m_destroyed && c.m_owner.m_go.activeInHierarchy && c.Ready()) c.Resume();
         }
     }
 }

@@ -6,8 +6,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum Space { Self }
+    public enum PrimitiveType { Sphere, Cylinder, Cube, Quad }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
@@ -15,7 +15,6 @@ namespace UnityEngine
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type t0) { m_Type0 = t0; }
         public RequireComponent(Type t0, Type t1) { m_Type0 = t0; m_Type1 = t1; }
-        public RequireComponent(Type t0, Type t1, Type t2) { m_Type0 = t0; m_Type1 = t1; m_Type2 = t2; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -45,12 +44,9 @@ namespace UnityEngine
             set { if (this is Component c && (object)c.m_go != null) c.m_go.m_name = value; else m_name = value; }
         }
 
-        public int GetInstanceID() => m_instanceId;
-
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object o) => o is Object u ? this == u : o == null && m_destroyed;
         public override int GetHashCode() => m_instanceId;
         public override string ToString() => m_destroyed ? "null" : $"{name} ({GetType().FullName})";
@@ -63,8 +59,6 @@ namespace UnityEngine
             (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Cloner.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Cloner.Clone(original, parent, false, position, rotation);
 
         /// <summary>Destroyed at the end of the frame (or after t seconds).</summary>
         public static void Destroy(Object obj, float t = 0f)
@@ -170,7 +164,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
         public GameObject(string name, params Type[] components) : this(name, true)
         {
@@ -362,7 +355,6 @@ namespace UnityEngine
         internal GameObject m_go;
         public GameObject gameObject => m_go;
         public Transform transform => m_go.transform;
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string t) => m_go.tag == t;
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public Component GetComponent(Type type) => m_go.GetComponent(type);
@@ -422,7 +414,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, m_parent)) return;
@@ -506,12 +497,6 @@ namespace UnityEngine
                 return (object)m_parent == null ? m : m_parent.localToWorldMatrix * m;
             }
         }
-        public void Rotate(Vector3 euler, Space space = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(euler);
-            if (space == Space.Self) localRotation = m_localRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z, Space space = Space.Self) => Rotate(new Vector3(x, y, z), space);
+        public void Rotate(float x, float y, float z, Space space = Space.Self) => localRotation = m_localRotation * Quaternion.Euler(x, y, z);
     }
 }

@@ -72,9 +72,7 @@ public sealed class Mesh : Object
 public sealed class Shader : Object
 {
     static readonly Dictionary<string, Shader> s_byName = new();
-    static readonly Dictionary<string, int> s_ids = new();
-    static readonly List<string> s_names = new();
-    internal static readonly Dictionary<int, object> s_globals = new();
+    internal static readonly Dictionary<string, object> s_globals = new();
     internal readonly List<(string name, ShaderPropertyType type)> m_props = new();
 
     public bool isSupported => true;
@@ -87,15 +85,7 @@ public sealed class Shader : Object
         return s;
     }
 
-    public static int PropertyToID(string name)
-    {
-        if (!s_ids.TryGetValue(name, out int id)) { id = s_names.Count; s_ids[name] = id; s_names.Add(name); }
-        return id;
-    }
-
-    internal static string IdToName(int id) => s_names[id];
-
-    public static void SetGlobalColor(string name, Color value) => s_globals[PropertyToID(name)] = value;
+    public static void SetGlobalColor(string name, Color value) => s_globals[name] = value;
 
     public int GetPropertyCount() => m_props.Count;
     public string GetPropertyName(int i) => m_props[i].name;
@@ -141,26 +131,16 @@ public class Material : Object
     T Get<T>(string prop, T fallback) => m_values.TryGetValue(prop, out object v) && v is T t ? t : fallback;
 
     public bool HasProperty(string prop) => m_values.ContainsKey(prop) || (m_shader != null && m_shader.FindPropertyIndex(prop) >= 0);
-    public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
 
     public void SetColor(string prop, Color value) => Set(prop, value, ShaderPropertyType.Color);
-    public void SetColor(int id, Color value) => SetColor(Shader.IdToName(id), value);
     public Color GetColor(string prop) => m_values.TryGetValue(prop, out object v) ? v is Color c ? c : v is Vector4 w ? (Color)w : default : default;
-    public Color GetColor(int id) => GetColor(Shader.IdToName(id));
     public void SetFloat(string prop, float value) => Set(prop, value, ShaderPropertyType.Float);
-    public void SetFloat(int id, float value) => SetFloat(Shader.IdToName(id), value);
     public float GetFloat(string prop) => m_values.TryGetValue(prop, out object v) ? v is float f ? f : v is int i ? i : 0f : 0f;
-    public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
     public void SetInt(string prop, int value) => SetFloat(prop, value);
-    public void SetInt(int id, int value) => SetFloat(id, value);
-    public int GetInt(string prop) => (int)GetFloat(prop);
     public Vector4 GetVector(string prop) => m_values.TryGetValue(prop, out object v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : default : default;
-    public Vector4 GetVector(int id) => GetVector(Shader.IdToName(id));
     public void SetFloatArray(string prop, float[] values) => m_values[prop] = values.Clone();
     public void SetTexture(string prop, Texture value) => Set(prop, value, ShaderPropertyType.Texture);
-    public void SetTexture(int id, Texture value) => SetTexture(Shader.IdToName(id), value);
     public Texture GetTexture(string prop) => Get<Texture>(prop, null);
-    public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
 
     public string[] GetTexturePropertyNames()
     {
@@ -194,11 +174,8 @@ public sealed class MaterialPropertyBlock
 
     public void Clear() => m_values.Clear();
     public void SetColor(string prop, Color value) => m_values[prop] = value;
-    public void SetColor(int id, Color value) => SetColor(Shader.IdToName(id), value);
     public void SetFloat(string prop, float value) => m_values[prop] = value;
-    public void SetFloat(int id, float value) => SetFloat(Shader.IdToName(id), value);
     public void SetTexture(string prop, Texture value) => m_values[prop] = value;
-    public void SetTexture(int id, Texture value) => SetTexture(Shader.IdToName(id), value);
 }
 
 /// <summary>Drawing calls. No picture is drawn; copies between textures are real pixel copies.</summary>

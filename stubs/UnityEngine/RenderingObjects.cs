@@ -28,7 +28,6 @@ public class Renderer : Component
     public bool enabled { get; set; } = true;
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
     public bool receiveShadows { get; set; } = true;
-    public int sortingOrder { get; set; }
 
     public Material sharedMaterial
     {
@@ -91,7 +90,6 @@ public class LineRenderer : Renderer
 
     public int positionCount { get => m_points.Length; set => Array.Resize(ref m_points, value); }
     public bool useWorldSpace { get; set; } = true;
-    public bool loop { get; set; }
     public float startWidth { get; set; } = 1f;
     public float endWidth { get; set; } = 1f;
     public float widthMultiplier { get; set; } = 1f;

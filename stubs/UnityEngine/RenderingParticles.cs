@@ -28,7 +28,7 @@ public class ParticleSystem : Component
     ParticleSystemSimulationSpace m_space;
     ParticleSystemScalingMode m_scaling = ParticleSystemScalingMode.Local;
     int m_max = 1000;
-    bool m_emission = true, m_shapeOn = true, m_collision, m_rotOn, m_sizeOn, m_colorOn;
+    bool m_collision, m_rotOn, m_sizeOn, m_colorOn;
     ParticleSystemShapeType m_shapeType = ParticleSystemShapeType.Cone;
     Vector3 m_shapeScale = Vector3.one;
 
@@ -76,7 +76,6 @@ public class ParticleSystem : Component
     {
         readonly ParticleSystem s;
         internal EmissionModule(ParticleSystem s) => this.s = s;
-        public bool enabled { get => s.m_emission; set => s.m_emission = value; }
         public MinMaxCurve rateOverTime { get => s.m_rate; set => s.m_rate = value; }
     }
 
@@ -84,7 +83,6 @@ public class ParticleSystem : Component
     {
         readonly ParticleSystem s;
         internal ShapeModule(ParticleSystem s) => this.s = s;
-        public bool enabled { get => s.m_shapeOn; set => s.m_shapeOn = value; }
         public ParticleSystemShapeType shapeType { get => s.m_shapeType; set => s.m_shapeType = value; }
         public Vector3 scale { get => s.m_shapeScale; set => s.m_shapeScale = value; }
     }
@@ -125,7 +123,6 @@ public class ParticleSystem : Component
     {
         public float constantMin, constantMax, curveMultiplier;
         public AnimationCurve curve;
-        public float constant { get => constantMax; set => constantMin = constantMax = value; }
 
         public MinMaxCurve(float constant) { constantMin = constantMax = constant; curveMultiplier = 0f; curve = null; }
         public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 0f; curve = null; }
@@ -138,7 +135,6 @@ public class ParticleSystem : Component
     {
         public Color colorMin, colorMax;
         public Gradient gradient;
-        public Color color { get => colorMax; set => colorMin = colorMax = value; }
 
         public MinMaxGradient(Color color) { colorMin = colorMax = color; gradient = null; }
         public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; gradient = null; }

@@ -8,7 +8,7 @@ public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
 public enum TextureWrapMode { Repeat, Clamp }
 public enum FilterMode { Bilinear = 1, Trilinear }
 public enum RenderTextureFormat { ARGB32, Default = 7 }
-public enum RenderTextureReadWrite { Default, Linear, sRGB }
+public enum RenderTextureReadWrite { Default, sRGB }
 
 /// <summary>Base of all textures: size and sampling settings over a pixel array (row by row, bottom row first).</summary>
 public abstract class Texture : Object
@@ -42,7 +42,6 @@ public class Texture2D : Texture
     readonly int m_mips;
     static Texture2D s_white;
 
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         : this(width, height, textureFormat, mipChain ? 1 + (int)Math.Log2(Math.Max(1, Math.Max(width, height))) : 1, linear) { }

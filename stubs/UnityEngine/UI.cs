@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     /// <summary>A rectangle of a texture; textureRect is the rect given to Create.</summary>
     public class Sprite : Object
@@ -119,8 +119,8 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);

@@ -110,7 +110,6 @@ public class Humanoid : Character
     [System.Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
@@ -165,8 +164,6 @@ public class Player : Humanoid
     /// player's facing (z forward, x right), length 0..1. The host sets it; Update passes it to
     /// SetControls while TakeInput allows.</summary>
     public Vector3 m_hostMove;
-    /// <summary>The stand-in's input: run key held.</summary>
-    public bool m_hostRun;
 
     protected override void Awake()
     {
@@ -191,7 +188,7 @@ public class Player : Humanoid
             {
                 // Held W/A/S/D move the player too, as the game's own controls do.
                 Vector3 keys = new Vector3(Input.GetAxis("Horizontal"), 0f, Input.GetAxis("Vertical"));
-                SetControls(transform.rotation * (m_hostMove + keys), false, false, false, false, false, false, false, false, m_hostRun, false, false);
+                SetControls(transform.rotation * (m_hostMove + keys), false, false, false, false, false, false, false, false, false, false, false);
             }
             else
             {

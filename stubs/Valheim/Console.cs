@@ -16,19 +16,15 @@ public class Terminal : MonoBehaviour
 
     /// <summary>The window; shown while active.</summary>
     public RectTransform m_chatWindow;
-    /// <summary>Every line written to this terminal.</summary>
-    public readonly List<string> m_chatBuffer = new List<string>();
 
     public class ConsoleEventArgs
     {
         /// <summary>The words of the line, the command's name first.</summary>
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         }
@@ -37,13 +33,11 @@ public class Terminal : MonoBehaviour
     /// <summary>A command; constructing one registers it under its name.</summary>
     public class ConsoleCommand
     {
-        public string Command;
         public string Description;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
             Description = description;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
@@ -137,7 +131,6 @@ public class Terminal : MonoBehaviour
     /// <summary>Writes a line to the terminal; the host sees it on standard output.</summary>
     public void AddString(string text)
     {
-        m_chatBuffer.Add(text);
         System.Console.WriteLine(text);
     }
 }
@@ -164,13 +157,11 @@ public class Console : Terminal
     public static bool IsVisible() => instance != null && instance.m_chatWindow != null && instance.m_chatWindow.gameObject.activeInHierarchy;
 }
 
-/// <summary>The chat: Enter starts typing, Enter or Escape ends it. Creatures' speech is kept per talker.</summary>
+/// <summary>The chat: Enter starts typing, Enter or Escape ends it.</summary>
 public class Chat : Terminal
 {
     public static Chat instance;
     private bool m_focus;
-    /// <summary>What each talker says above its head.</summary>
-    public readonly Dictionary<GameObject, string> m_npcTexts = new Dictionary<GameObject, string>();
 
     protected override void Awake()
     {
@@ -194,7 +185,8 @@ public class Chat : Terminal
 
     public bool HasFocus() => m_focus;
 
-    public void ClearNpcText(GameObject talker) => m_npcTexts.Remove(talker);
+    /// <summary>No creature talks here, so there is no text above a head to clear.</summary>
+    public void ClearNpcText(GameObject talker) { }
 }
 
 /// <summary>The pause menu: Escape opens and closes it.</summary>
@@ -281,8 +273,6 @@ public class MessageHud : MonoBehaviour
     }
 
     public static MessageHud instance;
-    /// <summary>Every message shown, newest last.</summary>
-    public readonly List<string> m_messages = new List<string>();
 
     private void Awake()
     {
@@ -292,7 +282,6 @@ public class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
         string line = Localization.instance.Localize(text) + (amount > 1 ? " x" + amount : "");
-        m_messages.Add(line);
         System.Console.WriteLine((type == MessageType.Center ? "[message] " : "[message:topleft] ") + line);
     }
 }

@@ -38,32 +38,9 @@ public class EffectList
     {
         public GameObject m_prefab;
         public bool m_enabled = true;
-        /// <summary>Made as a child of the parent given to Create.</summary>
-        public bool m_attach;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    /// <summary>Makes a copy of each enabled prefab at the place, scaled; attached ones under the parent.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
-    {
-        List<GameObject> made = new List<GameObject>();
-        foreach (EffectData effect in m_effectPrefabs)
-        {
-            if (effect == null || !effect.m_enabled || effect.m_prefab == null)
-            {
-                continue;
-            }
-            GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
-            if (effect.m_attach && baseParent != null)
-            {
-                go.transform.SetParent(baseParent, true);
-            }
-            go.transform.localScale *= scale;
-            made.Add(go);
-        }
-        return made.ToArray();
-    }
 }
 
 /// <summary>A creature's footstep effects.</summary>

@@ -30,19 +30,16 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization,
-            Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir,
-            Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket
+            Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo,
+            Legs, Trophy, TwoHandedWeapon, Misc, Shoulder, Utility, Tool, Trinket
         }
 
         public enum AnimationState
         {
-            Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe,
-            FishingRod, Crossbow, Knives, Staves, Greatsword, MagicItem, DualAxes
+            Unarmed, OneHanded
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
 
@@ -84,7 +81,7 @@ public class ItemDrop : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Projectile, None, Area }
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";
@@ -103,14 +100,12 @@ public class Attack
 /// <summary>A grid of item slots (width x height); stacks fill up to m_maxStackSize.</summary>
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -157,7 +152,7 @@ public class Inventory
             last = m_inventory.Find(i => i.m_shared.m_name == proto.m_shared.m_name && i.m_stack < i.m_shared.m_maxStackSize);
             if (last == null)
             {
-                last = new ItemDrop.ItemData { m_shared = proto.m_shared, m_quality = proto.m_quality, m_stack = 0, m_dropPrefab = prefab };
+                last = new ItemDrop.ItemData { m_shared = proto.m_shared, m_stack = 0, m_dropPrefab = prefab };
                 m_inventory.Add(last);
             }
             int put = Math.Min(amount, last.m_shared.m_maxStackSize - last.m_stack);
@@ -224,15 +219,13 @@ public class Skills : MonoBehaviour
         }
     }
 
-    public List<SkillDef> m_skills = new List<SkillDef>();
     public Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
 
     public Skill GetSkill(SkillType type)
     {
         if (!m_skillData.TryGetValue(type, out Skill s))
         {
-            SkillDef def = m_skills.Find(d => d.m_skill == type) ?? new SkillDef { m_skill = type };
-            s = new Skill(def);
+            s = new Skill(new SkillDef { m_skill = type });
             m_skillData[type] = s;
         }
         return s;
@@ -254,13 +247,10 @@ public class Skills : MonoBehaviour
 /// short sleep the world clock skips to the next morning and the player gets up.</summary>
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     public static float m_skillGainRate = 1f;
     public float m_fallAsleepTime = 1f;
     public float m_sleepTime = 2f;
     float m_bedTimer;
-
-    void Awake() { instance = this; }
 
     void Update()
     {
@@ -367,10 +357,9 @@ public class VisEquipment : MonoBehaviour
 public static class Utils
 {
     /// <summary>The prefab name of an instance: its name without "(Clone)" and anything after.</summary>
-    public static string GetPrefabName(GameObject gameObject) { return GetPrefabName(gameObject.name); }
-
-    public static string GetPrefabName(string name)
+    public static string GetPrefabName(GameObject gameObject)
     {
+        string name = gameObject.name;
         int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
         return i >= 0 ? name.Substring(0, i) : name;
     }

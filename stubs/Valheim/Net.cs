@@ -19,7 +19,6 @@ public class ZNet : MonoBehaviour
 
     public string GetWorldName() { return m_worldName; }
     public long GetWorldUID() { return m_worldUID; }
-    public DateTime GetTime() { return new DateTime(0L).AddSeconds(m_netTime); }
     public double GetTimeSeconds() { return m_netTime; }
     public void SetNetTime(double time) { m_netTime = time; }
 }
@@ -82,26 +81,10 @@ public class ZDO
     public void SetPrefab(int prefab) { m_prefab = prefab; }
 
     public void Set(string name, string value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(string name, int value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(string name, float value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(string name, bool value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(string name, Vector3 value) { m_values[name.GetStableHashCode()] = value; }
-    public void Set(int hash, string value) { m_values[hash] = value; }
-    public void Set(int hash, int value) { m_values[hash] = value; }
-    public void Set(int hash, float value) { m_values[hash] = value; }
     public void Set(int hash, bool value) { m_values[hash] = value; }
-    public void Set(int hash, Vector3 value) { m_values[hash] = value; }
 
     T Get<T>(int hash, T fallback) { return m_values.TryGetValue(hash, out object v) && v is T t ? t : fallback; }
 
     public string GetString(string name, string defaultValue = "") { return Get(name.GetStableHashCode(), defaultValue); }
-    public string GetString(int hash, string defaultValue = "") { return Get(hash, defaultValue); }
-    public int GetInt(string name, int defaultValue = 0) { return Get(name.GetStableHashCode(), defaultValue); }
-    public int GetInt(int hash, int defaultValue = 0) { return Get(hash, defaultValue); }
-    public float GetFloat(string name, float defaultValue = 0f) { return Get(name.GetStableHashCode(), defaultValue); }
-    public float GetFloat(int hash, float defaultValue = 0f) { return Get(hash, defaultValue); }
-    public bool GetBool(string name, bool defaultValue = false) { return Get(name.GetStableHashCode(), defaultValue); }
     public bool GetBool(int hash, bool defaultValue = false) { return Get(hash, defaultValue); }
-    public Vector3 GetVec3(string name, Vector3 defaultValue) { return Get(name.GetStableHashCode(), defaultValue); }
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) { return Get(hash, defaultValue); }
 }

@@ -19,7 +19,7 @@ public interface Interactable
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4 }
+    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingStonecutter = 3, Furniture = 4 }
 
     [System.Serializable]
     public class Requirement
@@ -31,7 +31,6 @@ public class Piece : MonoBehaviour
 
     public string m_name = "";
     public string m_description = "";
-    public Sprite m_icon;
     public PieceCategory m_category;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
@@ -68,12 +67,9 @@ public class TeleportWorld : MonoBehaviour
 }
 
 /// <summary>A bed: using it lies the player down; Game then sleeps the night away.</summary>
-public class Bed : MonoBehaviour, Hoverable, Interactable
+public class Bed : MonoBehaviour, Interactable
 {
     public Transform m_spawnPoint;
-
-    public string GetHoverText() { return "Bed\n[E] Sleep"; }
-    public string GetHoverName() { return "Bed"; }
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {

@@ -169,7 +169,6 @@ public class Heightmap : MonoBehaviour
     [Flags]
     public enum Biome
     {
-        None = 0,
         Meadows = 1,
         Swamp = 2,
         Mountain = 4,

@@ -42,15 +42,25 @@ namespace SnakewaySurfer.Tests
 
         public static string ConfigPath(string root) => Path.Combine(root, "BepInEx", "config", global::SnakewaySurfer.Plugin.PluginGUID + ".cfg");
 
-        /// <summary>Sets `Key = Value` lines of a .cfg that a start has written.</summary>
+        /// <summary>
+        /// Sets `Key = Value` lines of a .cfg that a start has written; a `[Section]` line makes
+        /// the keys after it be looked for from that section on.
+        /// </summary>
         public static void WriteConfig(string root, params string[] lines)
         {
             string path = ConfigPath(root);
             string[] text = File.ReadAllLines(path);
-            foreach (string line in lines.Where(l => !l.StartsWith("[")))
+            int from = 0;
+            foreach (string line in lines)
             {
+                if (line.StartsWith("["))
+                {
+                    from = Array.IndexOf(text, line);
+                    Assert.True(from >= 0, "no section " + line);
+                    continue;
+                }
                 string key = line.Split('=')[0].Trim();
-                int at = Array.FindIndex(text, l => !l.StartsWith("#") && l.Split('=')[0].Trim() == key);
+                int at = Array.FindIndex(text, from, l => !l.StartsWith("#") && l.Split('=')[0].Trim() == key);
                 Assert.True(at >= 0, "no setting " + key);
                 text[at] = line;
             }

@@ -54,13 +54,30 @@ namespace SnakewaySurfer.Tests
         }
 
         [Fact]
+        public void PlacesAndLavaByTheTrack()
+        {
+            Play.Fresh(Quick.Concat(new[] { "Loop Biomes = 7", "Dungeons = false" }).ToArray());
+            Play.Type("surfsup ashlands");
+            bool sight = false, lava = false;
+            for (int f = 0; f < 200 && !(sight && lava); f++)
+            {
+                Play.Frames(1);
+                sight |= ((IList)Get("m_sightAreas")).Count > 0;
+                foreach (object t in (IList)Get("m_things")) lava |= ((string)F(t, "CrashText")).Contains("lava in the Ashlands");
+            }
+            Assert.True(sight);
+            Assert.True(lava);
+        }
+
+        [Fact]
         public void ShopSellsForBankedCoins()
         {
             Player p = Play.Fresh(Quick);
+            p.m_customData["SnakewaySurfer.Bank"] = "10";   // kept from earlier runs
             Play.Type("surfsup");
             for (int f = 0; f < 2000 && !(bool)Get("m_shopOpen"); f++) Play.Frames(1);
             Assert.Contains("1-3 or click to buy", Play.Type("screen"));
-            Assert.Equal(Get("m_coins").ToString(), p.m_customData["SnakewaySurfer.Bank"]);   // the run's coins went to the bank
+            Assert.Equal((10 + (int)Get("m_coins")).ToString(), p.m_customData["SnakewaySurfer.Bank"]);   // this run's coins go in
             object first = ((IList)Get("m_shopStock"))[0];
             int price = (int)F(first, "Price");
             string id = (string)F(first, "Id");
