@@ -322,9 +322,7 @@ namespace Example
                 case "biome":
                     if (kind == "location")
                     {
-                        ZoneSystem.ZoneLocation zl = new ZoneSystem.ZoneLocation { m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(go) };
-                        SetField(zl, "biome", v, null);
-                        Locations.Add(zl);
+                        Locations.Add(new ZoneSystem.ZoneLocation { m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(go) });
                     }
                     return;
             }

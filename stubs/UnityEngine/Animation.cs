@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: animation clips, curves, gradients and a small Animator state machine.
-using System;
 using System.Collections.Generic;
 using System.Text;
 

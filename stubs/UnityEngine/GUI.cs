@@ -159,12 +159,10 @@ namespace UnityEngine
 
         static readonly List<Drawn> s_draws = new List<Drawn>();
         static int s_frame;
-        static float s_mouseX = float.NaN, s_mouseY;
         static readonly KeyCode[] s_buttons = { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.Mouse2 };
 
         /// <summary>Called once a frame by the player loop: a Layout plus a MouseDown event per mouse button
-        /// pressed this frame, Layout plus MouseMove if the mouse moved, then Layout and Repaint, whose
-        /// draws become LastFrame.</summary>
+        /// pressed this frame, then Layout and Repaint, whose draws become LastFrame.</summary>
         internal static void RunFrame(Action callAllOnGUI)
         {
             s_frame++;
@@ -172,9 +170,6 @@ namespace UnityEngine
             float mx = m.x, my = Screen.height - m.y;
             for (int b = 0; b < s_buttons.Length; b++)
                 if (Input.GetKeyDown(s_buttons[b])) Pass(callAllOnGUI, EventType.MouseDown, b, mx, my);
-            if (!float.IsNaN(s_mouseX) && (mx != s_mouseX || my != s_mouseY)) Pass(callAllOnGUI, EventType.MouseMove, 0, mx, my);
-            s_mouseX = mx;
-            s_mouseY = my;
             s_draws.Clear();
             Pass(callAllOnGUI, EventType.Repaint, 0, mx, my);
             LastFrame = s_draws.OrderByDescending(d => d.Depth).ToArray();

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -219,11 +218,7 @@ namespace UnityEngine
                     if (!mb.m_awoken) { mb.m_awoken = true; Messages.Send(mb, "Awake"); }
                     if (mb.m_enabled && !mb.m_destroyed && go.activeInHierarchy) Messages.Send(mb, "OnEnable");
                 }
-                else
-                {
-                    mb.StopAllCoroutines();
-                    if (mb.m_enabled && mb.m_awoken) Messages.Send(mb, "OnDisable");
-                }
+                else if (mb.m_enabled && mb.m_awoken) Messages.Send(mb, "OnDisable");
             }
             foreach (Transform child in go.transform.m_children.ToArray())
                 if (child.m_go.m_active && !child.m_destroyed) Propagate(child.m_go, active);
@@ -403,7 +398,7 @@ namespace UnityEngine
         internal Quaternion m_localRotation = Quaternion.identity;
         internal Vector3 m_localScale = Vector3.one;
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
         public Transform root { get { Transform t = this; while ((object)t.m_parent != null) t = t.m_parent; return t; } }
         public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
@@ -453,7 +448,7 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles => m_localRotation.eulerAngles;
 
         public Vector3 position
         {
@@ -465,12 +460,12 @@ namespace UnityEngine
             get => (object)m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
             set => m_localRotation = ((object)m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value).normalized;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => (object)m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 

@@ -76,7 +76,6 @@ public sealed class Shader : Object
     internal readonly List<(string name, ShaderPropertyType type)> m_props = new();
 
     public bool isSupported => true;
-    public int renderQueue { get; set; } = 2000;
 
     public static Shader Find(string name)
     {
@@ -105,7 +104,6 @@ public class Material : Object
     internal Dictionary<string, object> m_values = new();
     internal Dictionary<string, (Vector2 scale, Vector2 offset)> m_st = new();
     HashSet<string> m_keywords = new();
-    int m_queue = -1;
 
     public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
     public Material(Material source)
@@ -116,12 +114,12 @@ public class Material : Object
     }
 
     public Shader shader { get => m_shader; set { m_shader = value; } }
-    public int renderQueue { get => m_queue >= 0 ? m_queue : m_shader != null ? m_shader.renderQueue : 2000; set => m_queue = value; }
+    public int renderQueue { get; set; } = 2000;
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
     public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-    public string[] shaderKeywords { get => new List<string>(m_keywords).ToArray(); set => m_keywords = new HashSet<string>(value ?? new string[0]); }
+    public string[] shaderKeywords => new List<string>(m_keywords).ToArray();
 
     void Set(string prop, object value, ShaderPropertyType type)
     {
@@ -163,7 +161,7 @@ public class Material : Object
         m_values = new Dictionary<string, object>(source.m_values);
         m_st = new Dictionary<string, (Vector2, Vector2)>(source.m_st);
         m_keywords = new HashSet<string>(source.m_keywords);
-        m_queue = source.m_queue;
+        renderQueue = source.renderQueue;
     }
 }
 
@@ -219,7 +217,7 @@ public static class RenderSettings
     public static float fogEndDistance { get; set; } = 300f;
     public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
     public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-    public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
+    public static Color ambientSkyColor => ambientLight;
     public static Color ambientEquatorColor { get; set; } = new Color(0.11f, 0.13f, 0.13f, 1f);
     public static Color ambientGroundColor { get; set; } = new Color(0.05f, 0.04f, 0.03f, 1f);
     public static float ambientIntensity { get; set; } = 1f;

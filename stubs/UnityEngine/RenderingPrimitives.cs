@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: the built-in primitive meshes GameObject.CreatePrimitive gives.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine;

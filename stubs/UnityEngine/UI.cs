@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: UI objects (Sprite, RectTransform, Canvas) and UnityEngine.UI components, kept as data.
-using System;
 
 namespace UnityEngine
 {
