@@ -37,6 +37,8 @@ namespace SnakewaySurfer.Tests
             System.Console.SetOut(s_out);
             s_out.GetStringBuilder().Clear();
             Host.Reboot(root);
+            // The same draws every time, so a run goes the same way in every test run.
+            UnityEngine.Random.InitState(1);
             return Host.Player;
         }
 

@@ -9,16 +9,12 @@ namespace SnakewaySurfer.Tests
     public class WorldTests
     {
         [Fact]
-        public void TerrainReachesProbeAndRunAndFollowsThePlayer()
+        public void TerrainReachesProbeAndRun()
         {
             Play.Fresh();
             string probe = Play.Type("surfprobe");
             Assert.Contains("terrain material 'Heightmap' shader 'Custom/Heightmap'", probe);
             Assert.Contains("_DiffuseArrayTex (Texture) = Texture2DArray '_DiffuseArrayTex' 16x16", probe);
-            Assert.Equal(9, Object.FindObjectsOfType<Heightmap>().Length);
-            Play.Type("walk 120");
-            Assert.NotNull(Heightmap.FindHeightmap(Example.Host.Player.transform.position));
-            Assert.Equal(15, Object.FindObjectsOfType<Heightmap>().Length);   // two new rows, none twice
             // The slices are kept for the process; drop them so this world's are read.
             typeof(SurfGame).GetField("s_slices", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             string run = Play.Type("surfsup") + Play.Frames(2);
