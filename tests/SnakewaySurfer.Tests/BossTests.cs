@@ -4,16 +4,13 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static SnakewaySurfer.Tests.Play;
 
 namespace SnakewaySurfer.Tests
 {
     /// <summary>Issue 9: bosses, camps and checkpoints inside a run.</summary>
     public class BossTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-        static object Get(object o, string f) => o.GetType().GetField(f, Any).GetValue(o);
-        static object Get(string f) => Get(SurfGame.Active, f);
-        static object Call(string m, params object[] a) => typeof(SurfGame).GetMethod(m, Any).Invoke(SurfGame.Active, a);
         static object Seg0 => ((IList)Get("m_segments"))[0];
         static readonly string[] Quick = { "Ignore Boss Gate = true", "Game Speed = 8", "Biome Length = 100", "First-Run Dream = false", "Invincible = true" };
 
@@ -47,7 +44,7 @@ namespace SnakewaySurfer.Tests
                     named |= Play.Type("screen").Contains("\"Left mouse\"");
                     keys.Add(KeyCode.Mouse0);
                 }
-                if ((bool)Get("m_camping") && (float)Get("m_campT") == 0f) typeof(SurfGame).GetField("m_lives", Any).SetValue(SurfGame.Active, 1);
+                if ((bool)Get("m_camping") && (float)Get("m_campT") == 0f) Set("m_lives", 1);
                 seen += Play.Frames(1, keys.ToArray());
             }
             Assert.True(named);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -68,6 +69,14 @@ namespace SnakewaySurfer.Tests
             }
             File.WriteAllLines(path, text);
         }
+
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+        /// <summary>A field of an object of src/, private ones too; without an object, of the run.</summary>
+        public static object Get(object o, string field) => o.GetType().GetField(field, Any).GetValue(o);
+        public static object Get(string field) => Get(SurfGame.Active, field);
+        public static void Set(string field, object value) => typeof(SurfGame).GetField(field, Any).SetValue(SurfGame.Active, value);
+        public static object Call(string method, params object[] args) => typeof(SurfGame).GetMethod(method, Any).Invoke(SurfGame.Active, args);
 
         /// <summary>Everything printed since the last call.</summary>
         public static string Take()

@@ -4,16 +4,13 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static SnakewaySurfer.Tests.Play;
 
 namespace SnakewaySurfer.Tests
 {
     /// <summary>Issue 10: dungeons, traders, places, the ocean crossing and the dream inside a run.</summary>
     public class RunPartsTests
     {
-        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
-        static object F(object o, string n) => o.GetType().GetField(n, Any).GetValue(o);
-        static object Get(string n) => F(SurfGame.Active, n);
-        static void Set(string n, object v) => typeof(SurfGame).GetField(n, Any).SetValue(SurfGame.Active, v);
         static readonly string[] Quick = { "Ignore Boss Gate = true", "Game Speed = 8", "Invincible = true", "First-Run Dream = false" };
 
         [Fact]
@@ -22,8 +19,8 @@ namespace SnakewaySurfer.Tests
             Player p = Play.Fresh(Quick);
             Play.Type("surfsup black");
             object crypt = Get("m_crypt");
-            var corners = (List<float>)F(crypt, "Corners");
-            var dirs = (List<int>)F(crypt, "Dirs");
+            var corners = (List<float>)Get(crypt, "Corners");
+            var dirs = (List<int>)Get(crypt, "Dirs");
             string log = "";
             for (int f = 0; f < 3000 && Get("m_crypt") == crypt; f++)
             {
@@ -63,7 +60,7 @@ namespace SnakewaySurfer.Tests
             {
                 Play.Frames(1);
                 sight |= ((IList)Get("m_sightAreas")).Count > 0;
-                foreach (object t in (IList)Get("m_things")) lava |= ((string)F(t, "CrashText")).Contains("lava in the Ashlands");
+                foreach (object t in (IList)Get("m_things")) lava |= ((string)Get(t, "CrashText")).Contains("lava in the Ashlands");
             }
             Assert.True(sight);
             Assert.True(lava);
@@ -79,8 +76,8 @@ namespace SnakewaySurfer.Tests
             Assert.Contains("1-3 or click to buy", Play.Type("screen"));
             Assert.Equal((10 + (int)Get("m_coins")).ToString(), p.m_customData["SnakewaySurfer.Bank"]);   // this run's coins go in
             object first = ((IList)Get("m_shopStock"))[0];
-            int price = (int)F(first, "Price");
-            string id = (string)F(first, "Id");
+            int price = (int)Get(first, "Price");
+            string id = (string)Get(first, "Id");
             p.m_customData["SnakewaySurfer.Bank"] = (price - 1).ToString();
             Play.Frames(20);
             Play.Type("press 1");
@@ -125,7 +122,7 @@ namespace SnakewaySurfer.Tests
         {
             Play.Fresh(Quick);
             Play.Type("surfsup ocean");
-            float Factor(float wind) { Set("m_windAngle", wind); return (float)typeof(SurfGame).GetMethod("WindAngleFactor", Any).Invoke(SurfGame.Active, null); }
+            float Factor(float wind) { Set("m_windAngle", wind); return (float)Call("WindAngleFactor"); }
             Set("m_heading", 0f);
             Assert.Equal(0.7f, Factor(0f), 3);    // running before the wind
             Assert.Equal(1f, Factor(90f), 3);     // across it

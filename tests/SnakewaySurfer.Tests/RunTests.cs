@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static SnakewaySurfer.Tests.Play;
 
 namespace SnakewaySurfer.Tests
 {
     /// <summary>Issue 8: `surfsup`, a whole run; issue 15: the player held while it is on.</summary>
     public class RunTests
     {
-        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance;
-        static object Get(string field) => typeof(SurfGame).GetField(field, Any).GetValue(SurfGame.Active);
         static void Until(string state) { for (int n = 0; n < 3000 && Get("m_state").ToString() != state; n++) Play.Frames(1); }
         static int Count(Player p) { int n = 0; foreach (var i in p.GetInventory().GetAllItems()) n += i.m_stack; return n; }
 
@@ -120,8 +119,7 @@ namespace SnakewaySurfer.Tests
             Play.Type("surfsup");
             Until("Running");
             object thing = Activator.CreateInstance(typeof(SurfGame).GetNestedType("Thing", BindingFlags.NonPublic));
-            void Call(string method, params object[] args) => typeof(SurfGame).GetMethod(method, Any).Invoke(SurfGame.Active, args);
-            void Hit() { typeof(SurfGame).GetField("m_hurtTime", Any).SetValue(SurfGame.Active, 0f); Call("Hit", thing, "a log"); }
+            void Hit() { Set("m_hurtTime", 0f); Call("Hit", thing, "a log"); }
             Hit();
             Assert.Equal(1, Get("m_lives"));
             Call("Hit", thing, "a log");   // the hurt window swallows it
