@@ -97,6 +97,7 @@ namespace Example
             Player.m_localPlayer = Player;
             playerGo.transform.position = new Vector3(0f, Ground(Vector3.zero), 0f);
             foreach (var (item, count) in World.Start) Give(item, count);
+            if (World.Wear != null) Player.m_helmetItem = Give(World.Wear, 1);
 
             Frame();
         }
@@ -357,11 +358,11 @@ namespace Example
         }
 
         /// <summary>Puts the named item into the player's inventory.</summary>
-        public static void Give(string item, int count)
+        public static ItemDrop.ItemData Give(string item, int count)
         {
             GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-            if (prefab == null) { Out("[host] no item " + item); return; }
-            Player.GetInventory().AddItem(prefab, count);
+            if (prefab == null) { Out("[host] no item " + item); return null; }
+            return Player.GetInventory().AddItem(prefab, count);
         }
     }
 }

@@ -29,6 +29,8 @@ namespace Example
         public readonly List<ZoneSystem.ZoneLocation> Locations = new List<ZoneSystem.ZoneLocation>();
         public readonly List<(string key, string text)> Words = new List<(string, string)>();
         public readonly List<(string item, int count)> Start = new List<(string, int)>();
+        /// <summary>The helmet the player starts wearing (`wear <item>`).</summary>
+        public string Wear;
         public readonly List<string> Problems = new List<string>();
         public readonly Dictionary<string, RuntimeAnimatorController> Animators = new Dictionary<string, RuntimeAnimatorController>();
         /// <summary>The ground's material: the host lays Heightmaps with it around the player.</summary>
@@ -116,6 +118,9 @@ namespace Example
                 case "word": Words.Add((p[1], string.Join(" ", p.GetRange(2, p.Count - 2)))); return;
                 case "give":
                     Start.Add((p[1], p.Count > 2 ? int.Parse(p[2], CultureInfo.InvariantCulture) : 1));
+                    return;
+                case "wear":
+                    Wear = p[1];
                     return;
                 case "env":
                     EnvSetup env = new EnvSetup { m_name = p[1] };

@@ -148,7 +148,7 @@ namespace SnakewaySurfer.Tests
             Play.Frames(2);
             Play.Frames(30, KeyCode.W);
             Assert.True(p.transform.position.z > at.z + 1f);
-            Assert.Contains("helmet shown: none", Play.Type("player"));
+            Assert.Contains("helmet shown: HelmetLeather", Play.Type("player"));
             Assert.True(Camera.main.transform.position.y < 1000f);
         }
     }
