@@ -739,9 +739,10 @@ namespace SnakewaySurfer
             DigWall hit = null;
             foreach (DigWall d in m_digs)
             {
-                // Takes the first standing bank in the list that lies less than DreamPortalTime
-                // ahead or less than 1 m behind.
-                if (d.Hits < 3 && d.Z - m_z < DreamPortalTime && d.Z - m_z > -1f)
+                // Takes the first standing bank in the list that lies no more than DreamPortalTime
+                // ahead or less than 1 m behind; the first test is the clamp's own sum below, so a
+                // runner held there still meets the bank.
+                if (d.Hits < 3 && d.Z - DreamPortalTime <= m_z && d.Z - m_z > -1f)
                 {
                     hit = d;
                     break;
