@@ -96,9 +96,16 @@ namespace SnakewaySurfer
                 // If the named effect is not found, the attack's first effect is used instead.
                 if (breath == null && attack != null && attack.Effects.Count > 0) breath = attack.Effects[0];
                 if (breath != null)
+                {
+                    // An unscaled holder under the sheet, so the offsets and effects stay in world units.
+                    Transform unscaled = new GameObject("Breath").transform;
+                    unscaled.gameObject.layer = m_layer;
+                    unscaled.SetParent(slab.transform, false);
+                    unscaled.localScale = new Vector3(1f / 2.08f, 1f / 1.2f, 1f / length);
                     for (float back = -length * 0.5f + 1.5f; back < length * 0.5f; back += 4f)
                         PlayFx(breath, new Vector3(0f, 0.8f, back),
-                            Quaternion.Euler(0f, 180f, 0f), 6f, slab.transform);
+                            Quaternion.Euler(0f, 180f, 0f), 6f, unscaled);
+                }
                 // The sheet and the breath effects under it start hidden.
                 slab.SetActive(false);
                 // The sheet lasts until the boat could have run its whole length, plus a second.
