@@ -448,7 +448,7 @@ namespace SnakewaySurfer
             GameObject body = MakeMarker(1, harmAt, 1.8f, m_markerMaterial);
             body.transform.SetParent(wall.transform, true);
             // This keeps the marker's height above the road but centres it on the wall's position.
-            body.transform.localPosition = new Vector3(0f, body.transform.localPosition.y - wall.transform.localPosition.y, 0f);
+            body.transform.localPosition = new Vector3(0f, body.transform.localPosition.y, 0f);
             body.transform.localScale = new Vector3(2.34f, 1.8f, 1f);
             // the vine itself stays hidden until it strikes
             GameObject vine = VinePiece(sponsor, new Vector3(0f, 0f, harmAt), 2.4f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), false);
