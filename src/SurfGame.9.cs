@@ -692,7 +692,7 @@ namespace SnakewaySurfer
                     // The slope is taken from road heights 1 ahead and 1 behind the tile's centre.
                     float lean = Mathf.Atan2(RoadY(tileZ + 1f) - RoadY(tileZ - 1f), 2f) * Mathf.Rad2Deg;
                     tile.transform.localPosition = new Vector3(LaneX(side), RoadY(tileZ) + 0.02f, tileZ);
-                    tile.transform.localRotation = Quaternion.Euler(LandWidth - lean, 0f, 0f);
+                    tile.transform.localRotation = Quaternion.Euler(90f - lean, 0f, 0f);
                     Renderer r = tile.GetComponent<Renderer>();
                     r.sharedMaterial = grass;
                     r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
