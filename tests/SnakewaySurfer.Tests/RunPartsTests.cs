@@ -35,6 +35,30 @@ namespace SnakewaySurfer.Tests
             Assert.Equal(1, p.GetInventory().CountItems("$item_surtlingcore"));
         }
 
+        [Fact]
+        public void MudBanksHoldTheRunnerUntilDugThrough()
+        {
+            Play.Fresh(Quick);
+            Play.Type("surfsup swamp");
+            object crypt = Get("m_crypt");
+            var corners = (List<float>)Get(crypt, "Corners");
+            var dirs = (List<int>)Get(crypt, "Dirs");
+            var banks = ((IList)Get("m_digs")).Cast<object>().ToList();
+            Assert.True(banks.Count > 1);
+            object holding = null;
+            for (int f = 0; f < 3000 && banks.Exists(b => (int)Get(b, "Hits") < 3); f++)
+            {
+                // A bank that stopped the runner holds her there on every frame until it is dug through.
+                float z = (float)Get("m_z");
+                if (holding != null && (int)Get(holding, "Hits") < 3) Assert.Equal((float)Get(holding, "Z") - 2.2f, z);
+                holding = banks.Find(b => (float)Get(b, "Z") - 2.2f == z);
+                int i = corners.FindIndex(c => c > z);
+                bool turn = f % 2 == 0 && i >= 0 && corners[i] - z < 8f;
+                Play.Frames(1, holding != null && f % 10 == 0 ? new[] { KeyCode.Space } : turn ? new[] { dirs[i] > 0 ? KeyCode.D : KeyCode.A } : new KeyCode[0]);
+            }
+            Assert.All(banks, b => Assert.Equal(3, (int)Get(b, "Hits")));
+        }
+
         [Theory]
         [InlineData("black", 500, "A burial chamber from 160 to 600 m", false)]   // the stretch before the crypt is behind the horizon
         [InlineData("black", 2000, "A burial chamber from 520 to 1096 m", true)] // as long as a crypt gets, a trader before it
