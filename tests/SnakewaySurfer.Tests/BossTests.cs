@@ -7,7 +7,7 @@ using static SnakewaySurfer.Tests.Play;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 9: bosses, camps and checkpoints inside a run.</summary>
+    /// <summary>Bosses, camps and checkpoints inside a run.</summary>
     public class BossTests
     {
         static object Seg0 => ((IList)Get("m_segments"))[0];

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 7: the plug-in loads, with its config file.</summary>
+    /// <summary>The plug-in loads, with its config file.</summary>
     public class LoadTests
     {
         [Fact]

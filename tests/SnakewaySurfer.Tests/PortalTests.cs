@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 14: the Strange Portal piece and the Golden Surfer Shoes.</summary>
+    /// <summary>The Strange Portal piece and the Golden Surfer Shoes.</summary>
     public class PortalTests
     {
         [Fact]

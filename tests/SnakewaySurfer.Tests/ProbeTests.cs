@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 13: `surfprobe` and `surfcompare` from the console.</summary>
+    /// <summary>`surfprobe` and `surfcompare` from the console.</summary>
     public class ProbeTests
     {
         [Fact]

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 11: `surfprogress` and the per-world records it shows, sets and wipes.</summary>
+    /// <summary>`surfprogress` and the per-world records it shows, sets and wipes.</summary>
     public class ProgressTests
     {
         static string Say(Player p, params string[] args) => Progress.Command(p, args);

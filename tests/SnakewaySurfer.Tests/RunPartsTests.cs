@@ -7,7 +7,7 @@ using static SnakewaySurfer.Tests.Play;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 10: dungeons, traders, places, the ocean crossing and the dream inside a run.</summary>
+    /// <summary>Dungeons, traders, places, the ocean crossing and the dream inside a run.</summary>
     public class RunPartsTests
     {
         static readonly string[] Quick = { "Ignore Boss Gate = true", "Game Speed = 8", "Invincible = true", "First-Run Dream = false" };

@@ -7,7 +7,7 @@ using static SnakewaySurfer.Tests.Play;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 8: `surfsup`, a whole run; issue 15: the player held while it is on.</summary>
+    /// <summary>`surfsup`, a whole run; the player held while it is on.</summary>
     public class RunTests
     {
         static void Until(string state) { for (int n = 0; n < 3000 && Get("m_state").ToString() != state; n++) Play.Frames(1); }

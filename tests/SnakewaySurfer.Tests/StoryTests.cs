@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SnakewaySurfer.Tests
 {
-    /// <summary>Issue 12: the ravens' story, `surfstory` and `surfportal`.</summary>
+    /// <summary>The ravens' story, `surfstory` and `surfportal`.</summary>
     public class StoryTests
     {
         static string Story(Player p, params string[] args) => SurfStory.Command(p, args.Prepend("surfstory").ToArray());
