@@ -44,7 +44,7 @@ namespace SnakewaySurfer
 					{
 						if (material.HasProperty("_Color"))
 						{
-							material.color = Color.Lerp(material.color * TurnPoint, def.Tint * 0.3f, 0.5f);
+							material.color = Color.Lerp(material.color * 0.25f, def.Tint * 0.3f, 0.5f);
 						}
 					}
 					part.materials = tinted;
@@ -56,7 +56,7 @@ namespace SnakewaySurfer
 			}
 			// Thicker fog brings the backdrop nearer; the 0.0005 floor keeps the division finite,
 			// and the result stays between 32 and 95 * ViewScale before MonumentFar.
-			float dist = Mathf.Clamp(MenuCloseTime / Mathf.Max(0.0005f, m_fogNow), 32f, 95f * ViewScale) * MonumentFar;
+			float dist = Mathf.Clamp(0.85f / Mathf.Max(0.0005f, m_fogNow), 32f, 95f * ViewScale) * MonumentFar;
 			m_backdropDist = dist;
 			float scale = 1f;
 			float feetY = 0f;
@@ -66,7 +66,7 @@ namespace SnakewaySurfer
 			if (Pictures.MeshBounds(go, out var box) && box.size.y > 0.1f)
 			{
 				float wide = Mathf.Max(new float[] { box.size.x, box.size.z, 0.1f });
-				float tallness = Mathf.Min(0.75f, (has ? 0.34f : LoadFadeIn) * MonumentTall);
+				float tallness = Mathf.Min(0.75f, (has ? 0.34f : 0.4f) * MonumentTall);
 				// The smaller of two fits wins: height to a share of the distance, or width to 1.3
 				// times it. With dist 60, tallness 0.34, MonumentTall 1, a box 20 high and 100
 				// wide gives min(1.02, 0.78) = 0.78.
@@ -150,7 +150,7 @@ namespace SnakewaySurfer
 				{
 					return false;
 				}
-				float shape = Mathf.Clamp(box.size.x / box.size.y, LoadFadeIn, 3f);
+				float shape = Mathf.Clamp(box.size.x / box.size.y, 0.4f, 3f);
 				const int res = 1024;
 				// The texture is 1024 high and as wide as the bounds' aspect allows: a box 30 wide
 				// and 20 high gives 1536 pixels, always kept within 256 to 2048.
@@ -214,7 +214,7 @@ namespace SnakewaySurfer
 				// Builds the mipmaps and keeps the pixels readable.
 				bake.Apply(true, false);
 				// Drawn onto an upright flat card at sky distance.
-				float size = Mathf.Min(0.75f, (location ? 0.34f : LoadFadeIn) * MonumentTall) * def.BackdropSize;
+				float size = Mathf.Min(0.75f, (location ? 0.34f : 0.4f) * MonumentTall) * def.BackdropSize;
 				float dist = SkyDistance;
 				float height = dist * size;
 				float wide = height * (width / (float)res);
@@ -417,7 +417,7 @@ namespace SnakewaySurfer
 			// One screech for the whole group, not one each.
 			if (e.Prefab != null && CreatureInfo.Of(e.Prefab).AlertSound is { Length: > 0 } swarmAlert)
 			{
-				m_audio.Play(swarmAlert, CryptWall, 1f, false);
+				m_audio.Play(swarmAlert, 0.6f, 1f, false);
 			}
 		}
 
@@ -427,7 +427,7 @@ namespace SnakewaySurfer
 			// Sways about 1.17 units either side of the lane centre, plus a faster 0.3-unit
 			// wobble.
 			t.X = LaneX(t.Lane) + Mathf.Sin(a) * 2.6f * 0.45f + Mathf.Sin(a * 2.3f) * 0.3f;
-			float flutter = t.BaseY + Mathf.Sin(a * SideReach) * 0.35f;
+			float flutter = t.BaseY + Mathf.Sin(a * 1.7f) * 0.35f;
 			t.Go.transform.localPosition = new Vector3(t.X, RoadY(t.Z) + flutter, t.Z);
 			t.Go.transform.localRotation = Quaternion.Euler(0f, 180f + Mathf.Cos(a) * 50f, 0f);
 		}
@@ -452,7 +452,7 @@ namespace SnakewaySurfer
 			AvatarBool("blocking", false);
 			// The bat's own alert sound, else a plain hit.
 			string sound = t.Info != null && t.Info.AlertSound.Length > 0 ? t.Info.AlertSound : "sfx_hit";
-			m_audio.Play(sound, 0.9f, GateDown, false);
+			m_audio.Play(sound, 0.9f, 1.15f, false);
 		}
 		private Material BoltMaterial(bool core)
 		{
@@ -506,7 +506,7 @@ namespace SnakewaySurfer
 			};
 			bolt.Glow = BoltLine(go, false, "Glow");
 			bolt.Core = BoltLine(go, true, "Core");
-			Color hot = new Color(tint.r, tint.g, tint.b, LoadFadeIn);
+			Color hot = new Color(tint.r, tint.g, tint.b, 0.4f);
 			bolt.Glow.startColor = hot;
 			bolt.Glow.endColor = hot;
 			Color white = Color.Lerp(Color.white, tint, 0.15f);
@@ -528,7 +528,7 @@ namespace SnakewaySurfer
 				lightGo.transform.SetParent(go.transform, false);
 				lightGo.transform.localPosition = bottom + Vector3.up * 2f;
 				l.type = LightType.Point;
-				l.color = Color.Lerp(Color.white, tint, LoadFadeIn);
+				l.color = Color.Lerp(Color.white, tint, 0.4f);
 				l.range = 12f + 6f * light;
 				// Starts dark; UpdateBolts sets the intensity each frame.
 				l.intensity = 0f;
@@ -615,9 +615,9 @@ namespace SnakewaySurfer
 				}
 				float t = bolt.Age / bolt.Life;
 				// Flickering at full strength early on, then fading.
-				float brightness = t < CryptWall ? (Mathf.Sin(bolt.Age * ShoreRamp) > -0.3f ? 1f : 0.35f) : 1f - (t - CryptWall) / LoadFadeIn;
+				float brightness = t < 0.6f ? (Mathf.Sin(bolt.Age * 70f) > -0.3f ? 1f : 0.35f) : 1f - (t - 0.6f) / 0.4f;
 				bolt.Rejag -= dt;
-				if (bolt.Rejag <= 0f && t < CryptWall)
+				if (bolt.Rejag <= 0f && t < 0.6f)
 				{
 					// While still flickering, the shape is re-rolled every 0.06 s.
 					bolt.Rejag = 0.06f;
@@ -627,7 +627,7 @@ namespace SnakewaySurfer
 				bolt.Core.startWidth = width;
 				bolt.Core.endWidth = width * 0.7f;
 				bolt.Glow.startWidth = width * 4f;
-				bolt.Glow.endWidth = width * DreamStay;
+				bolt.Glow.endWidth = width * 3.2f;
 				foreach (var fork in bolt.Forks)
 				{
 					fork.startWidth = width * 0.5f;
@@ -713,7 +713,7 @@ namespace SnakewaySurfer
 				m_antlerGlow.type = LightType.Point;
 				m_antlerGlow.shadows = LightShadows.None;
 				m_antlerGlow.cullingMask = 1 << m_layer;
-				m_antlerGlow.color = Color.Lerp(Color.white, boss.Tint, CryptWall);
+				m_antlerGlow.color = Color.Lerp(Color.white, boss.Tint, 0.6f);
 			}
 			Vector3 head = AntlerPoint(boss);
 			m_antlerGlow.transform.localPosition = head;

@@ -291,7 +291,7 @@ namespace SnakewaySurfer
             GameObject template = ItemTemplate(def.Item);
             if (template == null) return false;
             // The multiplier is 3 for one item, 2 for three, and 1 for six or more.
-            float spacing = Mathf.Max(16f, Plugin.BiomeLength.Value / (def.Amount * SideReach))
+            float spacing = Mathf.Max(16f, Plugin.BiomeLength.Value / (def.Amount * 1.7f))
                 * Mathf.Clamp(6f / Mathf.Max(1, def.Amount), 1f, 3f);
             // Spacing halves once the stretch overruns its normal length.
             if (z > seg.Start + Plugin.BiomeLength.Value) spacing *= 0.5f;
@@ -529,11 +529,11 @@ namespace SnakewaySurfer
         private void StarFollowUp(int stars, float interval)
         {
             // At 2 or more stars, this may pull the next attack in to 0.8s. The chance is
-            // LavaRowChance × (stars − 1), doubling from 2 to 3 stars. It applies only when
+            // 0.22 × (stars − 1), doubling from 2 to 3 stars. It applies only when
             // BossMove left the timer at the normal gap.
             if (stars < 2 || m_bossAttackTimer > interval + 0.01f
                 || UnityEngine.Random.value
-                >= LavaRowChance * (stars - 1))
+                >= 0.22f * (stars - 1))
             {
                 return;
             }
@@ -628,7 +628,7 @@ namespace SnakewaySurfer
                 return;
             }
 
-            m_bossIntro = Mathf.Min(1f, m_bossIntro + dt * CryptWall);
+            m_bossIntro = Mathf.Min(1f, m_bossIntro + dt * 0.6f);
             float target = m_z + BossDistance(def);
             if (m_bossIntro < 1f)
             {
@@ -645,7 +645,7 @@ namespace SnakewaySurfer
                 : Flies(def) ? FlightSway() : 0f;
             float fly = Flies(def) ? FlightHeight(def, dt) : def.Fly;
             // While it blinks, it sinks into the ground.
-            m_bossRise = Mathf.Max(0f, m_bossRise - dt * BlinkOpen);
+            m_bossRise = Mathf.Max(0f, m_bossRise - dt * 1.4f);
             m_bossGo.transform.localPosition = new Vector3(Mathf.MoveTowards(
                     m_bossGo.transform.localPosition.x, slide, dt * 6f),
                 RoadY(m_bossZ) + fly - def.MaxHeight * 1.1f * m_bossRise, m_bossZ);
@@ -682,7 +682,7 @@ namespace SnakewaySurfer
                 // Each star shortens the gap by a fifth of the base. Phase 0 at 2 stars gives 2.3
                 // / 1.4 ≈ 1.64s. The Max keeps a longer delay set by BossMove.
                 float gap = (phase == 0 ? 2.3f
-                    : phase == 1 ? 1.8f : BlinkOpen) / (1f + 0.2f * stars);
+                    : phase == 1 ? 1.8f : 1.4f) / (1f + 0.2f * stars);
                 m_bossAttackTimer = Mathf.Max(m_bossAttackTimer, gap);
                 StarFollowUp(stars, gap);
             }

@@ -24,7 +24,7 @@ namespace SnakewaySurfer
                 case "icevolley": IceVolley(def, false); return;
                 case "icewide": IceVolley(def, true); return;
                 case "icebreath": IceBreath(def); return;
-                case "claws": BossStrike(def, UnityEngine.Random.value < 0.5f ? new[] { m_lane } : new[] { m_lane, NearLane(m_lane) }, AheadZ(1.2f), DreamPortalTime, "strike"); return;
+                case "claws": BossStrike(def, UnityEngine.Random.value < 0.5f ? new[] { m_lane } : new[] { m_lane, NearLane(m_lane) }, AheadZ(1.2f), 2.2f, "strike"); return;
                 // The wyvern lands on the track and takes off from it again.
                 case "land": LandOnTrack(def); return;
                 case "takeoff": TakeWing(); return;
@@ -46,7 +46,7 @@ namespace SnakewaySurfer
                         m_lane = NearLane(from); FireShot(boss); m_lane = from;
                         boss.Attack = saved; return;
                     }
-                    BossStrike(def, new[] { m_lane, NearLane(m_lane) }, AheadZ(BlinkOpen), DreamPortalTime, "strike"); return;
+                    BossStrike(def, new[] { m_lane, NearLane(m_lane) }, AheadZ(1.4f), 2.2f, "strike"); return;
                 }
                 case "gaswall":
                 {
@@ -57,7 +57,7 @@ namespace SnakewaySurfer
                 case "lava":
                 {
                     // Mostly a pool on one lane; sometimes it boils up all the way along one side.
-                    if (UnityEngine.Random.value < 0.35f) LavaChannel(AheadZ(SideReach));
+                    if (UnityEngine.Random.value < 0.35f) LavaChannel(AheadZ(1.7f));
                     else LavaPool(AheadZ(1.9f), m_lane);
                     return;
                 }
@@ -76,21 +76,21 @@ namespace SnakewaySurfer
                         boss.Z = Mathf.Min(m_bossZ, m_z + 30f);
                         FireShot(boss); boss.Attack = saved; return;
                     }
-                    BossStrike(def, new[] { m_lane }, AheadZ(1.3f), DreamPortalTime, "strike"); return;
+                    BossStrike(def, new[] { m_lane }, AheadZ(1.3f), 2.2f, "strike"); return;
                 }
                 case "stomp":
                     boss.Z = Mathf.Min(m_bossZ, m_z + 28f);
                     Shockwave(boss);
                     return;
-                case "strike1": BossStrike(def, new[] { m_lane }, AheadZ(BlinkOpen), DreamPortalTime, "strike"); return;
-                case "strike2": BossStrike(def, new[] { m_lane, NearLane(m_lane) }, AheadZ(1.5f), DreamPortalTime, "strike"); return;
+                case "strike1": BossStrike(def, new[] { m_lane }, AheadZ(1.4f), 2.2f, "strike"); return;
+                case "strike2": BossStrike(def, new[] { m_lane, NearLane(m_lane) }, AheadZ(1.5f), 2.2f, "strike"); return;
                 case "gap":
                 {
                     // Every lane but one random gap is struck.
                     int gap = UnityEngine.Random.Range(0, 3);
                     List<int> blocked = new List<int>();
                     for (int i = 0; i < 3; i++) if (i != gap) blocked.Add(i);
-                    BossStrike(def, blocked.ToArray(), AheadZ(SideReach), DreamPortalTime, "strike");
+                    BossStrike(def, blocked.ToArray(), AheadZ(1.7f), 2.2f, "strike");
                     return;
                 }
                 case "wall":   BossStrike(def, new[] { m_lane, NearLane(m_lane) }, AheadZ(1.8f), 9f, "wall"); return;
@@ -108,7 +108,7 @@ namespace SnakewaySurfer
                     // Blobs come down as gas, meteors as meteors.
                     int n = UnityEngine.Random.Range(2, 4);
                     for (int i = 0; i < n; i++)
-                        BossStrike(def, new[] { i == 0 ? m_lane : UnityEngine.Random.Range(0, 3) }, AheadZ(BlinkOpen + 0.55f * i), DreamPortalTime,
+                        BossStrike(def, new[] { i == 0 ? m_lane : UnityEngine.Random.Range(0, 3) }, AheadZ(1.4f + 0.55f * i), 2.2f,
                             move == "blobs" ? "gas" : "meteor");
                     return;
                 }
@@ -166,7 +166,7 @@ namespace SnakewaySurfer
                     // Every lane but one random one gets a charger.
                     int open = UnityEngine.Random.Range(0, 3);
                     for (int i = 0; i < 3; i++)
-                        if (i != open) SpawnCreature(chosen, i, m_z + m_speed * DreamPortalTime + 8f, Kind.Block, 0f, BiomeAt(m_z), "charger");
+                        if (i != open) SpawnCreature(chosen, i, m_z + m_speed * 2.2f + 8f, Kind.Block, 0f, BiomeAt(m_z), "charger");
                     return;
                 }
                 case "branches":
@@ -178,7 +178,7 @@ namespace SnakewaySurfer
                     int far = (m_bossSide < 0) ? 0 : 2;
                     // When the second pick is also the far lane, BossStrike's dedupe leaves a
                     // single strike.
-                    BossStrike(def, new[] { far, UnityEngine.Random.value < LoadFadeIn ? 1 : far }, AheadZ(1.3f), DreamPortalTime, "strike");
+                    BossStrike(def, new[] { far, UnityEngine.Random.value < 0.4f ? 1 : far }, AheadZ(1.3f), 2.2f, "strike");
                     return;
             }
         }
@@ -253,7 +253,7 @@ namespace SnakewaySurfer
                     fx.layer = m_layer; fx.transform.SetParent(m_stage, false);
                     fx.transform.localScale = (look == "wall")
                         ? new Vector3(2.34f, 2.6f, length)
-                        : new Vector3(2.08f, look == "breath" ? 0.9f : DreamPortalTime, 2.08f);
+                        : new Vector3(2.08f, look == "breath" ? 0.9f : 2.2f, 2.08f);
                     fx.transform.localPosition = new Vector3(LaneX(lane), RoadY(z) + (look == "wall" ? 1.3f : 1.1f), look == "wall" ? z + length * 0.5f - 1f : z);
                     Renderer rend = fx.GetComponent<Renderer>();
                     rend.sharedMaterial = TintMaterial(def.Tint);
@@ -357,7 +357,7 @@ namespace SnakewaySurfer
             else if (def.StrikeFx.Length > 0)
             {
                 GameObject fx = FindFx(def.StrikeFx);
-                if (fx != null) { PlayFx(fx, at, Quaternion.identity, gas ? 1.6f : 3f, null, gas ? LoadFadeIn : 1f); did = true; }
+                if (fx != null) { PlayFx(fx, at, Quaternion.identity, gas ? 1.6f : 3f, null, gas ? 0.4f : 1f); did = true; }
             }
             attack = m_bossThing?.Attack;
             if (attack != null && !gas)
@@ -384,8 +384,8 @@ namespace SnakewaySurfer
             if (def.Prefab == "gd_king")
                 // A fallen vine, or a root piece where there is no vine.
                 go = VinePiece(def, Vector3.zero, 2.34f,
-                    Quaternion.Euler(0f, UnityEngine.Random.Range(-15f, 15f), LandWidth), false)
-                  ?? RootPiece(b, def, Vector3.zero, new Vector3(2.34f, 0.7f, 0.7f), Quaternion.Euler(0f, 0f, LandWidth), false);
+                    Quaternion.Euler(0f, UnityEngine.Random.Range(-15f, 15f), 90f), false)
+                  ?? RootPiece(b, def, Vector3.zero, new Vector3(2.34f, 0.7f, 0.7f), Quaternion.Euler(0f, 0f, 90f), false);
             else
                 go = BossEnergy(def, 0.28f, 0.55f, true);
             go.transform.localPosition = new Vector3(LaneX(lane), RoadY(z) + y, z);
@@ -431,7 +431,7 @@ namespace SnakewaySurfer
             Object.Destroy(wall.GetComponent<Collider>());
             wall.layer = m_layer;
             wall.transform.SetParent(root.transform, false);
-            wall.transform.localRotation = Quaternion.Euler(0f, 0f, LandWidth);
+            wall.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
             wall.transform.localScale = new Vector3(thickness, 1.2479999f, thickness);
             wall.transform.localPosition = new Vector3(0f, y, 0f);
             Renderer rend = wall.GetComponent<Renderer>();
@@ -489,8 +489,8 @@ namespace SnakewaySurfer
                 }
                 // Without vines, a root piece across the top.
                 if (!netted)
-                    RootPiece(b, def, new Vector3(LaneX(lane), 1.6f, z), new Vector3(2.6f, CryptWall, CryptWall),
-                        Quaternion.Euler(0f, 0f, LandWidth), false).transform.SetParent(go.transform, true);
+                    RootPiece(b, def, new Vector3(LaneX(lane), 1.6f, z), new Vector3(2.6f, 0.6f, 0.6f),
+                        Quaternion.Euler(0f, 0f, 90f), false).transform.SetParent(go.transform, true);
             }
             else go = BossEnergy(def, 1.6f, 0.45f, false);
             // Both branches are placed here. For the arch this repeats the position set above.
@@ -515,7 +515,7 @@ namespace SnakewaySurfer
                 if (m.HasProperty("_EmissionColor"))
                 {
                     m.EnableKeyword("_EMISSION");
-                    m.SetColor("_EmissionColor", c * CryptWall);
+                    m.SetColor("_EmissionColor", c * 0.6f);
                 }
                 m_solidTints[c] = m;
             }
@@ -540,7 +540,7 @@ namespace SnakewaySurfer
             GameObject fx = (def.StrikeFx.Length > 0) ? FindFx(def.StrikeFx) : null;
             if (fx == null && attack != null) foreach (GameObject f in attack.Effects) { fx = f; break; }
             if (fx != null) PlayFx(fx, Vector3.zero, Quaternion.identity, 6f, wave.transform);
-            Thing wt = new Thing { Go = wave, Kind = Kind.Low, Lane = lane, Z = z, BaseY = 0.15f, HalfLength = LoadFadeIn,
+            Thing wt = new Thing { Go = wave, Kind = Kind.Low, Lane = lane, Z = z, BaseY = 0.15f, HalfLength = 0.4f,
                 Label = def.Name, Hint = "JUMP!", CrashText = def.Name + "'s stomp knocked you flat! (Jump the waves.)" };
             m_things.Add(wt);
             return wt;
@@ -606,7 +606,7 @@ namespace SnakewaySurfer
             if (next.Sea)
             {
                 // Before the sea the segment ends further ahead and the shore is reshaped.
-                CloseSegment(defeated, m_z + Mathf.Max(110f, AheadDistance * CryptWall));
+                CloseSegment(defeated, m_z + Mathf.Max(110f, AheadDistance * 0.6f));
                 ReshapeShore(defeated.End);
             }
             else
