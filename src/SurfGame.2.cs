@@ -426,7 +426,7 @@ namespace SnakewaySurfer
 			float a = Time.time * 2.6f + t.Seed;
 			// Sways about 1.17 units either side of the lane centre, plus a faster 0.3-unit
 			// wobble.
-			t.X = LaneX(t.Lane) + Mathf.Sin(a) * 2.6f * 0.45f + Mathf.Sin(a * 2.3f) * 0.3f;
+			t.X = LaneX(t.Lane) + Mathf.Sin(a) * LaneWidth * 0.45f + Mathf.Sin(a * 2.3f) * 0.3f;
 			float flutter = t.BaseY + Mathf.Sin(a * 1.7f) * 0.35f;
 			t.Go.transform.localPosition = new Vector3(t.X, RoadY(t.Z) + flutter, t.Z);
 			t.Go.transform.localRotation = Quaternion.Euler(0f, 180f + Mathf.Cos(a) * 50f, 0f);

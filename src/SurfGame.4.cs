@@ -479,7 +479,7 @@ namespace SnakewaySurfer
                 {
                     // Legs stand 1.3 to each side of the lane centre, staggered 0.15 along the
                     // track.
-                    float offset = 2.6f * 0.5f;
+                    float offset = LaneWidth * 0.5f;
                     float zFz = z + side * 0.15f;
                     var leg = VinePiece(def, new Vector3(LaneX(lane) + side * offset, 0f, zFz), 2.3f,
                         Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), side * 58f), false);
@@ -561,10 +561,10 @@ namespace SnakewaySurfer
             if (m_bossAnim != null) SetTrigger(m_bossAnim, "stagger");
             // A side boss comes back on the other side.
             if (m_boss.Mode == "side") { m_bossSide = -m_bossSide; }
-            if (m_bossHits < 3)
+            if (m_bossHits < BossHitsNeeded)
             {
                 // For example, after the first hit the banner says 2 more.
-                int left = 3 - m_bossHits;
+                int left = BossHitsNeeded - m_bossHits;
                 m_banner = string.Format("{0} {1}! {2} more", def.HitVerb, def.Name, left);
                 m_bannerTime = 1.8f; m_iconPulse = 1f;
                 return;

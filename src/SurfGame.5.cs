@@ -210,10 +210,10 @@ namespace SnakewaySurfer
 
         private void StartAim()
         {
-            m_aimTime = 6f;
+            m_aimTime = AimSeconds;
             m_aim = new Vector2(0.5f, 0.62f);
             m_speed = 0f;
-            m_arrowsLeft = 3;
+            m_arrowsLeft = ArrowsPerGrab;
             m_draw = 0f;
             m_drawing = false;
             m_drawArmed = false;
@@ -559,7 +559,7 @@ namespace SnakewaySurfer
         {
             if (m_aimTime <= 0f || m_camera == null || m_avatar == null || m_aimDone >= 0f) { return 0f; }
             Ray r = m_camera.ScreenPointToRay(new Vector3(m_aim.x * Screen.width, m_aim.y * Screen.height, 0f));
-            Vector3 toAim = m_stage.InverseTransformPoint(r.origin + r.direction * 32f) - m_avatar.transform.localPosition;
+            Vector3 toAim = m_stage.InverseTransformPoint(r.origin + r.direction * AimDistance) - m_avatar.transform.localPosition;
             // Forward distance is at least 1 so aim points close by or behind don't flip the turn.
             // Example: an offset of (10, 0, 20) gives about 26.6°, and the result is kept within
             // ±40°.
