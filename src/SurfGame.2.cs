@@ -11,7 +11,7 @@ namespace SnakewaySurfer
 		{
 			GameObject? location = LocationPicture(def.Location);
 			// False means the boss prefab's silhouette is used instead of a location.
-			bool has = location != null;
+			bool hasLocation = location != null;
 			if (location == null)
 			{
 				GameObject? prefab = Pictures.Prefab(def.Prefab);
@@ -22,10 +22,10 @@ namespace SnakewaySurfer
 				}
 				location = Picture(prefab);
 			}
-			GameObject deal = new GameObject("Backdrop_" + def.Name);
-			deal.layer = m_layer;
-			deal.transform.SetParent(m_stage, false);
-			GameObject go = UnityEngine.Object.Instantiate(location, deal.transform, false);
+			GameObject wrapper = new GameObject("Backdrop_" + def.Name);
+			wrapper.layer = m_layer;
+			wrapper.transform.SetParent(m_stage, false);
+			GameObject go = UnityEngine.Object.Instantiate(location, wrapper.transform, false);
 			go.transform.localPosition = Vector3.zero;
 			go.transform.localRotation = Quaternion.Euler(0f, 180f + def.BackdropTurn, 0f);
 			go.transform.localScale = Vector3.one;
@@ -35,7 +35,7 @@ namespace SnakewaySurfer
 			{
 				part.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 				// A boss's silhouette (no location to show) is tinted towards the boss's colour.
-				if (!has && part.sharedMaterials.Length != 0)
+				if (!hasLocation && part.sharedMaterials.Length != 0)
 				{
 					// Reading materials gives this renderer its own copies, so the tint never
 					// reaches the shared assets; they are written back below.
@@ -62,24 +62,24 @@ namespace SnakewaySurfer
 			float feetY = 0f;
 			m_backdropNear = 0f;
 			float height = 10f;
-			deal.transform.position = m_stage.position;
+			wrapper.transform.position = m_stage.position;
 			if (Pictures.MeshBounds(go, out var box) && box.size.y > 0.1f)
 			{
 				float wide = Mathf.Max(new float[] { box.size.x, box.size.z, 0.1f });
-				float tallness = Mathf.Min(0.75f, (has ? 0.34f : 0.4f) * MonumentTall);
+				float tallness = Mathf.Min(0.75f, (hasLocation ? 0.34f : 0.4f) * MonumentTall);
 				// The smaller of two fits wins: height to a share of the distance, or width to 1.3
 				// times it. With dist 60, tallness 0.34, MonumentTall 1, a box 20 high and 100
 				// wide gives min(1.02, 0.78) = 0.78.
-				scale = Mathf.Clamp(Mathf.Min(dist * tallness / box.size.y, dist * 1.3f * MonumentTall / wide), 0.3f, (has ? 8f : 12f) * MonumentFar * MonumentTall) * def.BackdropSize;
+				scale = Mathf.Clamp(Mathf.Min(dist * tallness / box.size.y, dist * 1.3f * MonumentTall / wide), 0.3f, (hasLocation ? 8f : 12f) * MonumentFar * MonumentTall) * def.BackdropSize;
 				feetY = box.min.y - m_stage.position.y;
 				// How far the scaled bounds reach in front of the stage origin along z.
 				m_backdropNear = Mathf.Max(0f, m_stage.position.z - box.min.z) * scale;
 				height = box.size.y * scale;
 			}
-			deal.transform.localScale = Vector3.one * scale;
+			wrapper.transform.localScale = Vector3.one * scale;
 			m_backdropSky = false;
 			// First try to draw it onto the sky as a flat card; otherwise it stands in the scene at its real distance.
-			if (Plugin.MonumentSky.Value && SkyBackdrop(deal, go, def, has))
+			if (Plugin.MonumentSky.Value && SkyBackdrop(wrapper, go, def, hasLocation))
 			{
 				return;
 			}
@@ -87,9 +87,9 @@ namespace SnakewaySurfer
 			// height, and by never less than 1.5.
 			m_backdropLift = -feetY * scale - Mathf.Max(1.5f, height * 0.14f);
 			m_backdropHeight = height;
-			m_backdrop = deal;
+			m_backdrop = wrapper;
 			m_backdrop.SetActive(false);
-			Plugin.Log.LogInfo($"Arena backdrop for {def.Name}: {(has ? def.Location : def.Prefab + " (shadow)")}, x{scale:0.00}, {height:0} m high.");
+			Plugin.Log.LogInfo($"Arena backdrop for {def.Name}: {(hasLocation ? def.Location : def.Prefab + " (shadow)")}, x{scale:0.00}, {height:0} m high.");
 		}
 
 		private void DestroyBackdrop()
@@ -133,7 +133,7 @@ namespace SnakewaySurfer
 			return pixels;
 		}
 
-		private bool SkyBackdrop(GameObject wrapper, GameObject go, BossDef def, bool location)
+		private bool SkyBackdrop(GameObject wrapper, GameObject go, BossDef def, bool hasLocation)
 		{
 			Shader? flat = Shader.Find("Sprites/Default");
 			if (flat == null)
@@ -157,8 +157,8 @@ namespace SnakewaySurfer
 				int width = Mathf.Clamp(Mathf.RoundToInt(res * shape), 256, 2048);
 				// The 24-bit depth buffer keeps the model's own faces correctly in front of one
 				// another in the bake.
-				RenderTexture face = new RenderTexture(width, res, 24, RenderTextureFormat.ARGB32) { name = "SurfSkyLandmark" };
-				face.Create();
+				RenderTexture rt = new RenderTexture(width, res, 24, RenderTextureFormat.ARGB32) { name = "SurfSkyLandmark" };
+				rt.Create();
 				shot = new GameObject("SurfSkyBake").AddComponent<Camera>();
 				shot.enabled = false;
 				shot.cullingMask = 1 << m_layer;
@@ -178,22 +178,22 @@ namespace SnakewaySurfer
 				shot.transform.position = box.center + Vector3.back * (box.extents.z + 60f);
 				shot.transform.rotation = Quaternion.identity;
 				shot.renderingPath = RenderingPath.Forward;
-				shot.targetTexture = face;
+				shot.targetTexture = rt;
 				// Fog off so only the object is captured; one shot over black and one over white give each pixel's transparency.
 				RenderSettings.fog = false;
-				Color32[] onDark = Bake(shot, face, Color.black);
-				Color32[] onLight = Bake(shot, face, Color.white);
+				Color32[] onDark = Bake(shot, rt, Color.black);
+				Color32[] onLight = Bake(shot, rt, Color.white);
 				RenderSettings.fog = fog;
 				shot.targetTexture = null;
-				face.Release();
-				UnityEngine.Object.Destroy(face);
+				rt.Release();
+				UnityEngine.Object.Destroy(rt);
 				Color32[] pixels = new Color32[onDark.Length];
 				for (int i = 0; i < pixels.Length; i++)
 				{
-					Color32 on = onDark[i];
-					Color32 over = onLight[i];
+					Color32 dark = onDark[i];
+					Color32 light = onLight[i];
 					// Opacity from how much the pixel changes between the two backgrounds, averaged over the three channels; the colour is then un-premultiplied.
-					int seen = (255 - (over.r - on.r + (over.g - on.g) + (over.b - on.b)) / 3);
+					int seen = (255 - (light.r - dark.r + (light.g - dark.g) + (light.b - dark.b)) / 3);
 					seen = Mathf.Clamp(seen, 0, 255);
 					// Pixels under 3 of 255 opacity count as empty, which also keeps 255 / seen
 					// from blowing up as seen nears zero.
@@ -205,8 +205,8 @@ namespace SnakewaySurfer
 					// Worked example: a channel reading 128 over black and 191 over white differs
 					// by 63, so seen = 255 - 63 = 192 and the colour is restored to 128 * 255 /
 					// 192 ≈ 170.
-					float glow = 255f / seen;
-					pixels[i] = new Color32((byte)Mathf.Min(255f, on.r * glow), (byte)Mathf.Min(255f, on.g * glow), (byte)Mathf.Min(255f, on.b * glow), (byte)seen);
+					float gain = 255f / seen;
+					pixels[i] = new Color32((byte)Mathf.Min(255f, dark.r * gain), (byte)Mathf.Min(255f, dark.g * gain), (byte)Mathf.Min(255f, dark.b * gain), (byte)seen);
 				}
 				Texture2D bake = new Texture2D(width, res, TextureFormat.RGBA32, true) { name = "SurfSkyLandmark" };
 				bake.wrapMode = TextureWrapMode.Clamp;
@@ -214,7 +214,7 @@ namespace SnakewaySurfer
 				// Builds the mipmaps and keeps the pixels readable.
 				bake.Apply(true, false);
 				// Drawn onto an upright flat card at sky distance.
-				float size = Mathf.Min(0.75f, (location ? 0.34f : 0.4f) * MonumentTall) * def.BackdropSize;
+				float size = Mathf.Min(0.75f, (hasLocation ? 0.34f : 0.4f) * MonumentTall) * def.BackdropSize;
 				float dist = SkyDistance;
 				float height = dist * size;
 				float wide = height * (width / (float)res);
@@ -234,10 +234,10 @@ namespace SnakewaySurfer
 				// Queue 2900 draws after opaque geometry (2000) and before the standard
 				// transparent queue (3000).
 				m_backdropMaterial.renderQueue = 2900;
-				Renderer top = card.GetComponent<Renderer>();
-				top.sharedMaterial = m_backdropMaterial;
-				top.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-				top.receiveShadows = false;
+				Renderer cardRenderer = card.GetComponent<Renderer>();
+				cardRenderer.sharedMaterial = m_backdropMaterial;
+				cardRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+				cardRenderer.receiveShadows = false;
 				m_backdropTexture = bake;
 				m_backdropSky = true;
 				m_backdropNear = 0f;
@@ -248,7 +248,7 @@ namespace SnakewaySurfer
 				m_backdropHeight = height;
 				m_backdrop = wrapper;
 				m_backdrop.SetActive(false);
-				Plugin.Log.LogInfo($"Arena backdrop for {def.Name} on the sky: {(location ? def.Location : def.Prefab + " (shadow)")}, {width}x{res}, {height:0} m high at {dist:0} m.");
+				Plugin.Log.LogInfo($"Arena backdrop for {def.Name} on the sky: {(hasLocation ? def.Location : def.Prefab + " (shadow)")}, {width}x{res}, {height:0} m high at {dist:0} m.");
 				return true;
 			}
 			catch (Exception e)

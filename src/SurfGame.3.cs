@@ -693,10 +693,10 @@ namespace SnakewaySurfer
             {
                 m_bossHitTimer = 7f;
                 bool moder = Flies(def) && m_bossLanded;
-                GameObject shield = ItemTemplate(moder ? ModerWeapon : def.HitItem);
-                if (shield != null)
+                GameObject template = ItemTemplate(moder ? ModerWeapon : def.HitItem);
+                if (template != null)
                 {
-                    Thing weapon = SpawnPickup(shield,
+                    Thing weapon = SpawnPickup(template,
                         UnityEngine.Random.Range(0, 3), m_z + m_speed * 3f + 6f,
                         Kind.BossHit);
                     if (moder) Silver(weapon.Go);

@@ -453,12 +453,12 @@ namespace SnakewaySurfer
                 }
             }
             // And a light of its own colour, so they read in the dark.
-            var lightBossEnergy = new GameObject("Glow").AddComponent<Light>();
-            lightBossEnergy.gameObject.layer = m_layer;
-            lightBossEnergy.transform.SetParent(root.transform, false);
-            lightBossEnergy.transform.localPosition = new Vector3(0f, y + 0.3f, 0f);
-            lightBossEnergy.type = LightType.Point; lightBossEnergy.range = 4f; lightBossEnergy.intensity = 1.6f;
-            lightBossEnergy.color = def.Tint; lightBossEnergy.cullingMask = 1 << m_layer;
+            var glow = new GameObject("Glow").AddComponent<Light>();
+            glow.gameObject.layer = m_layer;
+            glow.transform.SetParent(root.transform, false);
+            glow.transform.localPosition = new Vector3(0f, y + 0.3f, 0f);
+            glow.type = LightType.Point; glow.range = 4f; glow.intensity = 1.6f;
+            glow.color = def.Tint; glow.cullingMask = 1 << m_layer;
             return root;
         }
 
@@ -480,8 +480,8 @@ namespace SnakewaySurfer
                     // Legs stand 1.3 to each side of the lane centre, staggered 0.15 along the
                     // track.
                     float offset = LaneWidth * 0.5f;
-                    float zFz = z + side * 0.15f;
-                    var leg = VinePiece(def, new Vector3(LaneX(lane) + side * offset, 0f, zFz), 2.3f,
+                    float legZ = z + side * 0.15f;
+                    var leg = VinePiece(def, new Vector3(LaneX(lane) + side * offset, 0f, legZ), 2.3f,
                         Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), side * 58f), false);
                     if (leg == null) continue;
                     leg.transform.SetParent(go.transform, true);

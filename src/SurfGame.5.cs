@@ -133,20 +133,20 @@ namespace SnakewaySurfer
             const float speed = 13f;
             // no giants morphing into you: the charging model caps out near the car's own size
             float dashScale = m_bossInfo.Height > 0.3f ? Mathf.Min(1f, Mathf.Min(def.MaxHeight, 4.5f) / m_bossInfo.Height) : 1f;
-            GameObject b = Creature(prefab, Quaternion.Euler(0f, 180f, 0f), dashScale);
-            b.transform.localPosition = new Vector3(LaneX(lane), RoadY(bz), bz);
-            Animator ba = b.GetComponentInChildren<Animator>();
-            if (ba != null) { SetParam(ba, "forward_speed", 12f); SetParam(ba, "onGround", true); }
+            GameObject copy = Creature(prefab, Quaternion.Euler(0f, 180f, 0f), dashScale);
+            copy.transform.localPosition = new Vector3(LaneX(lane), RoadY(bz), bz);
+            Animator copyAnim = copy.GetComponentInChildren<Animator>();
+            if (copyAnim != null) { SetParam(copyAnim, "forward_speed", 12f); SetParam(copyAnim, "onGround", true); }
             // a marker on the road shows which lane it charges down
             float dashGap = bz - m_z;
             // The marker spans the whole gap, centred halfway between car and copy. It is parented
             // keeping its world position, so it travels with the copy.
-            MakeMarker(lane, m_z + dashGap * 0.5f, dashGap, m_markerMaterial).transform.SetParent(b.transform, true);
+            MakeMarker(lane, m_z + dashGap * 0.5f, dashGap, m_markerMaterial).transform.SetParent(copy.transform, true);
             // Life is the time the copy takes to close the gap, counting its own speed plus the
             // car's, with at least 1 for the car. Example: a 42 gap, speed 13 and car 15 gives 42
             // / 28 = 1.5 s.
             float life = dashGap / (speed + Mathf.Max(1f, m_speed));
-            m_things.Add(new Thing { Go = b, Kind = Kind.Block, Lane = lane, Z = bz, HalfLength = 1.2f, Speed = speed,
+            m_things.Add(new Thing { Go = copy, Kind = Kind.Block, Lane = lane, Z = bz, HalfLength = 1.2f, Speed = speed,
                 Label = def.Name, CrashText = def.Name + " ran you down! (Get out of the glowing lane.)", Life = life + 2f });
             m_bossGo.SetActive(false);
             m_bossHidden = life + 1.5f; // keep the real boss out of sight while the dash model is on the road
@@ -167,7 +167,7 @@ namespace SnakewaySurfer
         {
             GameObject proto = Pictures.Prefab("projectile_meteor");
             if (proto == null) { return; }
-            float flock = Mathf.Clamp(landIn, 0.4f, 1.1f); // fast enough to reach the car, slow enough to read
+            float fallTime = Mathf.Clamp(landIn, 0.4f, 1.1f); // fast enough to reach the car, slow enough to read
             Vector3 from = to + new Vector3(UnityEngine.Random.Range(-6f, 6f), 28f, 14f);
             GameObject go = UnityEngine.Object.Instantiate(Picture(proto), m_stage, false);
             go.transform.localPosition = from;
@@ -178,7 +178,7 @@ namespace SnakewaySurfer
             // exactly landIn seconds from now. With landIn 2 the fall lasts 1.1 s and starts at
             // clock + 0.9. With landIn 0.2 it lasts 0.4 s and starts 0.2 s in the past, so the
             // meteor first shows already halfway down.
-            m_meteors.Add((go, from, to, m_meteorClock + landIn - flock, flock));
+            m_meteors.Add((go, from, to, m_meteorClock + landIn - fallTime, fallTime));
         }
 
         private void UpdateMeteors(float dt)
@@ -400,9 +400,9 @@ namespace SnakewaySurfer
             ItemDrop.ItemData.SharedData shared = null;
             // ModerArrow is a '|' list of candidates, and the first one that resolves is used.
             foreach (string c in ModerArrow.Split('|')) { shared = SharedOf(Pictures.Item(c)); if (shared != null) { break; } }
-            GameObject sh = shared?.m_attack?.m_attackProjectile;
-            Projectile proto = sh != null ? sh.GetComponent<Projectile>() : null;
-            GameObject bolt = ArrowPicture(sh);
+            GameObject shot = shared?.m_attack?.m_attackProjectile;
+            Projectile proto = shot != null ? shot.GetComponent<Projectile>() : null;
+            GameObject bolt = ArrowPicture(shot);
             Vector3 boltPos = m_stage.InverseTransformPoint(BowPoint());
             Vector3 boltVel = m_stage.InverseTransformDirection(dir) * arrowSpeed;
             bolt.transform.localPosition = boltPos;
