@@ -30,8 +30,7 @@ namespace SnakewaySurfer
 			go.transform.localRotation = Quaternion.Euler(0f, 180f + def.BackdropTurn, 0f);
 			go.transform.localScale = Vector3.one;
 			go.SetActive(true);
-			Renderer[] parts = go.GetComponentsInChildren<Renderer>(true);
-			foreach (Renderer part in parts)
+			foreach (Renderer part in go.GetComponentsInChildren<Renderer>(true))
 			{
 				part.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 				// A boss's silhouette (no location to show) is tinted towards the boss's colour.

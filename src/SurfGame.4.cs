@@ -410,8 +410,7 @@ namespace SnakewaySurfer
                 Color tint = def.Tint;
                 cr.Glow.startColor = cr.Glow.endColor = new Color(tint.r, tint.g, tint.b, 0.5f);
                 cr.Glow.widthMultiplier = thickness * 1.1f;
-                Color core = Color.Lerp(Color.white, tint, 0.2f);
-                cr.Core.startColor = cr.Core.endColor = core;
+                cr.Core.startColor = cr.Core.endColor = Color.Lerp(Color.white, tint, 0.2f);
                 cr.Core.widthMultiplier = thickness * 0.3f;
                 cr.From = new Vector3(-1.3f, y, 0f); cr.To = new Vector3(1.3f, y, 0f);
                 // A light of his own colour reads it in the dark, the way a lightning bolt should.
