@@ -179,7 +179,7 @@ namespace SnakewaySurfer
         private void CloseSegment(Segment s, float minZ)
         {
             // Rounds the end up to a whole ground tile so the last tile is never cut in half. With
-            // a tile of 8, a minZ of 130 gives an end of 136.
+            // a GroundTile of 40, a minZ of 130 gives an end of 160.
             float end = Mathf.Ceil(minZ / GroundTile) * GroundTile;
             s.End = end;
             for (int i = m_things.Count - 1; i >= 0; i--)
