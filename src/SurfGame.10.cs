@@ -30,7 +30,7 @@ namespace SnakewaySurfer
             if (m_bossGo != null) { m_bossGo.SetActive(false); }
             m_banner = "Summoning " + def.Name + "...";
             m_bannerTime = 0.9f + m_summonDelay;
-            m_audio.Play("sfx_levelup", 0.44f, CryptWall);
+            m_audio.Play("sfx_levelup", 0.44f, 0.6f);
         }
 
         // The items fly out of their chests towards a raised focus; once they reach it the boss
@@ -53,10 +53,10 @@ namespace SnakewaySurfer
                 // Items are spaced evenly round the circle. Count is at least 1 whenever the loop
                 // body runs.
                 float a = (m_summon * (1.6f + 4f * gather * gather)) + (i * Mathf.PI * 2f / m_summonItems.Count);
-                float reach = Mathf.Lerp(SideReach, 0.15f, gather * gather);
+                float reach = Mathf.Lerp(1.7f, 0.15f, gather * gather);
                 it.transform.localPosition = focus + new Vector3(Mathf.Cos(a) * reach,
                     (-1.5f * (1f - nigh)) + Mathf.Sin(m_summon * 2.3f + i) * 0.15f, Mathf.Sin(a) * reach);
-                it.transform.localRotation = Quaternion.Euler(0f, m_summon * 200f + i * GroundTile, 0f);
+                it.transform.localRotation = Quaternion.Euler(0f, m_summon * 200f + i * 40f, 0f);
             }
             if (!m_summonLit && m_summon >= 0.9f)
             {
@@ -274,10 +274,10 @@ namespace SnakewaySurfer
                 {
                     cs.LitT += dt;
                     // The flare decays as exp(-2.5 t): at lighting +4 intensity and range 12, at
-                    // about 0.28 s half that extra. It settles at BlinkOpen with a ±0.2 flicker
+                    // about 0.28 s half that extra. It settles at 1.4 with a ±0.2 flicker
                     // and range 6.
                     float fade = Mathf.Exp(-cs.LitT * 2.5f);
-                    cs.Glow.intensity = BlinkOpen + 4f * fade + 0.2f * Mathf.Sin(Time.time * 3f);
+                    cs.Glow.intensity = 1.4f + 4f * fade + 0.2f * Mathf.Sin(Time.time * 3f);
                     cs.Glow.range = 6f + 6f * fade;
                 }
             }
@@ -295,7 +295,7 @@ namespace SnakewaySurfer
             GameObject go = new GameObject("Checkpoint") { layer = m_layer };
             go.transform.SetParent(m_stage, false);
             go.transform.localPosition = new Vector3(lx, HillHeight(lx, z) - 0.05f, z);
-            go.transform.localRotation = Quaternion.Euler(0f, side < 0 ? LandWidth : -90f, 0f);
+            go.transform.localRotation = Quaternion.Euler(0f, side < 0 ? 90f : -90f, 0f);
             if (stone != null)
             {
                 GameObject art = UnityEngine.Object.Instantiate(Picture(stone), go.transform, false);
@@ -351,7 +351,7 @@ namespace SnakewaySurfer
                 && st == m_shipSeg.Stars && Mathf.Abs(pr - island.Along) < 1f) { return; }   // it held since an earlier sitting
             Progress.SaveResume(m_player, 4, m_shipSeg.Stars, true, 0, island.Along);
             m_audio.Play("sfx_runestone_activate|sfx_gui_select", 0.8f, 1.05f);
-            Flash(new Color(1f, MenuCloseTime, 0.45f), 0.3f);
+            Flash(new Color(1f, 0.85f, 0.45f), 0.3f);
             Plugin.Log.LogInfo($"Checkpoint at the island {island.Along:0} m into the crossing.");
         }
 
@@ -441,7 +441,7 @@ namespace SnakewaySurfer
             {
                 // The window before a corner grows with TurnWindow and the one after with speed,
                 // so a clear spot depends on m_speed at the time of the call.
-                if (z > c - Mathf.Max(16f, TurnWindow + 4f) && z < c + Mathf.Max(12f, m_speed * BlinkOpen + 6f))
+                if (z > c - Mathf.Max(16f, TurnWindow + 4f) && z < c + Mathf.Max(12f, m_speed * 1.4f + 6f))
                 {
                     return true;
                 }
@@ -529,10 +529,10 @@ namespace SnakewaySurfer
                 // Length is 0.9 of the biome rounded to whole ground tiles, kept within 1.8 times
                 // the theme's min and max.
                 float night = Mathf.Clamp(Mathf.Round(length * 0.9f / GroundTile) * GroundTile, theme.MinLength * 1.8f, theme.MaxLength * 1.8f);
-                float begin = Mathf.Ceil((seg.Start + Mathf.Max(120f, length * TurnPoint)) / GroundTile) * GroundTile;
+                float begin = Mathf.Ceil((seg.Start + Mathf.Max(120f, length * 0.25f)) / GroundTile) * GroundTile;
                 // Begins on a tile boundary, at least one tile past the ground already laid.
                 begin = Mathf.Max(begin, Mathf.Ceil((m_nextGroundZ + GroundTile) / GroundTile) * GroundTile);
-                float bossZ = (seg.End < float.MaxValue ? seg.End : seg.Start + length * (BossFor(seg) != null ? DreamPortalTime : 1f)) - AimArc;
+                float bossZ = (seg.End < float.MaxValue ? seg.End : seg.Start + length * (BossFor(seg) != null ? 2.2f : 1f)) - 80f;
                 if (begin + night > bossZ)
                 {
                     // If it would run into the boss's approach it shrinks to whole tiles. Under
@@ -584,7 +584,7 @@ namespace SnakewaySurfer
                 run.Dirs.Add(-dir);
                 dirSum += dir;
                 z += leg;
-                float rest = UnityEngine.Random.value < 0.3f ? UnityEngine.Random.Range(14f, 24f) : UnityEngine.Random.Range(30f, AimArc);
+                float rest = UnityEngine.Random.value < 0.3f ? UnityEngine.Random.Range(14f, 24f) : UnityEngine.Random.Range(30f, 80f);
                 if (z + rest + 14f + 30f > end)
                 {
                     break;
@@ -597,7 +597,7 @@ namespace SnakewaySurfer
             for (int i = 0; i < run.Corners.Count; i++)
             {
                 Vector3 pivot = new Vector3(0f, 0f, run.Corners[i]);
-                Quaternion turn = Quaternion.Euler(0f, run.Dirs[i] * LandWidth, 0f);
+                Quaternion turn = Quaternion.Euler(0f, run.Dirs[i] * 90f, 0f);
                 // Rotates the frame about the corner point itself rather than the origin, so each
                 // new hall starts exactly where the previous one turns: pos gains rot*(pivot -
                 // turn*pivot), and rot then takes on the turn.

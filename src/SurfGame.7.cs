@@ -298,7 +298,7 @@ namespace SnakewaySurfer
             if (f.Anim != null) f.Anim.enabled = false;
             // The carcass goes on the side away from the player, just past the leap landing.
             float side = m_x >= 0f ? -1f : 1f;
-            float x = side * StraddleStartX;
+            float x = side * 11.3f;
             float z = m_leapToZ + 3f;
             f.Go.transform.localPosition = new Vector3(x, HillHeight(x, z) + 0.2f, z);
             f.Go.transform.localRotation = Quaternion.Euler(0f, side < 0f ? 60f : -60f, 0f) * Quaternion.Euler(0f, 0f, 150f);
@@ -422,11 +422,11 @@ namespace SnakewaySurfer
 
             m_campSteps.Add((t, () => { m_campMenu = true; m_campMenuT = 0f;
                 m_audio.Play(WaveSound, 0.4f, 0.8f); }));
-            t += CryptWall;
+            t += 0.6f;
             Bite(ref t, food, 3);
-            t += BlinkOpen;
+            t += 1.4f;
             Sip(ref t, mead, 2);
-            t += DreamPortalTime;
+            t += 2.2f;
             Bite(ref t, food, 2);
             t += 1.2f;
             Sip(ref t, mead, 3);

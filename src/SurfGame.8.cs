@@ -60,8 +60,8 @@ namespace SnakewaySurfer
             if (m_campLeaveT >= 0f)
             {
                 m_campLeaveT += dt;
-                // Once leaving, the menu is skipped. EndCamp runs once the timer passes SideReach.
-                if (m_campLeaveT > SideReach)
+                // Once leaving, the menu is skipped. EndCamp runs once the timer passes 1.7 s.
+                if (m_campLeaveT > 1.7f)
                 {
                     EndCamp();
                 }
@@ -291,9 +291,9 @@ namespace SnakewaySurfer
             // given number of rock-heights, or (over) low mounds lying across the road
             string[] walls = m_crypt.Theme.Walls.Split('|');
             float len = Vector3.Distance(from, to);
-            // n is at least 1, so the division below is safe. Pieces are spaced at most SideReach
+            // n is at least 1, so the division below is safe. Pieces are spaced at most 1.7
             // apart, with n + 1 pieces covering both ends.
-            int n = Mathf.Max(1, Mathf.CeilToInt(len / SideReach));
+            int n = Mathf.Max(1, Mathf.CeilToInt(len / 1.7f));
             for (int i = 0; i <= n; i++)
             {
                 Vector3 at = Vector3.Lerp(from, to, (float)i / n);
