@@ -29,7 +29,7 @@ namespace SnakewaySurfer
             // The boss waits out of sight until the ritual has finished.
             if (m_bossGo != null) { m_bossGo.SetActive(false); }
             m_banner = "Summoning " + def.Name + "...";
-            m_bannerTime = 0.9f + m_summonDelay;
+            m_bannerTime = SummonRise + m_summonDelay;
             m_audio.Play("sfx_levelup", 0.44f, 0.6f);
         }
 
@@ -40,12 +40,12 @@ namespace SnakewaySurfer
             m_summon += dt;
             float z = SummonZ;
             Vector3 focus = new Vector3(0f, RoadY(z) + 1.5f, z);
-            float formAt = 0.9f + m_summonDelay;
+            float formAt = SummonRise + m_summonDelay;
             // Phases: items rise over the first 0.9 s, then gather over m_summonDelay. For
             // example, with a delay of 2.5 at 2.15 s, gather is 0.5, so spin is 2.6 rad/s and
             // reach has closed a quarter of the way.
-            float gather = Mathf.Clamp01((m_summon - 0.9f) / m_summonDelay);
-            float nigh = Mathf.Clamp01(m_summon / 0.9f);
+            float gather = Mathf.Clamp01((m_summon - SummonRise) / m_summonDelay);
+            float nigh = Mathf.Clamp01(m_summon / SummonRise);
             for (int i = 0; i < m_summonItems.Count; i++)
             {
                 GameObject it = m_summonItems[i];
@@ -58,7 +58,7 @@ namespace SnakewaySurfer
                     (-1.5f * (1f - nigh)) + Mathf.Sin(m_summon * 2.3f + i) * 0.15f, Mathf.Sin(a) * reach);
                 it.transform.localRotation = Quaternion.Euler(0f, m_summon * 200f + i * 40f, 0f);
             }
-            if (!m_summonLit && m_summon >= 0.9f)
+            if (!m_summonLit && m_summon >= SummonRise)
             {
                 m_summonLit = true;
                 m_summonFx.TryGetValue(def.Location, out var fx);
@@ -85,7 +85,7 @@ namespace SnakewaySurfer
             // After the ritual the body erupts, eased up out of the road.
             if (m_summonFormed && m_bossGo != null)
             {
-                float eb = Mathf.Clamp01((m_summon - formAt) / 0.9f);
+                float eb = Mathf.Clamp01((m_summon - formAt) / SummonForm);
                 // Ease-out cubic over 0.9 s: at eb 0.5 the body is already 87.5% grown and risen.
                 float emerge = 1f - Mathf.Pow(1f - eb, 3f);
                 m_bossGo.transform.localScale = Vector3.one * m_bossScale * Mathf.Lerp(0.05f, 1f, emerge);
@@ -116,7 +116,7 @@ namespace SnakewaySurfer
                 if (fx == null || fx.m_prefab == null || !fx.m_enabled) { continue; }
                 // Children are searched including inactive ones. A prefab with both sound and
                 // visuals plays both.
-                if (fx.m_prefab.GetComponentInChildren<ZSFX>(true) != null) { m_audio.Play(fx.m_prefab.name, 0.55f); played = true; }
+                if (fx.m_prefab.GetComponentInChildren<ZSFX>(true) != null) { m_audio.Play(fx.m_prefab.name, SummonVolume); played = true; }
                 if (fx.m_prefab.GetComponentInChildren<ParticleSystem>(true) != null ||
                     fx.m_prefab.GetComponentInChildren<Light>(true) != null)
                 {

@@ -45,7 +45,7 @@ namespace SnakewaySurfer
                 for (int i = 0; i < m_arrowsLeft; i++) DrawSprite(new Rect(cx - m_arrowsLeft * px * 0.5f + i * px, cy + 44 * k, px, px), arrow, Color.white);
             }
             // How long the aim has left
-            Bar(new Rect(cx - 50 * k, cy + 80 * k, 100 * k, 6 * k), Mathf.Clamp01(m_aimTime / 6f), new Color(1f, 0.85f, 0.3f));
+            Bar(new Rect(cx - 50 * k, cy + 80 * k, 100 * k, 6 * k), Mathf.Clamp01(m_aimTime / AimSeconds), new Color(1f, 0.85f, 0.3f));
             if (!Plugin.PopupText.Value) return;
             Shadowed(new Rect(w * 0.1f, h * 0.12f, w * 0.8f, 100 * k), "Mouse to aim, hold to draw, let go to loose  (" + Mathf.Max(0f, m_aimTime).ToString("0.0") + " s)", m_mid);
         }
@@ -98,7 +98,7 @@ namespace SnakewaySurfer
                 {
                     m_dividers.Add((z0, z1, path));
                     // Path 0 sits at x −1.3 and path 1 at x +1.3.
-                    float x = (path - 0.5f) * 2.6f;
+                    float x = (path - 0.5f) * LaneWidth;
                     // a strip of the biome's ground under the divider
                     GroundStrip(b, x, z0 - 0.5f, z1 + 0.5f, 0.8f);
                     bool drew = false;
@@ -136,7 +136,7 @@ namespace SnakewaySurfer
                     {
                         // The four vines sit 0.35 and 1.05 m either side of the lane centre and
                         // lean outward.
-                        GameObject tentacle = VinePiece(def, new Vector3(LaneX(lane) + (i - 1.5f) * 2.6f * 0.27f, 0f, z + UnityEngine.Random.Range(-0.3f, 0.3f)), UnityEngine.Random.Range(2.3f, 3.0f), Quaternion.Euler(UnityEngine.Random.Range(-12f, 12f), UnityEngine.Random.Range(0f, 360f), (i - 1.5f) * -9f), false);
+                        GameObject tentacle = VinePiece(def, new Vector3(LaneX(lane) + (i - 1.5f) * LaneWidth * 0.27f, 0f, z + UnityEngine.Random.Range(-0.3f, 0.3f)), UnityEngine.Random.Range(2.3f, 3.0f), Quaternion.Euler(UnityEngine.Random.Range(-12f, 12f), UnityEngine.Random.Range(0f, 360f), (i - 1.5f) * -9f), false);
                         if (tentacle == null) continue;
                         tentacle.transform.SetParent(blockage.transform, true); pieces++;
                     }
@@ -195,7 +195,7 @@ namespace SnakewaySurfer
             bool drew = false;
             foreach (float forked in new[] { -1f, 1f })
             {
-                GameObject part = VinePiece(def, new Vector3(LaneX(lane) + forked * 2.6f * 0.5f, 0f, z + forked * 0.15f), 2.3f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), forked * 58f), false);
+                GameObject part = VinePiece(def, new Vector3(LaneX(lane) + forked * LaneWidth * 0.5f, 0f, z + forked * 0.15f), 2.3f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), forked * 58f), false);
                 if (part != null) { part.transform.SetParent(root.transform, true); drew = true; }
             }
             if (!drew) RootPiece(b, def, new Vector3(LaneX(lane), 1.3f, z), new Vector3(2.6f, 0.6f, 0.6f), Quaternion.Euler(0f, 0f, 90f), false).transform.SetParent(root.transform, true);
@@ -296,7 +296,7 @@ namespace SnakewaySurfer
         private static float SubX(int path)
         {
             // Six paths 2.6 m apart, centred on the road: path 0 at −6.5 m, path 5 at +6.5 m.
-            return (path - 2.5f) * 2.6f;
+            return (path - 2.5f) * PathWidth;
         }
 
         // ====================================================================
@@ -503,7 +503,7 @@ namespace SnakewaySurfer
                 // Consecutive paths with no wall between them form one room; each wall starts a
                 // new room. For example, walls only at gaps 1 and 3 give rooms {0,1}, {2,3},
                 // {4,5}.
-                for (int p = 1; p < 6; p++)
+                for (int p = 1; p < MazePaths; p++)
                 {
                     if (walls[p - 1]) rooms.Add(new List<int>());
                     rooms[rooms.Count - 1].Add(p);
@@ -527,7 +527,7 @@ namespace SnakewaySurfer
                     m_mazeWalls.Add((z0, z1, p));
                     // The wall between path p and p + 1 sits halfway between them: p = 0 gives
                     // −5.2 m.
-                    MazeWall(def, b, (p + 1 - 3f) * 2.6f, z0, z1);
+                    MazeWall(def, b, (p + 1 - 3f) * PathWidth, z0, z1);
                 }
                 foreach (int path in deadEnds)
                 {
@@ -548,7 +548,7 @@ namespace SnakewaySurfer
                     if ((object)hitItem != null)
                     {
                         Thing pickup = SpawnPickup(hitItem, 0, z0 + cell * 0.5f, Kind.BossHit);
-                        OnPath(pickup, UnityEngine.Random.Range(0, 6));
+                        OnPath(pickup, UnityEngine.Random.Range(0, MazePaths));
                     }
                 }
             }

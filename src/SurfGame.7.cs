@@ -109,7 +109,7 @@ namespace SnakewaySurfer
             for (int i = 0; i < 2; i++)
             {
                 // Two vines at ±0.585 m from the lane centre.
-                float side = (i - 0.5f) * 2.6f * 0.45f;
+                float side = (i - 0.5f) * PathWidth * 0.45f;
                 GameObject vine = VinePiece(def,
                     new Vector3(x + side, 0f, z + UnityEngine.Random.Range(-0.25f, 0.25f)),
                     UnityEngine.Random.Range(2.1f, 2.7f),
@@ -204,7 +204,7 @@ namespace SnakewaySurfer
             f.Y = Mathf.MoveTowards(f.Y, -0.35f, dt);
             // While the harpoon is still flying (0 to 0.45 s) the body only sinks; it is not
             // pulled until the hit.
-            if (m_harpoonT >= 0f && m_harpoonT < 0.45f) return;
+            if (m_harpoonT >= 0f && m_harpoonT < HarpoonFlight) return;
             Vector2 h = HeadingVector();
             Vector2 stern = ShipCenter() - h * (m_shipLength * 0.45f);
             // The goal puts the foe's head, which TowedHead places 0.42 of its length ahead, 7 m
@@ -227,10 +227,10 @@ namespace SnakewaySurfer
             Vector3 a = m_ship != null ? SternPoint() : m_harpoonFrom;
             Vector3 b = TowedHead(m_towed);
             Vector3 tip = b;
-            if (m_harpoonT >= 0f && m_harpoonT < 0.45f)
+            if (m_harpoonT >= 0f && m_harpoonT < HarpoonFlight)
             {
                 m_harpoonT += dt;
-                float k = Mathf.Clamp01(m_harpoonT / 0.45f);
+                float k = Mathf.Clamp01(m_harpoonT / HarpoonFlight);
                 // The arc peaks 2.5 m above the straight line at k = 0.5 and meets it at both
                 // ends.
                 tip = Vector3.Lerp(m_harpoonFrom, b, k) + Vector3.up * (Mathf.Sin(k * Mathf.PI) * 2.5f);
@@ -244,7 +244,7 @@ namespace SnakewaySurfer
                 }
                 // This runs once, on the frame the flight timer crosses 0.45, because the branch
                 // is not entered again after that.
-                if (m_harpoonT >= 0.45f)
+                if (m_harpoonT >= HarpoonFlight)
                 {
                     m_audio.Play("sfx_spear_hit|sfx_arrow_hit|sfx_wood_hit", 1f, 0.8f);
                     SpawnSplash(new Vector2(b.x, b.z), 1f);
@@ -263,7 +263,7 @@ namespace SnakewaySurfer
             {
                 // The rope only tightens after the hit. Sag goes from 1.1 m when slack to 0.25 m
                 // at boat speed 4 or more, and each point is kept 0.05 m above the sea.
-                float taut = m_harpoonT >= 0.45f ? Mathf.Clamp01(m_boatSpeed / 4f) : 0f;
+                float taut = m_harpoonT >= HarpoonFlight ? Mathf.Clamp01(m_boatSpeed / 4f) : 0f;
                 for (int i = 0; i < m_rope.positionCount; i++)
                 {
                     float u = i / (float)(m_rope.positionCount - 1);

@@ -179,7 +179,7 @@ namespace SnakewaySurfer
                 // m_maxLane is excluded. Example: lanes -1..2 place vines at x −3.9, −1.3, 1.3 and
                 // 3.9.
                 for (int lane = m_minLane; lane < m_maxLane; lane++)
-                    SpawnVine(def, (lane - 0.5f) * 2.6f, m_z + 1.5f + UnityEngine.Random.Range(-1f, 1f), 1.6f, 0.6f);
+                    SpawnVine(def, (lane - 0.5f) * LaneWidth, m_z + 1.5f + UnityEngine.Random.Range(-1f, 1f), 1.6f, 0.6f);
             }
         }
 
@@ -307,7 +307,7 @@ namespace SnakewaySurfer
             b.Z = m_bossZ;
             float chaseLane = def.Mode == "side" ? m_bossSide * 6.8f
                             : m_dashBack > 0f ? (m_x > 0f ? -1f : 1f) * 5.8f
-                            : (def.Throw ? Mathf.Sin(m_runTime * 0.9f) * 2.6f * 1.05f : m_x * 0.5f);
+                            : (def.Throw ? Mathf.Sin(m_runTime * 0.9f) * LaneWidth * 1.05f : m_x * 0.5f);
             Vector3 cp = m_bossGo.transform.localPosition;
             float cx = Mathf.MoveTowards(cp.x, chaseLane, dt * (m_dashBack > 0f ? 8f : 5f));
             float cy = RoadY(m_bossZ) + def.Fly;
@@ -687,7 +687,7 @@ namespace SnakewaySurfer
                     tile.layer = m_layer;
                     tile.transform.SetParent(m_stage, false);
                     // 20.2 on a 20 spacing overlaps each pair of neighbouring tiles by 0.2.
-                    tile.transform.localScale = new Vector3(2.6f, 20.2f, 1f);
+                    tile.transform.localScale = new Vector3(LaneWidth, 20.2f, 1f);
                     float tileZ = cz + 10f;
                     // The slope is taken from road heights 1 ahead and 1 behind the tile's centre.
                     float lean = Mathf.Atan2(RoadY(tileZ + 1f) - RoadY(tileZ - 1f), 2f) * Mathf.Rad2Deg;
@@ -700,7 +700,7 @@ namespace SnakewaySurfer
                 }
                 // Vines along the outer edge of each extra lane.
                 for (int i = 0; i < 4; i++)
-                    SpawnVine(def, LaneX(side) + (side < 0 ? -1f : 1f) * 2.6f * 0.62f, m_z - 4f - i * 5f, 1.4f, 0.7f);
+                    SpawnVine(def, LaneX(side) + (side < 0 ? -1f : 1f) * LaneWidth * 0.62f, m_z - 4f - i * 5f, 1.4f, 0.7f);
             }
         }
         /// <summary>Close the extra lanes: the tiles go and the team slides back onto a valid lane.</summary>
