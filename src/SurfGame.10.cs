@@ -45,7 +45,7 @@ namespace SnakewaySurfer
             // example, with a delay of 2.5 at 2.15 s, gather is 0.5, so spin is 2.6 rad/s and
             // reach has closed a quarter of the way.
             float gather = Mathf.Clamp01((m_summon - SummonRise) / m_summonDelay);
-            float nigh = Mathf.Clamp01(m_summon / SummonRise);
+            float rise = Mathf.Clamp01(m_summon / SummonRise);
             for (int i = 0; i < m_summonItems.Count; i++)
             {
                 GameObject it = m_summonItems[i];
@@ -55,7 +55,7 @@ namespace SnakewaySurfer
                 float a = (m_summon * (1.6f + 4f * gather * gather)) + (i * Mathf.PI * 2f / m_summonItems.Count);
                 float reach = Mathf.Lerp(1.7f, 0.15f, gather * gather);
                 it.transform.localPosition = focus + new Vector3(Mathf.Cos(a) * reach,
-                    (-1.5f * (1f - nigh)) + Mathf.Sin(m_summon * 2.3f + i) * 0.15f, Mathf.Sin(a) * reach);
+                    (-1.5f * (1f - rise)) + Mathf.Sin(m_summon * 2.3f + i) * 0.15f, Mathf.Sin(a) * reach);
                 it.transform.localRotation = Quaternion.Euler(0f, m_summon * 200f + i * 40f, 0f);
             }
             if (!m_summonLit && m_summon >= SummonRise)
@@ -85,16 +85,16 @@ namespace SnakewaySurfer
             // After the ritual the body erupts, eased up out of the road.
             if (m_summonFormed && m_bossGo != null)
             {
-                float eb = Mathf.Clamp01((m_summon - formAt) / SummonForm);
-                // Ease-out cubic over 0.9 s: at eb 0.5 the body is already 87.5% grown and risen.
-                float emerge = 1f - Mathf.Pow(1f - eb, 3f);
+                float progress = Mathf.Clamp01((m_summon - formAt) / SummonForm);
+                // Ease-out cubic over 0.9 s: at progress 0.5 the body is already 87.5% grown and risen.
+                float emerge = 1f - Mathf.Pow(1f - progress, 3f);
                 m_bossGo.transform.localScale = Vector3.one * m_bossScale * Mathf.Lerp(0.05f, 1f, emerge);
                 m_bossZ = z;
                 m_bossOff = z - m_z;
                 m_bossGo.transform.localPosition = new Vector3(0f, RoadY(z) + def.Fly * emerge, z);
                 m_bossGo.transform.localRotation = Quaternion.Euler(0f, m_chase ? 0f : 180f, 0f);
                 if (m_bossThing != null) { m_bossThing.Z = z; }
-                if (eb >= 1f)
+                if (progress >= 1f)
                 {
                     // Back to -1, the value ClearSummon leaves, once the body has fully emerged.
                     m_summon = -1f;
@@ -379,15 +379,15 @@ namespace SnakewaySurfer
             {
                 return m_stage;
             }
-            int last = 0;
+            int passed = 0;
             // Counts the corners at or before z. Frames[0] is the stage and Frames[i] is the hall
             // after i corners, so the index never passes Corners.Count. A z exactly on a corner
             // already belongs to the next hall.
-            while (last < m_crypt.Corners.Count && z >= m_crypt.Corners[last])
+            while (passed < m_crypt.Corners.Count && z >= m_crypt.Corners[passed])
             {
-                last++;
+                passed++;
             }
-            return m_crypt.Frames[last];
+            return m_crypt.Frames[passed];
         }
 
         // In the level's own terms (along the road, left-right).
@@ -479,11 +479,11 @@ namespace SnakewaySurfer
             {
                 return raw;
             }
-            float from = Mathf.Max(0f, Mathf.Max(m_crypt.Start - z, z - m_crypt.End));
+            float outside = Mathf.Max(0f, Mathf.Max(m_crypt.Start - z, z - m_crypt.End));
             // Weight 1 inside, falling to 0 at 20 m outside. For example, 10 m out gives
             // SmoothStep of 0.5 = 0.5, halfway between ground and floor. SmoothStep clamps, so far
             // away it is the raw ground.
-            float w = Mathf.SmoothStep(0f, 1f, 1f - from / 20f);
+            float w = Mathf.SmoothStep(0f, 1f, 1f - outside / 20f);
             return Mathf.Lerp(raw, m_crypt.Floor, w);
         }
 
@@ -528,22 +528,22 @@ namespace SnakewaySurfer
                 float length = Plugin.BiomeLength.Value;
                 // Length is 0.9 of the biome rounded to whole ground tiles, kept within 1.8 times
                 // the theme's min and max.
-                float night = Mathf.Clamp(Mathf.Round(length * 0.9f / GroundTile) * GroundTile, theme.MinLength * 1.8f, theme.MaxLength * 1.8f);
+                float span = Mathf.Clamp(Mathf.Round(length * 0.9f / GroundTile) * GroundTile, theme.MinLength * 1.8f, theme.MaxLength * 1.8f);
                 float begin = Mathf.Ceil((seg.Start + Mathf.Max(120f, length * 0.25f)) / GroundTile) * GroundTile;
                 // Begins on a tile boundary, at least one tile past the ground already laid.
                 begin = Mathf.Max(begin, Mathf.Ceil((m_nextGroundZ + GroundTile) / GroundTile) * GroundTile);
                 float bossZ = (seg.End < float.MaxValue ? seg.End : seg.Start + length * (BossFor(seg) != null ? 2.2f : 1f)) - 80f;
-                if (begin + night > bossZ)
+                if (begin + span > bossZ)
                 {
                     // If it would run into the boss's approach it shrinks to whole tiles. Under
                     // 120 m the stretch gets no crypt.
-                    night = Mathf.Floor((bossZ - begin) / GroundTile) * GroundTile;
-                    if (night < 120f)
+                    span = Mathf.Floor((bossZ - begin) / GroundTile) * GroundTile;
+                    if (span < 120f)
                     {
                         continue;
                     }
                 }
-                MakeCrypt(begin, begin + night, theme);
+                MakeCrypt(begin, begin + span, theme);
                 PlanCryptExtras(m_crypt, seg);
                 if (theme.Biome == s_burialChamber.Biome)
                 {
@@ -603,8 +603,8 @@ namespace SnakewaySurfer
                 // turn*pivot), and rot then takes on the turn.
                 pos += rot * (pivot - turn * pivot);
                 rot *= turn;
-                GameObject fo = new GameObject("CryptHall" + (i + 1)) { layer = m_layer };
-                Transform t = fo.transform;
+                GameObject hall = new GameObject("CryptHall" + (i + 1)) { layer = m_layer };
+                Transform t = hall.transform;
                 t.SetParent(m_stage, false);
                 t.localPosition = pos;
                 t.localRotation = rot;
@@ -743,26 +743,26 @@ namespace SnakewaySurfer
             {
                 rt.Logs.AddRange(src.Logs);
             }
-            GameObject high2 = null;
+            GameObject high = null;
             foreach (string c in theme.High.Split('|'))
             {
-                high2 = CryptTemplate(c);
-                if (high2 != null)
+                high = CryptTemplate(c);
+                if (high != null)
                 {
                     break;
                 }
             }
-            m_cryptHigh[theme.Name] = high2 != null ? new List<GameObject> { high2 } : rt.Logs;
-            List<SpawnEntry> drop = new List<SpawnEntry>();
+            m_cryptHigh[theme.Name] = high != null ? new List<GameObject> { high } : rt.Logs;
+            List<SpawnEntry> droppers = new List<SpawnEntry>();
             if (theme.Droppers.Length > 0)
             {
                 foreach (SpawnEntry e in SpawnTables.Parse(theme.Droppers, missing))
                 {
                     e.Flying = false;
-                    drop.Add(e);
+                    droppers.Add(e);
                 }
             }
-            m_cryptDroppers[theme.Name] = drop;
+            m_cryptDroppers[theme.Name] = droppers;
             if (missing.Count > 0)
             {
                 Plugin.Log.LogInfo($"The {theme.Name}: not in this game version: {string.Join(", ", missing)}");

@@ -119,11 +119,11 @@ namespace SnakewaySurfer
                 }
                 // one or two lanes stay open, the rest are walled off at the end of the section
                 List<int> blocked = new List<int> { 0, 1, 2 };
-                // The picked lanes stay open; one always remains, so torched[0] below always
+                // The picked lanes stay open; one always remains, so open[0] below always
                 // exists.
                 int wanted = UnityEngine.Random.value < 0.5f ? 1 : 2;
-                List<int> torched = new List<int>();
-                for (int i = 0; i < wanted; i++) { int pick = blocked[UnityEngine.Random.Range(0, blocked.Count)]; blocked.Remove(pick); torched.Add(pick); }
+                List<int> open = new List<int>();
+                for (int i = 0; i < wanted; i++) { int pick = blocked[UnityEngine.Random.Range(0, blocked.Count)]; blocked.Remove(pick); open.Add(pick); }
                 foreach (int lane in blocked)
                 {
                     float z = z1 - 1.5f;
@@ -149,8 +149,8 @@ namespace SnakewaySurfer
                 if (s == sections - 1)
                 {
                     // The boss's hit item waits on the last section, up an open lane.
-                    GameObject onTheMountain = ItemTemplate(def.HitItem);
-                    if ((object)onTheMountain != null) SpawnPickup(onTheMountain, torched[0], z0 + depth * 0.6f, Kind.BossHit);
+                    GameObject hitItem = ItemTemplate(def.HitItem);
+                    if ((object)hitItem != null) SpawnPickup(hitItem, open[0], z0 + depth * 0.6f, Kind.BossHit);
                 }
             }
             m_banner = "The roots split the path! Pick a branch."; m_bannerTime = 2f;
@@ -193,9 +193,9 @@ namespace SnakewaySurfer
             // road.
             root.transform.localPosition = new Vector3(LaneX(lane), RoadY(z) + 1.3f, z);
             bool drew = false;
-            foreach (float forked in new[] { -1f, 1f })
+            foreach (float side in new[] { -1f, 1f })
             {
-                GameObject part = VinePiece(def, new Vector3(LaneX(lane) + forked * LaneWidth * 0.5f, 0f, z + forked * 0.15f), 2.3f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), forked * 58f), false);
+                GameObject part = VinePiece(def, new Vector3(LaneX(lane) + side * LaneWidth * 0.5f, 0f, z + side * 0.15f), 2.3f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), side * 58f), false);
                 if (part != null) { part.transform.SetParent(root.transform, true); drew = true; }
             }
             if (!drew) RootPiece(b, def, new Vector3(LaneX(lane), 1.3f, z), new Vector3(2.6f, 0.6f, 0.6f), Quaternion.Euler(0f, 0f, 90f), false).transform.SetParent(root.transform, true);
@@ -273,23 +273,23 @@ namespace SnakewaySurfer
             {
                 // the pieces overlap a little so no seam shows
                 float length = Mathf.Min(4.2f, z1 - z + 0.2f);
-                GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Quad);
-                Object.Destroy(cube.GetComponent<Collider>());
-                cube.name = "PathDivide"; cube.layer = m_layer;
-                cube.transform.SetParent(m_stage, false);
+                GameObject quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                Object.Destroy(quad.GetComponent<Collider>());
+                quad.name = "PathDivide"; quad.layer = m_layer;
+                quad.transform.SetParent(m_stage, false);
                 float mid = z + length * 0.5f;
                 // The slope comes from the road height 1 m either side of the piece's middle.
                 float slope = Mathf.Atan2(RoadY(mid + 1f) - RoadY(mid - 1f), 2f) * Mathf.Rad2Deg;
                 // It is raised 0.05 m so it does not flicker against the road surface.
-                cube.transform.localPosition = new Vector3(x, RoadY(mid) + 0.05f, mid);
+                quad.transform.localPosition = new Vector3(x, RoadY(mid) + 0.05f, mid);
                 // A quad faces sideways by default; 90° about x lays it flat, and the slope tilts
                 // it along the road.
-                cube.transform.localRotation = Quaternion.Euler(90f - slope, 0f, 0f);
-                cube.transform.localScale = new Vector3(width, length, 1f);
-                Renderer rend = cube.GetComponent<Renderer>();
+                quad.transform.localRotation = Quaternion.Euler(90f - slope, 0f, 0f);
+                quad.transform.localScale = new Vector3(width, length, 1f);
+                Renderer rend = quad.GetComponent<Renderer>();
                 rend.sharedMaterial = b.Ground; // biome's ground
                 rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                m_things.Add(new Thing { Go = cube, Kind = Kind.Scenery, Z = mid, HalfLength = length * 0.5f });
+                m_things.Add(new Thing { Go = quad, Kind = Kind.Scenery, Z = mid, HalfLength = length * 0.5f });
             }
         }
 
@@ -415,20 +415,20 @@ namespace SnakewaySurfer
         {
             for (int i = m_mazeVines.Count - 1; i >= 0; i--)
             {
-                var (barrier, cleared, prefab) = m_mazeVines[i];
+                var (barrier, countdown, hidden) = m_mazeVines[i];
                 if (barrier.Go == null) { m_mazeVines.RemoveAt(i); continue; }
-                float left = cleared - dt;
+                float left = countdown - dt;
                 if (left <= 0f)
                 {
                     // When the countdown ends, the marker wall becomes solid and the hidden vine
                     // appears.
                     barrier.Collidable = true;
-                    if (prefab != null) prefab.SetActive(true); // the vine surfaces with the wall
+                    if (hidden != null) hidden.SetActive(true); // the vine surfaces with the wall
                     if (m_boss != null) m_audio.Play(m_boss.StrikeSfx.Length > 0 ? m_boss.StrikeSfx : "sfx_wood_hit", 0.8f, 0.9f);
                     m_shake = Mathf.Max(m_shake, 0.12f);
                     m_mazeVines.RemoveAt(i);
                 }
-                else m_mazeVines[i] = (barrier, left, prefab);
+                else m_mazeVines[i] = (barrier, left, hidden);
             }
             // Outside the maze, with no boss, or when not running, the timer is held at 1.5, so
             // the first vine grows 1.5 s after entering.
@@ -437,28 +437,28 @@ namespace SnakewaySurfer
             // The vine grows 1.3 s of travel plus 5 m ahead of the player.
             float harmAt = m_z + m_speed * 1.3f + 5f;
             if (m_mazeVineTimer > 0f || harmAt > m_mazeEnd - 3f) return; // none once the maze's end is close
-            int year = m_bossSeg?.Stars ?? 0;
+            int stars = m_bossSeg?.Stars ?? 0;
             // sooner the more stars the boss has
-            m_mazeVineTimer = UnityEngine.Random.Range(2.4f, 3.4f) / (1f + 0.15f * year);
-            BossDef sponsor = m_boss;
+            m_mazeVineTimer = UnityEngine.Random.Range(2.4f, 3.4f) / (1f + 0.15f * stars);
+            BossDef boss = m_boss;
             GameObject wall = new GameObject("MazeVine");
             wall.layer = m_layer;
             wall.transform.SetParent(m_stage, false);
             wall.transform.localPosition = new Vector3(SubX(m_subLane), RoadY(harmAt), harmAt);
-            GameObject body = MakeMarker(1, harmAt, 1.8f, m_markerMaterial);
-            body.transform.SetParent(wall.transform, true);
+            GameObject marker = MakeMarker(1, harmAt, 1.8f, m_markerMaterial);
+            marker.transform.SetParent(wall.transform, true);
             // This keeps the marker's height above the road but centres it on the wall's position.
-            body.transform.localPosition = new Vector3(0f, body.transform.localPosition.y, 0f);
-            body.transform.localScale = new Vector3(2.34f, 1.8f, 1f);
+            marker.transform.localPosition = new Vector3(0f, marker.transform.localPosition.y, 0f);
+            marker.transform.localScale = new Vector3(2.34f, 1.8f, 1f);
             // the vine itself stays hidden until it strikes
-            GameObject vine = VinePiece(sponsor, new Vector3(0f, 0f, harmAt), 2.4f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), false);
+            GameObject vine = VinePiece(boss, new Vector3(0f, 0f, harmAt), 2.4f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), false);
             if (vine != null)
             {
                 vine.transform.SetParent(wall.transform, false);
                 vine.transform.localPosition = Vector3.down * 0.15f;
                 vine.SetActive(false);
             }
-            Thing thing = new Thing { Go = wall, Kind = Kind.Block, Z = harmAt, HalfLength = 0.6f, Label = sponsor.Name, CrashText = sponsor.Name + "'s vine caught you in his maze! (Roll through, or step aside where you can.)", Collidable = false };
+            Thing thing = new Thing { Go = wall, Kind = Kind.Block, Z = harmAt, HalfLength = 0.6f, Label = boss.Name, CrashText = boss.Name + "'s vine caught you in his maze! (Roll through, or step aside where you can.)", Collidable = false };
             OnPath(thing, m_subLane);
             m_things.Add(thing);
             // The countdown is the time to reach the vine minus 0.25 s, so it turns solid just

@@ -313,11 +313,11 @@ namespace SnakewaySurfer
         {
             // Rush segments and a disabled camp setting skip the rest entirely.
             if (!Plugin.CampBreak.Value || seg.Rush) return;
-            string notable = BossCraftDrop(def);
+            string loot = BossCraftDrop(def);
             // When a sea crossing follows, the drop is kept for the camp after the crossing
             // instead.
-            if (next.Sea) { m_campLootSea = notable; return; }
-            m_campSeg = seg; m_campLoot = notable;
+            if (next.Sea) { m_campLootSea = loot; return; }
+            m_campSeg = seg; m_campLoot = loot;
         }
 
         private static string BossCraftDrop(BossDef def)

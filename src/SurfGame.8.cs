@@ -521,14 +521,14 @@ namespace SnakewaySurfer
         {
             if (!Plugin.BossFights.Value || m_segments.Count == 0) return 0f;
             Segment seg = SegAt(z);
-            // frame is 0 to 1 over the first 30 units of the segment. At 15 units in, it is 0.5,
+            // ramp is 0 to 1 over the first 30 units of the segment. At 15 units in, it is 0.5,
             // giving 3.55 of the 7.1.
-            float frame = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((z - seg.Start) / 30f));
+            float ramp = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((z - seg.Start) / 30f));
             bool now = seg.Boss && Progress.BossOf(seg.Biome) is BossDef cur && HasBranches(cur);
             bool last = seg.PrevBoss && Progress.BossOf(seg.PrevBiome) is BossDef prv && HasBranches(prv);
             // With branch bosses both here and in the last segment, the full height is held. With
             // only the current one, the height ramps up. With only the last one, it ramps down.
-            return (now ? (last ? 1f : frame) : (last ? 1f - frame : 0f)) * 7.1f;
+            return (now ? (last ? 1f : ramp) : (last ? 1f - ramp : 0f)) * 7.1f;
         }
 
         private float ExtraTrack(float z)
@@ -676,15 +676,15 @@ namespace SnakewaySurfer
                     // second. At Warn 0.45 the floor is 4, so the marker shows; at 0.55 it is 5,
                     // so the marker hides.
                     bool on = st.Warn > 0.6f || Mathf.FloorToInt(st.Warn * 10f) % 2 == 0;
-                    int seen = 0;
+                    int index = 0;
                     foreach (int lane in Distinct(st.Lanes))
                     {
-                        if (seen < st.Markers.Count && st.Markers[seen] != null)
+                        if (index < st.Markers.Count && st.Markers[index] != null)
                         {
-                            PlaceMarker(st.Markers[seen], lane, m_z);
-                            st.Markers[seen].SetActive(on);
+                            PlaceMarker(st.Markers[index], lane, m_z);
+                            st.Markers[index].SetActive(on);
                         }
-                        seen++;
+                        index++;
                     }
                     if (st.Ball != null)
                     {

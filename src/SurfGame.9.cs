@@ -21,8 +21,8 @@ namespace SnakewaySurfer
             // walls (2.2 s), the sweep (1.6 s) and the roots (3.2 s). Their markers are kept so
             // FollowHazards can carry them along, while short strikes (0.3 s) drop their outlines
             // here.
-            bool chaseHit = s.Active > 0.5f;
-            if (!chaseHit)
+            bool lasting = s.Active > 0.5f;
+            if (!lasting)
             {
                 foreach (GameObject go in s.Markers)
                     if (go != null) GameObject.Destroy(go);
@@ -87,37 +87,37 @@ namespace SnakewaySurfer
                         block.GetComponent<UnityEngine.Renderer>().sharedMaterial = TintMaterial(def.Tint);
                     }
                     // A lasting hit fades sooner because the hazard spawned below takes over.
-                    GameObject.Destroy(block, chaseHit ? 0.4f : 0.6f);
+                    GameObject.Destroy(block, lasting ? 0.4f : 0.6f);
                 }
             }
             // The sound plays once per strike, not once per lane.
             if (def.StrikeSfx.Length > 0) m_audio.Play(def.StrikeSfx);
             else AttackSound(s.Attack, true);
-            if (chaseHit)
+            if (lasting)
             {
                 foreach (int lane in Distinct(s.Lanes))
                 {
-                    GameObject land;
+                    GameObject hazard;
                     if (s.Look == "gas")
                     {
-                        land = MakeCloud(lane, m_z);
-                        Vector3 sc = land.transform.localScale;
-                        land.transform.localScale = new Vector3(sc.x, sc.y, 9f);
+                        hazard = MakeCloud(lane, m_z);
+                        Vector3 sc = hazard.transform.localScale;
+                        hazard.transform.localScale = new Vector3(sc.x, sc.y, 9f);
                     }
                     else if (def.Vines.Length > 0 && (s.Look == "wall" || s.Look == "vines"))
                     {
-                        land = new GameObject("Roots");
-                        land.transform.SetParent(m_stage, false);
+                        hazard = new GameObject("Roots");
+                        hazard.transform.SetParent(m_stage, false);
                     }
                     else
                     {
-                        land = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                        UnityEngine.Object.Destroy(land.GetComponent<Collider>());
-                        land.layer = m_layer;
-                        land.transform.SetParent(m_stage, false);
-                        land.transform.localScale = new Vector3(2.34f,
+                        hazard = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                        UnityEngine.Object.Destroy(hazard.GetComponent<Collider>());
+                        hazard.layer = m_layer;
+                        hazard.transform.SetParent(m_stage, false);
+                        hazard.transform.localScale = new Vector3(2.34f,
                                                                 s.Look == "breath" ? 1.1f : 2.2f, 9f);
-                        Renderer r = land.GetComponent<Renderer>();
+                        Renderer r = hazard.GetComponent<Renderer>();
                         r.sharedMaterial = TintMaterial(def.Tint);
                         r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     }
@@ -125,7 +125,7 @@ namespace SnakewaySurfer
                     // FollowHazards pairs them back to lanes by that same index. The empty "Roots"
                     // object exists only to keep that index aligned, since the vines themselves
                     // are raised separately.
-                    s.Hazards.Add(land);
+                    s.Hazards.Add(hazard);
                 }
             }
         }
@@ -133,27 +133,27 @@ namespace SnakewaySurfer
         /// <summary>Keep a landed strike's hazards and outlines on their lanes beside the player, and its trail effects going.</summary>
         void FollowHazards(ChaseStrike s, BossDef def, float dt)
         {
-            int hazard = 0;
+            int index = 0;
             foreach (int lane in Distinct(s.Lanes))
             {
-                if (hazard < s.Hazards.Count && s.Hazards[hazard] != null)
+                if (index < s.Hazards.Count && s.Hazards[index] != null)
                 {
-                    GameObject land = s.Hazards[hazard];
+                    GameObject hazard = s.Hazards[index];
                     // A GasCloud is lifted a fixed 0.9. Other hazards rise by half their height so
                     // they sit on the road: the 2.2-tall cube rises 1.1, the breath cube 0.55, and
                     // the unscaled roots object 0.5.
-                    float rise = land.name == "GasCloud" ? 0.9f : land.transform.localScale.y * 0.5f;
+                    float rise = hazard.name == "GasCloud" ? 0.9f : hazard.transform.localScale.y * 0.5f;
                     // The 9-long hazard is centred 2.5 behind the player, so it spans from 7
                     // behind to 2 ahead.
-                    land.transform.localPosition = new Vector3(LaneX(lane),
+                    hazard.transform.localPosition = new Vector3(LaneX(lane),
                                                                RoadY(m_z) + rise, m_z - 2.5f);
                 }
-                if (hazard < s.Markers.Count && s.Markers[hazard] != null)
+                if (index < s.Markers.Count && s.Markers[index] != null)
                 {
-                    PlaceMarker(s.Markers[hazard], lane, m_z);
-                    s.Markers[hazard].SetActive(true);
+                    PlaceMarker(s.Markers[index], lane, m_z);
+                    s.Markers[index].SetActive(true);
                 }
-                hazard++;
+                index++;
             }
             s.Trail -= dt;
             if (s.Trail > 0f) return;
@@ -203,7 +203,7 @@ namespace SnakewaySurfer
             if (m_boss == null) return;
             foreach (ChaseStrike s in m_chaseStrikes) ClearStrike(s);
             m_chaseStrikes.Clear();
-            string me = m_boss.Name, mine = m_bossThing?.Label ?? me;
+            string bossName = m_boss.Name, bossLabel = m_bossThing?.Label ?? bossName;
             // The loop runs backwards so RemoveAt does not skip entries.
             for (int i = m_things.Count - 1; i >= 0; i--)
             {
@@ -212,7 +212,7 @@ namespace SnakewaySurfer
                 if (thing.Kind == Kind.Item || thing.Kind == Kind.BossHit || thing.Kind == Kind.Coin || thing.Kind == Kind.Scenery || thing.Kind == Kind.Ground) continue;
                 // This removes anything labelled as the boss, plus any thing carrying Info that is
                 // less than 2 behind the player or ahead of them.
-                if (thing.Label != me && thing.Label != mine && !(thing.Z > m_z - 2f && thing.Info != null)) continue;
+                if (thing.Label != bossName && thing.Label != bossLabel && !(thing.Z > m_z - 2f && thing.Info != null)) continue;
                 if (thing.Go != null) { PlayPoof(thing); GameObject.Destroy(thing.Go); }
                 m_things.RemoveAt(i);
             }
@@ -292,7 +292,7 @@ namespace SnakewaySurfer
         /// drops a pickup to hit it with.</summary>
         void UpdateChaseBoss(float dt, BossDef def)
         {
-            Thing b = m_bossThing;
+            Thing boss = m_bossThing;
             m_bossIntro = Mathf.Min(1f, m_bossIntro + dt * 0.8f);
 
             float chaseDistance = ChaseDistance(def);
@@ -304,12 +304,12 @@ namespace SnakewaySurfer
                 m_bossOff = Mathf.MoveTowards(m_bossOff, -chaseDistance, dt * (m_dashBack > 0f ? 6f : 4f));
                 m_bossZ = m_z + m_bossOff;
             }
-            b.Z = m_bossZ;
-            float chaseLane = def.Mode == "side" ? m_bossSide * 6.8f
+            boss.Z = m_bossZ;
+            float targetX = def.Mode == "side" ? m_bossSide * 6.8f
                             : m_dashBack > 0f ? (m_x > 0f ? -1f : 1f) * 5.8f
                             : (def.Throw ? Mathf.Sin(m_runTime * 0.9f) * LaneWidth * 1.05f : m_x * 0.5f);
             Vector3 cp = m_bossGo.transform.localPosition;
-            float cx = Mathf.MoveTowards(cp.x, chaseLane, dt * (m_dashBack > 0f ? 8f : 5f));
+            float cx = Mathf.MoveTowards(cp.x, targetX, dt * (m_dashBack > 0f ? 8f : 5f));
             float cy = RoadY(m_bossZ) + def.Fly;
             if (!dashing) m_bossGo.transform.localPosition = new Vector3(cx, cy, m_bossZ);
             m_bossGo.transform.localRotation = Quaternion.RotateTowards(m_bossGo.transform.localRotation, Quaternion.identity, 360f * dt);
@@ -372,11 +372,11 @@ namespace SnakewaySurfer
         void ChaseMove(BossDef def, string move)
         {
 
-            string restrict = "";
-            int h = move.IndexOf(':');
+            string minion = "";
+            int colon = move.IndexOf(':');
             // The ':' only splits the name if it is past the first character. Only "minions" uses
             // the suffix.
-            if (h > 0) { restrict = move.Substring(h + 1); move = move.Substring(0, h); }
+            if (colon > 0) { minion = move.Substring(colon + 1); move = move.Substring(0, colon); }
 
             float warn = ChaseWarn();
             // A name with no case does nothing here, and the caller still resets the timer.
@@ -455,7 +455,7 @@ namespace SnakewaySurfer
                     ChaseRow(def, "mixed", "beam|nova|breath");
                     break;
                 case "minions":
-                    ChaseMinions(def, restrict);
+                    ChaseMinions(def, minion);
                     break;
                 case "branches":
                     ChaseBranches(def);
