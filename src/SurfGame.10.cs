@@ -22,8 +22,7 @@ namespace SnakewaySurfer
                 int count = Mathf.Clamp(def.Amount, 1, 6);
                 for (int i = 0; i < count; i++)
                 {
-                    GameObject it = Fitted(item, Quaternion.identity, Vector3.one * 0.7f, true, 3f);
-                    m_summonItems.Add(it);
+                    m_summonItems.Add(Fitted(item, Quaternion.identity, Vector3.one * 0.7f, true, 3f));
                 }
             }
             // The boss waits out of sight until the ritual has finished.

@@ -351,7 +351,7 @@ namespace SnakewaySurfer
             {
                 // This is the regular pickup interval. ChaseBranches can push it to at least 8.2 s
                 // so its own pickup is not doubled.
-                m_bossHitTimer = (7f);
+                m_bossHitTimer = 7f;
                 ChasePickup(def, UnityEngine.Random.Range(0, 3), m_bossZ + 1.5f, 4f);
             }
         }
@@ -492,8 +492,7 @@ namespace SnakewaySurfer
                 // The facing is built from the lateral and forward velocities, so the model points
                 // along its own path.
                 shot.transform.localRotation = Quaternion.LookRotation(new Vector3((x - fromX) / travel, 0f, m_speed + 10f));
-                bool storm = def.Storm;
-                if (storm) ChargeShot(def, shot);
+                if (def.Storm) ChargeShot(def, shot);
 
                 m_things.Add(new Thing { Go = shot, Kind = Kind.High, Lane = lane, Z = z, BaseY = 1.1f,
                                          HalfLength = 0.45f, Speed = -(m_speed + 10f), Label = def.Name,
