@@ -25,7 +25,7 @@ namespace SnakewaySurfer
             float seg = len / n;
             for (int r = 0; r < rows; r++)
                 for (int i = 0; i < n; i++)
-                    CryptPiece(root, m_crypt.Theme.Walls, Quaternion.Euler(0f, LandWidth, 0f),
+                    CryptPiece(root, m_crypt.Theme.Walls, Quaternion.Euler(0f, 90f, 0f),
                         new Vector3(CryptWall, WallH, seg + 0.03f),
                         new Vector3(x, y + r * WallH, z0 + seg * (i + 0.5f)), false, float.MaxValue, true);
         }
@@ -299,10 +299,10 @@ namespace SnakewaySurfer
                 float nx = s < 0 ? -(mouth - 0.3f) : 18.5f;
                 WallAcross(root, face, px, nx, y, 2, 0f, outward);
                 CryptPiece(root, m_crypt.Theme.TallPillar, Quaternion.identity,
-                    new Vector3(1f, WallH * 2f + CryptWall, 1f),
+                    new Vector3(1f, WallH * 2f + 0.6f, 1f),
                     new Vector3(s * (mouth + 0.2f), y, face + outward * 0.3f), false, float.MaxValue, false);
                 var torch = CryptPiece(root, m_crypt.Theme.GateTorch, Quaternion.identity,
-                    new Vector3(CryptWall, 1.8f, CryptWall), new Vector3(s * 5.3f, y, z + outward * 1.6f),
+                    new Vector3(0.6f, 1.8f, 0.6f), new Vector3(s * 5.3f, y, z + outward * 1.6f),
                     true, 1.5f, false);
                 if (torch != null) LightUp(torch);
                 var glow = new GameObject("CryptGateGlow").AddComponent<Light>();

@@ -51,13 +51,13 @@ namespace SnakewaySurfer
                     // 0.5.
                     c.CamTurn[i] = Mathf.Max(c.CamTurn[i], Mathf.InverseLerp(c.Corners[i] + 3f, c.Corners[i] + 6f, m_z));
                 }
-                // Each corner adds LandWidth degrees signed by its Dirs entry, eased by
+                // Each corner adds 90 degrees signed by its Dirs entry, eased by
                 // SmoothStep.
-                turnDeg += c.Dirs[i] * LandWidth * Mathf.SmoothStep(0f, 1f, c.CamTurn[i]);
+                turnDeg += c.Dirs[i] * 90f * Mathf.SmoothStep(0f, 1f, c.CamTurn[i]);
             }
 
             RemoveGust();
-            Vector3 focus = StagePoint(new Vector3(m_x * CryptWall, c.Floor + m_y * LoadFadeIn, m_z));
+            Vector3 focus = StagePoint(new Vector3(m_x * 0.6f, c.Floor + m_y * 0.4f, m_z));
             if (!m_cryptFocusSet)
             {
                 m_cryptFocus = focus;
@@ -72,7 +72,7 @@ namespace SnakewaySurfer
 
             // The yaw sweeps with the turn instead of stepping around rooms at a time.
             Quaternion yaw = m_stage.rotation * Quaternion.Euler(0f, turnDeg, 0f);
-            Vector3 look = m_cryptFocus + yaw * new Vector3(0f, Plugin.CameraHeight.Value + CryptWall, -Plugin.CameraDistance.Value * MenuCloseTime);
+            Vector3 look = m_cryptFocus + yaw * new Vector3(0f, Plugin.CameraHeight.Value + 0.6f, -Plugin.CameraDistance.Value * 0.85f);
             // Looks at a point 7 m ahead and 1 m above the focus, in the turned frame.
             Quaternion want = Quaternion.LookRotation(m_cryptFocus + yaw * new Vector3(0f, 1f, 7f) - look);
 
@@ -93,8 +93,8 @@ namespace SnakewaySurfer
         /// </summary>
         private void CryptBackground()
         {
-            // Only when the game camera is in use and the darkness is past CryptWall.
-            bool inside = m_usingGameCamera && m_cryptDark > CryptWall;
+            // Only when the game camera is in use and the darkness is past 0.6.
+            bool inside = m_usingGameCamera && m_cryptDark > 0.6f;
             if (m_mainCamera == null || inside == m_cryptClear)
             {
                 return;
@@ -136,7 +136,7 @@ namespace SnakewaySurfer
             fogColor = Color.Lerp(fogColor, th.Fog, d);
             fog = Mathf.Lerp(fog, 0.028f, d);
             ambient = Color.Lerp(ambient, th.Ambient, d);
-            sunColor = Color.Lerp(sunColor, new Color(0.55f, CryptWall, 0.8f), d);
+            sunColor = Color.Lerp(sunColor, new Color(0.55f, 0.6f, 0.8f), d);
             sunIntensity = Mathf.Lerp(sunIntensity, 0.06f, d);
         }
 
@@ -371,7 +371,7 @@ namespace SnakewaySurfer
             m_lootText = m_lootText.Length > 0 ? m_lootText + ", " + prize : prize;
             m_audio.Play("sfx_coins_pile_destroyed|sfx_pickup", 0.8f, 1f, false);
             m_iconPulse = 1f;
-            Flash(new Color(1f, MenuCloseTime, LoadFadeIn), 0.35f);
+            Flash(new Color(1f, 0.85f, 0.4f), 0.35f);
             m_banner = "The " + c.Theme.Name + "'s spoils: " + prize;
             m_bannerTime = 2.5f;
             Plugin.Log.LogInfo($"Dungeon spoils: {prize}.");
@@ -426,8 +426,8 @@ namespace SnakewaySurfer
                 float prevLen = c.Corners[k] - (k == 0 ? c.Start : c.Corners[k - 1]);
                 float armLen = c.Corners[k + 1] - c.Corners[k];
                 float nextLen = (k + 2 < c.Corners.Count ? c.Corners[k + 2] : c.End) - c.Corners[k + 1];
-                if (prevLen >= 34f && armLen >= 26f && nextLen >= GroundTile
-                    && !DigNear(c.Corners[k], GroundTile) && Random.value < CryptWall)
+                if (prevLen >= 34f && armLen >= 26f && nextLen >= 40f
+                    && !DigNear(c.Corners[k], 40f) && Random.value < 0.6f)
                 {
                     m_junctions.Add(new CryptJunction { Z = c.Corners[k], Corner = k });
                 }
@@ -445,7 +445,7 @@ namespace SnakewaySurfer
                 // Only middle legs of 64 m or more, with the fork at the rounded midpoint, chosen
                 // 45% of the time.
                 if (leg.Index != 0 && leg.Index != last && leg.B - leg.A >= 64f
-                    && !DigNear(z, GroundTile) && Random.value <= 0.45f)
+                    && !DigNear(z, 40f) && Random.value <= 0.45f)
                 {
                     m_junctions.Add(new CryptJunction { Z = z, Corner = -1 });
                 }
@@ -565,9 +565,9 @@ namespace SnakewaySurfer
             {
                 for (int b = 0; b < nz; b++)
                 {
-                    Quaternion r = th.Rocky ? Quaternion.Euler(0f, LandWidth * Random.Range(0, 4), 0f) : Quaternion.identity;
-                    warped += CryptPiece(root, th.Floors, r, new Vector3(sx + ov, TurnPoint, sz + ov),
-                        new Vector3(x0 + sx * (a + 0.5f), y - TurnPoint, z0 + sz * (b + 0.5f)), false, float.MaxValue, false) != null ? 1 : 0;
+                    Quaternion r = th.Rocky ? Quaternion.Euler(0f, 90f * Random.Range(0, 4), 0f) : Quaternion.identity;
+                    warped += CryptPiece(root, th.Floors, r, new Vector3(sx + ov, 0.25f, sz + ov),
+                        new Vector3(x0 + sx * (a + 0.5f), y - 0.25f, z0 + sz * (b + 0.5f)), false, float.MaxValue, false) != null ? 1 : 0;
                 }
             }
             // The plain cube is used only when not a single floor piece could be placed. Its
@@ -595,7 +595,7 @@ namespace SnakewaySurfer
             WallAcross(root, z0 - 0.3f, pw0, pw1, y, 1, 0f, -1);
             WallAcross(root, z1 + 0.3f, pw0, pw1, y, 1, 0f, 1);
             WallAlong(root, s * (outer + 0.3f), z0 - CryptWall, z1 + CryptWall, y, 1);
-            DeadEndDoor(root, new Vector3(s * (outer - 0.15f), y, zc), LandWidth);
+            DeadEndDoor(root, new Vector3(s * (outer - 0.15f), y, zc), 90f);
         }
 
         private void AheadPocket(Transform root, float from, float y)
@@ -618,7 +618,7 @@ namespace SnakewaySurfer
             }
             // The size axes swap with the yaw, so the door's width always lies across the opening.
             CryptPiece(root, m_crypt.Theme.Door, Quaternion.Euler(0f, yaw, 0f),
-                new Vector3(yaw == 0f ? 2.4f : LoadFadeIn, 2.8f, yaw == 0f ? LoadFadeIn : 2.4f), at, true, 2f, false);
+                new Vector3(yaw == 0f ? 2.4f : 0.4f, 2.8f, yaw == 0f ? 0.4f : 2.4f), at, true, 2f, false);
         }
 
         /// <summary>Builds a leg's recesses and mud banks.</summary>
@@ -710,9 +710,9 @@ namespace SnakewaySurfer
             m_lane = 1;
             m_cryptOver = 0f;
             m_cryptBonk = -1f;
-            m_forkTurnFade = CryptWall;
+            m_forkTurnFade = 0.6f;
             Flash(new Color(0.02f, 0.01f, 0.05f), 0.95f);
-            m_audio.Play("sfx_unarmed_blocked|sfx_wood_blocked", CryptWall, 0.8f, false);
+            m_audio.Play("sfx_unarmed_blocked|sfx_wood_blocked", 0.6f, 0.8f, false);
             m_audio.Play("sfx_raven_flap|sfx_dodge", 0.5f, 1f, false);
             m_hurtTime = Mathf.Max(m_hurtTime, 0.8f);
             Plugin.Log.LogInfo($"Dead end at the junction at {j.Z:0} m; back to {m_z:0} m.");
@@ -729,7 +729,7 @@ namespace SnakewaySurfer
             if (se != null && se.m_icon != null)
             {
                 DrawSprite(new Rect(x, y, 30f * k, 30f * k), se.m_icon,
-                    (CryptWall + LoadFadeIn * Mathf.Clamp01(m_wetTime / 5f)) * s_guiAlpha);
+                    (0.6f + 0.4f * Mathf.Clamp01(m_wetTime / 5f)) * s_guiAlpha);
             }
         }
 
@@ -739,10 +739,10 @@ namespace SnakewaySurfer
             DigWall hit = null;
             foreach (DigWall d in m_digs)
             {
-                // Takes the first standing bank in the list that lies no more than DreamPortalTime
+                // Takes the first standing bank in the list that lies no more than 2.2 m
                 // ahead or less than 1 m behind; the first test is the clamp's own sum below, so a
                 // runner held there still meets the bank.
-                if (d.Hits < 3 && d.Z - DreamPortalTime <= m_z && d.Z - m_z > -1f)
+                if (d.Hits < 3 && d.Z - 2.2f <= m_z && d.Z - m_z > -1f)
                 {
                     hit = d;
                     break;
@@ -761,8 +761,8 @@ namespace SnakewaySurfer
             {
                 m_digWielded = Wield("PickaxeAntler|PickaxeBronze|PickaxeIron|PickaxeBlackMetal", false);
             }
-            // Holds the runner DreamPortalTime short of the bank until it is dug through.
-            m_z = Mathf.Min(m_z, hit.Z - DreamPortalTime);
+            // Holds the runner 2.2 m short of the bank until it is dug through.
+            m_z = Mathf.Min(m_z, hit.Z - 2.2f);
             if (canInput && (UnityEngine.Input.GetKeyDown(KeyCode.Mouse0) || UnityEngine.Input.GetKeyDown(KeyCode.Space)
                 || UnityEngine.Input.GetKeyDown(KeyCode.E) || UnityEngine.Input.GetKeyDown(Plugin.ThrowKey.Value)) && m_digCooldown <= 0f)
             {
@@ -775,7 +775,7 @@ namespace SnakewaySurfer
                 GameObject fx = FindFx("vfx_dig|vfx_Place_mud_road|vfx_RockHit");
                 if (fx != null)
                 {
-                    PlayFx(fx, new Vector3(m_x, RoadY(hit.Z) + CryptWall, hit.Z - 1f), Quaternion.identity, 2f, null, 1f);
+                    PlayFx(fx, new Vector3(m_x, RoadY(hit.Z) + 0.6f, hit.Z - 1f), Quaternion.identity, 2f, null, 1f);
                 }
                 float shrink = 1f - hit.Hits / 3f; // smaller with every hit, gone on the third
                 foreach (GameObject pile in hit.Pieces)
@@ -784,7 +784,7 @@ namespace SnakewaySurfer
                     {
                         // The scale is multiplied on each hit, so the shrink accumulates over the
                         // three hits.
-                        pile.transform.localScale *= Mathf.Lerp(0.55f, MenuCloseTime, shrink);
+                        pile.transform.localScale *= Mathf.Lerp(0.55f, 0.85f, shrink);
                         if (hit.Hits >= 3)
                         {
                             Destroy(pile);
@@ -793,7 +793,7 @@ namespace SnakewaySurfer
                 }
                 if (hit.Hits >= 3)
                 {
-                    m_audio.Play("sfx_rock_destroyed|sfx_mud_destroyed|sfx_dig", 1f, MenuCloseTime, false);
+                    m_audio.Play("sfx_rock_destroyed|sfx_mud_destroyed|sfx_dig", 1f, 0.85f, false);
                 }
             }
             // 0 while a bank blocks the way, 1 once it is through or when there is none.

@@ -108,8 +108,8 @@ namespace SnakewaySurfer
             int i = 0;
             while (i < m_crypt.Corners.Count && z >= m_crypt.Corners[i]) { i++; }
             // Legs is indexed up to Corners.Count, so it needs one more entry than Corners.
-            // Example: with a corner at 50 and CryptHalf of 3, z = 52 steps back to the leg before
-            // that corner.
+            // Example: with a corner at 50, z = 52 lies within CryptHalf (5.5) of it and steps back
+            // to the leg before that corner.
             if (i > 0 && z < m_crypt.Corners[i - 1] + CryptHalf) { i--; }
             return m_crypt.Legs[i].Flooded;
         }

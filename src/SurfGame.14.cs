@@ -38,8 +38,8 @@ namespace SnakewaySurfer
             m_bossZ = m_z + m_bossOff;
             if (m_bossThing != null) m_bossThing.Z = m_bossZ;
             float x = Mathf.MoveTowards(m_bossGo.transform.localPosition.x,
-                LaneX(m_duelLand >= 0f ? m_duelLane : m_lane) * CryptWall, dt * 4f);
-            float fly = Flies(def) ? 0f : def.Fly * LoadFadeIn;
+                LaneX(m_duelLand >= 0f ? m_duelLane : m_lane) * 0.6f, dt * 4f);
+            float fly = Flies(def) ? 0f : def.Fly * 0.4f;
             m_bossGo.transform.localPosition = new Vector3(x, RoadY(m_bossZ) + fly, m_bossZ);
             m_bossGo.transform.localRotation = Quaternion.RotateTowards(m_bossGo.transform.localRotation,
                 Quaternion.Euler(0f, 180f, 0f), 360f * dt);
@@ -55,7 +55,7 @@ namespace SnakewaySurfer
                 return;
             }
             m_duelLand -= dt;
-            if (m_duelMarker != null) PlaceMarker(m_duelMarker, m_duelLane, m_z + CryptWall);
+            if (m_duelMarker != null) PlaceMarker(m_duelMarker, m_duelLane, m_z + 0.6f);
             if (m_duelLand > 0f) return;
             // -1 marks that no swing is in flight.
             m_duelLand = -1f;
@@ -74,7 +74,7 @@ namespace SnakewaySurfer
             {
                 // A parried swing ends the duel and opens a counter: the player lands a combo on the boss (UpdateCombo).
                 PlayBlock(true);
-                Flash(new Color(1f, 0.95f, 0.75f), CryptWall);
+                Flash(new Color(1f, 0.95f, 0.75f), 0.6f);
                 m_blockXp += 2f;
                 Plugin.Log.LogInfo("Parried " + def.Name + ": counter.");
                 EndDuel(false);
@@ -107,11 +107,11 @@ namespace SnakewaySurfer
                 {
                     // The callback only shortens or lengthens a swing that is still pending, so a
                     // late callback cannot revive a swing that has already landed.
-                    if (m_duelLand > 0f) m_duelLand = Mathf.Clamp(left, CryptWall, 2f);
+                    if (m_duelLand > 0f) m_duelLand = Mathf.Clamp(left, 0.6f, 2f);
                 });
                 AttackSound(atk, false, 0.9f);
             }
-            m_duelMarker = MakeMarker(m_duelLane, m_z + CryptWall, 3f, m_markerMaterial);
+            m_duelMarker = MakeMarker(m_duelLane, m_z + 0.6f, 3f, m_markerMaterial);
         }
 
         // The counter after a parry: the boss staggers and the player strikes it three times; the last blow hits it
@@ -154,13 +154,13 @@ namespace SnakewaySurfer
             {
                 // The player's swing: the blow lands when the animation's strike does.
                 string trig = SwingTrigger(m_comboWeapon, m_comboStep);
-                float strike = trig != null && m_avatarAnim != null ? Mathf.Clamp(AnimTiming.Delay(m_avatarAnim, trig, 0.32f), 0.15f, CryptWall) : 0.3f;
+                float strike = trig != null && m_avatarAnim != null ? Mathf.Clamp(AnimTiming.Delay(m_avatarAnim, trig, 0.32f), 0.15f, 0.6f) : 0.3f;
                 // As with the boss's swing, the callback only moves a blow that is still pending.
                 if (trig != null && m_avatarAnim != null) TriggerWatched(m_avatarAnim, trig, left => { if (m_comboBlowIn > 0f) m_comboBlowIn = Mathf.Clamp(left, 0.1f, 0.7f); });
                 m_comboBlowIn = strike;
                 m_comboStep++;
                 // After the third swing there is an extra 0.5 s before the combo ends.
-                m_comboTimer = strike + (m_comboStep == 3 ? 0.5f : LavaRowChance);
+                m_comboTimer = strike + (m_comboStep == 3 ? 0.5f : 0.22f);
                 EffectList fx = m_comboWeapon?.m_attack?.m_startEffect;
                 // If the attack has no start effect prefabs, the weapon's own start effect is
                 // used; failing both, a plain swing sound plays.
@@ -173,7 +173,7 @@ namespace SnakewaySurfer
             EndCombo();
             RollAway();
             m_recede = 1.6f;
-            m_bossAttackTimer = DreamPortalTime;
+            m_bossAttackTimer = 2.2f;
             m_bossHitTimer = 6f;
         }
 
@@ -182,8 +182,8 @@ namespace SnakewaySurfer
             if (m_bossGo == null) return;
             // The impact point sits around the boss and is pulled at least 1 unit toward the
             // player.
-            Vector3 at = m_bossGo.transform.localPosition + new Vector3(UnityEngine.Random.Range(-0.6f, CryptWall),
-                def.MaxHeight * UnityEngine.Random.Range(TurnPoint, 0.45f), -Mathf.Max(1f, m_bossOff * TurnPoint));
+            Vector3 at = m_bossGo.transform.localPosition + new Vector3(UnityEngine.Random.Range(-0.6f, 0.6f),
+                def.MaxHeight * UnityEngine.Random.Range(0.25f, 0.45f), -Mathf.Max(1f, m_bossOff * 0.25f));
             bool sparked = false;
             // Only hit-effect prefabs with a particle system are spawned here; their sounds come
             // from PlayEffects. If none spawn, a generic spark is used.
@@ -425,7 +425,7 @@ namespace SnakewaySurfer
                 {
                     m_thunderDelay -= dt;
                     if (m_thunderDelay <= 0f)
-                        m_audio.Play(m_thunderSound.Length > 0 ? m_thunderSound : "sfx_thunder|sfx_distant thunder", UnityEngine.Random.Range(CryptWall, 1f), 1f, false);
+                        m_audio.Play(m_thunderSound.Length > 0 ? m_thunderSound : "sfx_thunder|sfx_distant thunder", UnityEngine.Random.Range(0.6f, 1f), 1f, false);
                 }
             }
             return m_weatherWeight;
@@ -499,12 +499,12 @@ namespace SnakewaySurfer
             float side = UnityEngine.Random.value < 0.5f ? -1f : 1f;
             // At sea the strike lands ahead of the boat; on land it lands along the run, off to
             // one side.
-            float z = m_z + (m_atSea ? UnityEngine.Random.Range(5f, 60f) : ChaseSign * UnityEngine.Random.Range(25f, ShoreRamp));
+            float z = m_z + (m_atSea ? UnityEngine.Random.Range(5f, 60f) : ChaseSign * UnityEngine.Random.Range(25f, 70f));
             float x = m_atSea ? m_x + side * UnityEngine.Random.Range(28f, 60f) : side * UnityEngine.Random.Range(14.299999f, 44.3f);
             Vector3 at = new Vector3(x, m_atSea ? SeaHeight(x, z) : LandAt(x, z, out _, out _), z);
             PlayFx(strike, at, Quaternion.identity, 3f);
-            LightningBolt(at + new Vector3(UnityEngine.Random.Range(-10f, 10f), ShoreRamp, 0f), at, 0.9f, LoadFadeIn, 0f,
-                m_bossEnvDef?.Tint ?? new Color(CryptWall, 0.8f, 1f));
+            LightningBolt(at + new Vector3(UnityEngine.Random.Range(-10f, 10f), 70f, 0f), at, 0.9f, 0.4f, 0f,
+                m_bossEnvDef?.Tint ?? new Color(0.6f, 0.8f, 1f));
         }
 
         private void ClearWeather()
@@ -534,8 +534,8 @@ namespace SnakewaySurfer
             {
                 // A storm thickens the fog (not the sea storm) and darkens the fog, sky and sun.
                 if (m_bossEnvDef != s_seaStorm) fog = Mathf.Lerp(fog, Mathf.Max(fog, 0.03f * Plugin.FogStrength.Value), w);
-                Color storm = new Color(0.32f, 0.35f, LoadFadeIn);
-                fogColor = Color.Lerp(fogColor, storm, w * CryptWall);
+                Color storm = new Color(0.32f, 0.35f, 0.4f);
+                fogColor = Color.Lerp(fogColor, storm, w * 0.6f);
                 sky = Color.Lerp(sky, storm, w * 0.7f);
                 // At full weight a storm cuts the sun to 55%; for example, 1.0 becomes 0.55.
                 sunIntensity *= 1f - 0.45f * w;
