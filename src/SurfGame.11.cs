@@ -569,17 +569,17 @@ namespace SnakewaySurfer
                 }
             }
             // At a junction, missing the turn takes the wrong way.
-            if (m_cryptBonk < 0f && m_z > c - 0.25f)
+            if (m_cryptBonk < 0f && m_z > c - TurnPoint)
             {
                 var jun = JunctionAtCorner(idx);
                 if (jun != null) { WrongWay(jun); return; }
             }
             // Without the turn she is held just short of the corner; each unit she would have gone
             // adds to m_cryptOver, and 5.2 units pushed against the wall counts as a crash.
-            if (m_z > c - 0.25f)
+            if (m_z > c - TurnPoint)
             {
-                float over = m_z - (c - 0.25f);
-                m_z = c - 0.25f;
+                float over = m_z - (c - TurnPoint);
+                m_z = c - TurnPoint;
                 if (m_cryptBonk < 0f)
                     m_cryptOver = Mathf.Min(limit, m_cryptOver + over);
             }
@@ -598,8 +598,8 @@ namespace SnakewaySurfer
             if (m_cryptBonk >= 0f)
             {
                 m_cryptBonk += dt;
-                m_cryptOver = Mathf.Lerp(limit, 0f, Mathf.SmoothStep(0f, 1f, m_cryptBonk / 0.7f));
-                if (m_cryptBonk >= 0.7f) { m_cryptBonk = -1f; m_cryptOver = 0f; m_crypt.Armed[idx] = true; }
+                m_cryptOver = Mathf.Lerp(limit, 0f, Mathf.SmoothStep(0f, 1f, m_cryptBonk / BonkTime));
+                if (m_cryptBonk >= BonkTime) { m_cryptBonk = -1f; m_cryptOver = 0f; m_crypt.Armed[idx] = true; }
             }
         }
         /// <summary>Seats the avatar in the frame of the leg she is on. When the

@@ -496,7 +496,7 @@ namespace SnakewaySurfer
         private bool DigBetween(float a, float b)
         {
             // Only banks still standing, under 3 hits, count.
-            return m_digs.Exists(delegate(DigWall d) { return d.Hits < 3 && d.Z > a && d.Z < b; });
+            return m_digs.Exists(delegate(DigWall d) { return d.Hits < DigHits && d.Z > a && d.Z < b; });
         }
 
         private CryptJunction JunctionAtCorner(int k)
@@ -590,8 +590,8 @@ namespace SnakewaySurfer
         {
             const float inner = CryptHalf, outer = 19.5f; // the arm wall face, to the pocket's back
             float z0 = zc - width * 0.5f, z1 = zc + width * 0.5f;
-            PocketFloor(root, s < 0 ? -outer : inner, s < 0 ? -5.5f : outer, z0, z1, y);
-            float pw0 = s < 0 ? -(outer + CryptWall) : inner, pw1 = s < 0 ? -5.5f : outer + CryptWall;
+            PocketFloor(root, s < 0 ? -outer : inner, s < 0 ? -inner : outer, z0, z1, y);
+            float pw0 = s < 0 ? -(outer + CryptWall) : inner, pw1 = s < 0 ? -inner : outer + CryptWall;
             WallAcross(root, z0 - 0.3f, pw0, pw1, y, 1, 0f, -1);
             WallAcross(root, z1 + 0.3f, pw0, pw1, y, 1, 0f, 1);
             WallAlong(root, s * (outer + 0.3f), z0 - CryptWall, z1 + CryptWall, y, 1);
@@ -601,8 +601,8 @@ namespace SnakewaySurfer
         private void AheadPocket(Transform root, float from, float y)
         {
             const float half = 5.8f;
-            float z0 = from + 14f;
-            PocketFloor(root, -5.5f, CryptHalf, from, z0, y);
+            float z0 = from + PocketDepth;
+            PocketFloor(root, -CryptHalf, CryptHalf, from, z0, y);
             WallAlong(root, -half, from, z0 + CryptWall, y, 1);
             WallAlong(root, half, from, z0 + CryptWall, y, 1);
             WallAcross(root, z0 + 0.3f, -half - 0.3f, half + 0.3f, y, 1, 0f, 1);
@@ -645,8 +645,8 @@ namespace SnakewaySurfer
                 else if (j.Corner < 0 && j.Z > leg.A && j.Z < leg.B)
                 {
                     j.Built = true;
-                    SidePocket(root, -1, j.Z, 8f, y);
-                    SidePocket(root, 1, j.Z, 8f, y);
+                    SidePocket(root, -1, j.Z, SideGap, y);
+                    SidePocket(root, 1, j.Z, SideGap, y);
                 }
             }
             foreach (DigWall w in m_digs)
@@ -742,7 +742,7 @@ namespace SnakewaySurfer
                 // Takes the first standing bank in the list that lies no more than 2.2 m
                 // ahead or less than 1 m behind; the first test is the clamp's own sum below, so a
                 // runner held there still meets the bank.
-                if (d.Hits < 3 && d.Z - 2.2f <= m_z && d.Z - m_z > -1f)
+                if (d.Hits < DigHits && d.Z - 2.2f <= m_z && d.Z - m_z > -1f)
                 {
                     hit = d;
                     break;
@@ -785,19 +785,19 @@ namespace SnakewaySurfer
                         // The scale is multiplied on each hit, so the shrink accumulates over the
                         // three hits.
                         pile.transform.localScale *= Mathf.Lerp(0.55f, 0.85f, shrink);
-                        if (hit.Hits >= 3)
+                        if (hit.Hits >= DigHits)
                         {
                             Destroy(pile);
                         }
                     }
                 }
-                if (hit.Hits >= 3)
+                if (hit.Hits >= DigHits)
                 {
                     m_audio.Play("sfx_rock_destroyed|sfx_mud_destroyed|sfx_dig", 1f, 0.85f, false);
                 }
             }
             // 0 while a bank blocks the way, 1 once it is through or when there is none.
-            return hit.Hits >= 3 ? 1f : 0f;
+            return hit.Hits >= DigHits ? 1f : 0f;
         }
 
         private CryptTheme ThemeFor(string biome)

@@ -320,8 +320,8 @@ namespace SnakewaySurfer
             m_loadHeld += dt;
             // After the action, or after the dream ends, the cover holds 0.3 s in blink mode and
             // 1.2 s otherwise. It then fades over BlinkOpen or 0.8 s.
-            if (m_loadHeld < (m_loadBlink ? 0.3f : 1.2f)) { return true; }
-            m_loadAlpha -= dt / (m_loadBlink ? BlinkOpen : 0.8f);
+            if (m_loadHeld < (m_loadBlink ? BlinkHold : LoadHold)) { return true; }
+            m_loadAlpha -= dt / (m_loadBlink ? BlinkOpen : LoadFadeOut);
             if (m_loadAlpha <= 0f)
             {
                 m_loadAlpha = 0f;
@@ -456,7 +456,7 @@ namespace SnakewaySurfer
             float t = m_dreamTime;
             // A line fades in over 1.5 s and holds at full until 4.7 s. Example: t = 3 gives alpha
             // 1.
-            float alpha = t < 0f ? 0f : t < 1.5f ? t / 1.5f : t < 4.7f ? 1f : 1f - (t - 1.5f - DreamStay) / 1.5f;
+            float alpha = t < 0f ? 0f : t < DreamIn ? t / DreamIn : t < DreamIn + DreamStay ? 1f : 1f - (t - DreamIn - DreamStay) / DreamOut;
             alpha = Mathf.Clamp01(alpha);
             // A skip caps alpha at the value it had when pressed, and that cap then sinks.
             if (m_dreamSkip >= 0f) { alpha = Mathf.Min(alpha, m_dreamSkip); }
@@ -503,7 +503,7 @@ namespace SnakewaySurfer
                     return;
                 }
             }
-            else if (m_dreamTime >= 6.7f)
+            else if (m_dreamTime >= DreamIn + DreamStay + DreamOut + DreamGap)
             {
                 m_dreamLine++;
                 m_dreamTime = 0f;
@@ -784,7 +784,7 @@ namespace SnakewaySurfer
         // Three tries at the boss with a melee weapon; its own attacks wait meanwhile.
         private void ArmDuel()
         {
-            m_duelTries = 3;
+            m_duelTries = DuelTries;
             m_duelTimer = 1.1f;
             m_duelLand = -1f;
             m_iconPulse = 1f;

@@ -143,14 +143,14 @@ namespace SnakewaySurfer
                 if (m_comboBlowIn < 0f)
                 {
                     // Only the last blow calls BossHit; the earlier ones just stagger the boss.
-                    ComboBlow(def, m_comboStep >= 3);
+                    ComboBlow(def, m_comboStep >= ComboBlows);
                     if (m_bossSink >= 0f || m_boss == null) { EndCombo(); RollAway(); return; }
                 }
             }
             m_comboTimer -= dt;
             // The next swing waits for both the timer and any pending blow.
             if (m_comboTimer > 0f || m_comboBlowIn >= 0f) return;
-            if (m_comboStep < 3)
+            if (m_comboStep < ComboBlows)
             {
                 // The player's swing: the blow lands when the animation's strike does.
                 string trig = SwingTrigger(m_comboWeapon, m_comboStep);
@@ -160,7 +160,7 @@ namespace SnakewaySurfer
                 m_comboBlowIn = strike;
                 m_comboStep++;
                 // After the third swing there is an extra 0.5 s before the combo ends.
-                m_comboTimer = strike + (m_comboStep == 3 ? 0.5f : 0.22f);
+                m_comboTimer = strike + (m_comboStep == ComboBlows ? 0.5f : 0.22f);
                 EffectList fx = m_comboWeapon?.m_attack?.m_startEffect;
                 // If the attack has no start effect prefabs, the weapon's own start effect is
                 // used; failing both, a plain swing sound plays.
