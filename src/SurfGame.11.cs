@@ -426,8 +426,8 @@ namespace SnakewaySurfer
             var theme = m_crypt.Theme;
             // The theme's own raised list is used when it has entries; otherwise the biome's
             // monsters. With neither, nothing rises.
-            var table = m_cryptRaised.TryGetValue(theme.Name, out var made) && made.Count > 0
-                ? made : biome.Monsters;
+            var table = m_cryptRaised.TryGetValue(theme.Name, out var raised) && raised.Count > 0
+                ? raised : biome.Monsters;
             if (table.Count == 0) return;
             // A burst pile blocks two lanes out of three.
             var lanes = new List<int> { 0, 1, 2 };
@@ -440,17 +440,17 @@ namespace SnakewaySurfer
                 int lane = lanes[i % 2];
                 float z = pile.Z + (i >= 2 ? 6f : UnityEngine.Random.Range(-1f, 1f));
                 var entry = SpawnTables.Pick(table);
-                var bodyThing = SpawnCreature(entry, lane, z, Kind.Block,
+                var body = SpawnCreature(entry, lane, z, Kind.Block,
                     0f, BiomeAt(z), "waiter");
                 // Held sunk in the floor; the rise lifts it out.
-                bodyThing.BaseY = -theme.RiseDepth;
-                bodyThing.Collidable = false;
+                body.BaseY = -theme.RiseDepth;
+                body.Collidable = false;
                 // Cooldown is held to at least 1.1 while the body is still rising.
-                bodyThing.Cooldown = Mathf.Max(bodyThing.Cooldown, 1.1f);
-                var p0 = bodyThing.Go.transform.localPosition;
-                bodyThing.Go.transform.localPosition = new Vector3(p0.x,
-                    RoadY(z) + bodyThing.BaseY, z);
-                m_rising.Add((bodyThing, 0f));
+                body.Cooldown = Mathf.Max(body.Cooldown, 1.1f);
+                var p0 = body.Go.transform.localPosition;
+                body.Go.transform.localPosition = new Vector3(p0.x,
+                    RoadY(z) + body.BaseY, z);
+                m_rising.Add((body, 0f));
                 var fx0 = FindFx(theme.RiseFx);
                 if (fx0 != null) PlayFx(fx0, new Vector3(LaneX(lane), RoadY(z) + 0.1f, z),
                     Quaternion.identity, 3f, null, 1f);

@@ -72,14 +72,14 @@ namespace SnakewaySurfer
 
             // The yaw sweeps with the turn instead of stepping around rooms at a time.
             Quaternion yaw = m_stage.rotation * Quaternion.Euler(0f, turnDeg, 0f);
-            Vector3 look = m_cryptFocus + yaw * new Vector3(0f, Plugin.CameraHeight.Value + 0.6f, -Plugin.CameraDistance.Value * 0.85f);
+            Vector3 eye = m_cryptFocus + yaw * new Vector3(0f, Plugin.CameraHeight.Value + 0.6f, -Plugin.CameraDistance.Value * 0.85f);
             // Looks at a point 7 m ahead and 1 m above the focus, in the turned frame.
-            Quaternion want = Quaternion.LookRotation(m_cryptFocus + yaw * new Vector3(0f, 1f, 7f) - look);
+            Quaternion want = Quaternion.LookRotation(m_cryptFocus + yaw * new Vector3(0f, 1f, 7f) - eye);
 
             // Blends from the pose already on the camera. At w = 1 that pose is fully replaced,
             // and the shake is scaled by the same weight.
             float w = Mathf.SmoothStep(0f, 1f, m_cryptView);
-            m_camera.transform.position = Vector3.Lerp(m_camera.transform.position, look, w)
+            m_camera.transform.position = Vector3.Lerp(m_camera.transform.position, eye, w)
                 + (m_shake > 0.001f ? UnityEngine.Random.insideUnitSphere * m_shake * w : Vector3.zero);
             m_camera.transform.rotation = Quaternion.Slerp(m_camera.transform.rotation, want, w);
             m_camFinal = m_camera.transform.position;
@@ -291,16 +291,16 @@ namespace SnakewaySurfer
         {
             // The theme's chest falls back to the forest crypt chest. Returns false when neither
             // loads.
-            GameObject pk = Pictures.Prefab(m_crypt != null ? m_crypt.Theme.Chest : "TreasureChest_forestcrypt")
+            GameObject prefab = Pictures.Prefab(m_crypt != null ? m_crypt.Theme.Chest : "TreasureChest_forestcrypt")
                 ?? Pictures.Prefab("TreasureChest_forestcrypt");
-            if (pk == null)
+            if (prefab == null)
             {
                 return false;
             }
-            GameObject mira = Fitted(Picture(pk), Quaternion.Euler(0f, 180f, 0f), new Vector3(1.3f, 1.1f, 1f), true, 1.6f);
-            mira.transform.localPosition = new Vector3(LaneX(lane), RoadY(z), z);
+            GameObject chest = Fitted(Picture(prefab), Quaternion.Euler(0f, 180f, 0f), new Vector3(1.3f, 1.1f, 1f), true, 1.6f);
+            chest.transform.localPosition = new Vector3(LaneX(lane), RoadY(z), z);
             // Stored as Kind.Coin, so it is picked up the way a coin is.
-            m_things.Add(new Thing { Go = mira, Kind = Kind.Coin, Lane = lane, Z = z, HalfLength = 0.5f, Label = "Chest" });
+            m_things.Add(new Thing { Go = chest, Kind = Kind.Coin, Lane = lane, Z = z, HalfLength = 0.5f, Label = "Chest" });
             return true;
         }
 
@@ -560,19 +560,19 @@ namespace SnakewaySurfer
             int nz = Mathf.Max(1, Mathf.CeilToInt((z1 - z0) / 3.7f));
             // Each tile is oversized by ov so seams between tiles are covered.
             float sx = (x1 - x0) / nx, sz = (z1 - z0) / nz, ov = th.Rocky ? CryptWall : 0.03f;
-            float warped = 0;
+            float placed = 0;
             for (int a = 0; a < nx; a++)
             {
                 for (int b = 0; b < nz; b++)
                 {
                     Quaternion r = th.Rocky ? Quaternion.Euler(0f, 90f * Random.Range(0, 4), 0f) : Quaternion.identity;
-                    warped += CryptPiece(root, th.Floors, r, new Vector3(sx + ov, 0.25f, sz + ov),
+                    placed += CryptPiece(root, th.Floors, r, new Vector3(sx + ov, 0.25f, sz + ov),
                         new Vector3(x0 + sx * (a + 0.5f), y - 0.25f, z0 + sz * (b + 0.5f)), false, float.MaxValue, false) != null ? 1 : 0;
                 }
             }
             // The plain cube is used only when not a single floor piece could be placed. Its
             // collider is removed, so it is only drawn.
-            if (warped == 0)
+            if (placed == 0)
             {
                 GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 Destroy(cube.GetComponent<Collider>());

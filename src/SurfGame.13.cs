@@ -165,14 +165,14 @@ namespace SnakewaySurfer
                     // gets 8 bars.
                     for (float k = 0.15f; k < frame; k += 0.3f)
                     {
-                        GameObject plank = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                        GameObject bar = GameObject.CreatePrimitive(PrimitiveType.Cube);
                         // The bars carry no colliders. Only the lane obstacles below collide.
-                        UnityEngine.Object.Destroy(plank.GetComponent<Collider>());
-                        plank.layer = m_layer;
-                        plank.transform.SetParent(bars.transform, false);
-                        plank.transform.localScale = new Vector3(0.07f, height, 0.07f);
-                        plank.transform.localPosition = new Vector3(-CryptHalf + frame * b + k, height * 0.5f, 0f);
-                        plank.GetComponent<Renderer>().sharedMaterial = SolidTint(new Color(0.16f, 0.16f, 0.18f));
+                        UnityEngine.Object.Destroy(bar.GetComponent<Collider>());
+                        bar.layer = m_layer;
+                        bar.transform.SetParent(bars.transform, false);
+                        bar.transform.localScale = new Vector3(0.07f, height, 0.07f);
+                        bar.transform.localPosition = new Vector3(-CryptHalf + frame * b + k, height * 0.5f, 0f);
+                        bar.GetComponent<Renderer>().sharedMaterial = SolidTint(new Color(0.16f, 0.16f, 0.18f));
                     }
                 }
             }

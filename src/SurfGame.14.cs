@@ -221,13 +221,13 @@ namespace SnakewaySurfer
         private void PlanLava(CryptRun c)
         {
             if (c.Theme.LavaChance <= 0f) return;
-            int legs = c.Legs.Count - 1;
+            int last = c.Legs.Count - 1;
             foreach (CryptLeg lg in c.Legs)
             {
                 // The margin is 18 at the run's first start and last end, and 11 or 13 inside. For
                 // a middle leg with A = 100 and B = 160, the bed lands between 111 and 147.
                 float from = lg.A + (lg.Index == 0 ? 18f : 11f);
-                float to = lg.B - (lg.Index == legs ? 18f : 13f);
+                float to = lg.B - (lg.Index == last ? 18f : 13f);
                 // Each leg rolls the chance on its own. A window under 1 unit wide gets no lava.
                 if (to - from < 1f || UnityEngine.Random.value > c.Theme.LavaChance) continue;
                 float z = UnityEngine.Random.Range(from, to);
