@@ -384,9 +384,8 @@ namespace SnakewaySurfer
                 if (k >= 1f) m_rising.RemoveAt(i); else m_rising[i] = (t, age);
             }
             // The dark comes down inside the crypt.
-            float k01 = Mathf.Clamp01((m_z - (run.Start - 4f)) / 10f)
-                      * Mathf.Clamp01((run.End + 8f - m_z) / 10f);
-            m_cryptDark = k01;
+            m_cryptDark = Mathf.Clamp01((m_z - (run.Start - 4f)) / 10f)
+                          * Mathf.Clamp01((run.End + 8f - m_z) / 10f);
             // A guttering torch, to light our way down the dark.
             bool want = m_z > run.Start - 3f && m_z < run.End + 6f && m_state != State.Menu;
             // HoldTorch is called only when the wish changes, not every frame.

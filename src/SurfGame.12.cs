@@ -188,9 +188,7 @@ namespace SnakewaySurfer
             {
                 // The stage takes the last frame's world pose, and the frame is zeroed against its
                 // parent.
-                Vector3 at = last.position;
-                Quaternion to = last.rotation;
-                m_stage.SetPositionAndRotation(at, to);
+                m_stage.SetPositionAndRotation(last.position, last.rotation);
                 last.localPosition = Vector3.zero;
                 last.localRotation = Quaternion.identity;
             }
@@ -724,7 +722,7 @@ namespace SnakewaySurfer
             {
                 return;
             }
-            StatusEffect se = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect("Wet".GetStableHashCode()) as StatusEffect : null;
+            StatusEffect se = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect("Wet".GetStableHashCode()) : null;
             // Fades with the wet time left, and is full at 5 s or more.
             if (se != null && se.m_icon != null)
             {

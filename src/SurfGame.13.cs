@@ -219,8 +219,7 @@ namespace SnakewaySurfer
                             // The lane obstacles only begin to collide here, and each one gets its
                             // slide marker at the same moment.
                             thing.Collidable = true;
-                            GameObject marker = MakeMarker(thing.Lane, gate.Z, 2.2f, SlideMaterial);
-                            thing.Markers.Add(marker);
+                            thing.Markers.Add(MakeMarker(thing.Lane, gate.Z, 2.2f, SlideMaterial));
                         }
                     }
                 }
