@@ -516,7 +516,7 @@ namespace SnakewaySurfer
             // For example, start 10, perBiome 2 and progress 1.5 give 13.
             m_speed = Mathf.Min(Plugin.StartSpeed.Value + Plugin.SpeedPerBiome.Value * prog,
                                 Plugin.MaxSpeed.Value) * Plugin.SpeedScale;
-            if (m_slowTime > 0f) { m_slowTime -= dt; m_speed *= CryptWall; }
+            if (m_slowTime > 0f) { m_slowTime -= dt; m_speed *= 0.6f; }
             m_speed *= UpdateMoves(dt, canInput);
             m_speed *= CryptSpeed();
             m_speed *= UpdateDig(dt, canInput);
@@ -576,7 +576,7 @@ namespace SnakewaySurfer
             }
 
             // Feather eases gravity only while falling.
-            m_vy -= 32f * dt * (Has("feather") && m_vy < 0f ? CryptWall : 1f);
+            m_vy -= 32f * dt * (Has("feather") && m_vy < 0f ? 0.6f : 1f);
             m_y += m_vy * dt;
             if (m_y < 0f)
             {

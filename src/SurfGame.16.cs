@@ -17,9 +17,9 @@ namespace SnakewaySurfer
 		/// </summary>
 		private void CheckCollisions()
 		{
-			// A slide counts only while m_y is below LoadFadeIn, so holding slide in mid-air does
+			// A slide counts only while m_y is below 0.4, so holding slide in mid-air does
 			// not duck under anything.
-			bool sliding = m_slide > 0f && m_y < LoadFadeIn;
+			bool sliding = m_slide > 0f && m_y < 0.4f;
 			// Walks backwards so that RemoveAt(i) on a pickup never skips the entry that slides
 			// into its slot.
 			for (int i = m_things.Count - 1; i >= 0; i--)
@@ -192,7 +192,7 @@ namespace SnakewaySurfer
 		/// </summary>
 		private void UpdateThings(float dt)
 		{
-			float despawn = m_z - (m_camBack > 0f || ChaseAhead() ? LandWidth : 25f); // when the camera looks back, see back
+			float despawn = m_z - (m_camBack > 0f || ChaseAhead() ? 90f : 25f); // when the camera looks back, see back
 			for (int i = m_things.Count - 1; i >= 0; i--)
 			{
 				Thing t = m_things[i];
@@ -239,7 +239,7 @@ namespace SnakewaySurfer
 				// Life only ticks while running, so a pause or crash doesn't expire things.
 				if (t.Life > 0f && m_state == State.Running) { t.Life -= dt; if (t.Life <= 0f) { DestroyThing(t); m_things.RemoveAt(i); continue; } }
 				// A thing despawns once its far edge is behind the line: 25 m back normally, or
-				// LandWidth back when the camera looks behind.
+				// 90 m back when the camera looks behind.
 				if ((t.Kind == Kind.Ground ? t.Z + GroundTile * 0.5f : t.Z + t.HalfLength) < despawn)
 				{ DestroyThing(t); m_things.RemoveAt(i); }
 			}

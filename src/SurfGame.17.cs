@@ -29,7 +29,7 @@ namespace SnakewaySurfer
             // Giants never appear in the crypt or in the first 60 units; an ambusher's chance is
             // also scaled.
             if (!crypt && giant.Item1 != null && z > 60f && UnityEngine.Random.value
-                < Plugin.GiantChance.Value * (ambusher ? LoadFadeIn : 1f))
+                < Plugin.GiantChance.Value * (ambusher ? 0.4f : 1f))
             {
                 // trolls only creep up as a fresh run has warmed up — never on the first rows
                 if (UnityEngine.Random.value < 0.5f
@@ -45,7 +45,7 @@ namespace SnakewaySurfer
             int bi = BiomeAt(z);
             float prog = Mathf.Clamp01(ProgressAt(z) / m_biomes.Count);
             // Two lanes are blocked more often as progress through the biomes rises.
-            int blocked = UnityEngine.Random.value < 0.3f + LoadFadeIn * prog ? 2 : 1;
+            int blocked = UnityEngine.Random.value < 0.3f + 0.4f * prog ? 2 : 1;
             List<int> lanes = new List<int> { 0, 1, 2 };
             for (int a = 0; a < lanes.Count; a++)
             {
@@ -69,7 +69,7 @@ namespace SnakewaySurfer
                         && SpawnFood(lane, z)) continue;
                     if (m_coinTemplate != null && UnityEngine.Random.value < 0.45f)
                         for (int k = -2; k <= 2; k++)
-                            SpawnCoin(lane, z + k * DreamPortalTime, 0.9f);
+                            SpawnCoin(lane, z + k * 2.2f, 0.9f);
                     continue;
                 }
                 float r = UnityEngine.Random.value;
@@ -179,7 +179,7 @@ namespace SnakewaySurfer
             CreatureAttack armed = ambush ? sw
                 : (UnityEngine.Random.value < 0.3f ? null : info.PickMelee("swing"));
             GameObject troll = Creature(prefab, Quaternion.Euler(0f, bs < 0 ? 120f : 240f, 0f),
-                RealScale(info) * (armed == null ? CryptWall : 1f));
+                RealScale(info) * (armed == null ? 0.6f : 1f));
             troll.transform.SetParent(host.transform, false);
             troll.transform.localPosition = new Vector3(trollX, 0f, 0f);
             Animator anim = troll.GetComponentInChildren<Animator>();
@@ -192,9 +192,9 @@ namespace SnakewaySurfer
             {
                 // A troll rolled as armed was made at plain scale, so when arming fails it is
                 // enlarged here to match the size an unarmed troll gets at creation.
-                if (armed != null) troll.transform.localScale *= CryptWall;
+                if (armed != null) troll.transform.localScale *= 0.6f;
                 armed = null;
-                clubPivot = ClassicClub(host.transform, trollX, bs, b, CryptWall);
+                clubPivot = ClassicClub(host.transform, trollX, bs, b, 0.6f);
             }
             // The main thing holds the outer lane on the troll's side (side -1 gives lane 0) and
             // the partner holds the center, so the far outer lane is the way through.
@@ -314,7 +314,7 @@ namespace SnakewaySurfer
                 // Markers go up an extra lead before the trigger, so the warning always shows
                 // before the giant moves.
                 if (t.Markers.Count == 0 && ahead < reach + (swing ? m_speed * 1.3f + 4f
-                    : m_speed * CryptWall + 2f))
+                    : m_speed * 0.6f + 2f))
                 {
                     if (swing)
                     {
@@ -353,7 +353,7 @@ namespace SnakewaySurfer
             float duration =
                   !swing ? 0.5f
                 : canned ? 2f * Mathf.Max(0.2f, cannedDelay)
-                : LavaRowChance;
+                : 0.22f;
             t.Progress = Mathf.Min(1f, t.Progress + dt / duration);
             float e = t.Progress * t.Progress;                  // accelerating swing
             if (swing)
@@ -391,7 +391,7 @@ namespace SnakewaySurfer
                 float u = t.Progress;
                 // Rises from 5 below the road with a sine bump on the way, ending at ground level.
                 t.Moving.localPosition = new Vector3(0f,
-                    Mathf.Lerp(-5f, 0f, u) + CryptWall * Mathf.Sin(u * Mathf.PI), 0f);
+                    Mathf.Lerp(-5f, 0f, u) + 0.6f * Mathf.Sin(u * Mathf.PI), 0f);
             }
             else if (t.Moving != null)
             {
@@ -456,14 +456,14 @@ namespace SnakewaySurfer
                 : (Pictures.MeshBounds(creature, out mb) ? mb.size.y : 2f);
             // Blockers under 75% of jump height can be jumped; taller ones get no clearance.
             float clearHeight = kind == Kind.Block && height < Plugin.JumpHeight.Value * 0.75f
-                ? height * MenuCloseTime : 0f;
+                ? height * 0.85f : 0f;
             bool aerial = attack?.Ranged == true;
             // 1. Gait. Tall creatures (or the schema's "stomper") always advance; the rest
             //    sometimes walk or run, shooters sometimes creep.
             bool stomper = sc != null ? sc.Has("stomper") : !aerial && (height > 3f);
             // "hurdle" makes even a tall blocker jumpable, capped at 60% of jump height.
             if (sc != null && sc.Has("hurdle") && kind == Kind.Block)
-                clearHeight = Mathf.Min(height * MenuCloseTime, Plugin.JumpHeight.Value * 0.6f);
+                clearHeight = Mathf.Min(height * 0.85f, Plugin.JumpHeight.Value * 0.6f);
             // a given role outranks the schema's gait, which outranks the heuristics
             string gait = role.Length > 0 ? role : (sc?.PickOf("charger", "waiter", "switcher") ?? "");
             float moveSpeed = 0f;
@@ -523,7 +523,7 @@ namespace SnakewaySurfer
             if (thingCreature.Switcher)
             {
                 thingCreature.FreeX = true;
-                thingCreature.SwitchTimer = UnityEngine.Random.Range(LoadFadeIn, 1.2f);
+                thingCreature.SwitchTimer = UnityEngine.Random.Range(0.4f, 1.2f);
             }
             m_things.Add(thingCreature);
             // later laps give creatures stars and, with them, extra traits
@@ -616,8 +616,8 @@ namespace SnakewaySurfer
             {
                 float near = Mathf.Abs(t.Z - m_z);              // the swish carries
                 string swing = t.Attack?.Sound is { Length: > 0 } s ? s : "sfx_club_swing";
-                // Volume drops with distance along the road, reaching zero at 1.2 GroundTile.
-                m_audio.Play(swing, Mathf.Clamp01(1.2f - near / GroundTile));
+                // Volume drops with distance along the road, reaching zero at 48 m.
+                m_audio.Play(swing, Mathf.Clamp01(1.2f - near / 40f));
             }
         }
     }

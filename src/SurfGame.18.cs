@@ -22,7 +22,7 @@ namespace SnakewaySurfer
             // Reach grows with run speed. At speed 10 a sleeper wakes at 20 units and an ordinary
             // creature alerts at 37.
             float range = t.Sleeping ? ((m_speed * 1.3f) + 7f)
-                : (t.Swoop ? ((m_speed * GateDown) + 5f) : ((m_speed * 2.5f) + 12f));
+                : (t.Swoop ? ((m_speed * 1.15f) + 5f) : ((m_speed * 2.5f) + 12f));
             if (!t.Alerted && gap < range) {
                 t.Alerted = true;
                 string shout = t.Sleeping && t.Info.WakeSound.Length > 0 ? t.Info.WakeSound : t.Info.AlertSound;
@@ -33,17 +33,17 @@ namespace SnakewaySurfer
                     t.Sleeping = false;
                     if (t.Anim != null) SetParam(t.Anim, "sleeping", false);
                     // Max never shortens a longer cooldown already set.
-                    t.Cooldown = Mathf.Max(t.Cooldown, CryptWall);
+                    t.Cooldown = Mathf.Max(t.Cooldown, 0.6f);
                 }
                 else if (t.Swoop) {
-                    t.TargetX = LaneX(m_lane) + t.Side * -2.6f * CryptWall;
+                    t.TargetX = LaneX(m_lane) + t.Side * -2.6f * 0.6f;
                     // Divided by one second, so the creature reaches its target X in about a
                     // second.
                     t.XSpeed = Mathf.Abs(t.TargetX - t.X) / 1f;
                     t.MoveSpeed = Mathf.Max(t.MoveSpeed, 3f);
                     t.Collidable = true;
                 }
-                else if (t.MoveSpeed <= 0f && t.Anim != null && UnityEngine.Random.value < CryptWall) {
+                else if (t.MoveSpeed <= 0f && t.Anim != null && UnityEngine.Random.value < 0.6f) {
                     foreach (AnimatorControllerParameter param in t.Anim.parameters) {
                         // Takes the first trigger whose name holds "taunt", ignoring case.
                         if (param.type != AnimatorControllerParameterType.Trigger || !param.name.ToLowerInvariant().Contains("taunt")) continue;
@@ -62,12 +62,12 @@ namespace SnakewaySurfer
                 t.StepTimer -= dt;
                 if (t.StepTimer <= 0f) {
                     // Step interval is 2.4 divided by pace, with pace floored at 1, and stompers
-                    // stretch it by BlinkOpen. Pace 4 gives 0.6 s.
-                    t.StepTimer = Mathf.Clamp(2.4f / Mathf.Max(1f, t.Pace), 0.18f, CryptWall)
-                        * (t.Stomper ? BlinkOpen : 1f);
+                    // stretch it by 1.4. Pace 4 gives 0.6 s.
+                    t.StepTimer = Mathf.Clamp(2.4f / Mathf.Max(1f, t.Pace), 0.18f, 0.6f)
+                        * (t.Stomper ? 1.4f : 1f);
                     m_audio.Play(t.Info.StepSound, Mathf.Clamp01((t.Stomper ? 1.1f : 0.8f) - gap / 45f));
                     // Stomp shake fades to nothing at 30 units.
-                    if (t.Stomper) m_shake = Mathf.Max(m_shake, Mathf.Clamp01(1f - gap / 30f) * TurnPoint);
+                    if (t.Stomper) m_shake = Mathf.Max(m_shake, Mathf.Clamp01(1f - gap / 30f) * 0.25f);
                 }
             }
             if (t.Attack == null || !t.Alerted) return;
@@ -103,7 +103,7 @@ namespace SnakewaySurfer
                 // Fires only inside a window: near enough to hit, yet far enough that the shot
                 // still has room to travel. For example, at run speed 10, a still shooter and a
                 // 0.35 s wind-up, dist is 3.5 and the far edge is 31.5.
-                if (t.Cooldown <= 0f && gap < dist + m_speed * 1.6f + 12f && gap > dist + m_speed * CryptWall + 5f) {
+                if (t.Cooldown <= 0f && gap < dist + m_speed * 1.6f + 12f && gap > dist + m_speed * 0.6f + 5f) {
                     TriggerAttack(t, true);
                     t.FireIn = windup;
                     t.Cooldown = 2.4f;
@@ -119,7 +119,7 @@ namespace SnakewaySurfer
                 // Three warning markers are laid once, about 1.2 s of closing distance before the
                 // creature can fire.
                 if (t.Smashes > 0 && t.Markers.Count == 0 && t.Move.Length == 0 && gap < fireable + (m_speed + t.Speed) * 1.2f) {
-                    for (int i = 0; i < 3; i++) t.Markers.Add(MakeMarker(i, t.Z - 2f, BlinkOpen, JumpMaterial));
+                    for (int i = 0; i < 3; i++) t.Markers.Add(MakeMarker(i, t.Z - 2f, 1.4f, JumpMaterial));
                 }
                 // The markers follow the creature while it approaches, until the wave replaces
                 // them.
@@ -200,7 +200,7 @@ namespace SnakewaySurfer
                 // One wave per lane, so it covers the whole road. As a Low thing it must be
                 // jumped, and it moves faster in later biomes.
                 m_things.Add(new Thing {
-                    Go = wave, Kind = Kind.Low, Lane = lane, Z = z, BaseY = 0.15f, HalfLength = LoadFadeIn,
+                    Go = wave, Kind = Kind.Low, Lane = lane, Z = z, BaseY = 0.15f, HalfLength = 0.4f,
                     Speed = 7f + 0.5f * BiomeAt(z), Label = t.Label,
                     CrashText = "A " + t.Label + "'s smash knocked you flat in the " + biome.Def.Name + "!",
                     Life = 4f, Heavy = true
@@ -219,7 +219,7 @@ namespace SnakewaySurfer
             int n = 0;
             // n counts every impact, but only the first two play.
             foreach (GameObject particle in a.Impact) if (n++ < 2) PlayFx(particle, mouth + new Vector3(0f, -0.5f, -1f), Quaternion.Euler(0f, 180f, 0f));
-            AttackSound(a, true, Mathf.Clamp01(1.2f - Mathf.Abs(t.Z - m_z) / GroundTile));
+            AttackSound(a, true, Mathf.Clamp01(1.2f - Mathf.Abs(t.Z - m_z) / 40f));
 
             // An area attack without a special move leaves a Block hazard in its lane for 2.5 s.
             if (a.Area && t.Move.Length == 0) {
@@ -245,7 +245,7 @@ namespace SnakewaySurfer
             if (m_crypt != null && shooter.Z > m_z) {
                 if (CornerBetween(m_z + 1f, shooter.Z) || DigBetween(m_z, shooter.Z)) return;
             }
-            float speed = shooter.ShotSpeed > 0f ? shooter.ShotSpeed : 9f + CryptWall * BiomeAt(shooter.Z);
+            float speed = shooter.ShotSpeed > 0f ? shooter.ShotSpeed : 9f + 0.6f * BiomeAt(shooter.Z);
             // a free-moving shooter fires from where it is and the shot eases across to the player's lane.
             float fromX = shooter.FreeX ? shooter.X : LaneX(shooter.Lane), toX = LaneX(m_lane);
             // Flight time is the time the gap takes to close with the shot and the runner both
@@ -258,7 +258,7 @@ namespace SnakewaySurfer
             shot.transform.localPosition = new Vector3(fromX, RoadY(z) + 1.1f, z);
             shot.transform.localRotation = Quaternion.LookRotation(new Vector3((toX - fromX) / life, 0f, -speed));
             // an arrow under the shot, so the landing spot is readable without looking back.
-            GameObject mark = MakeMarker(m_lane, z, BlinkOpen, SlideMaterial);
+            GameObject mark = MakeMarker(m_lane, z, 1.4f, SlideMaterial);
             // The arrow sits just below the shot and is parented keeping its world spot, so it
             // travels with it.
             mark.transform.position = shot.transform.position - m_stage.up * 1.02f;
@@ -323,7 +323,7 @@ namespace SnakewaySurfer
             if (names.Count == 0) return false;
             GameObject original = ItemTemplate(names[UnityEngine.Random.Range(0, names.Count)]);
             if (original == null) return false;
-            GameObject food = Fitted(original, Quaternion.identity, Vector3.one * CryptWall, true, 3f);
+            GameObject food = Fitted(original, Quaternion.identity, Vector3.one * 0.6f, true, 3f);
             food.transform.localPosition = new Vector3(LaneX(lane), RoadY(z) + 0.8f, z);
             // a glow behind it, like a bonus in an arcade.
             Light glow = new GameObject("Glow").AddComponent<Light>();
@@ -334,7 +334,7 @@ namespace SnakewaySurfer
             glow.intensity = 1.3f;
             glow.color = new Color(1f, 0.55f, 0.45f);
             glow.cullingMask = 1 << m_layer;
-            m_things.Add(new Thing { Go = food, Kind = Kind.Coin, Label = "Food", Lane = lane, Z = z, Y = 0.8f, HalfLength = LoadFadeIn });
+            m_things.Add(new Thing { Go = food, Kind = Kind.Coin, Label = "Food", Lane = lane, Z = z, Y = 0.8f, HalfLength = 0.4f });
             return true;
         }
 
@@ -346,7 +346,7 @@ namespace SnakewaySurfer
                 switch (Plugin.Level) {
                     case 0: return 30f;
                     case 1: return 45f;
-                    default: return ShoreRamp;
+                    default: return 70f;
                 }
             }
         }
@@ -388,8 +388,8 @@ namespace SnakewaySurfer
                 float fill = i < m_lives ? 1f : (i == m_lives ? m_lifeRegen : 0f);
                 if (fill <= 0f) continue;
                 bool spare = i >= m_lives;
-                Color c = spare ? (m_foodBoost > 0f ? new Color(1f, 0.75f, 0.3f) : new Color(0.75f, 0.3f, TurnPoint))
-                    : Color.Lerp(new Color(MenuCloseTime, 0.12f, 0.08f), new Color(1f, 0.8f, TurnPoint), Mathf.Clamp01(m_livesFlash * 1.5f));
+                Color c = spare ? (m_foodBoost > 0f ? new Color(1f, 0.75f, 0.3f) : new Color(0.75f, 0.3f, 0.25f))
+                    : Color.Lerp(new Color(0.85f, 0.12f, 0.08f), new Color(1f, 0.8f, 0.25f), Mathf.Clamp01(m_livesFlash * 1.5f));
                 GUI.color = new Color(c.r, c.g, c.b, (spare ? 0.75f : 0.95f) * s_guiAlpha);
                 GUI.DrawTexture(new Rect(r.x, r.y, r.width * fill, r.height), Texture2D.whiteTexture);
             }
@@ -485,7 +485,7 @@ namespace SnakewaySurfer
             // Speed rides on the run rather than outrunning it: the clip stream steps,
             // and a stride out of step with its own clip reads as sliding.
             if (m_avatarAnim != null)
-                m_avatarAnim.speed = charging ? Mathf.Clamp(m_speed / 9f, 1f, SideReach) : 1f;
+                m_avatarAnim.speed = charging ? Mathf.Clamp(m_speed / 9f, 1f, 1.7f) : 1f;
             CampAvatar();
         }
 
@@ -493,21 +493,21 @@ namespace SnakewaySurfer
         // view, then eases back to the chase behind the hero.
         private void PlaceCamera(float dt)
         {
-            bool chasing = m_chase && m_boss != null && m_bossSink < DreamPortalTime && m_state != State.Menu;
-            m_camBack = Mathf.MoveTowards(m_camBack, chasing ? 1f : 0f, dt / BlinkOpen);
+            bool chasing = m_chase && m_boss != null && m_bossSink < 2.2f && m_state != State.Menu;
+            m_camBack = Mathf.MoveTowards(m_camBack, chasing ? 1f : 0f, dt / 1.4f);
             // m_camBack from 0 to 1 sweeps the phase from 0 to π. At 0 the camera is behind, at
             // π/2 it is to the side, and at π it is ahead looking back. The sine terms peak
             // mid-swing.
             float phase = Mathf.SmoothStep(0f, 1f, m_camBack) * Mathf.PI;
-            float wide = Plugin.CameraDistance.Value * (1f + TurnPoint * Mathf.Sin(phase));
-            float camX = m_x * CryptWall + Mathf.Sin(phase) * wide;
+            float wide = Plugin.CameraDistance.Value * (1f + 0.25f * Mathf.Sin(phase));
+            float camX = m_x * 0.6f + Mathf.Sin(phase) * wide;
             float ourZ = m_z - Mathf.Cos(phase) * wide;
             float behindish = m_x * 0.8f - Mathf.Sin(phase) * 7f;
             float belowish = m_z + Mathf.Cos(phase) * 7f;
             // the camera never sinks below the road under the hero, and keeps clear of
             // the road under itself, so the road stays in its view whole.
             float cameraY = Mathf.Max(RoadY(m_z), RoadY(ourZ) + 0.8f);
-            Vector3 cameraSpot = StagePoint(new Vector3(camX, cameraY + Plugin.CameraHeight.Value * (1f + 0.15f * m_camBack) + 1.5f * Mathf.Sin(phase) + m_y * LoadFadeIn, ourZ));
+            Vector3 cameraSpot = StagePoint(new Vector3(camX, cameraY + Plugin.CameraHeight.Value * (1f + 0.15f * m_camBack) + 1.5f * Mathf.Sin(phase) + m_y * 0.4f, ourZ));
             Vector3 lookSpot = StagePoint(new Vector3(behindish, RoadY(belowish) + 1f, belowish));
             if (!m_camPlaced) { m_camPos = cameraSpot; m_camPlaced = true; }
             else {
@@ -543,11 +543,11 @@ namespace SnakewaySurfer
                     weatherFrom = defVisual;
                 }
             }
-            float regionPull = Plugin.BossLandmarks.Value ? 1f - (TurnPoint + 0.1f * (MonumentSize - 1f)) * blend : 1f + 0.5f * blend;
+            float regionPull = Plugin.BossLandmarks.Value ? 1f - (0.25f + 0.1f * (MonumentSize - 1f)) * blend : 1f + 0.5f * blend;
             Color skySet = Color.Lerp(sky.Sky, sky.Sky * 0.55f + tint * 0.2f, blend);
             float fogSet = sky.Fog * Plugin.FogStrength.Value * regionPull * ViewFog;
-            Color fogV = Color.Lerp(sky.FogColor, sky.FogColor * CryptWall + tint * TurnPoint, blend);
-            Color ambientSet = sky.Ambient * (1f - TurnPoint * blend);
+            Color fogV = Color.Lerp(sky.FogColor, sky.FogColor * 0.6f + tint * 0.25f, blend);
+            Color ambientSet = sky.Ambient * (1f - 0.25f * blend);
             Color sunSet = Color.Lerp(sky.SunColor, Color.Lerp(sky.SunColor, tint, 0.3f), blend);
             float sunBrightness = sky.SunIntensity * (1f - 0.3f * blend);
             BossDef stormKind = blend > 0f ? weatherFrom : null;
@@ -568,7 +568,7 @@ namespace SnakewaySurfer
             m_sunBase = Mathf.Lerp(m_sunBase, sunBrightness, pace);
             // lightning brightens the sky and the sun.
             float bolt = m_flash * m_flash;
-            m_camera.backgroundColor = Color.Lerp(m_skyBase, new Color(MenuCloseTime, 0.9f, 1f), bolt * CryptWall);
+            m_camera.backgroundColor = Color.Lerp(m_skyBase, new Color(0.85f, 0.9f, 1f), bolt * 0.6f);
             m_light.intensity = m_sunBase + 2.5f * bolt;
             UpdateBackdrop(dt);
         }
@@ -577,7 +577,7 @@ namespace SnakewaySurfer
 
         public Color FogColor { get { return m_fogColorNow; } }
 
-        public Color AmbientColor { get { return m_flash > 0f ? Color.Lerp(m_ambientNow, new Color(MenuCloseTime, 0.9f, 1f), m_flash * m_flash * 0.7f) : m_ambientNow; } }
+        public Color AmbientColor { get { return m_flash > 0f ? Color.Lerp(m_ambientNow, new Color(0.85f, 0.9f, 1f), m_flash * m_flash * 0.7f) : m_ambientNow; } }
 
         public float FogDensity { get { return m_fogNow; } }
 

@@ -55,7 +55,7 @@ namespace SnakewaySurfer
                 m_smallRich.fontSize = m_small.fontSize;
                 // The tint is at full strength while m_livesFlash is 0.667 or more, then eases
                 // back to white.
-                Color gain = Color.Lerp(Color.white, new Color(1f, 0.8f, TurnPoint), Mathf.Clamp01(m_livesFlash * 1.5f));
+                Color gain = Color.Lerp(Color.white, new Color(1f, 0.8f, 0.25f), Mathf.Clamp01(m_livesFlash * 1.5f));
                 // The shadow is drawn from the plain text so the colour tags never show in it.
                 ShadowedRich(new Rect(24f * k, 18f * k, 1400f * k, 200f * k), text + ghud, text + "<color=#" + ColorUtility.ToHtmlStringRGB(gain) + ">" + ghud + "</color>", m_smallRich);
             }
@@ -68,7 +68,7 @@ namespace SnakewaySurfer
                 m_coinPop -= Time.deltaTime;
                 // The outer alpha is saved and restored around the pop, so the fade touches only
                 // this label.
-                float f = s_guiAlpha; s_guiAlpha *= Mathf.Clamp01(m_coinPop / LoadFadeIn);
+                float f = s_guiAlpha; s_guiAlpha *= Mathf.Clamp01(m_coinPop / 0.4f);
                 if (m_smallGold == null) m_smallGold = new GUIStyle(m_small) { richText = true };
                 m_smallGold.fontSize = m_small.fontSize;
                 string pop = $"+{m_coinPopAmount}";
@@ -96,7 +96,7 @@ namespace SnakewaySurfer
                         // CeilToInt shows 3 with 2.3 s left. "Run!" appears once the time reaches
                         // zero.
                         int n = Mathf.CeilToInt(Plugin.Countdown.Value - m_stateTime);
-                        Shadowed(new Rect(0f, screenH * TurnPoint, screenW, 120f * k), n > 0 ? n.ToString() : "Run!", m_big);
+                        Shadowed(new Rect(0f, screenH * 0.25f, screenW, 120f * k), n > 0 ? n.ToString() : "Run!", m_big);
                         // The count check comes before m_segments[0] is read. A shore start shows
                         // the boat controls instead.
                         if (m_segments.Count > 0 && m_segments[0].Shore)
@@ -118,7 +118,7 @@ namespace SnakewaySurfer
                         // Shown when paused, or when the raven is silent and the banner is either
                         // kept or popups are enabled.
                         if (m_paused || (!RavenTalks && (m_bannerKeep || Plugin.PopupText.Value)))
-                            Shadowed(new Rect(0f, screenH * 0.2f - LandWidth * k, screenW, 300f * k), m_banner, m_big);
+                            Shadowed(new Rect(0f, screenH * 0.2f - 90f * k, screenW, 300f * k), m_banner, m_big);
                     }
                     // The coach's speech bubble. Under the banner, over the lanes.
                     if (m_aimTime <= 0f && !m_paused)
@@ -253,7 +253,7 @@ namespace SnakewaySurfer
             m_gust.layer = m_layer;
             m_gust.transform.SetParent(transform, false);
             Material body = GustMaterial(new Color(0.92f, 0.91f, 0.88f, 0.94f), 3101);
-            Material ink = GustMaterial(new Color(0.08f, 0.07f, 0.09f, MenuCloseTime), 3100);
+            Material ink = GustMaterial(new Color(0.08f, 0.07f, 0.09f, 0.85f), 3100);
             // The flip for travel away from +X lives on a child, so the rolling scale in
             // UpdateGust doesn't fight it.
             m_gustFlip = new GameObject("Flip").transform;
@@ -271,7 +271,7 @@ namespace SnakewaySurfer
                     { 0f, 0f, 1f },          // the head, the biggest
                     { 0.45f, 0.35f, 0.75f }, { -0.42f, 0.12f, 0.62f },
                     { 0.2f, 0.78f, 0.55f },  // a wisp over the top
-                    { -0.15f, -0.32f, 0.72f }, { 0.58f, -0.26f, CryptWall },
+                    { -0.15f, -0.32f, 0.72f }, { 0.58f, -0.26f, 0.6f },
                     { 0.98f, 0.95f, 0.2f }, { 1.2f, 0.62f, 0.13f }, // the tail that peters out
                     { -0.75f, -0.5f, 0.15f },
                 };
@@ -279,7 +279,7 @@ namespace SnakewaySurfer
                 m_gustBlobs.Add((GustPart(m_gustSoft, false, body, ink),
                                  new Vector2(puffs[i, 0], puffs[i, 1]), puffs[i, 2]));
             // Four spikes: position across, length and thickness.
-            float[,] spikes = { { -0.55f, MenuCloseTime, 0.36f }, { -0.18f, 1.3f, LoadFadeIn }, { 0.2f, 1.05f, 0.38f }, { 0.55f, 0.7f, 0.32f } };
+            float[,] spikes = { { -0.55f, 0.85f, 0.36f }, { -0.18f, 1.3f, 0.4f }, { 0.2f, 1.05f, 0.38f }, { 0.55f, 0.7f, 0.32f } };
             for (int i = 0; i < spikes.GetLength(0); i++)
                 m_gustSpikes.Add((GustPart(m_gustSharp, true, body, ink),
                                   new Vector2(spikes[i, 0], 0f), spikes[i, 1], spikes[i, 2]));
@@ -349,7 +349,7 @@ namespace SnakewaySurfer
             if (m_gustGone < 0f)
             {
                 Transform of = CryptFrameAt(gcorner - 1f);
-                Vector3 gp = of.TransformPoint(new Vector3(0f, c.Floor + DreamStay, gcorner + CryptWall));
+                Vector3 gp = of.TransformPoint(new Vector3(0f, c.Floor + 3.2f, gcorner + 0.6f));
                 m_gust.transform.position = gp;
                 m_gustPlaced = true;
                 // Positive when the corner's turn direction points along camera right. Otherwise
@@ -359,14 +359,14 @@ namespace SnakewaySurfer
             }
             // Facing the camera, so it reads the same whichever way the corner turns.
             m_gust.transform.rotation = m_camera.transform.rotation;
-            m_gust.transform.localScale = Vector3.one * (2.1f * (1f - CryptWall * dge * dge));
+            m_gust.transform.localScale = Vector3.one * (2.1f * (1f - 0.6f * dge * dge));
 
             // The boil: every 0.11 s the puffs are reseeded from a frame count, not the clock.
             if (at >= m_gustBoilAt) { m_gustBoilAt = at + 0.11f; m_gustBoil++; }
             float dens = Mathf.Lerp(1f, 0.45f, k) * (1f - dge);
             // While dissolving the cloud squashes, stretches upward and drifts back.
             Vector3 stretch = dge > 0f ? new Vector3(1f - 0.55f * dge, 1f + 0.35f * dge, 1f) : Vector3.one;
-            m_gustSoft.localPosition = new Vector3(-1.05f + Mathf.Sin(at * 1.6f) * TurnPoint - 0.8f * dge, 0.05f, 0f);
+            m_gustSoft.localPosition = new Vector3(-1.05f + Mathf.Sin(at * 1.6f) * 0.25f - 0.8f * dge, 0.05f, 0f);
             m_gustSoft.localScale = stretch;
             for (int i = 0; i < m_gustBlobs.Count; i++)
             {
@@ -378,7 +378,7 @@ namespace SnakewaySurfer
             }
             // The spikes grow as the corner nears, and their length pulses so they leap.
             float grow = Mathf.Lerp(0.55f, 1.35f, k) * (1f - dge * 0.8f);
-            m_gustSharp.localPosition = new Vector3(MenuCloseTime + 3.5f * dge * dge, -0.15f, 0f);
+            m_gustSharp.localPosition = new Vector3(0.85f + 3.5f * dge * dge, -0.15f, 0f);
             for (int i = 0; i < m_gustSpikes.Count; i++)
             {
                 var (t, p, len, thick) = m_gustSpikes[i];
@@ -389,18 +389,18 @@ namespace SnakewaySurfer
             }
             // The dots ride a curved path with a small spiral on it, growing and shrinking
             // as they go, faster while the gust dissolves.
-            float wink = Mathf.Lerp(CryptWall, 1.2f, k) * (1f - dge);
+            float wink = Mathf.Lerp(0.6f, 1.2f, k) * (1f - dge);
             for (int i = 0; i < m_gustDots.Count; i++)
             {
                 // The i / 12 offset spreads the dots evenly along the path. They travel 0.7 path
                 // lengths a second, up to 2.7 at the end of the dissolve.
                 float u = Mathf.Repeat(at * (0.7f + dge * 2f) + (float)i / m_gustDots.Count, 1f);
-                Vector2 A = new Vector2(-0.6f, 0.5f), B = new Vector2(0.9f, BlinkOpen), C = new Vector2(2.9f, 0.35f);
+                Vector2 A = new Vector2(-0.6f, 0.5f), B = new Vector2(0.9f, 1.4f), C = new Vector2(2.9f, 0.35f);
                 // A quadratic Bézier from A through B toward C.
                 Vector2 p = (1f - u) * (1f - u) * A + 2f * (1f - u) * u * B + u * u * C;
                 // Three full turns over the path, with the spiral radius growing with u.
                 float a2 = u * 6f * Mathf.PI;
-                p += new Vector2(Mathf.Cos(a2), Mathf.Sin(a2)) * (LavaRowChance * u);
+                p += new Vector2(Mathf.Cos(a2), Mathf.Sin(a2)) * (0.22f * u);
                 m_gustDots[i].localPosition = new Vector3(p.x, p.y, 0f);
                 // sin(u·π) is 0 at both ends, so each dot swells from nothing and shrinks back
                 // before it wraps round.
@@ -546,7 +546,7 @@ namespace SnakewaySurfer
             if (m_stamina < cost)
             {
                 m_staminaShort = Time.time;
-                m_audio.Play("sfx_gui_inventory_close|sfx_gui_button", CryptWall, 0.7f, false);
+                m_audio.Play("sfx_gui_inventory_close|sfx_gui_button", 0.6f, 0.7f, false);
                 return false;
             }
             m_stamina -= cost;
