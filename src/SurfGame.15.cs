@@ -504,7 +504,7 @@ namespace SnakewaySurfer
         /// <summary>
         /// Lanes 0, 1 and 2 sit at x = -2.6, 0 and 2.6.
         /// </summary>
-        static float LaneX(int lane) { return (lane - 1) * 2.6f; }
+        static float LaneX(int lane) { return (lane - 1) * LaneWidth; }
 
         // ----------------------------------------------------------------- running
 
@@ -539,7 +539,7 @@ namespace SnakewaySurfer
                 if (turn != 0 && InMaze)
                 {
                     int target = m_subLane + turn;
-                    if (target >= 0 && target < 6 && CanSwitchPath(m_subLane, target))
+                    if (target >= 0 && target < MazePaths && CanSwitchPath(m_subLane, target))
                     {
                         m_audio.Play("sfx_unarmed_swing", 0.4f, 1.3f, false);
                         m_subLane = target;
@@ -576,7 +576,7 @@ namespace SnakewaySurfer
             }
 
             // Feather eases gravity only while falling.
-            m_vy -= 32f * dt * (Has("feather") && m_vy < 0f ? 0.6f : 1f);
+            m_vy -= Gravity * dt * (Has("feather") && m_vy < 0f ? 0.6f : 1f);
             m_y += m_vy * dt;
             if (m_y < 0f)
             {

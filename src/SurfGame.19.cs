@@ -313,7 +313,7 @@ namespace SnakewaySurfer
             {
                 m_gustGone += dt;
                 // After 0.55 s the corner is forgotten, so the next corner can claim the gust.
-                if (m_gustGone > 0.55f) { m_gustGone = -1f; m_gustCorner = -1; }
+                if (m_gustGone > GustGoneTime) { m_gustGone = -1f; m_gustCorner = -1; }
             }
 
             // The window opens TurnWindow + 14 m before the corner. c.Armed[ci] is only read once
@@ -343,7 +343,7 @@ namespace SnakewaySurfer
             float k = Mathf.Clamp01(Mathf.InverseLerp(gcorner - TurnWindow - 14f, gcorner - TurnPoint, m_z)); // 0 approaching, 1 here
 
             // Placed in the corner's own frame, just past the turn and up above the floor.
-            float dge = m_gustGone >= 0f ? Mathf.Clamp01(m_gustGone / 0.55f) : 0f; // 0 holding, 1 gone
+            float dge = m_gustGone >= 0f ? Mathf.Clamp01(m_gustGone / GustGoneTime) : 0f; // 0 holding, 1 gone
             // Position and flip are set only while holding. During the dissolve the gust stays
             // where it was last placed.
             if (m_gustGone < 0f)
