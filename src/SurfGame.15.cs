@@ -421,8 +421,8 @@ namespace SnakewaySurfer
                         BeginLoad(ResetRun);
                     else if (canInput && m_stateTime > 0.8f && KeyDown(KeyCode.R))
                     {
-                        var (cb, cs, ce) = CrashPlace();
-                        StartFrom(cb, cs, ce);
+                        var (biome, stars, sea) = CrashPlace();
+                        StartFrom(biome, stars, sea);
                     }
                     else if (canInput && m_stateTime > 0.8f && KeyDown(KeyCode.M))
                         EnterMenu();

@@ -287,10 +287,10 @@ namespace SnakewaySurfer
 				SpawnRow(m_nextRowZ);
 				// one gate through the crypt walls
 				if (m_crypt != null) CryptClearRows(before);
-				float biome = Mathf.Clamp01(ProgressAt(m_nextRowZ) / m_biomes.Count);
+				float prog = Mathf.Clamp01(ProgressAt(m_nextRowZ) / m_biomes.Count);
 				// Spacing shrinks from 30–39 m at the first biome to 16–25 m at the last. Inside
 				// the crypt it is ×0.65, so 10.4–16.25 m at the end.
-				m_nextRowZ += (Mathf.Lerp(30f, 16f, biome) + Random.Range(0f, 9f)) * (InCrypt(m_nextRowZ) ? 0.65f : 1f); // the run gets busier, fast (#25); tighter still in the crypt
+				m_nextRowZ += (Mathf.Lerp(30f, 16f, prog) + Random.Range(0f, 9f)) * (InCrypt(m_nextRowZ) ? 0.65f : 1f); // the run gets busier, fast (#25); tighter still in the crypt
 			}
 		}
 

@@ -20,9 +20,9 @@ namespace SnakewaySurfer
             if (crypt && CryptNoRow(z)) return;
             if (NearTrader(z, 14f)) return;
             if (MaybeLavaRow(z, crypt)) return;
-            BiomeRuntime next = m_biomes[BiomeAt(z)];
-            var giant = next.Giants.Count > 0
-                ? next.Giants[UnityEngine.Random.Range(0, next.Giants.Count)]
+            BiomeRuntime biome = m_biomes[BiomeAt(z)];
+            var giant = biome.Giants.Count > 0
+                ? biome.Giants[UnityEngine.Random.Range(0, biome.Giants.Count)]
                 : ((GameObject)null, "");
             bool ambusher = giant.Item1 != null
                 && SpawnTables.Contains(Plugin.Ambushers.Value, giant.Item1);
@@ -35,8 +35,8 @@ namespace SnakewaySurfer
                 if (UnityEngine.Random.value < 0.5f
                     && (!ambusher || CreatureInfo.Of(giant.Item1).Melee
                         .Exists(a => a.Type == Attack.AttackType.Horizontal)))
-                    SpawnSwingTroll(z, next, giant);
-                else SpawnStraddleTroll(z, next, giant, ambusher);
+                    SpawnSwingTroll(z, biome, giant);
+                else SpawnStraddleTroll(z, biome, giant, ambusher);
                 // Leaves a gap after the giant before the next row.
                 m_nextRowZ += 8f;
                 return;
@@ -167,18 +167,18 @@ namespace SnakewaySurfer
         {
             GameObject prefab = giant.Item1;
             string glabel = giant.Item2;
-            int bs = UnityEngine.Random.value < 0.5f ? -1 : 1;       // troll (and club) start side
+            int side = UnityEngine.Random.value < 0.5f ? -1 : 1;       // troll (and club) start side
             GameObject host = new GameObject("SwingTroll");
             host.layer = m_layer;
             host.transform.SetParent(m_stage, false);
             host.transform.localPosition = new Vector3(0f, RoadY(z), z);
-            float trollX = bs * 6.3f;
+            float trollX = side * 6.3f;
             CreatureInfo info = CreatureInfo.Of(prefab);
             CreatureAttack sw = info.Melee.Find(a => a.Type == Attack.AttackType.Horizontal);
             bool ambush = SpawnTables.Contains(Plugin.Ambushers.Value, prefab) && sw != null;
             CreatureAttack armed = ambush ? sw
                 : (UnityEngine.Random.value < 0.3f ? null : info.PickMelee("swing"));
-            GameObject troll = Creature(prefab, Quaternion.Euler(0f, bs < 0 ? 120f : 240f, 0f),
+            GameObject troll = Creature(prefab, Quaternion.Euler(0f, side < 0 ? 120f : 240f, 0f),
                 RealScale(info) * (armed == null ? 0.6f : 1f));
             troll.transform.SetParent(host.transform, false);
             troll.transform.localPosition = new Vector3(trollX, 0f, 0f);
@@ -186,27 +186,27 @@ namespace SnakewaySurfer
             // & binds tighter than &&, so this reads armed != null && (Arm(...) | ambush); the
             // non-short-circuit | still runs Arm for an ambusher, and an ambusher counts as armed
             // even when no prop could be attached.
-            bool armsFree = armed != null && Arm(troll, info, armed, anim) | ambush;
+            bool holdsWeapon = armed != null && Arm(troll, info, armed, anim) | ambush;
             Transform clubPivot = null;
-            if (!armsFree)
+            if (!holdsWeapon)
             {
                 // A troll rolled as armed was made at plain scale, so when arming fails it is
                 // enlarged here to match the size an unarmed troll gets at creation.
                 if (armed != null) troll.transform.localScale *= 0.6f;
                 armed = null;
-                clubPivot = ClassicClub(host.transform, trollX, bs, b, 0.6f);
+                clubPivot = ClassicClub(host.transform, trollX, side, b, 0.6f);
             }
             // The main thing holds the outer lane on the troll's side (side -1 gives lane 0) and
             // the partner holds the center, so the far outer lane is the way through.
-            int minLane = bs < 0 ? 0 : 2;
+            int nearLane = side < 0 ? 0 : 2;
             // Not collidable until the swing reaches the lanes; UpdateSetPiece switches both this
             // and the partner on.
-            m_things.Add(new Thing { Go = host, Kind = Kind.Block, Lane = minLane, Z = z,
+            m_things.Add(new Thing { Go = host, Kind = Kind.Block, Lane = nearLane, Z = z,
                 HalfLength = 0.7f, Label = glabel,
                 CrashText = ambush
                     ? "The " + glabel + " swept you off the path in the " + b.Def.Name + "!"
                     : "A " + glabel + " clubbed you flat in the " + b.Def.Name + "!",
-                Collidable = false, Special = Special.Swing, Moving = clubPivot, Side = bs,
+                Collidable = false, Special = Special.Swing, Moving = clubPivot, Side = side,
                 Anim = anim, Attack = armed, Heavy = true, Threat = true });
             Thing main = m_things[m_things.Count - 1];
             GameObject reach = new GameObject("TrollReach");
@@ -279,14 +279,14 @@ namespace SnakewaySurfer
                     HalfLength = 0.9f, Label = glabel, CrashText = crash, Heavy = true,
                     Special = Special.Drop, Moving = body.transform, Side = side, Anim = anim,
                     Attack = slam, Info = info, Rise = rise });
-                foreach ((int miss, Kind realKind, string realCrash)
+                foreach ((int lane, Kind kind, string laneCrash)
                     in new[] { (2, Kind.Block, crash), (1, Kind.High, "You didn't slide under the " + glabel + "'s legs!") })
                 {
                     GameObject r = new GameObject("TrollLane");
                     r.transform.SetParent(m_stage, false);
-                    r.transform.localPosition = new Vector3(LaneX(miss), 0f, z);
-                    m_things.Add(new Thing { Go = r, Kind = realKind, Lane = miss, Z = z,
-                        HalfLength = 0.9f, Label = glabel, CrashText = realCrash, Heavy = true });
+                    r.transform.localPosition = new Vector3(LaneX(lane), 0f, z);
+                    m_things.Add(new Thing { Go = r, Kind = kind, Lane = lane, Z = z,
+                        HalfLength = 0.9f, Label = glabel, CrashText = laneCrash, Heavy = true });
                 }
             }
         }
@@ -438,8 +438,8 @@ namespace SnakewaySurfer
             bool swoop = kind == Kind.High && (SpawnTables.Contains(Plugin.Swoopers.Value, prefab)
                 || (prefab.name == "Ghost" && InCrypt(z)));
             bool ambusher = kind == Kind.Block && SpawnTables.Contains(Plugin.Ambushers.Value, prefab);
-            float realH = RealScale(info);
-            GameObject creature = Creature(prefab, Quaternion.Euler(0f, 180f, 0f), realH);
+            float scale = RealScale(info);
+            GameObject creature = Creature(prefab, Quaternion.Euler(0f, 180f, 0f), scale);
             float x = LaneX(lane);
             float by = baseY;
             int side = UnityEngine.Random.value < 0.5f ? -1 : 1;
@@ -452,7 +452,7 @@ namespace SnakewaySurfer
             float height;
             Bounds mb;
             // Uses the creature's listed height when above 0.3, else its mesh bounds, else 2.
-            height = info.Height > 0.3f ? info.Height * realH
+            height = info.Height > 0.3f ? info.Height * scale
                 : (Pictures.MeshBounds(creature, out mb) ? mb.size.y : 2f);
             // Blockers under 75% of jump height can be jumped; taller ones get no clearance.
             float clearHeight = kind == Kind.Block && height < Plugin.JumpHeight.Value * 0.75f

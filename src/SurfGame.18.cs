@@ -501,14 +501,14 @@ namespace SnakewaySurfer
             float phase = Mathf.SmoothStep(0f, 1f, m_camBack) * Mathf.PI;
             float wide = Plugin.CameraDistance.Value * (1f + 0.25f * Mathf.Sin(phase));
             float camX = m_x * 0.6f + Mathf.Sin(phase) * wide;
-            float ourZ = m_z - Mathf.Cos(phase) * wide;
-            float behindish = m_x * 0.8f - Mathf.Sin(phase) * 7f;
-            float belowish = m_z + Mathf.Cos(phase) * 7f;
+            float camZ = m_z - Mathf.Cos(phase) * wide;
+            float lookX = m_x * 0.8f - Mathf.Sin(phase) * 7f;
+            float lookZ = m_z + Mathf.Cos(phase) * 7f;
             // the camera never sinks below the road under the hero, and keeps clear of
             // the road under itself, so the road stays in its view whole.
-            float cameraY = Mathf.Max(RoadY(m_z), RoadY(ourZ) + 0.8f);
-            Vector3 cameraSpot = StagePoint(new Vector3(camX, cameraY + Plugin.CameraHeight.Value * (1f + 0.15f * m_camBack) + 1.5f * Mathf.Sin(phase) + m_y * 0.4f, ourZ));
-            Vector3 lookSpot = StagePoint(new Vector3(behindish, RoadY(belowish) + 1f, belowish));
+            float cameraY = Mathf.Max(RoadY(m_z), RoadY(camZ) + 0.8f);
+            Vector3 cameraSpot = StagePoint(new Vector3(camX, cameraY + Plugin.CameraHeight.Value * (1f + 0.15f * m_camBack) + 1.5f * Mathf.Sin(phase) + m_y * 0.4f, camZ));
+            Vector3 lookSpot = StagePoint(new Vector3(lookX, RoadY(lookZ) + 1f, lookZ));
             if (!m_camPlaced) { m_camPos = cameraSpot; m_camPlaced = true; }
             else {
                 // Frame-rate independent easing. At 60 fps it closes about 15% of the way each
@@ -535,18 +535,18 @@ namespace SnakewaySurfer
             Color tint = Color.white; float blend = 0f;
             BossDef weatherFrom = null;
             if (SegAt(m_z + 30f).Boss) {
-                BossDef defVisual = Progress.BossOf(BiomeAt(m_z + 30f));
-                if (defVisual != null) {
-                    tint = defVisual.Tint;
+                BossDef bossDef = Progress.BossOf(BiomeAt(m_z + 30f));
+                if (bossDef != null) {
+                    tint = bossDef.Tint;
                     // A non-negative m_bossSink softens the boss tint to 0.3.
                     blend = m_bossSink >= 0f ? 0.3f : 1f;
-                    weatherFrom = defVisual;
+                    weatherFrom = bossDef;
                 }
             }
             float regionPull = Plugin.BossLandmarks.Value ? 1f - (0.25f + 0.1f * (MonumentSize - 1f)) * blend : 1f + 0.5f * blend;
             Color skySet = Color.Lerp(sky.Sky, sky.Sky * 0.55f + tint * 0.2f, blend);
             float fogSet = sky.Fog * Plugin.FogStrength.Value * regionPull * ViewFog;
-            Color fogV = Color.Lerp(sky.FogColor, sky.FogColor * 0.6f + tint * 0.25f, blend);
+            Color fogColorSet = Color.Lerp(sky.FogColor, sky.FogColor * 0.6f + tint * 0.25f, blend);
             Color ambientSet = sky.Ambient * (1f - 0.25f * blend);
             Color sunSet = Color.Lerp(sky.SunColor, Color.Lerp(sky.SunColor, tint, 0.3f), blend);
             float sunBrightness = sky.SunIntensity * (1f - 0.3f * blend);
@@ -557,12 +557,12 @@ namespace SnakewaySurfer
             float bossClear = UpdateBossWeather(dt, stormKind, stormMix);
             // Boss, sea, then crypt each adjust the settings in turn, so later ones act on earlier
             // results.
-            ApplyBossWeather(bossClear, ref fogSet, ref fogV, ref ambientSet, ref sunSet, ref sunBrightness, ref skySet);
-            ApplySeaWeather(ref fogSet, ref fogV, ref skySet, ref ambientSet);
-            ApplyCryptWeather(ref fogSet, ref fogV, ref ambientSet, ref sunSet, ref sunBrightness, ref skySet);
+            ApplyBossWeather(bossClear, ref fogSet, ref fogColorSet, ref ambientSet, ref sunSet, ref sunBrightness, ref skySet);
+            ApplySeaWeather(ref fogSet, ref fogColorSet, ref skySet, ref ambientSet);
+            ApplyCryptWeather(ref fogSet, ref fogColorSet, ref ambientSet, ref sunSet, ref sunBrightness, ref skySet);
             m_skyBase = Color.Lerp(m_skyBase, skySet, pace);
             m_fogNow = Mathf.Lerp(m_fogNow, fogSet, pace);
-            m_fogColorNow = Color.Lerp(m_fogColorNow, fogV, pace);
+            m_fogColorNow = Color.Lerp(m_fogColorNow, fogColorSet, pace);
             m_ambientNow = Color.Lerp(m_ambientNow, ambientSet, pace);
             m_light.color = Color.Lerp(m_light.color, sunSet, pace);
             m_sunBase = Mathf.Lerp(m_sunBase, sunBrightness, pace);

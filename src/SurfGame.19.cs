@@ -42,27 +42,27 @@ namespace SnakewaySurfer
             m_small.fontSize = Mathf.RoundToInt(26f * k);
             // Everything biome-related waits until m_biomes has entries, so BiomeAt is never asked
             // about an empty list.
-            bool flag = m_biomes.Count > 0 && (m_atSea || SegAt(m_z).Sea);
-            string hud = m_biomes.Count > 0 ? Progress.Describe(BiomeAt(m_z), StarsAt(m_z), flag) : "";
+            bool atSea = m_biomes.Count > 0 && (m_atSea || SegAt(m_z).Sea);
+            string hud = m_biomes.Count > 0 ? Progress.Describe(BiomeAt(m_z), StarsAt(m_z), atSea) : "";
             string extra = m_biomes.Count > 0 ? StretchHud() : "";
             // Lives show only when the run started with more than one or the player holds more
             // than one.
-            string ghud = Plugin.StartLives > 1 || m_lives > 1 ? $"   ·   lives {m_lives}" : "";
+            string livesText = Plugin.StartLives > 1 || m_lives > 1 ? $"   ·   lives {m_lives}" : "";
             string text = $"{hud}\n{m_z:0} m   ·   {m_coins} coins   ·   {m_speed:0.0} m/s{extra}";
-            if (m_livesFlash > 0f && ghud.Length > 0)
+            if (m_livesFlash > 0f && livesText.Length > 0)
             {
                 if (m_smallRich == null) m_smallRich = new GUIStyle(m_small) { richText = true };
                 m_smallRich.fontSize = m_small.fontSize;
                 // The tint is at full strength while m_livesFlash is 0.667 or more, then eases
                 // back to white.
-                Color gain = Color.Lerp(Color.white, new Color(1f, 0.8f, 0.25f), Mathf.Clamp01(m_livesFlash * 1.5f));
+                Color tint = Color.Lerp(Color.white, new Color(1f, 0.8f, 0.25f), Mathf.Clamp01(m_livesFlash * 1.5f));
                 // The shadow is drawn from the plain text so the colour tags never show in it.
-                ShadowedRich(new Rect(24f * k, 18f * k, 1400f * k, 200f * k), text + ghud, text + "<color=#" + ColorUtility.ToHtmlStringRGB(gain) + ">" + ghud + "</color>", m_smallRich);
+                ShadowedRich(new Rect(24f * k, 18f * k, 1400f * k, 200f * k), text + livesText, text + "<color=#" + ColorUtility.ToHtmlStringRGB(tint) + ">" + livesText + "</color>", m_smallRich);
             }
-            else Shadowed(new Rect(24f * k, 18f * k, 1400f * k, 200f * k), text + ghud, m_small);
+            else Shadowed(new Rect(24f * k, 18f * k, 1400f * k, 200f * k), text + livesText, m_small);
             // The bar sits below the measured height of the text plus an 8·k gap, so it moves down
             // when the line wraps.
-            HealthBarGui(26f * k, 18f * k + m_small.CalcHeight(new GUIContent(text + ghud), 1400f * k) + 8f * k, k);
+            HealthBarGui(26f * k, 18f * k + m_small.CalcHeight(new GUIContent(text + livesText), 1400f * k) + 8f * k, k);
             if (m_coinPop > 0f)
             {
                 m_coinPop -= Time.deltaTime;
@@ -133,10 +133,10 @@ namespace SnakewaySurfer
                     // crashes.
                     Shadowed(new Rect(screenW * 0.1f, screenH * 0.32f, screenW * 0.8f, 300f * k), $"{m_z:0} m, {m_coins} coins, reached {m_biomes[m_highestBiome].Def.Name}\n\n{m_rewardText}", m_mid);
                     {
-                        var (spot, section, past) = CrashPlace();
+                        var (biome, stars, sea) = CrashPlace();
                         // The checkpoint option is listed only when CanResume allows that spot.
-                        string hasRetry = CanResume(spot, section, past) ? "     C: from the checkpoint" : "";
-                        Shadowed(new Rect(screenW * 0.05f, screenH * 0.7f, screenW * 0.9f, 100f * k), $"Space: run again     R: retry {Progress.Describe(spot, section, past)}{hasRetry}     M: pick a start     {Plugin.ExitKey.Value}: back to the longhouse", m_mid);
+                        string checkpoint = CanResume(biome, stars, sea) ? "     C: from the checkpoint" : "";
+                        Shadowed(new Rect(screenW * 0.05f, screenH * 0.7f, screenW * 0.9f, 100f * k), $"Space: run again     R: retry {Progress.Describe(biome, stars, sea)}{checkpoint}     M: pick a start     {Plugin.ExitKey.Value}: back to the longhouse", m_mid);
                     }
                     break;
 
@@ -343,58 +343,58 @@ namespace SnakewaySurfer
             float k = Mathf.Clamp01(Mathf.InverseLerp(gcorner - TurnWindow - 14f, gcorner - TurnPoint, m_z)); // 0 approaching, 1 here
 
             // Placed in the corner's own frame, just past the turn and up above the floor.
-            float dge = m_gustGone >= 0f ? Mathf.Clamp01(m_gustGone / GustGoneTime) : 0f; // 0 holding, 1 gone
+            float gone = m_gustGone >= 0f ? Mathf.Clamp01(m_gustGone / GustGoneTime) : 0f; // 0 holding, 1 gone
             // Position and flip are set only while holding. During the dissolve the gust stays
             // where it was last placed.
             if (m_gustGone < 0f)
             {
-                Transform of = CryptFrameAt(gcorner - 1f);
-                Vector3 gp = of.TransformPoint(new Vector3(0f, c.Floor + 3.2f, gcorner + 0.6f));
+                Transform frame = CryptFrameAt(gcorner - 1f);
+                Vector3 gp = frame.TransformPoint(new Vector3(0f, c.Floor + 3.2f, gcorner + 0.6f));
                 m_gust.transform.position = gp;
                 m_gustPlaced = true;
                 // Positive when the corner's turn direction points along camera right. Otherwise
                 // the child is mirrored in x.
-                float flip = Vector3.Dot(of.TransformDirection(new Vector3(gdir, 0f, 0f)), m_camera.transform.right);
+                float flip = Vector3.Dot(frame.TransformDirection(new Vector3(gdir, 0f, 0f)), m_camera.transform.right);
                 m_gustFlip.localScale = new Vector3(flip >= 0f ? 1f : -1f, 1f, 1f);
             }
             // Facing the camera, so it reads the same whichever way the corner turns.
             m_gust.transform.rotation = m_camera.transform.rotation;
-            m_gust.transform.localScale = Vector3.one * (2.1f * (1f - 0.6f * dge * dge));
+            m_gust.transform.localScale = Vector3.one * (2.1f * (1f - 0.6f * gone * gone));
 
             // The boil: every 0.11 s the puffs are reseeded from a frame count, not the clock.
             if (at >= m_gustBoilAt) { m_gustBoilAt = at + 0.11f; m_gustBoil++; }
-            float dens = Mathf.Lerp(1f, 0.45f, k) * (1f - dge);
+            float dens = Mathf.Lerp(1f, 0.45f, k) * (1f - gone);
             // While dissolving the cloud squashes, stretches upward and drifts back.
-            Vector3 stretch = dge > 0f ? new Vector3(1f - 0.55f * dge, 1f + 0.35f * dge, 1f) : Vector3.one;
-            m_gustSoft.localPosition = new Vector3(-1.05f + Mathf.Sin(at * 1.6f) * 0.25f - 0.8f * dge, 0.05f, 0f);
+            Vector3 stretch = gone > 0f ? new Vector3(1f - 0.55f * gone, 1f + 0.35f * gone, 1f) : Vector3.one;
+            m_gustSoft.localPosition = new Vector3(-1.05f + Mathf.Sin(at * 1.6f) * 0.25f - 0.8f * gone, 0.05f, 0f);
             m_gustSoft.localScale = stretch;
             for (int i = 0; i < m_gustBlobs.Count; i++)
             {
                 var (t, p, s) = m_gustBlobs[i];
                 float scale = s * dens * (1f + 0.1f * Mathf.Sin(at * 2.4f + i * 1.3f));
                 t.localPosition = new Vector3(p.x + GustHash(m_gustBoil, i) * 0.06f, p.y + GustHash(i, m_gustBoil) * 0.06f, 0f);
-                // Kept above zero: dens reaches 0 when dge hits 1.
+                // Kept above zero: dens reaches 0 when gone hits 1.
                 t.localScale = Vector3.one * Mathf.Max(0.001f, scale);
             }
             // The spikes grow as the corner nears, and their length pulses so they leap.
-            float grow = Mathf.Lerp(0.55f, 1.35f, k) * (1f - dge * 0.8f);
-            m_gustSharp.localPosition = new Vector3(0.85f + 3.5f * dge * dge, -0.15f, 0f);
+            float grow = Mathf.Lerp(0.55f, 1.35f, k) * (1f - gone * 0.8f);
+            m_gustSharp.localPosition = new Vector3(0.85f + 3.5f * gone * gone, -0.15f, 0f);
             for (int i = 0; i < m_gustSpikes.Count; i++)
             {
                 var (t, p, len, thick) = m_gustSpikes[i];
                 float leap = len * grow * (0.72f + 0.38f * Mathf.Abs(Mathf.Sin(at * 4.2f + i * 1.9f)));
                 t.localPosition = new Vector3(p.x + GustHash(m_gustBoil, i + 20) * 0.05f, p.y, 0f);
-                t.localRotation = Quaternion.Euler(0f, 0f, -16f - 12f * Mathf.Sin(at * 3.1f + i) - 20f * dge);
+                t.localRotation = Quaternion.Euler(0f, 0f, -16f - 12f * Mathf.Sin(at * 3.1f + i) - 20f * gone);
                 t.localScale = new Vector3(Mathf.Max(0.001f, thick * Mathf.Lerp(0.8f, 1.1f, k)), Mathf.Max(0.001f, leap), 1f);
             }
             // The dots ride a curved path with a small spiral on it, growing and shrinking
             // as they go, faster while the gust dissolves.
-            float wink = Mathf.Lerp(0.6f, 1.2f, k) * (1f - dge);
+            float wink = Mathf.Lerp(0.6f, 1.2f, k) * (1f - gone);
             for (int i = 0; i < m_gustDots.Count; i++)
             {
                 // The i / 12 offset spreads the dots evenly along the path. They travel 0.7 path
                 // lengths a second, up to 2.7 at the end of the dissolve.
-                float u = Mathf.Repeat(at * (0.7f + dge * 2f) + (float)i / m_gustDots.Count, 1f);
+                float u = Mathf.Repeat(at * (0.7f + gone * 2f) + (float)i / m_gustDots.Count, 1f);
                 Vector2 A = new Vector2(-0.6f, 0.5f), B = new Vector2(0.9f, 1.4f), C = new Vector2(2.9f, 0.35f);
                 // A quadratic Bézier from A through B toward C.
                 Vector2 p = (1f - u) * (1f - u) * A + 2f * (1f - u) * u * B + u * u * C;
