@@ -234,7 +234,7 @@ namespace SnakewaySurfer
 				if (m_state == State.Running && !t.Dodged && t.Collidable && (t.Threat || (t.Attacked && t.Info != null && !t.Helper)))
 					if (t.Lane >= 0 && t.Lane < 3 && !t.FreeX && t.Z + t.HalfLength < m_z - 0.4f && t.Z + t.HalfLength > m_z - 4f
 					    && Mathf.Abs(m_x - LaneX(t.Lane)) > 1.3f && m_runTime - m_laneAt[t.Lane] < 1.1f)
-						Dodged(t); // did what an animal does (#25)
+						Dodged(t); // did what an animal does
 
 				// Life only ticks while running, so a pause or crash doesn't expire things.
 				if (t.Life > 0f && m_state == State.Running) { t.Life -= dt; if (t.Life <= 0f) { DestroyThing(t); m_things.RemoveAt(i); continue; } }
@@ -281,7 +281,7 @@ namespace SnakewaySurfer
 				// These skips advance in 10 m steps, so a row resumes within 10 m of where the
 				// arena or shore ends.
 				if (SegAt(m_nextRowZ).Boss) { m_nextRowZ += 10f; continue; }      // the arena stays clear for the boss
-				if (ShoreWeight(m_nextRowZ) > 0.05f) { m_nextRowZ += 10f; continue; } // a fisherman's spot, not an ambush/monster corridor (#16)
+				if (ShoreWeight(m_nextRowZ) > 0.05f) { m_nextRowZ += 10f; continue; } // a fisherman's spot, not an ambush/monster corridor
 				// Remembering the count lets CryptClearRows touch only what this row added.
 				int before = m_things.Count;
 				SpawnRow(m_nextRowZ);
@@ -290,7 +290,7 @@ namespace SnakewaySurfer
 				float prog = Mathf.Clamp01(ProgressAt(m_nextRowZ) / m_biomes.Count);
 				// Spacing shrinks from 30–39 m at the first biome to 16–25 m at the last. Inside
 				// the crypt it is ×0.65, so 10.4–16.25 m at the end.
-				m_nextRowZ += (Mathf.Lerp(30f, 16f, prog) + Random.Range(0f, 9f)) * (InCrypt(m_nextRowZ) ? 0.65f : 1f); // the run gets busier, fast (#25); tighter still in the crypt
+				m_nextRowZ += (Mathf.Lerp(30f, 16f, prog) + Random.Range(0f, 9f)) * (InCrypt(m_nextRowZ) ? 0.65f : 1f); // the run gets busier, fast; tighter still in the crypt
 			}
 		}
 
@@ -303,7 +303,7 @@ namespace SnakewaySurfer
 			if (SegAt(centerZ).Sea) return; // a clear-water stretch, no terrain under it
 			if (CryptCovers(centerZ)) return; // the crypt is underground
 			BiomeRuntime biome = m_biomes[BiomeAt(centerZ)];
-			float hw = 8.6f; // matches the boss arena — no edges to step off (#14)
+			float hw = 8.6f; // matches the boss arena — no edges to step off
 			GameObject root = new GameObject("Ground");
 			root.layer = m_layer;
 			root.transform.SetParent(m_stage, false);
@@ -328,7 +328,7 @@ namespace SnakewaySurfer
 				wb.SetFloat("_WaterLevel", m_stage.position.y + SeaY);
 				tr.SetPropertyBlock(wb);
 			}
-			// a water surface in the wet biomes (#38)
+			// a water surface in the wet biomes
 			if (biome.Water && m_waterMaterial != null)
 			{
 				GameObject wt = new GameObject("Water") { layer = m_layer };
@@ -391,7 +391,7 @@ namespace SnakewaySurfer
 		{
 			// No biomes means no water.
 			if (m_biomes.Count == 0) return 0f; // before the stage is built
-			if (InCrypt(z)) return CryptFlooded(z) ? 1f : 0f; // flagstones, unless it's flooded today (#18)
+			if (InCrypt(z)) return CryptFlooded(z) ? 1f : 0f; // flagstones, unless it's flooded today
 			BiomeBlend(z, out int a, out int b, out float k);
 			float w = Mathf.Lerp(m_biomes[a].Water ? 1f : 0f, m_biomes[b].Water ? 1f : 0f, k);
 			return w <= 0f ? 0f : w * SwampPool(z);
@@ -407,22 +407,22 @@ namespace SnakewaySurfer
 			return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.4f, 0.52f, n));
 		}
 
-		/// <summary>How far the road rolls either way. It follows the shift
-		/// (#8): on the old track the rise used to ride the tide while the new
+		/// <summary>How far the road rolls either way. It follows the shift:
+		/// on the old track the rise used to ride the tide while the new
 		/// track stayed flat, so the shift came all at once at its far end —
 		/// now the roll eases in behind the shift and eases out ahead of it, so
 		/// the new track is level by the time it takes over.</summary>
 		private float RoadY(float z)
 		{
 			// the crypt's inside is flat: the rolling shapes are for outdoors;
-			// and onto a shore the road eases down to the water (#16)
+			// and onto a shore the road eases down to the water
 			return ShoreRoad(CryptRoad(RoadRaw(z), z), z);
 		}
 
 		private float RoadRaw(float z)
 		{
 			float level = LevelAt(z);
-			// shifts away from sea level drag the whole road with them (#8/#12)
+			// shifts away from sea level drag the whole road with them
 			float amp = (0.4f + 0.55f * level) * Mathf.Lerp(1f, 0.35f, WaterWeight(z)) * Plugin.RoadRoll.Value * ArenaFlatten(z);
 			float n = (Mathf.PerlinNoise(z * 0.011f + 3.1f, 7.3f) - 0.5f) * 2f
 			        + (Mathf.PerlinNoise(z * 0.037f + 11f, 1.9f) - 0.5f) * 0.5f;
@@ -443,7 +443,7 @@ namespace SnakewaySurfer
 				Color32 ca = Heightmap.GetBiomeColor(SpawnTables.s_order[Mathf.Min(a, SpawnTables.s_order.Length - 1)]);
 				Color32 cb = Heightmap.GetBiomeColor(SpawnTables.s_order[Mathf.Min(b, SpawnTables.s_order.Length - 1)]);
 				c[i] = Color32.Lerp(ca, cb, k);
-				// an island reads as meadow (#34)
+				// an island reads as meadow
 				if (m_islands.Count > 0)
 				{
 					float iw = IslandWeight(verts[i].x, centerZ + verts[i].z);
@@ -466,12 +466,12 @@ namespace SnakewaySurfer
 			for (int sz = 0; sz < zn; sz++)
 			{
 				float lz = -GroundTile * 0.5f + GroundTile * sz / (zn - 1);
-				float wet = lift > 0f ? WaterWeight(centerZ + lz) : 1f; // a river under the crossing (#11)
+				float wet = lift > 0f ? WaterWeight(centerZ + lz) : 1f; // a river under the crossing
 				// The track (lift 0) sits on the road. A water sheet rises by lift where it is wet
 				// and sinks 0.6 m where it is dry, so it hides under the land there.
 				float h = RoadY(centerZ + lz) + (lift > 0f ? lift * wet - 0.6f * (1f - wet) : lift);
 				// the track's own ground may swell past its 4.3m reach — never
-				// show a gap between the track and the land beside it (#11)
+				// show a gap between the track and the land beside it
 				float uvScale = trackUv ? (halfWidth + ExtraTrack(centerZ + lz)) / halfWidth : 1f;
 				for (int sx = 0; sx < xn; sx++)
 				{
@@ -513,7 +513,7 @@ namespace SnakewaySurfer
 			bool painted = m_terrainLand != null && Array.Exists(m_sources, src => src != null);
 			Vector3[] verts = new Vector3[xCount * zCount];
 			Vector2[] uvs = new Vector2[verts.Length];
-			// inside each strip the ground is flatter (#14): close to the track
+			// inside each strip the ground is flatter: close to the track
 			// it droops slightly for the wagon, from the crest to the lip it
 			// rises evenly to where the fences and the water begin — then the
 			// far slope, then the horizon (ExtraFlat lifts the shape under arenas)
@@ -540,7 +540,7 @@ namespace SnakewaySurfer
 					int a = z * xCount + x, b = a + 1, c = a + xCount, d = c + 1;
 					if (side > 0) { tris[t++] = a; tris[t++] = c; tris[t++] = b; tris[t++] = b; tris[t++] = c; tris[t++] = d; }
 					// mirrored, the split runs the other way — otherwise the right
-					// side faces down and the player sees straight through it (#8)
+					// side faces down and the player sees straight through it
 					else { tris[t++] = a; tris[t++] = b; tris[t++] = c; tris[t++] = b; tris[t++] = d; tris[t++] = c; }
 				}
 			Mesh m = new Mesh { name = "SurfHills", vertices = verts, uv = uvs, colors32 = BiomeColors(verts, centerZ), triangles = tris };
@@ -571,7 +571,7 @@ namespace SnakewaySurfer
 			GameObject prefab = b.Scenery[Random.Range(0, b.Scenery.Count)];
 			// Places the scenery 6.9–29.9 m out on the given side, before the fence shift below.
 			float off = side * (3.9f + Random.Range(3f, 26f));
-			if (UnderSea(off, z) || InSight(off, z)) return; // nothing under the sea, and nothing where you're looking (#12)
+			if (UnderSea(off, z) || InSight(off, z)) return; // nothing under the sea, and nothing where you're looking
 			GameObject prop = Object.Instantiate(Picture(prefab), m_stage, false);
 			prop.transform.localPosition = new Vector3(off, HillHeight(off, z) - 0.3f, z);
 			prop.transform.localRotation = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f);
@@ -579,7 +579,7 @@ namespace SnakewaySurfer
 			// base-centred markers push their pivot to ONE end of the mesh
 			// (the Fire Area goes one way, the tower the other); a pivot at the
 			// end INSIDE the track left the rest hanging a mile out. Push the
-			// margin out until the nearest part clears my fence (#12).
+			// margin out until the nearest part clears my fence.
 			if (Pictures.MeshBounds(prop, out Bounds b0))
 			{
 				float edge = (side < 0 ? b0.max.x : b0.min.x) - m_stage.position.x;
@@ -610,7 +610,7 @@ namespace SnakewaySurfer
 			body.transform.localRotation = rotation;
 			// real scale
 			spin.transform.localScale = Vector3.one * scale;
-			// run with your feet planted (#19): the action bone sets that leave them to
+			// run with your feet planted: the action bone sets that leave them to
 			// the advisory capsule (wolf, boar, goblin, wraith) otherwise hover a slope up
 			Animator anim = body.GetComponentInChildren<Animator>();
 			// Flying creatures are left without the onGround flag.

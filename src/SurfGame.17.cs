@@ -448,7 +448,7 @@ namespace SnakewaySurfer
             creature.transform.localPosition = new Vector3(x, RoadY(z) + by, z);
             Animator anim = creature.GetComponentInChildren<Animator>();
             if (attack != null) Arm(creature, info, attack, anim);
-            // 3. Vertical clearance: prefer the over-jump for anything roughly <75% of your height.
+            // Vertical clearance: prefer the over-jump for anything roughly <75% of your height.
             float height;
             Bounds mb;
             // Uses the creature's listed height when above 0.3, else its mesh bounds, else 2.
@@ -458,8 +458,8 @@ namespace SnakewaySurfer
             float clearHeight = kind == Kind.Block && height < Plugin.JumpHeight.Value * 0.75f
                 ? height * 0.85f : 0f;
             bool aerial = attack?.Ranged == true;
-            // 1. Gait. Tall creatures (or the schema's "stomper") always advance; the rest
-            //    sometimes walk or run, shooters sometimes creep.
+            // Gait. Tall creatures (or the schema's "stomper") always advance; the rest
+            // sometimes walk or run, shooters sometimes creep.
             bool stomper = sc != null ? sc.Has("stomper") : !aerial && (height > 3f);
             // "hurdle" makes even a tall blocker jumpable, capped at 60% of jump height.
             if (sc != null && sc.Has("hurdle") && kind == Kind.Block)
