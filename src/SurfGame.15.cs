@@ -66,8 +66,7 @@ namespace SnakewaySurfer
                 {
                     // Extra location spawns merge into the auto table: a prefab already listed
                     // gets its weight added, and a new one joins as a single spawn (GroupMax 1).
-                    var extra = SpawnTables.Parse(def.Locations, missing);
-                    foreach (var e in extra)
+                    foreach (var e in SpawnTables.Parse(def.Locations, missing))
                     {
                         var existing = table.Find(t => t.Prefab == e.Prefab);
                         if (existing != null) existing.Weight += e.Weight;

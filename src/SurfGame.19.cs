@@ -349,8 +349,7 @@ namespace SnakewaySurfer
             if (m_gustGone < 0f)
             {
                 Transform frame = CryptFrameAt(gcorner - 1f);
-                Vector3 gp = frame.TransformPoint(new Vector3(0f, c.Floor + 3.2f, gcorner + 0.6f));
-                m_gust.transform.position = gp;
+                m_gust.transform.position = frame.TransformPoint(new Vector3(0f, c.Floor + 3.2f, gcorner + 0.6f));
                 m_gustPlaced = true;
                 // Positive when the corner's turn direction points along camera right. Otherwise
                 // the child is mirrored in x.
