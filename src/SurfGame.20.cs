@@ -92,9 +92,9 @@ internal sealed partial class SurfGame : MonoBehaviour
         t.Collidable = false;
         m_blockXp++;
         PlayBlock(false);
-        Flash(new Color(1f, MenuCloseTime, LoadFadeIn), TurnPoint);
-        m_shake = Mathf.Max(m_shake, TurnPoint);
-        m_slowTime = Mathf.Max(m_slowTime, LoadFadeIn);
+        Flash(new Color(1f, 0.85f, 0.4f), 0.25f);
+        m_shake = Mathf.Max(m_shake, 0.25f);
+        m_slowTime = Mathf.Max(m_slowTime, 0.4f);
         SetTrigger("stagger");
         return true;
     }
@@ -244,11 +244,11 @@ internal sealed partial class SurfGame : MonoBehaviour
         {
             // Shroud health bar and its loot, mirroring the boss's.
             float bw = 520f * k;
-            Rect bar = new Rect((w - bw) * 0.5f, SeaBoltSpeed * k, bw, 14f * k);
-            Shadowed(new Rect(0f, 22f * k, w, GroundTile * k), m_seaBoss.Label, m_mid);
+            Rect bar = new Rect((w - bw) * 0.5f, 62f * k, bw, 14f * k);
+            Shadowed(new Rect(0f, 22f * k, w, 40f * k), m_seaBoss.Label, m_mid);
             // Max(1, …) guards a zero MaxHp.
             Bar(bar, (float)m_seaBoss.Hp / Mathf.Max(1, m_seaBoss.MaxHp),
-                Color.Lerp(new Color(0.75f, 0.08f, 0.05f), Color.white, m_seaBossFlash * CryptWall));
+                Color.Lerp(new Color(0.75f, 0.08f, 0.05f), Color.white, m_seaBossFlash * 0.6f));
             Sprite shadeLoot = ItemIcon("TurretBoltWood|TurretBolt");
             if (shadeLoot is not null)
             {
@@ -259,11 +259,11 @@ internal sealed partial class SurfGame : MonoBehaviour
         else if (m_boss != null && m_bossSink < 0f)
         {
             float bw = 520f * k;
-            Rect bar = new Rect((w - bw) * 0.5f, SeaBoltSpeed * k, bw, 14f * k);
-            Shadowed(new Rect(0f, 22f * k, w, GroundTile * k), m_boss.Name, m_mid);
+            Rect bar = new Rect((w - bw) * 0.5f, 62f * k, bw, 14f * k);
+            Shadowed(new Rect(0f, 22f * k, w, 40f * k), m_boss.Name, m_mid);
             // The boss falls after three hits. For example, one hit leaves the bar at 0.67.
             float frac = 1f - (float)m_bossHits / Mathf.Max(1, 3);
-            Bar(bar, frac, Color.Lerp(new Color(0.75f, 0.08f, 0.05f), Color.white, m_iconPulse * CryptWall));
+            Bar(bar, frac, Color.Lerp(new Color(0.75f, 0.08f, 0.05f), Color.white, m_iconPulse * 0.6f));
             Sprite lootIcon = ItemIcon(m_boss.HitItem);
             if (lootIcon != null)
             {
@@ -286,7 +286,7 @@ internal sealed partial class SurfGame : MonoBehaviour
                 float iy = 58f * k;
                 Color tint = have >= def.Amount ? new Color(1f, 0.9f, 0.5f) : Color.white;
                 if (icon != null)
-                    DrawSprite(new Rect(ix - ShoreRamp * k - size * 0.5f, iy - size * 0.5f, size, size), icon, tint);
+                    DrawSprite(new Rect(ix - 70f * k - size * 0.5f, iy - size * 0.5f, size, size), icon, tint);
                 Shadowed(new Rect(ix - 30f * k, iy - 25f * k, 160f * k, 50f * k), $"{have}/{def.Amount}", m_mid);
             }
         }
@@ -299,7 +299,7 @@ internal sealed partial class SurfGame : MonoBehaviour
                 float a = 56f * k * (1f + 0.3f * m_iconPulse);
                 for (int i = 0; i < m_spears; i++)
                     DrawSprite(new Rect(w * 0.5f + 200f * k + i * 50f * k, h - 100f * k, a, a), s, Color.white);
-                Shadowed(new Rect(w * 0.5f + 200f * k, h - 44f * k, 300f * k, GroundTile * k),
+                Shadowed(new Rect(w * 0.5f + 200f * k, h - 44f * k, 300f * k, 40f * k),
                     KeyName(Plugin.ThrowKey.Value), m_small);
             }
         }
@@ -320,7 +320,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             }
         }
         if (m_atSea && m_seaPhase == 2) SeaHud(k, w, h);
-        bool shortTint = Time.time - m_staminaShort < CryptWall;
+        bool shortTint = Time.time - m_staminaShort < 0.6f;
         // Hidden while full and idle. It reappears on any stamina use or a recent shortfall.
         if (m_stamina < MaxStamina - 0.01f || m_sprinting || m_blocking || shortTint)
         {
@@ -329,7 +329,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             // cost.
             Color barColor = (m_stamina < Plugin.BlockStamina.Value || shortTint) && Mathf.FloorToInt(Time.time * 6f) % 2 == 0
                 ? new Color(1f, 0.35f, 0.2f) : new Color(1f, 0.78f, 0.15f);
-            Bar(new Rect((w - bw) * 0.5f, h - ShoreRamp * k, bw, 12f * k), m_stamina / MaxStamina, barColor);
+            Bar(new Rect((w - bw) * 0.5f, h - 70f * k, bw, 12f * k), m_stamina / MaxStamina, barColor);
         }
     }
 
@@ -356,7 +356,7 @@ internal sealed partial class SurfGame : MonoBehaviour
         SpawnSplash(hc + Random.insideUnitCircle * m_shipBeam, 1.1f);
         Flash(new Color(0.55f, 0.32f, 0.12f), 0.45f);
         if (m_hull > 0f) return true;
-        Flash(new Color(MenuCloseTime, 0.05f, 0.02f), 0.9f);
+        Flash(new Color(0.85f, 0.05f, 0.02f), 0.9f);
         PlayHurt();
         // A spare life refills the hull to 3, half of full. The last life ends the run.
         if (m_lives > 1)
@@ -394,14 +394,14 @@ internal sealed partial class SurfGame : MonoBehaviour
     /// m_wreck below zero means no wreck. StartWreck sets it to 0 and ClearWreck sets it to -1.
     /// </summary>
     private float WreckSink => m_wreck >= 0f
-        ? 7f * Mathf.SmoothStep(0f, 1f, (m_wreck - LoadFadeIn) / DropHeight) : 0f;
+        ? 7f * Mathf.SmoothStep(0f, 1f, (m_wreck - 0.4f) / 4.5f) : 0f;
 
     private void StartWreck()
     {
         m_wreck = 0f;
-        m_audio.Play("sfx_ship_destroyed|sfx_ship_impact|sfx_wood_destroyed", 1f, MenuCloseTime);
+        m_audio.Play("sfx_ship_destroyed|sfx_ship_impact|sfx_wood_destroyed", 1f, 0.85f);
         m_audio.Play("sfx_wood_break|sfx_wood_destroyed", 0.8f, 0.8f);
-        SpawnSplash(ShipCenter(), DreamPortalTime);
+        SpawnSplash(ShipCenter(), 2.2f);
         m_shake = Mathf.Max(m_shake, 0.45f);
         GameObject prefab = Pictures.Prefab("CargoCrate");
         if (prefab == null) return;
@@ -411,12 +411,12 @@ internal sealed partial class SurfGame : MonoBehaviour
         for (int i = 0; i < n; i++)
         {
             GameObject p = SeaPicture(prefab, 1.3f, out _);
-            Vector2 at = ShipCenter() + hd * UnityEngine.Random.Range(-0.4f, LoadFadeIn) * m_shipLength
+            Vector2 at = ShipCenter() + hd * UnityEngine.Random.Range(-0.4f, 0.4f) * m_shipLength
                 + oR * UnityEngine.Random.Range(-1.5f, 1.5f) * m_shipBeam;
             p.transform.localPosition = new Vector3(at.x, -5.6f, at.y);
             // Stored per crate: object, spot, rise start time, and bob phase. Start times are
             // staggered by 0.7 s per crate.
-            m_wreckCrates.Add((p, at, 1.3f + i * 0.7f + UnityEngine.Random.Range(0f, LoadFadeIn), UnityEngine.Random.Range(0f, 360f)));
+            m_wreckCrates.Add((p, at, 1.3f + i * 0.7f + UnityEngine.Random.Range(0f, 0.4f), UnityEngine.Random.Range(0f, 360f)));
         }
     }
 
@@ -427,8 +427,8 @@ internal sealed partial class SurfGame : MonoBehaviour
         Vector2 c = ShipCenter();
         // Foam spawns at roughly 14 per second during the first five seconds.
         if (m_wreck < 5f && UnityEngine.Random.value < dt * 14f)
-            AddFoam(c + UnityEngine.Random.insideUnitCircle * (m_shipBeam * 1.5f), UnityEngine.Random.Range(CryptWall, 1.3f),
-                UnityEngine.Random.Range(0.8f, BlinkOpen), 0.7f, 1.8f);
+            AddFoam(c + UnityEngine.Random.insideUnitCircle * (m_shipBeam * 1.5f), UnityEngine.Random.Range(0.6f, 1.3f),
+                UnityEngine.Random.Range(0.8f, 1.4f), 0.7f, 1.8f);
         for (int i = 0; i < m_wreckCrates.Count; i++)
         {
             var (p, a, t0, ph) = m_wreckCrates[i];
@@ -442,7 +442,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             if (lt > 1.2f) y += Mathf.Sin(m_wreck * 2.1f + ph) * 0.12f;
             // The comparison with lt - dt fires once, on the frame a threshold is crossed.
             if (lt >= 0f && lt - dt < 0f) m_audio.Play("sfx_water_splash|sfx_land_water", 0.5f, UnityEngine.Random.Range(0.9f, 1.1f));
-            if (lt > 1f && lt - dt <= 1f) SpawnSplash(new Vector2(a.x, a.y), CryptWall);
+            if (lt > 1f && lt - dt <= 1f) SpawnSplash(new Vector2(a.x, a.y), 0.6f);
             p.transform.localPosition = new Vector3(a.x, y, a.y);
             p.transform.localRotation = Quaternion.Euler(
                 Mathf.Sin(m_wreck * 1.3f + ph) * 8f, ph + m_wreck * 6f, Mathf.Cos(m_wreck * 1.1f + ph) * 8f);
@@ -473,15 +473,15 @@ internal sealed partial class SurfGame : MonoBehaviour
         if (m_hull < 6f)
         {
             m_hull = Mathf.Min(6f, m_hull + 2f);
-            m_hullFlash = CryptWall;
-            Flash(new Color(LoadFadeIn, 1f, 0.5f), LoadFadeIn);
+            m_hullFlash = 0.6f;
+            Flash(new Color(0.4f, 1f, 0.5f), 0.4f);
             m_audio.Play("sfx_build_hammer_wood|sfx_wood_hit", 0.9f, 1.1f);
             return true;
         }
         if (m_lives < Plugin.StartLives)
         {
             m_lives++;
-            Flash(new Color(LoadFadeIn, 1f, 0.5f), 0.45f);
+            Flash(new Color(0.4f, 1f, 0.5f), 0.45f);
             m_audio.Play("sfx_build_hammer_wood|sfx_wood_hit", 0.9f, 1.1f);
             return true;
         }
@@ -493,7 +493,7 @@ internal sealed partial class SurfGame : MonoBehaviour
         ClearIslands();
         // The sea is never treated as shorter than 200.
         float seaLen = Mathf.Max(200f, Plugin.OceanLength.Value);
-        float[] fr = { Mathf.Max(200f, seaLen * 0.3f), seaLen * CryptWall, seaLen + Mathf.Max(LandWidth, seaLen * 0.12f) };
+        float[] fr = { Mathf.Max(200f, seaLen * 0.3f), seaLen * 0.6f, seaLen + Mathf.Max(90f, seaLen * 0.12f) };
         float side = UnityEngine.Random.value < 0.5f ? -1f : 1f;
         foreach (float f in fr)
         {
@@ -531,14 +531,14 @@ internal sealed partial class SurfGame : MonoBehaviour
             if (Mathf.Abs(ox) > outer || Mathf.Abs(oz) > outer) continue;
             float n = Mathf.Sqrt(ox * ox + oz * oz) / isl.R;
             if (n >= 1.35f) continue;
-            float w = Mathf.SmoothStep(0f, 1f, (1.35f - n) / MenuCloseTime);
+            float w = Mathf.SmoothStep(0f, 1f, (1.35f - n) / 0.85f);
             float rough = (Mathf.PerlinNoise(x * 0.17f + 11f, z * 0.17f + 5f) - 0.5f) * 0.5f;
             // The rim is at -4.8, under water, and rises to Top with noise toward the centre.
             float h = Mathf.Lerp(-4.8f, isl.Top + rough * w, w);
             // Only raises the height, so overlapping islands and the incoming y keep the maximum.
             if (h <= y) continue;
             y = h;
-            veg = Mathf.Max(veg, Mathf.Clamp01((h - SeaY - 0.7f) * BlinkOpen));
+            veg = Mathf.Max(veg, Mathf.Clamp01((h - SeaY - 0.7f) * 1.4f));
         }
         return y;
     }
@@ -581,7 +581,7 @@ internal sealed partial class SurfGame : MonoBehaviour
                 float rs = isl.R * 0.8f + 10f;
                 PlaceWaterMarker(isl.Ring, isl.C, rs * 2f, rs * 2f, 0f);
                 bool near = Vector2.Distance(sc, isl.C) < isl.R * 0.8f + 10f;
-                float a = m_moored == isl ? MenuCloseTime : m_hull < 6f
+                float a = m_moored == isl ? 0.85f : m_hull < 6f
                     ? 0.45f + 0.3f * Mathf.Abs(Mathf.Sin(m_repairPulse * (near ? 6f : 2.5f))) : 0.18f;
                 isl.Ring.GetComponent<Renderer>().material.color = new Color(1f, 0.82f, 0.35f, a);
             }
@@ -603,12 +603,12 @@ internal sealed partial class SurfGame : MonoBehaviour
                 // is refreshed every frame of overlap.
                 if (m_scrape <= 0f)
                 {
-                    m_audio.Play("sfx_ship_impact|sfx_wood_hit", CryptWall, 0.75f);
+                    m_audio.Play("sfx_ship_impact|sfx_wood_hit", 0.6f, 0.75f);
                     SpawnSplash(sc - shove.normalized * m_shipBeam, 0.9f);
                     m_lurchV += Mathf.Sign(shove.x + 0.01f) * 30f;
                     m_boatSpeed *= 0.5f;
                 }
-                m_scrape = CryptWall;
+                m_scrape = 0.6f;
             }
             if (d2 < isl.R * 0.8f + 10f) moored = isl;
         }
@@ -632,8 +632,8 @@ internal sealed partial class SurfGame : MonoBehaviour
         if (m_moored != moored)
         {
             m_moored = moored;
-            m_repairTick = CryptWall;
-            m_audio.Play("sfx_ship_impact|sfx_wood_hit", LoadFadeIn, 1.2f);
+            m_repairTick = 0.6f;
+            m_audio.Play("sfx_ship_impact|sfx_wood_hit", 0.4f, 1.2f);
         }
         // Repairs need a moored ship on oars, a damaged hull and a speed of at most 1.5.
         if (m_hull >= 6f || m_boatSpeed > 1.5f)
@@ -664,7 +664,7 @@ internal sealed partial class SurfGame : MonoBehaviour
         m_lurchV += UnityEngine.Random.Range(-6f, 6f);
         if (m_hull >= 6f)
         {
-            Flash(new Color(LoadFadeIn, 1f, 0.5f), LoadFadeIn);
+            Flash(new Color(0.4f, 1f, 0.5f), 0.4f);
             m_audio.Play("sfx_gui_repairitem_workbench|sfx_build_hammer_metal", 0.8f);
         }
     }

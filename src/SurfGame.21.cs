@@ -67,7 +67,7 @@ namespace SnakewaySurfer
                 if (ext != null)
                 {
                     Vector2 workP = docked + new Vector2(0f, 2.6f);
-                    GameObject pb = SeaPicture(ext, BlinkOpen, out an);
+                    GameObject pb = SeaPicture(ext, 1.4f, out an);
                     pb.transform.SetParent(wb.transform, true);
                     // The bench is turned, so the stage-space point is taken to world space and
                     // then into the bench's own space. A plain local offset would land in the
@@ -415,7 +415,7 @@ namespace SnakewaySurfer
             m_menuPicked = (-1, -1);
             m_menuAfter = null;
             m_menuHover.Clear();
-            m_audio.Play(WaveSound, volume: 0.45f, pitch: MenuCloseTime, step: false);
+            m_audio.Play(WaveSound, volume: 0.45f, pitch: 0.85f, step: false);
         }
 
         // Worth the menu: the menu is enabled and there is more than one
@@ -487,8 +487,8 @@ namespace SnakewaySurfer
             }
             // Difficulty: Tab cycles the three difficulties at the menu.
             if (KeyDown(KeyCode.Tab)) { Plugin.Difficulty.Value = (Plugin.Level + 1) % 3; MenuHoverSound(); }
-            // Picks are ignored until the menu has been open longer than LoadFadeIn.
-            if (m_menuOpen > LoadFadeIn && KeyDown(KeyCode.Space, KeyCode.Return, KeyCode.KeypadEnter))
+            // Picks are ignored until the menu has been open longer than 0.4 s.
+            if (m_menuOpen > 0.4f && KeyDown(KeyCode.Space, KeyCode.Return, KeyCode.KeypadEnter))
                 PickMenu(m_menuCol, m_menuRow);
         }
 
@@ -636,7 +636,7 @@ namespace SnakewaySurfer
             // px·k.
             float je = Smooth((m_menuOpen - 0.15f) / 0.9f) * (1f - closeK);
             s_guiAlpha = a0 * je * (0.85f + 0.15f * Mathf.Sin(T * 1.7f));
-            Shadowed(new Rect(0f, h * 0.06f - (1 - je) * 24f * k + Mathf.Sin(T * 0.9f) * 4f * k, w, LandWidth * k),
+            Shadowed(new Rect(0f, h * 0.06f - (1 - je) * 24f * k + Mathf.Sin(T * 0.9f) * 4f * k, w, 90f * k),
                 "Where to?", m_big);
             s_guiAlpha = a0;
 

@@ -18,7 +18,7 @@ namespace SnakewaySurfer
             bool picked = !m_menuLeaving && m_menuPicked.Item1 == c && m_menuPicked.Item2 == r;
 
             float fly = (1f - reveal) * (45f + 35f * h) * side;
-            float scale = Mathf.Lerp(LoadFadeIn, 1f, reveal);
+            float scale = Mathf.Lerp(0.4f, 1f, reveal);
             float spin = Mathf.Lerp(0.55f, 1f, reveal);
             float alpha = reveal;
 
@@ -33,9 +33,9 @@ namespace SnakewaySurfer
                 }
                 else
                 {
-                    scale *= 1f + CryptWall * close;
+                    scale *= 1f + 0.6f * close;
                     fly -= 30f * close * side;
-                    spin *= 1f - TurnPoint * close;
+                    spin *= 1f - 0.25f * close;
                     // The other cells are fully gone once close reaches 0.625 (1 / 1.6).
                     alpha *= 1f - Mathf.Clamp01(close * 1.6f);
                 }
@@ -47,7 +47,7 @@ namespace SnakewaySurfer
             Vector2 centreNow = centre + Rotate((rect.center - centre) * scale, fly);
             centreNow.y += Mathf.Sin(t * 1.25f + phase * 2f) * 3.5f * k * reveal;
             centreNow.x += Mathf.Sin(t * 0.7f + phase) * 2f * k * reveal;
-            float angle = Mathf.Sin(t * 0.8f + phase * 1.3f) * BlinkOpen * reveal + fly * 0.3f;
+            float angle = Mathf.Sin(t * 0.8f + phase * 1.3f) * 1.4f * reveal + fly * 0.3f;
 
             float hold;
             m_menuHover.TryGetValue((c, r), out hold);
@@ -55,9 +55,9 @@ namespace SnakewaySurfer
             // sin(hold * pi) is zero at 0 and 1, so this bump appears only while the hover is
             // ramping.
             float pop = Mathf.Sin(hold * Mathf.PI) * 0.04f;
-            spin *= 1f + 0.08f * lift + pop + 0.025f * lift * Mathf.Sin(t * DreamStay + phase);
-            centreNow.y -= (5f + 2.5f * Mathf.Sin(t * DreamPortalTime + phase)) * k * lift;
-            angle += lift * Mathf.Sin(t * 1.9f + phase) * DreamPortalTime;
+            spin *= 1f + 0.08f * lift + pop + 0.025f * lift * Mathf.Sin(t * 3.2f + phase);
+            centreNow.y -= (5f + 2.5f * Mathf.Sin(t * 2.2f + phase)) * k * lift;
+            angle += lift * Mathf.Sin(t * 1.9f + phase) * 2.2f;
 
             Matrix4x4 prev = GUI.matrix;
             GUIUtility.RotateAroundPivot(angle, centreNow);
@@ -121,8 +121,8 @@ namespace SnakewaySurfer
                 float x = side + Mathf.Sin(t * 0.3f + i) * 0.03f;
                 float size = (5f + 9f * speed) * k;
                 float glow = 0.5f + 0.5f * Mathf.Sin(t * (0.8f + seed) + i);
-                var c = side < CryptWall ? new Color(0.8f, 0.74f, 1f) : new Color(1f, 0.88f, 0.62f);
-                c.a = alpha * (0.12f + TurnPoint * glow) * Mathf.Sin(rise * Mathf.PI);
+                var c = side < 0.6f ? new Color(0.8f, 0.74f, 1f) : new Color(1f, 0.88f, 0.62f);
+                c.a = alpha * (0.12f + 0.25f * glow) * Mathf.Sin(rise * Mathf.PI);
                 Star(new Vector2(x * w, rise * h), size, c);
             }
         }
@@ -145,9 +145,9 @@ namespace SnakewaySurfer
             // Each star darkens the sky 20% toward night. Color.Lerp clamps, so five or more stars
             // give the full night colour.
             sky = Color.Lerp(sky, new Color(0.05f, 0.06f, 0.15f), stars * 0.2f);
-            Fill(new Rect(r.x, r.y, r.width, r.height * CryptWall), sky);
-            Fill(new Rect(r.x, r.y + r.height * CryptWall, r.width, r.height * LoadFadeIn), ground);
-            Fill(new Rect(r.x, r.y + r.height * CryptWall - 2f * k, r.width, 4f * k),
+            Fill(new Rect(r.x, r.y, r.width, r.height * 0.6f), sky);
+            Fill(new Rect(r.x, r.y + r.height * 0.6f, r.width, r.height * 0.4f), ground);
+            Fill(new Rect(r.x, r.y + r.height * 0.6f - 2f * k, r.width, 4f * k),
                 Color.Lerp(sky, ground, 0.5f) * 0.8f);
 
             var boss = Progress.BossOf(biome);
@@ -168,14 +168,14 @@ namespace SnakewaySurfer
             var align = lab.alignment;
             lab.alignment = TextAnchor.LowerLeft;
             var col = lab.normal.textColor;
-            lab.normal.textColor = open ? Color.white : new Color(CryptWall, CryptWall, CryptWall);
+            lab.normal.textColor = open ? Color.white : new Color(0.6f, 0.6f, 0.6f);
             Shadowed(new Rect(r.x + 8f * k, r.y, r.width - 16f * k, r.height - 6f * k), pw.Def.Name, lab);
             lab.alignment = align;
             lab.normal.textColor = col;
 
             for (int i = 0; i < stars; i++)
                 Star(new Vector2(r.x + 18f * k + i * 22 * k, r.y + 18f * k), 18f * k,
-                    open ? new Color(1f, 0.82f, 0.2f) : new Color(LoadFadeIn, LoadFadeIn, LoadFadeIn));
+                    open ? new Color(1f, 0.82f, 0.2f) : new Color(0.4f, 0.4f, 0.4f));
         }
 
         private void OceanButton(Rect r, int stars, bool open, bool selected, float k)
@@ -206,14 +206,14 @@ namespace SnakewaySurfer
             var align = lab.alignment;
             lab.alignment = TextAnchor.LowerLeft;
             var col = lab.normal.textColor;
-            lab.normal.textColor = open ? Color.white : new Color(CryptWall, CryptWall, CryptWall);
+            lab.normal.textColor = open ? Color.white : new Color(0.6f, 0.6f, 0.6f);
             Shadowed(new Rect(r.x + 8f * k, r.y, r.width - 16f * k, r.height - 6f * k), "Ocean", lab);
             lab.alignment = align;
             lab.normal.textColor = col;
 
             for (int i = 0; i < stars; i++)
                 Star(new Vector2(r.x + 18f * k + i * 22 * k, r.y + 18f * k), 18f * k,
-                    open ? new Color(1f, 0.82f, 0.2f) : new Color(LoadFadeIn, LoadFadeIn, LoadFadeIn));
+                    open ? new Color(1f, 0.82f, 0.2f) : new Color(0.4f, 0.4f, 0.4f));
         }
 
         // crypts
@@ -373,7 +373,7 @@ namespace SnakewaySurfer
             // more after two hits.
             m_landBreaths = m_bossHits >= 2 ? 4 : 3;
             ClearHitPickups();                 // the wing pickups fly away with her
-            m_bossHitTimer = CryptWall;
+            m_bossHitTimer = 0.6f;
             if (m_bossAnim != null)
             {
                 SetTrigger(m_bossAnim, "fly_land");
@@ -444,7 +444,7 @@ namespace SnakewaySurfer
         {
             if (m_bossGo == null) return;
             int count = wide ? 3 : 2;
-            float windup = Mathf.Clamp(BossWindup("icevolley", CryptWall), 0.2f, BlinkOpen);
+            float windup = Mathf.Clamp(BossWindup("icevolley", 0.6f), 0.2f, 1.4f);
             float want = AheadZ(1.2f);
             float behind = m_bossZ - 5f;
             float gap = Mathf.Max(6.5f, m_speed * 0.5f);
@@ -456,7 +456,7 @@ namespace SnakewaySurfer
             // The first row is pulled back so the last row lands no farther than `behind`, but
             // never nearer than NearZ allows. In the example above, start = min(30, 50 - 16) = 30
             // unless NearZ is larger.
-            float start = Mathf.Max(NearZ(windup + BlinkOpen), Mathf.Min(want, behind - (count - 1) * gap));
+            float start = Mathf.Max(NearZ(windup + 1.4f), Mathf.Min(want, behind - (count - 1) * gap));
 
             // The first free lane is never the one the player is in: from the middle it is lane 0
             // or 2, from either side it is lane 1, so every volley forces a move.
@@ -471,7 +471,7 @@ namespace SnakewaySurfer
                     if (target == lane) continue;
                     // There is one marker per blocked lane per row, and only the first copy
                     // carries it.
-                    var marker = MakeMarker(target, z + CryptWall, 3.6f, m_markerMaterial);
+                    var marker = MakeMarker(target, z + 0.6f, 3.6f, m_markerMaterial);
 
                     // A wide volley always sends two shots per lane; otherwise there is a 45%
                     // chance of two.
@@ -479,13 +479,13 @@ namespace SnakewaySurfer
                     for (int c = 0; c < copies; c++)
                     {
                         float x = LaneX(target) + Random.Range(-0.45f, 0.45f);
-                        float down = z + c * SideReach + Random.Range(-0.4f, LoadFadeIn);
+                        float down = z + c * 1.7f + Random.Range(-0.4f, 0.4f);
                         m_shards.Add(new IceShard
                         {
                             From = from,
                             To = new Vector3(x, RoadY(down), down),
                             Wait = windup + i * 0.12f + c * 0.07f + Random.Range(0f, 0.08f),
-                            Duration = Random.Range(CryptWall, 0.8f),
+                            Duration = Random.Range(0.6f, 0.8f),
                             Lane = target, X = x, Z = down,
                             Marker = c == 0 ? marker : null,
                         });
@@ -494,7 +494,7 @@ namespace SnakewaySurfer
                 // The free lane shifts by at most one lane per row and is clamped to 0..2, so the
                 // next gap is always one sideways step away. At an edge, a step outward leaves it
                 // where it is.
-                int step = Random.value < LoadFadeIn ? 0 : (Random.value < 0.5f ? -1 : 1);
+                int step = Random.value < 0.4f ? 0 : (Random.value < 0.5f ? -1 : 1);
                 lane = Mathf.Clamp(lane + step, 0, 2);
             }
         }
@@ -592,9 +592,9 @@ namespace SnakewaySurfer
                 c.Fuse -= dt;
                 if (c.Thing.Go != null)
                 {
-                    // The crystal grows from its start over TurnPoint seconds. Scale never drops
+                    // The crystal grows from its start over 0.25 seconds. Scale never drops
                     // below 5%, and it trembles ±8% in its last 0.45 s.
-                    float grow = Mathf.Clamp01((c.Full - c.Fuse) / TurnPoint);
+                    float grow = Mathf.Clamp01((c.Full - c.Fuse) / 0.25f);
                     // a light tremor as it gives way
                     float tremor = c.Fuse < 0.45f ? 1f + 0.08f * Mathf.Sin(Time.time * 60f) : 1f;
                     c.Thing.Go.transform.localScale = c.Scale * Mathf.Max(0.05f, grow) * tremor;

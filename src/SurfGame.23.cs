@@ -22,14 +22,14 @@ namespace SnakewaySurfer
         {
             Thing t = c.Thing;
             string biome = m_biomes[BiomeAt(t.Z)].Def.Name;
-            Vector3 at = new Vector3(t.X, RoadY(t.Z) + CryptWall, t.Z);
+            Vector3 at = new Vector3(t.X, RoadY(t.Z) + 0.6f, t.Z);
             GameObject shards = FindFx("fx_crystal_destruction");
             if (shards != null) PlayFx(shards, at, Quaternion.identity, 3f, null, 1.3f);
             GameObject hit = FindFx("vfx_dragon_ice_hit");
             if (hit != null) PlayFx(hit, at, Quaternion.identity, 2f, null, 1.6f);
-            // Volume falls with distance in GroundTile units; the 1.1 keeps it full within a tenth
-            // of a tile.
-            float close = Mathf.Clamp01(1.1f - Mathf.Abs(t.Z - m_z) / GroundTile);
+            // Volume falls with distance over 40 units; the 1.1 keeps it full within the first 4
+            // units.
+            float close = Mathf.Clamp01(1.1f - Mathf.Abs(t.Z - m_z) / 40f);
             m_audio.Play("sfx_frozenking_death_crystal_break|sfx_ice_destroyed|sfx_rock_destroyed",
                 0.8f * close, Random.Range(1.1f, 1.3f));
             // Shake is only ever raised here. It is zero 25 or more units away and at most 0.18.
@@ -45,7 +45,7 @@ namespace SnakewaySurfer
             // The burst keeps the spike's x and lane and lasts 0.3 s.
             m_things.Add(new Thing
             {
-                Go = burst, Kind = Kind.Block, Lane = t.Lane, Z = t.Z, HalfLength = BlinkOpen,
+                Go = burst, Kind = Kind.Block, Lane = t.Lane, Z = t.Z, HalfLength = 1.4f,
                 FreeX = true, X = t.X, TargetX = t.X, Label = t.Label,
                 CrashText = t.Label + "'s ice burst over you in the " + biome + "!",
                 Life = 0.3f, Threat = true
@@ -86,7 +86,7 @@ namespace SnakewaySurfer
                 slab.layer = m_layer;
                 slab.transform.SetParent(root.transform, false);
                 slab.transform.localScale = new Vector3(2.08f, 1.2f, length);
-                slab.transform.localPosition = new Vector3(0f, CryptWall, 0f);
+                slab.transform.localPosition = new Vector3(0f, 0.6f, 0f);
                 Renderer r = slab.GetComponent<Renderer>();
                 r.sharedMaterial = TintMaterial(def.Tint);
                 r.shadowCastingMode = ShadowCastingMode.Off;
@@ -110,14 +110,14 @@ namespace SnakewaySurfer
                 slab.SetActive(false);
                 // The sheet lasts until the boat could have run its whole length, plus a second.
                 // With a 1.5 s lead, length 20 and speed 8, that is 1.5 + 2.5 + 1 = 5 s. It fires
-                // no later than LoadFadeIn before the boat arrives, and never sooner than 0.05 s.
+                // no later than 0.4 s before the boat arrives, and never sooner than 0.05 s.
                 m_things.Add(new Thing
                 {
                     Go = root, Kind = Kind.Block, Lane = lane, Z = mid, HalfLength = length * 0.5f,
                     Label = def.Name, CrashText = def.Name + "'s frost breath froze you in the " + biome
                         + "! (Leave the marked lanes.)",
                     Life = leadTime + length / Mathf.Max(1f, m_speed) + 1f,
-                    FireIn = Mathf.Max(0.05f, Mathf.Min(lead, leadTime - LoadFadeIn)), Moving = slab.transform,
+                    FireIn = Mathf.Max(0.05f, Mathf.Min(lead, leadTime - 0.4f)), Moving = slab.transform,
                     Threat = true
                 });
             }
@@ -155,15 +155,15 @@ namespace SnakewaySurfer
             float sideways = Mathf.Abs((x - r.Origin.x) * r.Dir.y - (z - r.Origin.y) * r.Dir.x);
             float reach = 7f + 0.55f * Mathf.Max(0f, r.Crest - r.StartCrest);
             // The reach widens by 0.55 per unit the crest has moved from its start. After 20 units
-            // it is 7 + 11 = 18, so a spot 9 units off the line gives BlinkOpen − 0.5. Dir is
+            // it is 7 + 11 = 18, so a spot 9 units off the line gives 1.4 − 0.5. Dir is
             // normalised in SpawnRoller, so the cross product is a true distance.
-            return Mathf.Clamp01(BlinkOpen - sideways / reach);
+            return Mathf.Clamp01(1.4f - sideways / reach);
         }
 
         private float SeaHeight(float x, float z)
         {
             float t = m_seaClock;
-            float chop = (Mathf.Lerp(LavaRowChance, 0.75f, m_storm) + 0.12f * m_windStrength) *
+            float chop = (Mathf.Lerp(0.22f, 0.75f, m_storm) + 0.12f * m_windStrength) *
                 (0.55f * Mathf.Sin(x * 0.11f + z * 0.07f + t * 1.3f) +
                  0.3f * Mathf.Sin(-x * 0.05f + z * 0.16f + t * 1.9f) +
                  0.15f * Mathf.Sin(x * 0.23f - z * 0.19f + t * 2.7f));
@@ -176,10 +176,10 @@ namespace SnakewaySurfer
                 float grow = Mathf.Clamp01(r.Age / 1.5f) * RollerReach(r, x, z);
                 if (grow <= 0f) continue;
                 // A steeper front (10) and a longer back (17), with a trough 18 units ahead scaled
-                // by LavaRowChance.
+                // by 0.22.
                 float width = d > 0f ? 10f : 17f;
                 float profile = Mathf.Exp(-(d / width) * (d / width)) -
-                                LavaRowChance * Mathf.Exp(-((d - 18f) / 11f) * ((d - 18f) / 11f));
+                                0.22f * Mathf.Exp(-((d - 18f) / 11f) * ((d - 18f) / 11f));
                 chop += r.Height * grow * profile;
             }
             return SeaY + chop;
@@ -221,12 +221,12 @@ namespace SnakewaySurfer
                 r.Age += dt;
                 r.Crest += r.Speed * dt;
                 float ahead = r.Crest - Vector2.Dot(head, r.Dir);
-                if (ahead > ShoreRamp || ahead < -90f || r.Age > GroundTile)
+                if (ahead > 70f || ahead < -90f || r.Age > 40f)
                     m_rollers.RemoveAt(i);
             }
 
             // The patch sits a little ahead of the boat, kept between the sea's start and end.
-            float end = seaNow.End == float.MaxValue ? float.MaxValue : seaNow.End - GroundTile;
+            float end = seaNow.End == float.MaxValue ? float.MaxValue : seaNow.End - 40f;
             // The Max keeps the upper bound from falling under the lower when the sea is short;
             // with an open-ended sea the centre is just kept 45 past its start.
             float center = Mathf.Clamp(m_z + 22f, seaNow.Start + 45f,
@@ -316,19 +316,19 @@ namespace SnakewaySurfer
 
             m_surfTimer -= dt;
             if (m_surfTimer > 0f) return;
-            m_surfTimer = Random.Range(DreamPortalTime, DreamStay);
+            m_surfTimer = Random.Range(2.2f, 3.2f);
             foreach ((float shore, float dir) in new (float, float)[]
                      { (m_beachNear, -1f), (m_beachFar, 1f) })
             {
                 // Foam is laid 4 to 6 units on the sea side of each shore and drifts toward the
                 // land: dir is −1 at the near shore and +1 at the far.
                 if (float.IsNaN(shore) || Mathf.Abs(shore - m_z) > 140f) continue; // no shore in reach
-                for (float x = -30f; x <= 30f; x += DreamStay)
+                for (float x = -30f; x <= 30f; x += 3.2f)
                     AddFoam(new Vector2(x + Random.Range(-1f, 1f), shore - dir * Random.Range(4f, 6f)),
-                        Random.Range(1.6f, 2.6f), Random.Range(DreamPortalTime, 2.8f), 0.5f, 0.8f,
-                        new Vector2(0f, dir * Random.Range(1.6f, DreamPortalTime)),
+                        Random.Range(1.6f, 2.6f), Random.Range(2.2f, 2.8f), 0.5f, 0.8f,
+                        new Vector2(0f, dir * Random.Range(1.6f, 2.2f)),
                         new Vector2(1f, 0f),
-                        Random.Range(3f, DropHeight));
+                        Random.Range(3f, 4.5f));
             }
         }
 
@@ -450,8 +450,8 @@ namespace SnakewaySurfer
             };
             (int dx, int dz, float amp, float phase)[] waves =
             {
-                (3, 1, 1f, 0.3f), (-2, 4, 0.8f, SideReach), (5, -3, 0.5f, 2.9f),
-                (1, 7, 0.35f, 4.1f), (-8, 5, TurnPoint, 0.9f), (11, 9, 0.15f, 5.3f)
+                (3, 1, 1f, 0.3f), (-2, 4, 0.8f, 1.7f), (5, -3, 0.5f, 2.9f),
+                (1, 7, 0.35f, 4.1f), (-8, 5, 0.25f, 0.9f), (11, 9, 0.15f, 5.3f)
             };
             Color[] pixels = new Color[128 * 128];
             for (int y = 0; y < 128; y++)
@@ -497,7 +497,7 @@ namespace SnakewaySurfer
                                     Mathf.PerlinNoise(x * 0.55f + 13f, y * 0.55f) * 0.3f;
                     // Alpha is zero from radius 1 out, so the clamped edges and corners stay
                     // transparent.
-                    float alpha = Mathf.Clamp01((1f - edge) * 1.6f) * Mathf.Clamp01((pattern - TurnPoint) * DreamPortalTime);
+                    float alpha = Mathf.Clamp01((1f - edge) * 1.6f) * Mathf.Clamp01((pattern - 0.25f) * 2.2f);
                     pixels[y * 64 + x] = new Color(1f, 1f, 1f, alpha);
                 }
             tex.SetPixels(pixels);
@@ -536,13 +536,13 @@ namespace SnakewaySurfer
                 float side = Random.value < 0.5f ? -1f : 1f;
                 Vector2 at = new Vector2(side * (50.5f + Random.Range(0f, 3.5f)), m_z + Random.Range(-20f, 55f));
                 AddFoam(at, Random.Range(1.2f, 2.4f), Random.Range(1.2f, 2f), 0.45f + 0.2f * m_storm,
-                        BlinkOpen, Vector2.zero, Vector2.up, Random.Range(2f, 4f));
+                        1.4f, Vector2.zero, Vector2.up, Random.Range(2f, 4f));
             }
 
             // Streaks of windswept spray: more frequent in a stronger breeze or a storm.
             m_streakTimer -= dt;
             float interval = (0.05f + 0.12f * (1f - m_windStrength) - 0.03f * m_storm) *
-                             (1f - CryptWall * m_windShift);
+                             (1f - 0.6f * m_windShift);
             while (m_streakTimer <= 0f)
             {
                 // The 0.02 floor matters because a strong wind, storm and shift can drive the
@@ -552,8 +552,8 @@ namespace SnakewaySurfer
                 Vector2 at = new Vector2(m_x + Random.Range(-38f, 38f), m_z + Random.Range(-18f, 46f));
                 // Faster in a stronger breeze, so a fresh wind reads as tearing spray.
                 float reach = 3f + 7f * m_windStrength + 4f * m_storm;
-                AddFoam(at, Random.Range(TurnPoint, LoadFadeIn), Random.Range(1.6f, 2.6f),
-                        LavaRowChance + 0.12f * m_storm, 0f, wind * reach, wind,
+                AddFoam(at, Random.Range(0.25f, 0.4f), Random.Range(1.6f, 2.6f),
+                        0.22f + 0.12f * m_storm, 0f, wind * reach, wind,
                         Random.Range(2.5f, 5f));
             }
         }
@@ -591,15 +591,15 @@ namespace SnakewaySurfer
                 Vector2 origin = r.Small ? r.Origin : new Vector2(m_x, m_z);
                 Vector2 lineAt = origin + r.Dir * (r.Crest + 1.2f - Vector2.Dot(origin, r.Dir));
                 // This half-length must stay in step with RollerReach: at 7 + 0.55 × travelled,
-                // times BlinkOpen, the burst's raise drops to zero, so its foam line ends where
+                // times 1.4, the burst's raise drops to zero, so its foam line ends where
                 // its swell does.
-                float half = r.Small ? (7f + 0.55f * Mathf.Max(0f, r.Crest - r.StartCrest)) * BlinkOpen : 110f;
+                float half = r.Small ? (7f + 0.55f * Mathf.Max(0f, r.Crest - r.StartCrest)) * 1.4f : 110f;
                 for (int k = r.Small ? 16 : 40, n = 0; n < k; n++)
                 {
                     float u0 = -half + 2f * half * n / k;
                     float u1 = u0 + 2f * half / k;
                     Vector2 c0 = lineAt + along * u0;
-                    float noise = Mathf.PerlinNoise(u0 * 0.15f + r.Crest * 0.05f, m_seaClock * LoadFadeIn);
+                    float noise = Mathf.PerlinNoise(u0 * 0.15f + r.Crest * 0.05f, m_seaClock * 0.4f);
                     float taper = r.Small ? Mathf.Clamp01(1f - Mathf.Abs(u0) / half) : 1f;
                     FoamQuad(c0 + along * ((u1 - u0) * 0.5f), along * ((u1 - u0) * 0.55f), r.Dir * 0.9f,
                              fresh * taper * (0.12f + 0.2f * noise));

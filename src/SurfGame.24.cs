@@ -130,7 +130,7 @@ namespace SnakewaySurfer
             // Lifted 0.1 above the road and up to 0.3 more over water, so it stays above the
             // ripples drawn at road height plus 0.3.
             m_tileRing.transform.localPosition = new Vector3(m_x, RoadY(m_z) + 0.1f + WaterWeight(m_z) * 0.3f, m_z);
-            m_tileRing.transform.localRotation = Quaternion.Euler(LandWidth, 0f, 0f);
+            m_tileRing.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             if (gold)
             {
                 // Shares m_cueFlash with ParryCueGui; at 18 radians per second one flicker lasts
@@ -500,7 +500,7 @@ namespace SnakewaySurfer
             go.layer = m_layer;
             go.transform.SetParent(m_stage, false);
             go.transform.localPosition = new Vector3(x, surface + 0.02f, z);
-            go.transform.localRotation = Quaternion.Euler(LandWidth, 0f, 0f);
+            go.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             Renderer r = go.GetComponent<Renderer>();
             // Each ripple fades on its own copy; UpdateRipples destroys that copy with it.
             r.sharedMaterial = new Material(m_rippleMaterial); // their own alpha
@@ -618,7 +618,7 @@ namespace SnakewaySurfer
                 int side = UnityEngine.Random.value < 0.5f ? -1 : 1;
                 for (int n = 0; n < many; n++)
                 {
-                    Thing t = SpawnCreature(e, 1, z + n * OceanStep, Kind.Block, 0f, biomeIndex, "still");
+                    Thing t = SpawnCreature(e, 1, z + n * 3.4f, Kind.Block, 0f, biomeIndex, "still");
                     t.Crosser = true;
                     t.Side = side;
                     t.FreeX = true;
@@ -652,8 +652,8 @@ namespace SnakewaySurfer
                         // A step past an edge is clamped, so at the edge the lane may not change.
                         l = Mathf.Clamp(l + (UnityEngine.Random.value < 0.5f ? -1 : 1), 0, 2);
                     }
-                    // Members are spaced DropHeight apart along the road.
-                    float zz = z + n * DropHeight;
+                    // Members are spaced 4.5 m apart along the road.
+                    float zz = z + n * 4.5f;
                     if (info.Has("headleap") && UnityEngine.Random.value < 0.35f)
                     {
                         Thing h = SpawnCreature(e, l, zz, Kind.High, 1.35f, biomeIndex, "charger");
@@ -840,7 +840,7 @@ namespace SnakewaySurfer
                 }
             }
             // Ranged attacks: fired once, while the creature is still well ahead.
-            if (t.Ranged.Length > 0 && !t.Attacked && t.Alerted && d < m_speed * DreamPortalTime + 16f && d > m_speed * 1.2f + 8f)
+            if (t.Ranged.Length > 0 && !t.Attacked && t.Alerted && d < m_speed * 2.2f + 16f && d > m_speed * 1.2f + 8f)
             {
                 t.Attacked = true;
                 TriggerAttack(t, true);
