@@ -262,7 +262,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             Rect bar = new Rect((w - bw) * 0.5f, 62f * k, bw, 14f * k);
             Shadowed(new Rect(0f, 22f * k, w, 40f * k), m_boss.Name, m_mid);
             // The boss falls after three hits. For example, one hit leaves the bar at 0.67.
-            float frac = 1f - (float)m_bossHits / Mathf.Max(1, 3);
+            float frac = 1f - (float)m_bossHits / Mathf.Max(1, BossHitsNeeded);
             Bar(bar, frac, Color.Lerp(new Color(0.75f, 0.08f, 0.05f), Color.white, m_iconPulse * 0.6f));
             Sprite lootIcon = ItemIcon(m_boss.HitItem);
             if (lootIcon != null)
@@ -379,7 +379,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             if (!m_atSea) return 0f;
             // A full hull sinks by 0, and an empty one by 0.45 before the wreck adds more. Hull 3
             // gives 0.225.
-            return (1f - m_hull / 6f) * 0.45f + WreckSink;
+            return (1f - m_hull / HullMax) * 0.45f + WreckSink;
         }
     }
 
@@ -387,7 +387,7 @@ internal sealed partial class SurfGame : MonoBehaviour
     /// Up to 5 from hull damage, plus up to 28 eased in over the first 3.5 seconds of a wreck.
     /// </summary>
     private float HullList => m_atSea
-        ? (1f - m_hull / 6f) * 5f + (m_wreck >= 0f ? 28f * Mathf.SmoothStep(0f, 1f, m_wreck / 3.5f) : 0f)
+        ? (1f - m_hull / HullMax) * 5f + (m_wreck >= 0f ? 28f * Mathf.SmoothStep(0f, 1f, m_wreck / 3.5f) : 0f)
         : 0f;
 
     /// <summary>
@@ -459,7 +459,7 @@ internal sealed partial class SurfGame : MonoBehaviour
     private void ResetHull()
     {
         ClearWreck();
-        m_hull = 6f;
+        m_hull = HullMax;
         m_hullGrace = 0f;
         m_hullFlash = 0f;
         m_moored = null;
@@ -470,9 +470,9 @@ internal sealed partial class SurfGame : MonoBehaviour
     {
         // The hull takes priority. A life is restored only when the hull is already full, and
         // false means nothing needed mending.
-        if (m_hull < 6f)
+        if (m_hull < HullMax)
         {
-            m_hull = Mathf.Min(6f, m_hull + 2f);
+            m_hull = Mathf.Min(HullMax, m_hull + 2f);
             m_hullFlash = 0.6f;
             Flash(new Color(0.4f, 1f, 0.5f), 0.4f);
             m_audio.Play("sfx_build_hammer_wood|sfx_wood_hit", 0.9f, 1.1f);
@@ -558,7 +558,7 @@ internal sealed partial class SurfGame : MonoBehaviour
     private bool OnIsland(Vector2 p)
     {
         foreach (var isl in m_islands)
-            if (Vector2.Distance(p, isl.C) < isl.R * 0.8f) return true;
+            if (Vector2.Distance(p, isl.C) < isl.R * IslandShore) return true;
         return false;
     }
 
@@ -578,15 +578,15 @@ internal sealed partial class SurfGame : MonoBehaviour
             if (isl.Ring != null)
             {
                 // The ring matches the mooring radius used below: 0.8 R + 10.
-                float rs = isl.R * 0.8f + 10f;
+                float rs = isl.R * IslandShore + MooringReach;
                 PlaceWaterMarker(isl.Ring, isl.C, rs * 2f, rs * 2f, 0f);
-                bool near = Vector2.Distance(sc, isl.C) < isl.R * 0.8f + 10f;
-                float a = m_moored == isl ? 0.85f : m_hull < 6f
+                bool near = Vector2.Distance(sc, isl.C) < isl.R * IslandShore + MooringReach;
+                float a = m_moored == isl ? 0.85f : m_hull < HullMax
                     ? 0.45f + 0.3f * Mathf.Abs(Mathf.Sin(m_repairPulse * (near ? 6f : 2.5f))) : 0.18f;
                 isl.Ring.GetComponent<Renderer>().material.color = new Color(1f, 0.82f, 0.35f, a);
             }
             float d2 = Vector2.Distance(sc, isl.C);
-            float block = isl.R * 0.8f + m_shipBeam;
+            float block = isl.R * IslandShore + m_shipBeam;
             // The 0.01 lower bound avoids dividing by zero at the exact centre.
             if (d2 < block && d2 > 0.01f)
             {
@@ -610,13 +610,13 @@ internal sealed partial class SurfGame : MonoBehaviour
                 }
                 m_scrape = 0.6f;
             }
-            if (d2 < isl.R * 0.8f + 10f) moored = isl;
+            if (d2 < isl.R * IslandShore + MooringReach) moored = isl;
         }
         foreach (var isl in m_islands)
             if (isl != moored) isl.SetSail = false;
         // Oars switch on automatically only on arrival at a damaged ship. SetSail then stops this
         // island from forcing the switch again after the player sets sail.
-        if (moored != null && m_sail != Sail.Oars && m_moored != moored && !moored.SetSail && m_hull < 6f)
+        if (moored != null && m_sail != Sail.Oars && m_moored != moored && !moored.SetSail && m_hull < HullMax)
         {
             m_sail = Sail.Oars;
             SailSound();
@@ -636,7 +636,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             m_audio.Play("sfx_ship_impact|sfx_wood_hit", 0.4f, 1.2f);
         }
         // Repairs need a moored ship on oars, a damaged hull and a speed of at most 1.5.
-        if (m_hull >= 6f || m_boatSpeed > 1.5f)
+        if (m_hull >= HullMax || m_boatSpeed > 1.5f)
         {
             RepairHammer(false);
             return;
@@ -650,7 +650,7 @@ internal sealed partial class SurfGame : MonoBehaviour
         // After the first tick, each point takes 0.75 s. Mending from hull 3 to 6 takes two more
         // ticks.
         m_repairTick = 0.75f;
-        m_hull = Mathf.Min(6f, m_hull + 1f);
+        m_hull = Mathf.Min(HullMax, m_hull + 1f);
         m_hullFlash = 0.5f;
         m_audio.Play("sfx_build_hammer_wood|sfx_wood_hit", 0.9f, UnityEngine.Random.Range(0.95f, 1.1f));
         Vector2 hd = HeadingVector();
@@ -662,7 +662,7 @@ internal sealed partial class SurfGame : MonoBehaviour
         GameObject dust = FindFx("vfx_SawDust|vfx_Place_wood_beam");
         if (dust is not null) PlayFx(dust, r3 + Vector3.up * 0.3f, Quaternion.identity, 2f);
         m_lurchV += UnityEngine.Random.Range(-6f, 6f);
-        if (m_hull >= 6f)
+        if (m_hull >= HullMax)
         {
             Flash(new Color(0.4f, 1f, 0.5f), 0.4f);
             m_audio.Play("sfx_gui_repairitem_workbench|sfx_build_hammer_metal", 0.8f);

@@ -160,12 +160,12 @@ namespace SnakewaySurfer
             float y = rose.y - size - 10f * k;
             // The 0.01 makes a hull of 2.9999 count as 3 full icons.
             int full = Mathf.FloorToInt(m_hull + 0.01f);
-            for (int h = 0; h < 6; h++)
+            for (int h = 0; h < HullMax; h++)
             {
                 Color c = h < full ? Color.white : new Color(0.2f, 0.2f, 0.2f, 0.6f);
                 // Only the first empty icon pulses, and only while moored. At a full hull, no icon
                 // index equals full.
-                if (h == full && m_moored != null && m_hull < 6f)
+                if (h == full && m_moored != null && m_hull < HullMax)
                     c = Color.Lerp(new Color(0.2f, 0.2f, 0.2f, 0.6f), new Color(0.6f, 1f, 0.6f),
                         0.5f + 0.5f * Mathf.Sin(m_repairPulse * 8f));
                 else if (h < full && m_hull <= 2f)
@@ -335,7 +335,7 @@ namespace SnakewaySurfer
             }
             // This uses the lowest lane after any shift. A two-lane pool moves the light 1.3 m
             // toward the second lane.
-            LavaGlow(LaneX(lane) + (lanes - 1) * 2.6f * 0.5f, z, 9f, 1.8f);
+            LavaGlow(LaneX(lane) + (lanes - 1) * LaneWidth * 0.5f, z, 9f, 1.8f);
         }
 
         // Thin glowing cracks scattered beside the track, off the water, as
@@ -623,7 +623,7 @@ namespace SnakewaySurfer
             Cursor.visible = true;
             float T = Time.unscaledTime;
             float a0 = s_guiAlpha;
-            float open = Smooth(m_menuOpen / 1.1f);
+            float open = Smooth(m_menuOpen / MenuOpenTime);
             float closeK = m_menuClose < 0 ? 0f : Smooth(m_menuClose / MenuCloseTime);
             float vis = open * (1f - closeK);   // everything fades with the window
 

@@ -270,7 +270,7 @@ namespace SnakewaySurfer
                 var (t, age) = m_dropping[i];
                 if (t.Go == null) { m_dropping.RemoveAt(i); continue; }
                 age += dt;
-                float fall = Mathf.Clamp01(age / 0.45f);
+                float fall = Mathf.Clamp01(age / DropTime);
                 // Squaring the time makes the fall speed up. Halfway through (0.225 s) it is still
                 // at 75% of DropHeight.
                 t.BaseY = Mathf.Lerp(DropHeight, 0f, fall * fall);

@@ -782,7 +782,7 @@ namespace SnakewaySurfer
                 t.TargetX = t.X;
                 // x of -2.6 maps to lane 0, 0 to lane 1, 2.6 to lane 2; anything beyond is held to
                 // the edge lanes.
-                t.Lane = Mathf.Clamp(Mathf.RoundToInt(t.X / 2.6f) + 1, 0, 2);
+                t.Lane = Mathf.Clamp(Mathf.RoundToInt(t.X / LaneWidth) + 1, 0, 2);
                 Vector3 tp = t.Go.transform.localPosition;
                 t.Go.transform.localPosition = new Vector3(t.X, tp.y, tp.z);
             }
