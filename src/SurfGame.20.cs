@@ -585,13 +585,13 @@ internal sealed partial class SurfGame : MonoBehaviour
                     ? 0.45f + 0.3f * Mathf.Abs(Mathf.Sin(m_repairPulse * (near ? 6f : 2.5f))) : 0.18f;
                 isl.Ring.GetComponent<Renderer>().material.color = new Color(1f, 0.82f, 0.35f, a);
             }
-            float d2 = Vector2.Distance(sc, isl.C);
+            float dist = Vector2.Distance(sc, isl.C);
             float block = isl.R * IslandShore + m_shipBeam;
             // The 0.01 lower bound avoids dividing by zero at the exact centre.
-            if (d2 < block && d2 > 0.01f)
+            if (dist < block && dist > 0.01f)
             {
-                Vector2 away = (sc - isl.C) / d2;
-                float push = block - d2;
+                Vector2 away = (sc - isl.C) / dist;
+                float push = block - dist;
                 Vector2 shove = away * push;
                 float sideP = Mathf.Sign(sc.x - isl.C.x + 0.01f);
                 // A head-on contact (away.y < 0) is turned into a sideways push, because z is
@@ -610,7 +610,7 @@ internal sealed partial class SurfGame : MonoBehaviour
                 }
                 m_scrape = 0.6f;
             }
-            if (d2 < isl.R * IslandShore + MooringReach) moored = isl;
+            if (dist < isl.R * IslandShore + MooringReach) moored = isl;
         }
         foreach (var isl in m_islands)
             if (isl != moored) isl.SetSail = false;

@@ -381,19 +381,19 @@ namespace SnakewaySurfer
             // With the crossing on, the sea gets its own column before the
             // biome at index 4; the lands past it shift one to the right.
             m_menuSeaCol = (Crossing && allowed > 4) ? 4 : -1;
-            foreach (var (biome, levels) in Progress.Checkpoints(m_player))
+            foreach (var (biome, stars) in Progress.Checkpoints(m_player))
             {
                 if (biome >= allowed) continue;
                 // A biome-4 checkpoint opens the sea tile on that row. The land tile after the sea
                 // opens only once that checkpoint has been landed on.
                 if (m_menuSeaCol >= 0 && biome == 4)
                 {
-                    m_unlocked.Add((m_menuSeaCol, levels));
-                    if (Progress.Landed(m_player, levels, 4))
-                        m_unlocked.Add((m_menuSeaCol + 1, levels));
+                    m_unlocked.Add((m_menuSeaCol, stars));
+                    if (Progress.Landed(m_player, stars, 4))
+                        m_unlocked.Add((m_menuSeaCol + 1, stars));
                 }
-                else m_unlocked.Add((MenuColumnOf(biome), levels));
-                maxStars = Mathf.Max(maxStars, levels);
+                else m_unlocked.Add((MenuColumnOf(biome), stars));
+                maxStars = Mathf.Max(maxStars, stars);
             }
             m_unlocked.Add((0, 0));          // a start is always open
             m_menuCols = allowed + (m_menuSeaCol >= 0 ? 1 : 0);
@@ -634,9 +634,9 @@ namespace SnakewaySurfer
 
             // The title starts 0.15 s after the window, fades in over 0.9 s and slides down 24
             // px·k.
-            float je = Smooth((m_menuOpen - 0.15f) / 0.9f) * (1f - closeK);
-            s_guiAlpha = a0 * je * (0.85f + 0.15f * Mathf.Sin(T * 1.7f));
-            Shadowed(new Rect(0f, h * 0.06f - (1 - je) * 24f * k + Mathf.Sin(T * 0.9f) * 4f * k, w, 90f * k),
+            float titleIn = Smooth((m_menuOpen - 0.15f) / 0.9f) * (1f - closeK);
+            s_guiAlpha = a0 * titleIn * (0.85f + 0.15f * Mathf.Sin(T * 1.7f));
+            Shadowed(new Rect(0f, h * 0.06f - (1 - titleIn) * 24f * k + Mathf.Sin(T * 0.9f) * 4f * k, w, 90f * k),
                 "Where to?", m_big);
             s_guiAlpha = a0;
 

@@ -19,14 +19,14 @@ namespace SnakewaySurfer
 
             float fly = (1f - reveal) * (45f + 35f * h) * side;
             float scale = Mathf.Lerp(0.4f, 1f, reveal);
-            float spin = Mathf.Lerp(0.55f, 1f, reveal);
+            float zoom = Mathf.Lerp(0.55f, 1f, reveal);
             float alpha = reveal;
 
             if (close > 0f)
             {
                 if (picked)
                 {
-                    spin *= 1f + 0.3f * close;
+                    zoom *= 1f + 0.3f * close;
                     // The picked cell keeps full alpha until close passes 0.45, then fades out
                     // over the rest.
                     alpha *= 1f - Smooth((close - 0.45f) / 0.55f);
@@ -35,7 +35,7 @@ namespace SnakewaySurfer
                 {
                     scale *= 1f + 0.6f * close;
                     fly -= 30f * close * side;
-                    spin *= 1f - 0.25f * close;
+                    zoom *= 1f - 0.25f * close;
                     // The other cells are fully gone once close reaches 0.625 (1 / 1.6).
                     alpha *= 1f - Mathf.Clamp01(close * 1.6f);
                 }
@@ -49,33 +49,33 @@ namespace SnakewaySurfer
             centreNow.x += Mathf.Sin(t * 0.7f + phase) * 2f * k * reveal;
             float angle = Mathf.Sin(t * 0.8f + phase * 1.3f) * 1.4f * reveal + fly * 0.3f;
 
-            float hold;
-            m_menuHover.TryGetValue((c, r), out hold);
-            float lift = Smooth(hold);
-            // sin(hold * pi) is zero at 0 and 1, so this bump appears only while the hover is
+            float hover;
+            m_menuHover.TryGetValue((c, r), out hover);
+            float lift = Smooth(hover);
+            // sin(hover * pi) is zero at 0 and 1, so this bump appears only while the hover is
             // ramping.
-            float pop = Mathf.Sin(hold * Mathf.PI) * 0.04f;
-            spin *= 1f + 0.08f * lift + pop + 0.025f * lift * Mathf.Sin(t * 3.2f + phase);
+            float pop = Mathf.Sin(hover * Mathf.PI) * 0.04f;
+            zoom *= 1f + 0.08f * lift + pop + 0.025f * lift * Mathf.Sin(t * 3.2f + phase);
             centreNow.y -= (5f + 2.5f * Mathf.Sin(t * 2.2f + phase)) * k * lift;
             angle += lift * Mathf.Sin(t * 1.9f + phase) * 2.2f;
 
             Matrix4x4 prev = GUI.matrix;
             GUIUtility.RotateAroundPivot(angle, centreNow);
-            GUIUtility.ScaleAroundPivot(new Vector2(spin, spin), centreNow);
+            GUIUtility.ScaleAroundPivot(new Vector2(zoom, zoom), centreNow);
             var shown = new Rect(centreNow.x - rect.width * 0.5f, centreNow.y - rect.height * 0.5f,
                 rect.width, rect.height);
 
-            if (hold > 0.01f && unlocked)
+            if (hover > 0.01f && unlocked)
             {
                 s_guiAlpha = baseAlpha * alpha;
                 for (int ring = 1; ring <= 3; ring++)
                 {
                     float pad = (3f + ring * 6f + Mathf.Sin(t * 2.6f + ring) * 2.5f) * k;
                     Fill(new Rect(shown.x - pad, shown.y - pad, shown.width + pad * 2f, shown.height + pad * 2f),
-                        new Color(0.78f, 0.68f, 1f, 0.13f * hold / ring));
+                        new Color(0.78f, 0.68f, 1f, 0.13f * hover / ring));
                 }
             }
-            if (hold > 0.01f && unlocked)
+            if (hover > 0.01f && unlocked)
             {
                 s_guiAlpha = baseAlpha * alpha * lift;
                 const int motes = 7;
@@ -91,7 +91,7 @@ namespace SnakewaySurfer
                 }
             }
 
-            s_guiAlpha = baseAlpha * alpha * (unlocked ? Mathf.Lerp(0.8f, 1f, hold) : 1f);
+            s_guiAlpha = baseAlpha * alpha * (unlocked ? Mathf.Lerp(0.8f, 1f, hover) : 1f);
             var (biome, sea) = MenuColumn(c);
             MenuButton(shown, biome, r, unlocked, unlocked && m_menuCol == c && m_menuRow == r, k, sea);
 
@@ -129,7 +129,7 @@ namespace SnakewaySurfer
 
         private void MenuButton(Rect r, int biome, int stars, bool open, bool selected, float k, bool sea = false)
         {
-            var pw = m_biomes[Mathf.Clamp(biome, 0, m_biomes.Count - 1)];
+            var b = m_biomes[Mathf.Clamp(biome, 0, m_biomes.Count - 1)];
             float fade = open ? 1f : 0.3f;
             if (sea) { OceanButton(r, stars, open, selected, k); return; }
 
@@ -140,8 +140,8 @@ namespace SnakewaySurfer
                     new Color(1f, 0.85f, 0.35f, pulse));
             }
 
-            var sky = pw.Sky * fade; sky.a = 1f;
-            var ground = pw.Def.Ground * fade; ground.a = 1f;
+            var sky = b.Sky * fade; sky.a = 1f;
+            var ground = b.Def.Ground * fade; ground.a = 1f;
             // Each star darkens the sky 20% toward night. Color.Lerp clamps, so five or more stars
             // give the full night colour.
             sky = Color.Lerp(sky, new Color(0.05f, 0.06f, 0.15f), stars * 0.2f);
@@ -169,7 +169,7 @@ namespace SnakewaySurfer
             lab.alignment = TextAnchor.LowerLeft;
             var col = lab.normal.textColor;
             lab.normal.textColor = open ? Color.white : new Color(0.6f, 0.6f, 0.6f);
-            Shadowed(new Rect(r.x + 8f * k, r.y, r.width - 16f * k, r.height - 6f * k), pw.Def.Name, lab);
+            Shadowed(new Rect(r.x + 8f * k, r.y, r.width - 16f * k, r.height - 6f * k), b.Def.Name, lab);
             lab.alignment = align;
             lab.normal.textColor = col;
 

@@ -253,12 +253,12 @@ namespace SnakewaySurfer
                     float vx = -HalfExtent + j * OceanStep;
                     float rowZ = vz;
                     // The border rows and columns are stretched far out so the sea reaches the horizon.
-                    bool vortex = j == 0 || i == 0 || j == OceanN - 1 || i == OceanN - 1;
+                    bool border = j == 0 || i == 0 || j == OceanN - 1 || i == OceanN - 1;
                     // The border is stretched eightfold and held flat at SeaY, so the horizon
                     // never waves.
-                    if (vortex) { vx *= 8f; rowZ *= 8f; }
+                    if (border) { vx *= 8f; rowZ *= 8f; }
                     float az = snappedZ + rowZ;
-                    float h = vortex ? SeaY : SeaHeight(snappedX + vx, az);
+                    float h = border ? SeaY : SeaHeight(snappedX + vx, az);
                     // Anything more than 125 units past either end of the sea is sunk under the
                     // land.
                     if (az < oceanLow || az > oceanHigh) h = -7.6f;
@@ -649,11 +649,11 @@ namespace SnakewaySurfer
             float speed = Mathf.Max(small ? 9f : 7.5f + 2.5f * m_storm, travel + 4f);
             // Placed so that, closing on the boat at its speed over the boat's, it arrives in about
             // eta seconds.
-            float far = Mathf.Max(3f, speed - travel);
-            // The crest is set far × eta behind the boat along dir. With speed 10 and travel 4 the
+            float closing = Mathf.Max(3f, speed - travel);
+            // The crest is set closing × eta behind the boat along dir. With speed 10 and travel 4 the
             // closing speed is 6, so eta 2 puts it 12 units back. Given a from point, the crest
             // passes through it instead and eta is ignored.
-            float crest = from.HasValue ? Vector2.Dot(from.Value, dir) : Vector2.Dot(boat, dir) - far * eta;
+            float crest = from.HasValue ? Vector2.Dot(from.Value, dir) : Vector2.Dot(boat, dir) - closing * eta;
             Roller r = new Roller
             {
                 Dir = dir, Crest = crest, StartCrest = crest, Speed = speed, Height = height,

@@ -225,21 +225,21 @@ namespace SnakewaySurfer
             m_ravenLooked = true;
             try
             {
-                Raven visual = null;
+                Raven raven = null;
                 // FindObjectsOfTypeAll also returns inactive objects and loaded assets, so a raven
                 // not in the scene can still serve as the model.
                 foreach (Raven r in Resources.FindObjectsOfTypeAll<Raven>())
                 {
                     if (r != null && !r.m_isMunin && r.m_visual != null)
                     {
-                        visual = r;
+                        raven = r;
                         break;
                     }
                 }
-                if (visual != null)
+                if (raven != null)
                 {
-                    m_ravenTemplate = Pictures.MakePicture(visual.m_visual, m_templates, m_layer);
-                    string exclaim = visual.m_exclamation != null ? visual.m_exclamation.name : "";
+                    m_ravenTemplate = Pictures.MakePicture(raven.m_visual, m_templates, m_layer);
+                    string exclaim = raven.m_exclamation != null ? raven.m_exclamation.name : "";
                     foreach (Transform tr in m_ravenTemplate.GetComponentsInChildren<Transform>(true))
                     {
                         // Every descendant with the exclamation's name is hidden, inactive ones
@@ -860,11 +860,11 @@ namespace SnakewaySurfer
             if (t.Move == "slams")
             {
                 // Two of the three lanes, in either order.
-                int start = UnityEngine.Random.Range(0, 3);
+                int skipped = UnityEngine.Random.Range(0, 3);
                 List<int> path = new List<int>();
                 for (int i = 0; i < 3; i++)
                 {
-                    if (i != start)
+                    if (i != skipped)
                     {
                         path.Add(i);
                     }
