@@ -400,9 +400,8 @@ namespace SnakewaySurfer
             // Without looping there is a single row. Otherwise there is one row past the deepest
             // checkpoint reached, up to 4.
             m_menuRows = Plugin.LoopBiomes.Value <= 0 ? 1 : Mathf.Min(4, maxStars + 1);
-            int col = Mathf.Clamp(m_startSea && m_menuSeaCol >= 0 ? m_menuSeaCol : MenuColumnOf(m_startBiome), 0, m_menuCols - 1);
-            int row = Mathf.Clamp(m_startStars, 0, m_menuRows - 1);
-            m_menuCol = col; m_menuRow = row;
+            m_menuCol = Mathf.Clamp(m_startSea && m_menuSeaCol >= 0 ? m_menuSeaCol : MenuColumnOf(m_startBiome), 0, m_menuCols - 1);
+            m_menuRow = Mathf.Clamp(m_startStars, 0, m_menuRows - 1);
             // If the remembered land-after-sea tile is locked, fall back to the sea tile on the
             // same row. Otherwise use (0, 0), which is always unlocked.
             if (!m_unlocked.Contains((m_menuCol, m_menuRow)) && m_menuSeaCol >= 0 && m_menuCol == m_menuSeaCol + 1) m_menuCol = m_menuSeaCol;

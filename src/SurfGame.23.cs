@@ -394,8 +394,7 @@ namespace SnakewaySurfer
             MeshFilter foam = m_foamGo.AddComponent<MeshFilter>();
             foam.sharedMesh = m_foamMesh;
             MeshRenderer foamRenderer = m_foamGo.AddComponent<MeshRenderer>();
-            Shader spriteShader = Shader.Find("Sprites/Default");
-            m_foamMaterial = new Material(spriteShader)
+            m_foamMaterial = new Material(Shader.Find("Sprites/Default"))
             {
                 name = "SurfFoam", mainTexture = FoamTexture(), renderQueue = 3105
             };
