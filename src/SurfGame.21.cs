@@ -139,8 +139,8 @@ namespace SnakewaySurfer
         // on the actual island ground, not at sea level.
         float IslandTop(Vector2 p)
         {
-            // Only the height is used; the slope returned through dy is dropped.
-            float dy = 0f; return IslandLand(p.x, p.y, -5.6f, ref dy);
+            // Only the height is used; the vegetation weight returned through veg is dropped.
+            float veg = 0f; return IslandLand(p.x, p.y, -5.6f, ref veg);
         }
 
         // Hull health as six wood icons above the minimap rose: full icons are
