@@ -91,10 +91,10 @@ namespace SnakewaySurfer
                      - (Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.LeftArrow) ? 1f : 0f);
 
             // Near the end of the stretch the helm is taken and she is steered in to the quay.
-            bool atQuay = seg != null && seg.End != float.MaxValue && m_z > seg.End - MaxHeading;
+            bool atQuay = seg != null && seg.End != float.MaxValue && m_z > seg.End - 75f;
             if (atQuay && afloat)
             {
-                helm = Mathf.Clamp((Mathf.Clamp(-m_x * 2.5f, -40f, GroundTile) - m_heading) / 25f, -1f, 1f);
+                helm = Mathf.Clamp((Mathf.Clamp(-m_x * 2.5f, -40f, 40f) - m_heading) / 25f, -1f, 1f);
                 // And she comes in with no more than half sail set.
                 if (m_sail == Sail.Full) m_sail = Sail.Half;
             }
@@ -107,7 +107,7 @@ namespace SnakewaySurfer
             {
                 // A stiff breeze gives you way of your own; without any there is little in it.
                 // The run's weather feeds into the power of the breeze.
-                float wind = Mathf.Lerp(TurnPoint, 1f, m_windStrength) * (1f + LoadFadeIn * m_storm);
+                float wind = Mathf.Lerp(0.25f, 1f, m_windStrength) * (1f + 0.4f * m_storm);
                 float speed = Plugin.SailSpeed.Value * WindAngleFactor() * wind
                             * (m_sail == Sail.Full ? 1f : 0.62f);
                 // Oars is a fixed 3. With any sail set the floor is 3.5, so setting sail is
@@ -117,12 +117,12 @@ namespace SnakewaySurfer
                 if (m_moored != null && m_hull < 6f) ws = 0f;
                 // Surf and scrape scale after the floor, so she can drop under 3.5.
                 if (m_surf > 0f) ws *= 1.35f;
-                if (m_scrape > 0f) ws *= CryptWall;
+                if (m_scrape > 0f) ws *= 0.6f;
             }
             else ws = m_seaPhase == 1 ? 4f : 0f;
 
-            // She gains way at DreamStay but loses it at 5 a second.
-            float acc = ws > m_boatSpeed ? DreamStay : 5f;
+            // She gains way at 3.2 but loses it at 5 a second.
+            float acc = ws > m_boatSpeed ? 3.2f : 5f;
             m_boatSpeed = Mathf.MoveTowards(m_boatSpeed, ws, acc * dt);
             m_speed = m_boatSpeed;
 
@@ -137,7 +137,7 @@ namespace SnakewaySurfer
                 if (Mathf.Abs(m_x) > SeaHalfWidth)
                 {
                     m_x = Mathf.Sign(m_x) * SeaHalfWidth;
-                    m_heading = Mathf.MoveTowards(m_heading, 0f, LandWidth * dt);
+                    m_heading = Mathf.MoveTowards(m_heading, 0f, 90f * dt);
                     // The scrape timer is reset on every frame she lies against the beach, so the
                     // knock, splash and lurch come only on first contact.
                     if (m_scrape <= 0f)
@@ -146,7 +146,7 @@ namespace SnakewaySurfer
                         SpawnSplash(new Vector2(m_x + Mathf.Sign(m_x) * 2f, m_z), 0.8f);
                         m_lurchV += -Mathf.Sign(m_x) * 25f;
                     }
-                    m_scrape = CryptWall;
+                    m_scrape = 0.6f;
                 }
 
                 // The wake, and - at speed - the foam off the hull.
@@ -156,13 +156,13 @@ namespace SnakewaySurfer
                     Vector2 perp = new Vector2(h.y, -h.x);
                     float s = UnityEngine.Random.value < 0.5f ? -1f : 1f;
                     Vector2 at = stern - h * (m_shipLength * 0.42f) + perp * (s * m_shipBeam * 0.8f);
-                    AddFoam(at, UnityEngine.Random.Range(0.9f, 1.5f), UnityEngine.Random.Range(BlinkOpen, DreamPortalTime),
-                        0.55f, DreamPortalTime, perp * s * 1.2f);
+                    AddFoam(at, UnityEngine.Random.Range(0.9f, 1.5f), UnityEngine.Random.Range(1.4f, 2.2f),
+                        0.55f, 2.2f, perp * s * 1.2f);
                 }
-                if (m_boatSpeed > 7f && UnityEngine.Random.value < dt * m_boatSpeed * CryptWall)
+                if (m_boatSpeed > 7f && UnityEngine.Random.value < dt * m_boatSpeed * 0.6f)
                 {
                     Vector2 bow = ShipCenter() + h * (m_shipLength * 0.47f);
-                    AddFoam(bow, UnityEngine.Random.Range(CryptWall, 1.1f), 0.8f, CryptWall, 1.2f);
+                    AddFoam(bow, UnityEngine.Random.Range(0.6f, 1.1f), 0.8f, 0.6f, 1.2f);
                 }
 
                 // And the coast, when the chart says it is there.
@@ -209,7 +209,7 @@ namespace SnakewaySurfer
                     if (m_stepTimer <= 0f)
                     {
                         m_stepTimer = 0.27f;
-                        m_audio.Play("sfx_footstep_wood|sfx_footstep_run", LoadFadeIn, 1f, true);
+                        m_audio.Play("sfx_footstep_wood|sfx_footstep_run", 0.4f, 1f, true);
                     }
                 }
 
@@ -301,9 +301,9 @@ namespace SnakewaySurfer
             // Wraps into -180 to 180. For example 120 + 150 = 270 becomes -90.
             float target = Mathf.Repeat(m_windAngle + swing + 180f, 360f) - 180f;
             if (squall)
-                target = (UnityEngine.Random.value < 0.5f ? 180f : 0f) + UnityEngine.Random.Range(-40f, GroundTile);
+                target = (UnityEngine.Random.value < 0.5f ? 180f : 0f) + UnityEngine.Random.Range(-40f, 40f);
             m_windTarget = target;
-            m_windStrengthTarget = squall ? UnityEngine.Random.Range(MenuCloseTime, 1f) : UnityEngine.Random.Range(0.45f, 1f);
+            m_windStrengthTarget = squall ? UnityEngine.Random.Range(0.85f, 1f) : UnityEngine.Random.Range(0.45f, 1f);
             // Decays at 0.5 a second, so the shift cue lasts 2 s.
             m_windShift = 1f;
             m_audio.Play("sfx_frozenking_frozentwirl_wind|sfx_wind", 0.35f, 1.2f);
@@ -322,15 +322,15 @@ namespace SnakewaySurfer
         {
             for (int i = 0; i < 6; i++)
                 AddFoam(at + UnityEngine.Random.insideUnitCircle * size, UnityEngine.Random.Range(0.8f, 1.6f) * size,
-                    UnityEngine.Random.Range(0.8f, BlinkOpen), MenuCloseTime, 2.5f);
+                    UnityEngine.Random.Range(0.8f, 1.4f), 0.85f, 2.5f);
 
             GameObject fx = FindFx("vfx_watersplash_longship|vfx_water_surface|fx_float_hitwater|fx_land_water");
             if (fx != null)
                 PlayFx(fx, new Vector3(at.x, SeaHeight(at.x, at.y), at.y), Quaternion.identity, 3f, null,
-                    Mathf.Clamp(size, CryptWall, 2f));
+                    Mathf.Clamp(size, 0.6f, 2f));
 
             m_audio.Play("sfx_ship_waterimpact|sfx_land_water", 0.5f + 0.3f * Mathf.Min(1f, size),
-                UnityEngine.Random.Range(MenuCloseTime, 1.1f));
+                UnityEngine.Random.Range(0.85f, 1.1f));
         }
 
         /// <summary>
@@ -442,7 +442,7 @@ namespace SnakewaySurfer
         {
             float k = m_seaBlend;
             if (k <= 0f) return;
-            Color squall = Color.Lerp(new Color(0.62f, 0.76f, 0.9f), new Color(0.30f, 0.34f, LoadFadeIn), m_storm);
+            Color squall = Color.Lerp(new Color(0.62f, 0.76f, 0.9f), new Color(0.30f, 0.34f, 0.4f), m_storm);
             // At full storm the sky only goes halfway to the squall colour.
             sky = Color.Lerp(sky, squall, k * (1f - 0.5f * m_storm));
             fogColor = Color.Lerp(fogColor, squall, k * 0.7f);
@@ -484,7 +484,7 @@ namespace SnakewaySurfer
                 m_safeLine.useWorldSpace = true;
                 m_safeLine.sharedMaterial = BoltMaterial(false);
                 m_safeLine.alignment = LineAlignment.TransformZ;
-                go.transform.localRotation = Quaternion.Euler(LandWidth, 0f, 0f);
+                go.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
                 m_safeLine.positionCount = 2;
                 m_safeLine.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 m_safeLine.numCapVertices = 4;
@@ -493,7 +493,7 @@ namespace SnakewaySurfer
             bool lee = SideOn(nearest.Dir);
             // Alpha is 0 at 36 m and reaches 0.45 at 24 m and closer.
             float fade = Mathf.Clamp01((36f - dist) / 12f) * 0.45f;
-            Color col = lee ? new Color(1f, TurnPoint, 0.05f, fade + 0.15f) : new Color(1f, 1f, 1f, fade);
+            Color col = lee ? new Color(1f, 0.25f, 0.05f, fade + 0.15f) : new Color(1f, 1f, 1f, fade);
             m_safeLine.enabled = true;
             m_safeLine.startColor = col;
             m_safeLine.endColor = col;
@@ -511,7 +511,7 @@ namespace SnakewaySurfer
         private bool SideOn(Vector2 waveDir)
         {
             // True when the heading lies nearly square to the roller's travel.
-            return Mathf.Abs(Vector2.Dot(HeadingVector(), waveDir)) < CryptWall;
+            return Mathf.Abs(Vector2.Dot(HeadingVector(), waveDir)) < 0.6f;
         }
 
         /// <summary>
@@ -543,9 +543,9 @@ namespace SnakewaySurfer
                 else
                 {
                     // While this runs, speed is multiplied by 1.35.
-                    m_surf = DreamPortalTime;
+                    m_surf = 2.2f;
                     m_audio.Play("sfx_ship_waterimpact|sfx_land_water", 0.7f, 1f);
-                    SpawnSplash(stern + HeadingVector() * (m_shipLength * LoadFadeIn), 0.9f);
+                    SpawnSplash(stern + HeadingVector() * (m_shipLength * 0.4f), 0.9f);
                     m_lurchV += UnityEngine.Random.Range(-15f, 15f);
                     m_flash2 = Mathf.Max(m_flash2, 0.15f);
                     m_flashColor = new Color(0.8f, 0.95f, 1f);
@@ -594,7 +594,7 @@ namespace SnakewaySurfer
                 m_windLoop.volume = Mathf.MoveTowards(m_windLoop.volume,
                     level * Mathf.Lerp(0.1f, 0.7f, strength), dt * 0.5f);
                 // It howls up with the blow so the sea and the wind read as two states, not one.
-                m_windLoop.pitch = Mathf.Lerp(CryptWall, BlinkOpen, strength);
+                m_windLoop.pitch = Mathf.Lerp(0.6f, 1.4f, strength);
             }
         }
 
@@ -664,7 +664,7 @@ namespace SnakewaySurfer
             if (!m_hudSprites) FindShipHud();
 
             float size = 150f * k;
-            Rect compass = new Rect(w - size - GroundTile * k, h - size - GroundTile * k, size, size);
+            Rect compass = new Rect(w - size - 40f * k, h - size - 40f * k, size, size);
             WindGauge(compass, k);
 
             // Which way she is pointing is the whole point of the deck - put the ship's
@@ -679,23 +679,23 @@ namespace SnakewaySurfer
             {
                 Matrix4x4 prev = GUI.matrix;
                 GUIUtility.RotateAroundPivot(m_heading, compass.center);
-                Fill(new Rect(compass.center.x - 5f * k, compass.center.y - size * 0.2f, 10f * k, size * LoadFadeIn),
+                Fill(new Rect(compass.center.x - 5f * k, compass.center.y - size * 0.2f, 10f * k, size * 0.4f),
                     new Color(0.9f, 0.75f, 0.45f));
                 GUI.matrix = prev;
             }
 
             // The sail set - vanilla's furled/half/full rune, or stepped bars without it.
             Sprite sail = m_sail == Sail.Full ? m_hudFull : (m_sail == Sail.Half ? m_hudHalf : m_hudOars);
-            Rect glyph = new Rect(compass.x - ShoreRamp * k, compass.yMax - 64f * k, 56f * k, 56f * k);
+            Rect glyph = new Rect(compass.x - 70f * k, compass.yMax - 64f * k, 56f * k, 56f * k);
             if (sail != null) DrawSprite(glyph, sail, Color.white);
             else
                 for (int i = 0; i <= (int)m_sail; i++)
                     Fill(new Rect(glyph.x + i * 18f * k, glyph.yMax - (i + 1) * 16f * k,
-                        14f * k, (i + 1) * 16f * k), new Color(0.95f, 0.9f, 0.8f, MenuCloseTime));
+                        14f * k, (i + 1) * 16f * k), new Color(0.95f, 0.9f, 0.8f, 0.85f));
 
             if (m_reload > 0f)
-                Bar(new Rect(compass.x - ShoreRamp * k, compass.yMax - 4f * k, 56f * k, 6f * k),
-                    1f - m_reload / 0.5f, new Color(0.9f, MenuCloseTime, 0.7f));
+                Bar(new Rect(compass.x - 70f * k, compass.yMax - 4f * k, 56f * k, 6f * k),
+                    1f - m_reload / 0.5f, new Color(0.9f, 0.85f, 0.7f));
 
             HullHud(k, compass);
 
@@ -724,7 +724,7 @@ namespace SnakewaySurfer
         private Vector2 BreathSpot(SeaFoe f, float ahead)
         {
             // Leads the ship by half a second of her speed, offset across by the foe's side.
-            return ShipCenter() + HeadingVector() * (ahead + m_boatSpeed * 0.5f) + new Vector2(f.Side * DropHeight, 0f);
+            return ShipCenter() + HeadingVector() * (ahead + m_boatSpeed * 0.5f) + new Vector2(f.Side * 4.5f, 0f);
         }
 
         /// <summary>The breath's warning before it lands, so there is time to cross it.</summary>

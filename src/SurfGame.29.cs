@@ -26,7 +26,7 @@ namespace SnakewaySurfer
             // off; otherwise 0.
             bool landed = m_lives == life0 && Mathf.Approximately(m_hull, hull0) &&
                                      m_state == State.Running && Mathf.Approximately(m_hurtTime, hurt0) && !Plugin.Invincible.Value;
-            m_lurchV += (UnityEngine.Random.value < 0.5f ? -1f : 1f) * (landed ? 35f : AimArc);
+            m_lurchV += (UnityEngine.Random.value < 0.5f ? -1f : 1f) * (landed ? 35f : 80f);
             m_shake = Mathf.Max(m_shake, landed ? 0.2f : 0.4f);
             return landed ? 1 : 0;
         }
@@ -88,8 +88,8 @@ namespace SnakewaySurfer
                         {
                             f.Phase = 1; f.T = 0f;
                             // fwd is the ship's speed along its heading, so fwd * charge is where
-                            // the ship will be when the wind-up ends; TurnPoint leads it further.
-                            f.Aim = sc + fwd * (charge + TurnPoint);
+                            // the ship will be when the wind-up ends; 0.25 s leads it further.
+                            f.Aim = sc + fwd * (charge + 0.25f);
                             f.Facing = Angle2(f.Aim - f.P);
                             SpawnSplash(f.P, 1f);
                             m_audio.Play("sfx_serpent_alerted|sfx_serpent_idle", 0.9f, 1f);
@@ -191,7 +191,7 @@ namespace SnakewaySurfer
                 case 0:  // horizon cross, then circle the whole ship
                     {
                         f.Y = Mathf.MoveTowards(f.Y, -2.8f, dt * 2f);
-                        float a = Angle2(f.P - sc) + f.Side * GroundTile * dt;
+                        float a = Angle2(f.P - sc) + f.Side * 40f * dt;
                         Vector2 want = sc + Dir2(a) * (20f + 4f * Mathf.Sin(f.T * 1.9f + f.Bob)) + fwd * 0.5f - f.P;
                         float go = m_boatSpeed + 10f;
                         f.Facing = Mathf.MoveTowardsAngle(f.Facing, Angle2(want) + Mathf.Sin(f.T * 2.2f + f.Bob) * 25f, 180f * dt);
@@ -282,7 +282,7 @@ namespace SnakewaySurfer
                 case 5:  // the clawed phase: it sails along under the boat while it watches, then launches
                     {
                         f.Y = Mathf.MoveTowards(f.Y, -4f, dt * 3f);
-                        const float kPortal = DreamPortalTime;  // keeps the peek, then the run-up below
+                        const float kPortal = 2.2f;  // keeps the peek, then the run-up below
                         // After the peek ends, the aim stops following the ship, so steering away
                         // during the 1.5s of blinking dodges the burst.
                         if (f.T < kPortal) f.Aim = sc;  // keeps watching the ship until the launch
