@@ -227,7 +227,7 @@ namespace SnakewaySurfer
 
             // The blend runs over 70 m times reach. For example, with reach 1 and z 35 m before a
             // sea segment, t = 0.5 before SmoothStep.
-            float ramp = 70f * reach;
+            float ramp = ShoreRamp * reach;
             float t = 0f;
             if (seg.PrevSea)
             {
@@ -430,7 +430,7 @@ namespace SnakewaySurfer
             // Scanning 1 m steps from 70 m before the sea, the stern goes 1.5 m past the first
             // point where the road has sunk to -2.3. If no point qualifies, it stays 4 m short of
             // the sea.
-            for (float z = sea.Start - 70f; z < sea.Start; z += 1f)
+            for (float z = sea.Start - ShoreRamp; z < sea.Start; z += 1f)
             {
                 if (RoadY(z) <= -2.3f)
                 {

@@ -100,7 +100,7 @@ namespace SnakewaySurfer
             }
 
             m_turnRate = Mathf.MoveTowards(m_turnRate, helm * TurnRate, 360f * dt);
-            m_heading = Mathf.Clamp(m_heading + m_turnRate * dt, -75f, MaxHeading);
+            m_heading = Mathf.Clamp(m_heading + m_turnRate * dt, -MaxHeading, MaxHeading);
 
             // Way on her comes from wind, sail and sea.
             if (m_seaPhase == 2)
@@ -695,7 +695,7 @@ namespace SnakewaySurfer
 
             if (m_reload > 0f)
                 Bar(new Rect(compass.x - 70f * k, compass.yMax - 4f * k, 56f * k, 6f * k),
-                    1f - m_reload / 0.5f, new Color(0.9f, 0.85f, 0.7f));
+                    1f - m_reload / BallistaReload, new Color(0.9f, 0.85f, 0.7f));
 
             HullHud(k, compass);
 

@@ -84,7 +84,7 @@ namespace SnakewaySurfer
                 {
                     float y = SeaHeight(p.x, p.y) + (f.Wait < 1f ? 1.4f : .6f);
                     PlayFx(fx, new Vector3(p.x, y, p.y), Quaternion.Euler(0f, f.Facing, 0f),
-                        Mathf.Max(.5f, 1.1f - blow) + .8f, null, f.Boss ? 1.6f : 1.2f);
+                        Mathf.Max(.5f, BreathTime - blow) + .8f, null, f.Boss ? 1.6f : 1.2f);
                 }
                 SpawnSplash(p + side * UnityEngine.Random.Range(-.3f, .3f) * width, f.Boss ? 1.3f : .9f);
                 AddFoam(p + side * UnityEngine.Random.Range(-.4f, .4f) * width,
@@ -109,7 +109,7 @@ namespace SnakewaySurfer
             }
             // The breath lasts 1.1 s after the windup, so it always returns 1 on a frame where it
             // did not end the run.
-            if (blow >= 1.1f)
+            if (blow >= BreathTime)
             {
                 HideMarkers(f);
                 return 1;
@@ -301,7 +301,7 @@ namespace SnakewaySurfer
         private Vector2 AheadSpot(float ahead, float spread = 1f)
         {
             return new Vector2(
-                Mathf.Clamp(m_x + UnityEngine.Random.Range(-20f, 20f) * spread, -48f, 48f),
+                Mathf.Clamp(m_x + UnityEngine.Random.Range(-20f, 20f) * spread, -SeaHalfWidth, SeaHalfWidth),
                 m_z + ahead);
         }
 
@@ -647,7 +647,7 @@ namespace SnakewaySurfer
             m_lurchV += (Vector2.Dot(away, new Vector2(HeadingVector().y, -HeadingVector().x)) > 0f
                 ? 1f : -1f) * 90f;
             m_heading = Mathf.Clamp(m_heading + Mathf.Sign(Vector2.Dot(away,
-                new Vector2(HeadingVector().y, -HeadingVector().x)) + .01f) * 25f, -75f, 75f);
+                new Vector2(HeadingVector().y, -HeadingVector().x)) + .01f) * 25f, -MaxHeading, MaxHeading);
             SpawnSplash(at, 1.4f);
             m_audio.Play("sfx_ship_impact|sfx_wood_hit", 1f, .8f);
             m_shake = Mathf.Max(m_shake, .5f);
