@@ -36,11 +36,11 @@ namespace SnakewaySurfer
             // Lanes are struck from the back of HitLanes toward the front as Smashes rises. With
             // three lanes, Smashes 1 hits HitLanes[2] and Smashes 3 or more hits HitLanes[0]. With
             // one lane it is always index 0.
-            int warn = Mathf.Clamp(3 - t.Smashes, 0, t.HitLanes.Length - 1);
-            int hitLane = t.HitLanes[warn];
+            int index = Mathf.Clamp(3 - t.Smashes, 0, t.HitLanes.Length - 1);
+            int hitLane = t.HitLanes[index];
 
             // Markers for every chosen lane go down only on the slam that reaches index 0.
-            if (warn == 0)
+            if (index == 0)
             {
                 ClearMarkers(t);
                 foreach (int crossLane in t.HitLanes)

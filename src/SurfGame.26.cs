@@ -256,8 +256,8 @@ namespace SnakewaySurfer
             // This is 0 within 4 m of the track edge and 1 once 30 m beyond that, so the water's
             // reach shifts from 1 toward SideReach off to the sides. The Perlin term trims reach
             // by up to 8% to roughen the waterline.
-            float out2 = Mathf.Clamp01((Mathf.Abs(x) - TrackHalf - 4f) / 30f);
-            float reach = Mathf.Lerp(1f, SideReach, out2) * (0.92f + 0.08f * Mathf.PerlinNoise(x * 0.04f + 3.7f, 0.5f));
+            float outward = Mathf.Clamp01((Mathf.Abs(x) - TrackHalf - 4f) / 30f);
+            float reach = Mathf.Lerp(1f, SideReach, outward) * (0.92f + 0.08f * Mathf.PerlinNoise(x * 0.04f + 3.7f, 0.5f));
             float t = ShoreT(z, reach);
             float land = y;
             if (t > 0f)
@@ -493,15 +493,15 @@ namespace SnakewaySurfer
             // Bow and stern are sampled 0.4 of the length from centre, and the sides at
             // m_shipBeam. Pitch and roll come from the differences between these samples.
             float half = m_shipLength * 0.4f;
-            float bobY = SeaHeight(center.x + fwd.x * half, center.y + fwd.y * half);
-            float bobX = SeaHeight(center.x - fwd.x * half, center.y - fwd.y * half);
+            float bobBow = SeaHeight(center.x + fwd.x * half, center.y + fwd.y * half);
+            float bobStern = SeaHeight(center.x - fwd.x * half, center.y - fwd.y * half);
             float bobR = SeaHeight(center.x - side.x * m_shipBeam, center.y - side.y * m_shipBeam);
             float bobL = SeaHeight(center.x + side.x * m_shipBeam, center.y + side.y * m_shipBeam);
-            float target = (bobY + bobX + bobR + bobL) * 0.25f;
+            float target = (bobBow + bobStern + bobR + bobL) * 0.25f;
             // This keeps the hull at least 0.9 above the road, so a beached ship rests on the sand
             // instead of sinking.
             target = Mathf.Max(target, RoadY(center.y) + 0.9f);
-            float pitch = -Mathf.Atan2(bobY - bobX, half * 2f) * Mathf.Rad2Deg;
+            float pitch = -Mathf.Atan2(bobBow - bobStern, half * 2f) * Mathf.Rad2Deg;
             float roll = Mathf.Atan2(bobL - bobR, m_shipBeam * 2f) * Mathf.Rad2Deg;
             // This is frame-rate independent smoothing. At 60 fps, k ≈ 0.08 per frame, and snap
             // jumps straight to the target.

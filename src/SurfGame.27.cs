@@ -152,10 +152,10 @@ namespace SnakewaySurfer
                 // The wake, and - at speed - the foam off the hull.
                 if (UnityEngine.Random.value < dt * (6f + m_boatSpeed * 1.2f))
                 {
-                    Vector2 stern = ShipCenter();
+                    Vector2 center = ShipCenter();
                     Vector2 perp = new Vector2(h.y, -h.x);
                     float s = UnityEngine.Random.value < 0.5f ? -1f : 1f;
-                    Vector2 at = stern - h * (m_shipLength * 0.42f) + perp * (s * m_shipBeam * 0.8f);
+                    Vector2 at = center - h * (m_shipLength * 0.42f) + perp * (s * m_shipBeam * 0.8f);
                     AddFoam(at, UnityEngine.Random.Range(0.9f, 1.5f), UnityEngine.Random.Range(1.4f, 2.2f),
                         0.55f, 2.2f, perp * s * 1.2f);
                 }
@@ -273,14 +273,14 @@ namespace SnakewaySurfer
             m_nextRowZ = Mathf.Max(m_nextRowZ, m_z + 45f);
             // Taken before the carcass is beached and foes cleared, because the camp choice below
             // needs it.
-            bool aboard = m_towed != null;
+            bool towing = m_towed != null;
             BeachCarcass();
             ClearSeaFoes();
             Plugin.Log.LogInfo(string.Format("Landed on the {0} at {1:0} m after {2:0} s at sea.",
                 m_biomes[Mathf.Min(4, m_biomes.Count - 1)].Def.Name, m_z, m_seaTime));
 
             // A beaten sea boss or a tow brought ashore makes camp with its spoils.
-            if (m_seaBossBeaten || aboard)
+            if (m_seaBossBeaten || towing)
             {
                 // An empty loot name falls back to SerpentScale. It is cleared so the next voyage
                 // starts without one.
@@ -422,9 +422,9 @@ namespace SnakewaySurfer
             Vector2 center = ShipCenter();
             // Pull-back grows with hull length. At length 20 the camera sits 28 m up and 30.8 m
             // back.
-            float length = 13f + 0.75f * m_shipLength;
+            float pullBack = 13f + 0.75f * m_shipLength;
             Vector3 target = new Vector3(m_x * 0.9f, SeaY, center.y + 13f);
-            Vector3 offWorld = target + new Vector3(0f, length, -length * 1.1f);
+            Vector3 offWorld = target + new Vector3(0f, pullBack, -pullBack * 1.1f);
             Vector3 pos = m_stage.TransformPoint(offWorld);
             Quaternion rot = Quaternion.LookRotation(m_stage.TransformPoint(target) - pos);
             float k = Mathf.SmoothStep(0f, 1f, m_seaBlend);
@@ -460,13 +460,13 @@ namespace SnakewaySurfer
         {
             Roller nearest = null;
             float dist = float.MaxValue;
-            Vector2 stern = ShipCenter();
+            Vector2 center = ShipCenter();
             foreach (Roller r in m_rollers)
             {
                 // Distance to the crest measured along its own heading.
-                float along = Vector2.Dot(stern, r.Dir) - r.Crest;
+                float along = Vector2.Dot(center, r.Dir) - r.Crest;
                 if (r.Passed || along <= 0f || along >= 36f || along >= dist) continue;
-                if (RollerReach(r, stern.x, stern.y) <= 0.35f) continue;
+                if (RollerReach(r, center.x, center.y) <= 0.35f) continue;
                 dist = along;
                 nearest = r;
             }
@@ -490,21 +490,21 @@ namespace SnakewaySurfer
                 m_safeLine.numCapVertices = 4;
             }
             // Brightens as the roller closes.
-            bool lee = SideOn(nearest.Dir);
+            bool sideOn = SideOn(nearest.Dir);
             // Alpha is 0 at 36 m and reaches 0.45 at 24 m and closer.
             float fade = Mathf.Clamp01((36f - dist) / 12f) * 0.45f;
-            Color col = lee ? new Color(1f, 0.25f, 0.05f, fade + 0.15f) : new Color(1f, 1f, 1f, fade);
+            Color col = sideOn ? new Color(1f, 0.25f, 0.05f, fade + 0.15f) : new Color(1f, 1f, 1f, fade);
             m_safeLine.enabled = true;
             m_safeLine.startColor = col;
             m_safeLine.endColor = col;
             m_safeLine.startWidth = m_shipBeam * 1.6f;
             m_safeLine.endWidth = m_shipBeam * 1.6f;
             // Levels onto the water: the line has to meet the sea where she does.
-            float y = SeaHeight(stern.x, stern.y) + 0.3f;
+            float y = SeaHeight(center.x, center.y) + 0.3f;
             // The line is 36 m long, centred on the ship and laid along the roller's travel, which
             // is the bows-on course.
-            m_safeLine.SetPosition(0, m_stage.TransformPoint(new Vector3(stern.x - nearest.Dir.x * 18f, y, stern.y - nearest.Dir.y * 18f)));
-            m_safeLine.SetPosition(1, m_stage.TransformPoint(new Vector3(stern.x + nearest.Dir.x * 18f, y, stern.y + nearest.Dir.y * 18f)));
+            m_safeLine.SetPosition(0, m_stage.TransformPoint(new Vector3(center.x - nearest.Dir.x * 18f, y, center.y - nearest.Dir.y * 18f)));
+            m_safeLine.SetPosition(1, m_stage.TransformPoint(new Vector3(center.x + nearest.Dir.x * 18f, y, center.y + nearest.Dir.y * 18f)));
         }
 
         /// <summary>A roll that comes across your beam rather than along your course.</summary>
@@ -520,23 +520,23 @@ namespace SnakewaySurfer
         /// </summary>
         private void UpdateRollersHit()
         {
-            Vector2 stern = ShipCenter();
+            Vector2 center = ShipCenter();
             foreach (Roller r in m_rollers)
             {
                 // Rollers younger than half a second are skipped without being marked, so they can
                 // still hit on a later frame.
                 if (r.Passed || r.Age < 0.5f) continue;
-                if (Vector2.Dot(stern, r.Dir) - r.Crest > 0.5f) continue;   // not under the hull yet
+                if (Vector2.Dot(center, r.Dir) - r.Crest > 0.5f) continue;   // not under the hull yet
                 // A roller is marked passed before its reach is tested, so one too weak here is
                 // spent for good and never hits later.
                 r.Passed = true;
-                if (RollerReach(r, stern.x, stern.y) < 0.35f) continue;
+                if (RollerReach(r, center.x, center.y) < 0.35f) continue;
                 // Only a side-on roller over 1.2 high lurches her. Lower side-on ones and bows-on
                 // ones give the surf.
                 if (SideOn(r.Dir) && r.Height > 1.2f)
                 {
                     m_lurchV += 140f * (Vector2.Dot(new Vector2(HeadingVector().y, -HeadingVector().x), r.Dir) > 0f ? -1f : 1f);
-                    SpawnSplash(stern, 2f);
+                    SpawnSplash(center, 2f);
                     m_audio.Play("sfx_ship_impact|sfx_wood_hit", 1f, 0.75f);
                     m_shake = Mathf.Max(m_shake, 0.5f);
                 }
@@ -545,7 +545,7 @@ namespace SnakewaySurfer
                     // While this runs, speed is multiplied by 1.35.
                     m_surf = 2.2f;
                     m_audio.Play("sfx_ship_waterimpact|sfx_land_water", 0.7f, 1f);
-                    SpawnSplash(stern + HeadingVector() * (m_shipLength * 0.4f), 0.9f);
+                    SpawnSplash(center + HeadingVector() * (m_shipLength * 0.4f), 0.9f);
                     m_lurchV += UnityEngine.Random.Range(-15f, 15f);
                     m_flash2 = Mathf.Max(m_flash2, 0.15f);
                     m_flashColor = new Color(0.8f, 0.95f, 1f);

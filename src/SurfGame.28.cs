@@ -141,7 +141,7 @@ namespace SnakewaySurfer
             if (m_seaBossBeaten && sea.End == float.MaxValue
                 && m_seaPhase == 2) SeaBossDone();
 
-            bool senses = m_seaBoss != null && !m_seaBoss.Dead;
+            bool bossAlive = m_seaBoss != null && !m_seaBoss.Dead;
             // The storm swells over the later part of the crossing and calms
             // once the serpent is beaten.
             float swell = m_seaBossBeaten ? 0f
@@ -166,7 +166,7 @@ namespace SnakewaySurfer
                 {
                     // While the boss is alive, rollers come at a fixed slower pace. Otherwise more
                     // stars shorten the gap: at 5 stars 5..7.5 s becomes about 3.1..4.7 s.
-                    m_rollerTimer = senses ? UnityEngine.Random.Range(8f, 11f)
+                    m_rollerTimer = bossAlive ? UnityEngine.Random.Range(8f, 11f)
                         : UnityEngine.Random.Range(5f, 7.5f) / (1f + .12f * SeaStars);
                     SpawnRoller(WindVector(), UnityEngine.Random.Range(1.6f, 2.4f) * m_storm,
                         UnityEngine.Random.Range(4.5f, 5.5f), false, null);
@@ -184,7 +184,7 @@ namespace SnakewaySurfer
 
             // Nothing new spawns while the boss is alive, or within the last 90 units of a closed
             // segment.
-            if (!senses && m_z >= m_nextFoeZ
+            if (!bossAlive && m_z >= m_nextFoeZ
                 && (sea.End == float.MaxValue || m_z < sea.End - 90f))
             {
                 SpawnSeaFoes(along, len, sea);

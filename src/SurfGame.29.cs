@@ -24,11 +24,11 @@ namespace SnakewaySurfer
             }
             // 1 when Hit changed none of lives, hull, hurt timer or state and invincibility is
             // off; otherwise 0.
-            bool landed = m_lives == life0 && Mathf.Approximately(m_hull, hull0) &&
+            bool harmless = m_lives == life0 && Mathf.Approximately(m_hull, hull0) &&
                                      m_state == State.Running && Mathf.Approximately(m_hurtTime, hurt0) && !Plugin.Invincible.Value;
-            m_lurchV += (UnityEngine.Random.value < 0.5f ? -1f : 1f) * (landed ? 35f : 80f);
-            m_shake = Mathf.Max(m_shake, landed ? 0.2f : 0.4f);
-            return landed ? 1 : 0;
+            m_lurchV += (UnityEngine.Random.value < 0.5f ? -1f : 1f) * (harmless ? 35f : 80f);
+            m_shake = Mathf.Max(m_shake, harmless ? 0.2f : 0.4f);
+            return harmless ? 1 : 0;
         }
 
         private void PickLoot(SeaFoe f)
@@ -70,13 +70,13 @@ namespace SnakewaySurfer
                 case 0:  // come up and circle the ship, off its side, dry and wet
                     {
                         Vector2 want = (f.Move == "breath" ? BreathSpot(f, 30f) : sc + new Vector2(f.Side * 14f, 6f) + fwd * 0.8f) - f.P;
-                        float go = m_boatSpeed + 4f;
-                        f.Dir = want.normalized * go;
+                        float speed = m_boatSpeed + 4f;
+                        f.Dir = want.normalized * speed;
                         // The weave fades to nothing within 3 units of the goal and is full from
                         // 15 out, so it homes in straight.
-                        float bite = Mathf.Sin(f.T * 2.4f + f.Bob) * 35f * Mathf.Clamp01((want.magnitude - 3f) / 12f);
-                        f.Facing = Mathf.MoveTowardsAngle(f.Facing, Angle2(want) + bite, 160f * dt);
-                        f.P += Dir2(f.Facing) * (go * dt);
+                        float weave = Mathf.Sin(f.T * 2.4f + f.Bob) * 35f * Mathf.Clamp01((want.magnitude - 3f) / 12f);
+                        f.Facing = Mathf.MoveTowardsAngle(f.Facing, Angle2(want) + weave, 160f * dt);
+                        f.P += Dir2(f.Facing) * (speed * dt);
                         f.Y = Mathf.MoveTowards(f.Y, -2.4f, dt * 2f);
                         if (UnityEngine.Random.value < dt * 10f) AddFoam(f.P - Dir2(f.Facing) * 2f, UnityEngine.Random.Range(0.6f, 1.1f), 1.2f, 0.45f, 1.8f);
                         f.Wait -= dt;
@@ -193,12 +193,12 @@ namespace SnakewaySurfer
                         f.Y = Mathf.MoveTowards(f.Y, -2.8f, dt * 2f);
                         float a = Angle2(f.P - sc) + f.Side * 40f * dt;
                         Vector2 want = sc + Dir2(a) * (20f + 4f * Mathf.Sin(f.T * 1.9f + f.Bob)) + fwd * 0.5f - f.P;
-                        float go = m_boatSpeed + 10f;
+                        float speed = m_boatSpeed + 10f;
                         f.Facing = Mathf.MoveTowardsAngle(f.Facing, Angle2(want) + Mathf.Sin(f.T * 2.2f + f.Bob) * 25f, 180f * dt);
                         // The step is capped at the remaining gap so it cannot overshoot the
                         // circle.
-                        f.P += want.normalized * Mathf.Min(go * dt, want.magnitude);
-                        f.Dir = want.normalized * go;
+                        f.P += want.normalized * Mathf.Min(speed * dt, want.magnitude);
+                        f.Dir = want.normalized * speed;
                         if (UnityEngine.Random.value < dt * 14f) AddFoam(f.P - Dir2(f.Facing) * 3f, UnityEngine.Random.Range(1f, 1.8f), 1.5f, 0.5f, 2f);
                         f.Wait -= dt;
                         if (f.Wait <= 0f && OtherAttacking(f)) f.Wait = 0.4f;
@@ -240,11 +240,11 @@ namespace SnakewaySurfer
                         }
                         else if (f.T >= charge * 1.2f)  // the slam throws the first wave out
                         {
-                            // Despite the name, this points from the boss toward the ship.
-                            Vector2 away = (sc - f.P).normalized;
+                            // This points from the boss toward the ship.
+                            Vector2 toShip = (sc - f.P).normalized;
                             // The wave strength grows by 0.3 per star.
-                            SpawnRoller(away, 2.6f + 0.3f * SeaStars, 0f, true, f.P + away * 3f);
-                            SpawnSplash(f.P + away * 4f, 2.4f);
+                            SpawnRoller(toShip, 2.6f + 0.3f * SeaStars, 0f, true, f.P + toShip * 3f);
+                            SpawnSplash(f.P + toShip * 4f, 2.4f);
                             m_audio.Play("sfx_serpent_attack_hit|sfx_ship_waterimpact", 1f, 0.7f);
                             m_shake = Mathf.Max(m_shake, 0.35f);
                             f.Phase = 3; f.T = 0f;
@@ -282,18 +282,18 @@ namespace SnakewaySurfer
                 case 5:  // the clawed phase: it sails along under the boat while it watches, then launches
                     {
                         f.Y = Mathf.MoveTowards(f.Y, -4f, dt * 3f);
-                        const float kPortal = 2.2f;  // keeps the peek, then the run-up below
+                        const float peekTime = 2.2f;  // keeps the peek, then the run-up below
                         // After the peek ends, the aim stops following the ship, so steering away
                         // during the 1.5s of blinking dodges the burst.
-                        if (f.T < kPortal) f.Aim = sc;  // keeps watching the ship until the launch
+                        if (f.T < peekTime) f.Aim = sc;  // keeps watching the ship until the launch
                         f.P = Vector2.MoveTowards(f.P, f.Aim, (m_boatSpeed + 14f) * dt);
                         GameObject centre = f.Markers.Count > 1 && f.Markers[1] != null ? f.Markers[1] : WaterMarker(true);
                         // Slot 0 is filled with a hidden lane marker when empty, so the ring
                         // always lands in slot 1.
                         if (f.Markers.Count < 2) { if (f.Markers.Count == 0) { f.Markers.Add(WaterMarker(false)); f.Markers[0].SetActive(false); } f.Markers.Add(centre); }
                         PlaceWaterMarker(centre, f.Aim, 9f, 9f, 0f);
-                        centre.SetActive(f.T < kPortal || Mathf.FloorToInt(f.T * 12) % 2 == 0);
-                        if (f.T >= kPortal + 1.5f)  // then up under the hull
+                        centre.SetActive(f.T < peekTime || Mathf.FloorToInt(f.T * 12) % 2 == 0);
+                        if (f.T >= peekTime + 1.5f)  // then up under the hull
                         {
                             centre.SetActive(false);
                             f.P = f.Aim;
@@ -513,11 +513,11 @@ namespace SnakewaySurfer
                 Bounds bb;
                 if (Pictures.MeshBounds(picture, out bb))
                 {
-                    float long_ = Mathf.Max(bb.size.x, Mathf.Max(bb.size.y, bb.size.z));
+                    float longest = Mathf.Max(bb.size.x, Mathf.Max(bb.size.y, bb.size.z));
                     // Scale the longest side to about 1.8 units, within 0.2 to 6; a 0.6-long mesh
                     // gets 3, a 0.1-long one is capped at 6. The 0.05 floor avoids a division by
                     // zero.
-                    picture.transform.localScale = Vector3.one * Mathf.Clamp(1.8f / Mathf.Max(0.05f, long_), 0.2f, 6f);
+                    picture.transform.localScale = Vector3.one * Mathf.Clamp(1.8f / Mathf.Max(0.05f, longest), 0.2f, 6f);
                 }
             }
             else
