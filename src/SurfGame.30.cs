@@ -51,9 +51,9 @@ namespace SnakewaySurfer {
                 m_aimLine.SetPosition(i, new Vector3(p.x, y - f * 0.9f, p.y));
             }
             // The line shows at full strength only while the ballista is reloaded.
-            float a = m_reload <= 0f ? 0.75f : TurnPoint;
+            float a = m_reload <= 0f ? 0.75f : 0.25f;
             m_aimLine.startColor = new Color(1f, 0.92f, 0.7f, a);
-            m_aimLine.endColor = new Color(1f, CryptWall, 0.3f, a * 0.35f);
+            m_aimLine.endColor = new Color(1f, 0.6f, 0.3f, a * 0.35f);
         }
 
         // The sea fight's own shot: a fast horizontal bolt aimed by mouse.
@@ -103,13 +103,13 @@ namespace SnakewaySurfer {
                         && f.Kind != "squito" && !Surfaced(f)) continue;
                     // Serpents and the boss are tested as a segment along their facing. Every
                     // other kind has a zero axis, so it is tested as a point with a radius.
-                    Vector2 ax = Dir2(f.Facing) * (f.Kind == "serpent" || f.Kind == "boss" ? f.Length * LoadFadeIn : 0f);
-                    if (SegmentGap(was, b.P, f.P - ax, f.P + ax) < f.Radius + LoadFadeIn) { hit = f; break; }
+                    Vector2 ax = Dir2(f.Facing) * (f.Kind == "serpent" || f.Kind == "boss" ? f.Length * 0.4f : 0f);
+                    if (SegmentGap(was, b.P, f.P - ax, f.P + ax) < f.Radius + 0.4f) { hit = f; break; }
                 }
                 if (hit != null) BoltHits(hit, b.P);
                 if (hit != null || b.Life <= 0f)
                 {
-                    if (hit == null) AddFoam(b.P, 0.7f, 0.7f, CryptWall, 1.2f);
+                    if (hit == null) AddFoam(b.P, 0.7f, 0.7f, 0.6f, 1.2f);
                     if (b.Go != null) UnityEngine.Object.Destroy(b.Go);
                     m_ballistaBolts.RemoveAt(i);
                 }
@@ -251,9 +251,9 @@ namespace SnakewaySurfer {
         {
             if (m == null) return;
             // Markers never sit below SeaY, and they rise higher as m_storm grows.
-            float y = Mathf.Max(SeaHeight(centre.x, centre.y), SeaY) + 0.35f + BlinkOpen * m_storm;
+            float y = Mathf.Max(SeaHeight(centre.x, centre.y), SeaY) + 0.35f + 1.4f * m_storm;
             m.transform.localPosition = new Vector3(centre.x, y, centre.y);
-            m.transform.localRotation = Quaternion.Euler(LandWidth, angle, 0f);
+            m.transform.localRotation = Quaternion.Euler(90f, angle, 0f);
             // The quad lies flat, so its y scale is its length along the water, never less than
             // 0.5.
             m.transform.localScale = new Vector3(width, Mathf.Max(0.5f, length), 1f);
@@ -344,7 +344,7 @@ namespace SnakewaySurfer {
         {
             m_shopOpen = false; m_shopTrader = null;
             m_hurtTime = Mathf.Max(m_hurtTime, 3f);     // a beat before the next step
-            m_audio.Play("sfx_gui_inventory_close|sfx_gui_button", CryptWall, 1f);
+            m_audio.Play("sfx_gui_inventory_close|sfx_gui_button", 0.6f, 1f);
         }
 
         private void Buy(Ability a)
@@ -352,7 +352,7 @@ namespace SnakewaySurfer {
             // Honey can be bought again and again; any other ability is refused once owned. The
             // price comes from the bank, which OpenShop has just topped up.
             if (Bank < a.Price || (a.Id != "honey" && m_owned.Contains(a.Id)))
-            { m_audio.Play("sfx_gui_inventory_close|sfx_gui_button", CryptWall, 0.7f); return; }
+            { m_audio.Play("sfx_gui_inventory_close|sfx_gui_button", 0.6f, 0.7f); return; }
             Bank -= a.Price;
             // Honey adds one life, capped at StartLives + 1. Bought at the cap, it still costs its
             // price.
@@ -368,8 +368,8 @@ namespace SnakewaySurfer {
             m_shopTime += dt;
             // The runner is held still for every frame the shop is open.
             m_speed = 0f;
-            // Keys and clicks are ignored until the shop has been open for LoadFadeIn seconds.
-            if (!canInput || m_shopTime < LoadFadeIn) return;
+            // Keys and clicks are ignored until the shop has been open for 0.4 seconds.
+            if (!canInput || m_shopTime < 0.4f) return;
             for (int i = 0; i < m_shopStock.Count; i++)
                 if (Input.GetKeyDown(KeyCode.Alpha1 + i)) Buy(m_shopStock[i]);
             if (KeyDown(KeyCode.Space, KeyCode.Return, KeyCode.KeypadEnter, KeyCode.E)) CloseShop();
@@ -412,7 +412,7 @@ namespace SnakewaySurfer {
             float a = Mathf.SmoothStep(0f, 1f, m_shopTime / 0.35f) * s_guiAlpha;
             Fill(new Rect(0f, 0f, w, h), new Color(0.05f, 0.02f, 0.1f, 0.45f * a));
             float pw = Mathf.Min(900f * k, w * 0.92f), rowH = 112f * k;
-            float ph = 120f * k + rowH * m_shopStock.Count + ShoreRamp * k;
+            float ph = 120f * k + rowH * m_shopStock.Count + 70f * k;
             Rect p = new Rect((w - pw) * 0.5f, (h - ph) * 0.5f + Mathf.Sin(Time.unscaledTime * 1.3f) * 3f * k, pw, ph);
             Fill(p, new Color(0.12f, 0.08f, 0.16f, 0.88f * a));
             Fill(new Rect(p.x, p.y, p.width, 3f * k), new Color(0.95f, 0.78f, 0.35f, a));
@@ -422,16 +422,16 @@ namespace SnakewaySurfer {
             float fade = s_guiAlpha; s_guiAlpha = a;
             string who = m_shopTrader?.Def.Prefab == "BogWitch" ? "The Bog Witch" : m_shopTrader?.Def.Prefab ?? "Trader";
             Shadowed(new Rect(p.x, p.y + 14f * k, p.width, 50f * k), who, m_mid);
-            DrawSprite(new Rect(p.x + p.width * 0.5f - ShoreRamp * k, p.y + 66f * k, 30f * k, 30f * k),
+            DrawSprite(new Rect(p.x + p.width * 0.5f - 70f * k, p.y + 66f * k, 30f * k, 30f * k),
                 IconOf("Coins"), a);
-            Shadowed(new Rect(p.x + p.width * 0.5f - 34f * k, p.y + SeaBoltSpeed * k, 200f * k, GroundTile * k),
+            Shadowed(new Rect(p.x + p.width * 0.5f - 34f * k, p.y + 62f * k, 200f * k, 40f * k),
                 Bank.ToString(), LeftStyle(m_mid));
 
             Event e = Event.current;
             for (int i = 0; i < m_shopStock.Count; i++)
             {
                 Ability it = m_shopStock[i];
-                Rect r = new Rect(p.x + 20f * k, p.y + 112f * k + i * rowH, p.width - GroundTile * k, rowH - 10f * k);
+                Rect r = new Rect(p.x + 20f * k, p.y + 112f * k + i * rowH, p.width - 40f * k, rowH - 10f * k);
                 bool owned = it.Id != "honey" && m_owned.Contains(it.Id);
                 // An owned row can never be bought; honey never counts as owned.
                 bool can = Bank >= it.Price && !owned;
@@ -445,15 +445,15 @@ namespace SnakewaySurfer {
                 if (m_shopNote == null) m_shopNote = new GUIStyle(m_small) { alignment = TextAnchor.UpperLeft, wordWrap = true };
                 m_shopNote.fontSize = Mathf.RoundToInt(m_small.fontSize * 0.8f);
                 Shadowed(new Rect(tx, r.y + 44f * k, r.xMax - 196f * k - tx, rowH - 54f * k), it.Text, m_shopNote);
-                Shadowed(new Rect(r.xMax - 150f * k, r.y + 20f * k, 140f * k, GroundTile * k),
+                Shadowed(new Rect(r.xMax - 150f * k, r.y + 20f * k, 140f * k, 40f * k),
                     owned ? "Owned" : it.Price.ToString(), LeftStyle(m_mid));
                 if (!owned) DrawSprite(new Rect(r.xMax - 186f * k, r.y + 26f * k, 28f * k, 28f * k),
-                    IconOf("Coins"), can ? a : a * LoadFadeIn);
-                if (hover && can && e.type == EventType.MouseDown && e.button == 0 && m_shopTime > LoadFadeIn)
+                    IconOf("Coins"), can ? a : a * 0.4f);
+                if (hover && can && e.type == EventType.MouseDown && e.button == 0 && m_shopTime > 0.4f)
                 { e.Use(); Buy(it); }
             }
-            Rect go = new Rect(p.x, p.yMax - 56f * k, p.width, GroundTile * k);
-            if (go.Contains(e.mousePosition) && e.type == EventType.MouseDown && e.button == 0 && m_shopTime > LoadFadeIn)
+            Rect go = new Rect(p.x, p.yMax - 56f * k, p.width, 40f * k);
+            if (go.Contains(e.mousePosition) && e.type == EventType.MouseDown && e.button == 0 && m_shopTime > 0.4f)
             { e.Use(); CloseShop(); }
             Shadowed(go, "1-3 or click to buy     Space or click here: run on", m_small);
             s_guiAlpha = fade;
@@ -530,7 +530,7 @@ namespace SnakewaySurfer {
             if (UnderSea(cx, z)) return false;
             GameObject go = UnityEngine.Object.Instantiate(template, m_stage, false);
             go.SetActive(true);
-            go.transform.localRotation = Quaternion.Euler(0f, (side < 0 ? LandWidth : -90f) + UnityEngine.Random.Range(-25f, 25f), 0f);
+            go.transform.localRotation = Quaternion.Euler(0f, (side < 0 ? 90f : -90f) + UnityEngine.Random.Range(-25f, 25f), 0f);
             go.transform.localScale = Vector3.one;
             go.transform.localPosition = new Vector3(cx, HillHeight(cx, z) - 0.3f, z);
             foreach (Renderer rd in go.GetComponentsInChildren<Renderer>(true))

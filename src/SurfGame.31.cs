@@ -75,7 +75,7 @@ namespace SnakewaySurfer
             go.transform.localRotation = Quaternion.Euler(0f, side < 0 ? 90f : -90f, 0f);
             go.transform.localScale = Vector3.one;
             float x = side * (TrackHalf + ExtraFlat(z) + 14f);
-            go.transform.localPosition = new Vector3(x, HillHeight(x, z) - CryptWall, z);
+            go.transform.localPosition = new Vector3(x, HillHeight(x, z) - 0.6f, z);
 
             // The room is placed by its own geometry, not by the prefab's pivot: its inward
             // wall is pushed out far enough to clear the flats and the track, and it sits
@@ -94,7 +94,7 @@ namespace SnakewaySurfer
                 p.x += push;
                 // The height is read again at the pushed x, so the room sinks into the hill where
                 // it now stands.
-                p.y = HillHeight(p.x, z) - CryptWall;
+                p.y = HillHeight(p.x, z) - 0.6f;
                 go.transform.localPosition = p;
                 // This is half the room's length along the track, never under 4. Without mesh
                 // bounds it stays at 8.
@@ -118,7 +118,7 @@ namespace SnakewaySurfer
             if (surt == null || !Plugin.RangedAttacks.Value ||
                 CreatureInfo.Of(surt).Ranged.Count == 0)
                 return false;
-            float x = side * (TrackHalf + ExtraFlat(z) + DropHeight);
+            float x = side * (TrackHalf + ExtraFlat(z) + 4.5f);
             {
                 // The fire hole is optional. The glow and the Surtlings go up without it.
                 GameObject hole = LocationPicture("FireHole");
@@ -160,10 +160,10 @@ namespace SnakewaySurfer
                 t.Sideline = true;
                 t.Attacked = true;
                 t.Side = side;                                   // the track side it came up on
-                t.BaseY = UnityEngine.Random.Range(BlinkOpen, DreamStay);
+                t.BaseY = UnityEngine.Random.Range(1.4f, 3.2f);
                 t.Seed = UnityEngine.Random.value * 20f;
                 // Shots are staggered by index. The first Surtling starts with no cooldown.
-                t.Cooldown = i * UnityEngine.Random.Range(0.35f, CryptWall);
+                t.Cooldown = i * UnityEngine.Random.Range(0.35f, 0.6f);
                 t.ShotSpeed = UnityEngine.Random.Range(4.5f, 6f);
                 t.Go.transform.localPosition = new Vector3(t.X, HillHeight(t.X, t.Z) + t.BaseY, t.Z);
             }
@@ -236,7 +236,7 @@ namespace SnakewaySurfer
         static float RingScore(WorldGenerator wg, Heightmap.Biome biome, Vector2 c, float radius)
         {
             int want = 0, total = 0;
-            foreach (float step in new[] { -80f, 0f, AimArc })
+            foreach (float step in new[] { -80f, 0f, 80f })
                 for (int i = 0; i < 12; i++)
                 {
                     float a = i * Mathf.PI / 6f;
@@ -317,19 +317,19 @@ namespace SnakewaySurfer
             // These are the readings used where there is no real ground.
             realH = 32f;
             veg = 1f;
-            float inside = road - 0.05f - CryptWall * water;
+            float inside = road - 0.05f - 0.6f * water;
             if (line <= 0f) return inside;
             // The blend is 0 for the first 2.5 m past the flats and full at 24.5 m.
             float blend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((line - 2.5f) / 22f));
             float slow = Mathf.PerlinNoise((x + 500f) * 0.035f, z * 0.035f) * 0.75f
-                       + Mathf.PerlinNoise(x * 0.11f + 91f, z * 0.11f) * TurnPoint;
+                       + Mathf.PerlinNoise(x * 0.11f + 91f, z * 0.11f) * 0.25f;
             // Beside the track: noisy hills, lowered toward a flatter bed where the track
             // runs over water.
             float amp = HillAmplitude(z);
             float shape = -0.05f + blend * amp * (0.25f + slow);
             float flat = -0.65f + Mathf.Lerp(0.3f, 1f, blend) * amp * (slow * 1.6f - 0.45f);
             float built = road + Mathf.Lerp(shape, flat, water);
-            float walls = ArenaWalls(z, line) * (0.8f + LoadFadeIn * slow);
+            float walls = ArenaWalls(z, line) * (0.8f + 0.4f * slow);
             BiomeBlend(z, out int inBiome, out int outBiome, out float t);
             TerrainSource inSrc = inBiome < m_sources.Length ? m_sources[inBiome] : null;
             TerrainSource outSrc = outBiome < m_sources.Length ? m_sources[outBiome] : null;
@@ -581,8 +581,8 @@ namespace SnakewaySurfer
             {
                 GrassBatch b = m_grass[i];
                 if (b.Owner == null) { m_grass.RemoveAt(i); continue; }
-                // Only batches from 45 m behind the player to ShoreRamp ahead are drawn.
-                if (b.Count == 0 || b.Z < m_z - 45f || b.Z > m_z + ShoreRamp) continue;
+                // Only batches from 45 m behind the player to 70 m ahead are drawn.
+                if (b.Count == 0 || b.Z < m_z - 45f || b.Z > m_z + 70f) continue;
                 try
                 {
                     Graphics.DrawMeshInstanced(b.Mesh, 0, b.Material, b.Matrices, b.Count,

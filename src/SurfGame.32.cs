@@ -34,14 +34,14 @@ namespace SnakewaySurfer
                 Quaternion look = Quaternion.identity;
                 // This trial copy is measured first. It is kept as it is when its longest side
                 // already runs along z, so the picture is built only once in that case.
-                GameObject trial = Fitted(Picture(src), Quaternion.identity, Vector3.one * DreamPortalTime, true, 3f);
+                GameObject trial = Fitted(Picture(src), Quaternion.identity, Vector3.one * 2.2f, true, 3f);
                 if (Pictures.MeshBounds(trial, out Bounds b))
                 {
                     Vector3 sz = b.size;
                     // On ties, x is preferred over y, and y over z. A longest z side keeps the
                     // identity turn.
-                    if (sz.x >= sz.y && sz.x >= sz.z) look = Quaternion.Euler(0f, LandWidth, 0f);
-                    else if (sz.y >= sz.x && sz.y >= sz.z) look = Quaternion.Euler(LandWidth, 0f, 0f);
+                    if (sz.x >= sz.y && sz.x >= sz.z) look = Quaternion.Euler(0f, 90f, 0f);
+                    else if (sz.y >= sz.x && sz.y >= sz.z) look = Quaternion.Euler(90f, 0f, 0f);
                 }
                 if (look == Quaternion.identity) go = trial;
                 else
@@ -49,7 +49,7 @@ namespace SnakewaySurfer
                     // The trial has already been fitted with the identity turn, so it is thrown
                     // away and a fresh copy is fitted with the chosen turn.
                     Destroy(trial);
-                    go = Fitted(Picture(src), look, Vector3.one * DreamPortalTime, true, 3f);
+                    go = Fitted(Picture(src), look, Vector3.one * 2.2f, true, 3f);
                 }
             }
             else
@@ -59,12 +59,12 @@ namespace SnakewaySurfer
                 Destroy(go.GetComponent<Collider>());
                 go.transform.SetParent(m_stage, false);
                 go.transform.localScale = new Vector3(0.12f, 1.1f, 0.12f);
-                go.transform.localRotation = Quaternion.Euler(LandWidth, 0f, 0f);
+                go.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             }
             Pictures.SetLayer(go, m_layer);
-            // The spear starts CryptWall ahead of the player along the throw and 1.6 above the
+            // The spear starts 0.6 ahead of the player along the throw and 1.6 above the
             // player's height. Y is kept relative to the road.
-            Spear spear = new Spear { Go = go, X = m_x, Z = m_z + swing * CryptWall, Y = m_y + 1.6f, Dir = swing };
+            Spear spear = new Spear { Go = go, X = m_x, Z = m_z + swing * 0.6f, Y = m_y + 1.6f, Dir = swing };
             go.transform.localPosition = new Vector3(spear.X, RoadY(spear.Z) + spear.Y, spear.Z);
             m_flying.Add(spear);
             SetTrigger("attack_throw");
@@ -85,8 +85,8 @@ namespace SnakewaySurfer
             GameObject go = Instantiate(Picture(source), m_stage, false);
             go.SetActive(true);   // came from a dormant prefab
             m_tombY = RoadY(tombZ);
-            // It starts BlinkOpen below the road. UpdateTomb lifts it by exactly that amount.
-            go.transform.localPosition = new Vector3(m_x, m_tombY - BlinkOpen, tombZ);
+            // It starts 1.4 below the road. UpdateTomb lifts it by exactly that amount.
+            go.transform.localPosition = new Vector3(m_x, m_tombY - 1.4f, tombZ);
             go.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             // It mourns: tint every material toward blue and let it glow softly.
             foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
@@ -111,7 +111,7 @@ namespace SnakewaySurfer
             glow.type = LightType.Point;
             glow.color = new Color(0.55f, 0.70f, 1f);
             glow.range = 5f;
-            glow.intensity = BlinkOpen;
+            glow.intensity = 1.4f;
             glow.shadows = LightShadows.None;
             // Only the stage's layer is lit, so the game world around the overlay stays unlit by
             // it.
@@ -122,7 +122,7 @@ namespace SnakewaySurfer
             // Zero starts the rise in UpdateTomb.
             m_tombTime = 0f;
             GameObject fx = FindFx("vfx_odin_despawn|vfx_ghost_death|vfx_Potion_stamina_medium");
-            if (!ReferenceEquals(fx, null)) PlayFx(fx, new Vector3(m_x, m_tombY + LoadFadeIn, tombZ), Quaternion.identity, 2.5f);
+            if (!ReferenceEquals(fx, null)) PlayFx(fx, new Vector3(m_x, m_tombY + 0.4f, tombZ), Quaternion.identity, 2.5f);
             m_audio.Play("sfx_odin_despawn|sfx_ghost_death|sfx_dream_start", 0.7f, 1f, false);
         }
 
@@ -136,7 +136,7 @@ namespace SnakewaySurfer
             float rise = Mathf.SmoothStep(0f, 1f, m_tombTime / 1.5f);
             Vector3 pos = m_tomb.transform.localPosition;
             // Once fully risen, it bobs ±0.04 with a period of about 4.8 s (2π / 1.3).
-            pos.y = Mathf.Lerp(m_tombY - BlinkOpen, m_tombY, rise)
+            pos.y = Mathf.Lerp(m_tombY - 1.4f, m_tombY, rise)
                 + (rise >= 1f ? Mathf.Sin(m_tombTime * 1.3f) * 0.04f : 0f);
             m_tomb.transform.localPosition = pos;
         }
@@ -179,7 +179,7 @@ namespace SnakewaySurfer
             CreatureAttack pray = BossAttackFor("beam");
             if (pray != null && m_bossAnim != null && m_bossHidden <= 0f)
             {
-                m_totemCharge = Mathf.Clamp(AnimTiming.Delay(m_bossAnim, pray.Animation, 2f), BlinkOpen, 3f);
+                m_totemCharge = Mathf.Clamp(AnimTiming.Delay(m_bossAnim, pray.Animation, 2f), 1.4f, 3f);
                 // The callback only adjusts a charge that is still counting down, and keeps it
                 // between 1 and 3 s.
                 TriggerWatched(m_bossAnim, pray.Animation, left => { if (m_totemCharge > 0f) m_totemCharge = Mathf.Clamp(left, 1f, 3f); });
@@ -188,7 +188,7 @@ namespace SnakewaySurfer
             m_totemMarker = MakeMarker(m_totemLane, m_z + 3f, 8f, m_markerMaterial);
             // The next boss attack waits until at least 1.2 s after this beam lands.
             m_bossAttackTimer = Mathf.Max(m_bossAttackTimer, m_totemCharge + 1.2f);
-            m_audio.Play("sfx_gui_craftitem|sfx_pickable_pick", CryptWall, 0.8f, false);
+            m_audio.Play("sfx_gui_craftitem|sfx_pickable_pick", 0.6f, 0.8f, false);
         }
 
         private void EndTotemBeam()
@@ -211,9 +211,9 @@ namespace SnakewaySurfer
             // y is flipped.
             at = new Vector2(center.x, Screen.height - center.y);
             // The radius is 80% of the box's projected half-height, kept between 5% of the screen
-            // height and the TurnPoint fraction. Example: a 100 px half-height on a 1080 px screen
+            // height and a quarter of it. Example: a 100 px half-height on a 1080 px screen
             // gives 80 px, above the 54 px floor.
-            radius = Mathf.Clamp(Mathf.Abs(top.y - center.y) * 0.8f, Screen.height * 0.05f, Screen.height * TurnPoint);
+            radius = Mathf.Clamp(Mathf.Abs(top.y - center.y) * 0.8f, Screen.height * 0.05f, Screen.height * 0.25f);
             return true;
         }
 
@@ -255,7 +255,7 @@ namespace SnakewaySurfer
                 // At zero totems, the next beam strikes the player's lane directly instead.
                 m_totems--;
                 m_totemFlash = 0.8f;
-                Flash(new Color(0.5f, 1f, CryptWall), 0.5f);
+                Flash(new Color(0.5f, 1f, 0.6f), 0.5f);
                 m_audio.Play("sfx_goblinking_beam_hit|sfx_fireball_hit", 1f, 1.1f, false);
                 BossHit();
             }
@@ -277,7 +277,7 @@ namespace SnakewaySurfer
             Sprite icon = IconOf("GoblinTotem");
             // Remaining: a row of icons under the health pips.
             for (int i = 0; i < m_totems; i++)
-                DrawSprite(new Rect((24 + i * 26) * k, 152 * k, 24 * k, 24 * k), icon, MenuCloseTime * s_guiAlpha);
+                DrawSprite(new Rect((24 + i * 26) * k, 152 * k, 24 * k, 24 * k), icon, 0.85f * s_guiAlpha);
 
             // The beam just fired: a fading line of dots from him to where it landed.
             if (m_totemBeamTime > 0f)
@@ -291,7 +291,7 @@ namespace SnakewaySurfer
                 for (int d = 0; d <= dots; d++)
                 {
                     Vector2 at = m_totemBeamFrom + span * (d / (float)dots);
-                    Fill(new Rect(at.x - 5f * k, at.y - 5f * k, 10f * k, 10f * k), new Color(0.55f, 1f, CryptWall, fade * s_guiAlpha));
+                    Fill(new Rect(at.x - 5f * k, at.y - 5f * k, 10f * k, 10f * k), new Color(0.55f, 1f, 0.6f, fade * s_guiAlpha));
                 }
             }
             // Everything below is drawn only while the beam is charging.
@@ -315,7 +315,7 @@ namespace SnakewaySurfer
             GUI.DrawTexture(new Rect(center.x - ringSize, center.y - ringSize, ringSize * 2f, ringSize * 2f), CueRing());
             GUI.DrawTexture(new Rect(center.x - radius, center.y - radius, radius * 2f, radius * 2f), CueRing());
             GUI.color = warning;
-            float size = 64 * k * (hit ? GateDown : 1f);
+            float size = 64 * k * (hit ? 1.15f : 1f);
             DrawSprite(new Rect(aim.x - size * 0.5f, aim.y - size * 0.5f, size, size), icon, s_guiAlpha);
         }
 
@@ -426,7 +426,7 @@ namespace SnakewaySurfer
             GameObject source = Pictures.Prefab(t.Def.Prefab);
             if (source == null) return false;
             float edge = TrackHalf + ExtraFlat(t.Z);
-            float farside = t.Side * (edge + BlinkOpen);
+            float farside = t.Side * (edge + 1.4f);
             if (UnderSea(farside, t.Z))
             {
                 // Under water there: he moves to the other side of the track.
@@ -449,7 +449,7 @@ namespace SnakewaySurfer
             var go = Instantiate(Picture(source), m_stage, false);
             go.SetActive(true);   // came from a dormant prefab
             go.transform.localPosition = new Vector3(farside, HillHeight(farside, t.Z), t.Z);
-            go.transform.localRotation = Quaternion.Euler(0f, t.Side < 0 ? LandWidth : -90f, 0f);
+            go.transform.localRotation = Quaternion.Euler(0f, t.Side < 0 ? 90f : -90f, 0f);
             go.transform.localScale = Vector3.one;
             t.Figure = go;
             t.Anim = go.GetComponentInChildren<Animator>();
@@ -480,7 +480,7 @@ namespace SnakewaySurfer
             {
                 if (m_markerMaterial == null) MakeMarkerMaterials();
                 // A gold copy of the marker material.
-                m_traderMarker = new Material(m_markerMaterial) { name = "SurfTraderMarker", color = new Color(1f, 0.78f, TurnPoint, 0.45f) };
+                m_traderMarker = new Material(m_markerMaterial) { name = "SurfTraderMarker", color = new Color(1f, 0.78f, 0.25f, 0.45f) };
             }
             thing.Markers.Add(MakeMarker(t.Lane, t.Z, 3f, m_traderMarker));
             return true;
@@ -492,7 +492,7 @@ namespace SnakewaySurfer
         {
             GameObject camp = Instantiate(template, m_stage, false);
             camp.SetActive(true);
-            camp.transform.localRotation = Quaternion.Euler(0f, t.Side < 0 ? LandWidth : -90f, 0f);
+            camp.transform.localRotation = Quaternion.Euler(0f, t.Side < 0 ? 90f : -90f, 0f);
             camp.transform.localScale = Vector3.one;
             float inset = t.Side * (edge + 11f);
             camp.transform.localPosition = new Vector3(inset, HillHeight(inset, t.Z) - 0.2f, t.Z);
@@ -547,7 +547,7 @@ namespace SnakewaySurfer
                     t.Figure.transform.localRotation = Quaternion.Slerp(t.Figure.transform.localRotation, look, dt * 4f);
                 }
 
-                if (!t.Greeted && distance < GroundTile)
+                if (!t.Greeted && distance < 40f)
                 {
                     t.Greeted = true;
                     if (t.Anim != null) { SetParam(t.Anim, "Stand", true); SetTrigger(t.Anim, "Greet"); }

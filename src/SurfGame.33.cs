@@ -197,10 +197,10 @@ internal sealed partial class SurfGame : MonoBehaviour
         {
             m_rollAway += dt;
             float t = m_rollAway;
-            face = t < MenuCloseTime ? 180f : 0f; // open in behind, then turn forward as it runs
-            // The offset rises from 0 to 2.4 until CryptWall, then falls back to 0 over 0.9 s.
-            rx = t < CryptWall ? Mathf.SmoothStep(0f, 2.4f, t / CryptWall)  // entering the frame
-               : Mathf.SmoothStep(2.4f, 0f, (t - CryptWall) / 0.9f); // ease back out
+            face = t < 0.85f ? 180f : 0f; // open in behind, then turn forward as it runs
+            // The offset rises from 0 to 2.4 until 0.6 s, then falls back to 0 over 0.9 s.
+            rx = t < 0.6f ? Mathf.SmoothStep(0f, 2.4f, t / 0.6f)  // entering the frame
+               : Mathf.SmoothStep(2.4f, 0f, (t - 0.6f) / 0.9f); // ease back out
             if (t >= 1.5f) m_rollAway = -1f;
         }
         // At 900°/s, a full 180° turn takes 0.2 s.
@@ -263,13 +263,13 @@ internal sealed partial class SurfGame : MonoBehaviour
         GUI.matrix = g;
         GUIUtility.RotateAroundPivot(m_heading, rose.center); // the dial turns: world stays, tracer turns
         // A lerp by exactly 0 or 1 makes this a hard colour switch at a factor of 0.05.
-        GUI.color = Color.Lerp(new Color(1f, 0.35f, TurnPoint, 1f), new Color(1f, 0.97f, 0.88f, 1f), WindAngleFactor() > 0.05f ? 1f : 0f);
+        GUI.color = Color.Lerp(new Color(1f, 0.35f, 0.25f, 1f), new Color(1f, 0.97f, 0.88f, 1f), WindAngleFactor() > 0.05f ? 1f : 0f);
         GUI.DrawTexture(rose, s_gaugeTick);
         GUI.matrix = g;
         float f = WindAngleFactor();
-        // The scale swings between 1 and 1 + TurnPoint × m_windShift.
-        float h = 1f + TurnPoint * m_windShift * Mathf.Abs(Mathf.Sin(Time.time * 10f)); // pulses with the wind's shift
-        Color c = Color.Lerp(new Color(TurnPoint, TurnPoint, TurnPoint), Color.white, f);
+        // The scale swings between 1 and 1 + 0.25 × m_windShift.
+        float h = 1f + 0.25f * m_windShift * Mathf.Abs(Mathf.Sin(Time.time * 10f)); // pulses with the wind's shift
+        Color c = Color.Lerp(new Color(0.25f, 0.25f, 0.25f), Color.white, f);
         // the thumb rides outside the ring at the shown bearing, on a dark backing disc
         float rad = (m_windAngle + 180f) * Mathf.Deg2Rad;
         // GUI y grows downward, so bearing 0 points straight up and bearings run clockwise. The

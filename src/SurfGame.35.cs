@@ -123,8 +123,8 @@ internal sealed partial class SurfGame : MonoBehaviour
         // Color does not clamp its channels, so the blue value above 1 stays as given.
         SilverSheen = new Color(0.86f, 0.92f, 1.08f);
         // Bounds takes a full size, so this box is centred on the origin at SeaY and reaches 984.2
-        // each way in x and z. GroundTile is its full height.
-        OceanBounds = new Bounds(new Vector3(0f, SeaY, 0f), new Vector3(1968.4f, GroundTile, 1968.4f));
+        // each way in x and z. 40 is its full height.
+        OceanBounds = new Bounds(new Vector3(0f, SeaY, 0f), new Vector3(1968.4f, 40f, 1968.4f));
         // Both marker colors are partly transparent, with alpha 0.6 and 0.75.
         s_markerRed = new Color(1f, 0.25f, 0.05f, 0.6f);
         s_markerParry = new Color(1f, 0.95f, 0.3f, 0.75f);
