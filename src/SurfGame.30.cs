@@ -60,7 +60,7 @@ namespace SnakewaySurfer {
         private void FireSeaBallista()
         {
             // Another shot can follow after 0.5 s.
-            m_reload = 0.5f;
+            m_reload = BallistaReload;
             Vector2 dir = Dir2(m_aimWorld);
             Vector2 from = ShipCenter() + HeadingVector() * (m_shipLength * 0.5f);
             GameObject g = MakeBallistaBolt();
@@ -599,7 +599,7 @@ namespace SnakewaySurfer {
             // dropped if that puts it more than 14 back or within 30 of the runner, in a crypt,
             // near a trader, or in a blocked lane.
             float kz = Mathf.Min(z - UnityEngine.Random.Range(3f, 8f), m_nextRowZ - 3f);
-            if (kz < z - 14f || kz < m_z + 30f || InCrypt(kz) || NearTrader(kz, 14f) || !LaneClear(lane, kz, null)) return;
+            if (kz < z - 14f || kz < m_z + 30f || InCrypt(kz) || NearTrader(kz, TraderClear) || !LaneClear(lane, kz, null)) return;
             SpawnCreature(found[UnityEngine.Random.Range(0, found.Count)], lane, kz, Kind.Block, 0f, biomeIndex, "waiter");
         }
 

@@ -294,7 +294,7 @@ namespace SnakewaySurfer
         {
             h = SourceHeight(s, x, z, out veg);
             if (s.Biome == Heightmap.Biome.Swamp)
-                return 0.3f + (h - 30f);
+                return 0.3f + (h - SeaLevel);
             float floor = Mathf.Max(CenterHeight(biome, s, z), 30.3f);
             // Below the water both readings are clamped to 30.3, so sea floor reads as flat water.
             // For example, with the centerline at 45, a point at 52 gives 7 and a point at 20
@@ -374,7 +374,7 @@ namespace SnakewaySurfer
             float floor = Mathf.Max(CenterHeight(biome, s, z), 30.3f);
             // The world's water at 30 is mapped with the same floor and scale the ground uses, so
             // the sea lines up with the land around it.
-            return road + (30f - floor) * Plugin.HillHeight.Value;
+            return road + (SeaLevel - floor) * Plugin.HillHeight.Value;
         }
 
         // ---- our own grass ---------------------------------------------------
@@ -633,7 +633,7 @@ namespace SnakewaySurfer
                 }
                 // The spear moves at run speed plus 32 m/s in its own direction, so it pulls away
                 // from the player at 32 m/s either way.
-                sp.Z += (m_speed + sp.Dir * 32f) * dt;
+                sp.Z += (m_speed + sp.Dir * SpearSpeed) * dt;
                 // It follows the road and sinks a little the farther it gets from the player.
                 float cl = Mathf.Clamp01(Mathf.Abs(sp.Z - m_z) / GroundTile);
                 sp.Go.transform.localPosition = new Vector3(sp.X, RoadY(sp.Z) + sp.Y - cl * 0.6f, sp.Z);

@@ -362,7 +362,7 @@ namespace SnakewaySurfer
                 TraderDef trader = Array.Find(s_traders, d => d.Biome == biome && s.Stars >= d.MinStars && s.Stars <= d.MaxStars);
                 if (trader == null) continue;
                 // Only level segments get one.
-                if (!level || UnityEngine.Random.value > 1f) continue;
+                if (!level || UnityEngine.Random.value > TraderChance) continue;
 
                 // The free stretch: from the segment's start (and past the horizon) up to its middle,
                 // split in two around a crypt that overlaps it.

@@ -201,7 +201,7 @@ internal sealed partial class SurfGame : MonoBehaviour
             // The offset rises from 0 to 2.4 until 0.6 s, then falls back to 0 over 0.9 s.
             rx = t < 0.6f ? Mathf.SmoothStep(0f, 2.4f, t / 0.6f)  // entering the frame
                : Mathf.SmoothStep(2.4f, 0f, (t - 0.6f) / 0.9f); // ease back out
-            if (t >= 1.5f) m_rollAway = -1f;
+            if (t >= RollAwayTime) m_rollAway = -1f;
         }
         // At 900°/s, a full 180° turn takes 0.2 s.
         m_avatarYaw = Mathf.MoveTowardsAngle(m_avatarYaw, face, 900f * dt);

@@ -176,7 +176,7 @@ namespace SnakewaySurfer
         private float m_staminaShort = -99f;
         private Color m_flashColor = Color.red;
         private readonly Dictionary<string, Sprite> m_icons = new Dictionary<string, Sprite>();
-        private float m_hull = 6f;
+        private float m_hull = HullMax;
         private readonly List<Island> m_islands = new List<Island>();
         private float m_wreck = -1f;
         private readonly List<(GameObject, Vector2, float, float)> m_wreckCrates = new List<(GameObject, Vector2, float, float)>();
