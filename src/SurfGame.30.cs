@@ -153,10 +153,10 @@ namespace SnakewaySurfer {
             m_audio.Play("sfx_hit", 1f, f.Boss ? 0.75f : 1f);
             if (f.Kind == "leviathan")
             {
-                Leviathan leviathanType = Pictures.Prefab("Leviathan")?.GetComponent<Leviathan>();
+                Leviathan leviathan = Pictures.Prefab("Leviathan")?.GetComponent<Leviathan>();
                 if (f.Anim != null)
                     SetTrigger(f.Anim, f.Hp <= 0 ? "dive" : "shake");
-                EffectList effects = f.Hp <= 0 ? leviathanType?.m_leaveEffects : leviathanType?.m_reactionEffects;
+                EffectList effects = f.Hp <= 0 ? leviathan?.m_leaveEffects : leviathan?.m_reactionEffects;
                 m_audio.PlayEffects(effects, 1f, 1f);
                 PlayEffectParticles(effects, new Vector3(f.P.x, SeaY, f.P.y));
                 if (f.Hp <= 0)
@@ -324,10 +324,10 @@ namespace SnakewaySurfer {
             DepositCoins();
             // Abilities priced 200 or more are offered only where the segment has at least 2
             // stars. Honey is offered even when bought before.
-            int hreidmar = SegAt(m_z).Stars;
+            int stars = SegAt(m_z).Stars;
             var can = new List<Ability>();
             foreach (var a in s_abilities)
-                if (a.Trader == t.Def.Prefab && (a.Price < 200 || hreidmar >= 2) && (a.Id == "honey" || !m_owned.Contains(a.Id))) can.Add(a);
+                if (a.Trader == t.Def.Prefab && (a.Price < 200 || stars >= 2) && (a.Id == "honey" || !m_owned.Contains(a.Id))) can.Add(a);
             m_shopStock.Clear();
             // Up to three distinct abilities are drawn at random from the pool.
             while (can.Count > 0 && m_shopStock.Count < 3)
@@ -419,7 +419,7 @@ namespace SnakewaySurfer {
             Fill(new Rect(p.x, p.yMax - 3f * k, p.width, 3f * k), new Color(0.95f, 0.78f, 0.35f, a));
 
             // The text fades in with the panel.
-            float fade = s_guiAlpha; s_guiAlpha = a;
+            float savedAlpha = s_guiAlpha; s_guiAlpha = a;
             string who = m_shopTrader?.Def.Prefab == "BogWitch" ? "The Bog Witch" : m_shopTrader?.Def.Prefab ?? "Trader";
             Shadowed(new Rect(p.x, p.y + 14f * k, p.width, 50f * k), who, m_mid);
             DrawSprite(new Rect(p.x + p.width * 0.5f - 70f * k, p.y + 66f * k, 30f * k, 30f * k),
@@ -456,7 +456,7 @@ namespace SnakewaySurfer {
             if (go.Contains(e.mousePosition) && e.type == EventType.MouseDown && e.button == 0 && m_shopTime > 0.4f)
             { e.Use(); CloseShop(); }
             Shadowed(go, "1-3 or click to buy     Space or click here: run on", m_small);
-            s_guiAlpha = fade;
+            s_guiAlpha = savedAlpha;
         }
 
         static GUIStyle LeftStyle(GUIStyle s)

@@ -146,13 +146,13 @@ namespace SnakewaySurfer
             glow.shadows = LightShadows.None;
             m_things.Add(new Thing { Go = glow.gameObject, Kind = Kind.Scenery, Z = z, HalfLength = 1f });
 
-            var roe = new SpawnEntry { Prefab = surt, Label = SpawnTables.Label(surt), Flying = true };
+            var entry = new SpawnEntry { Prefab = surt, Label = SpawnTables.Label(surt), Flying = true };
             // The int overload's upper bound is exclusive, so this gives 4 to 6 Surtlings.
             int count = UnityEngine.Random.Range(4, 7);
             for (int i = 0; i < count; i++)
             {
-                float dz = z + UnityEngine.Random.Range(-5f, 7f);
-                Thing t = SpawnCreature(roe, side < 0 ? 0 : 2, dz, Kind.Block, 0f, biomeIndex, "sideline");
+                float spawnZ = z + UnityEngine.Random.Range(-5f, 7f);
+                Thing t = SpawnCreature(entry, side < 0 ? 0 : 2, spawnZ, Kind.Block, 0f, biomeIndex, "sideline");
                 t.X = x + UnityEngine.Random.Range(-2.2f, 2.2f);  // of the spout, not of the track
                 t.TargetX = t.X;
                 t.FreeX = true;                                  // not held to a lane
@@ -476,12 +476,12 @@ namespace SnakewaySurfer
             // the same grass. For example, CenterZ 100 on side 1 gives 731·31 + 1 = 22662.
             var rng = new System.Random((int)(g.CenterZ * 7.31f) * 31 + g.Side);
             Matrix4x4 to = StageMatrix(g.CenterZ);
-            var full = new Dictionary<int, GrassBatch>();
+            var current = new Dictionary<int, GrassBatch>();
             int objects = 0;
             for (float lz0 = -GroundTile / 2; lz0 < GroundTile / 2; lz0 += 8f)
             {
                 float rowZ = g.CenterZ + lz0 + 4f;
-                BiomeBlend(rowZ, out int inCell, out int outCell, out float blend);
+                BiomeBlend(rowZ, out int inBiome, out int outBiome, out float blend);
                 for (float ax0 = TrackHalf + 0.6f; ax0 < TrackHalf + 26f; ax0 += 8f)
                     for (int i = 0; i < m_clutter.Count; i++)
                     {
@@ -500,14 +500,14 @@ namespace SnakewaySurfer
                             float yaw = (float)rng.NextDouble() * 360f;
                             // Each blade picks its biome with the blend as the odds, so grass
                             // mixes gradually across a biome change.
-                            int use = rng.NextDouble() < blend ? outCell : inCell;
-                            Heightmap.Biome ob = SpawnTables.s_order[Mathf.Min(use, SpawnTables.s_order.Length - 1)];
-                            if ((c.m_biome & ob) == 0) continue;
+                            int biome = rng.NextDouble() < blend ? outBiome : inBiome;
+                            Heightmap.Biome worldBiome = SpawnTables.s_order[Mathf.Min(biome, SpawnTables.s_order.Length - 1)];
+                            if ((c.m_biome & worldBiome) == 0) continue;
                             float x = g.Side * ax, worldZ = g.CenterZ + lz;
-                            TerrainSource src = use < m_sources.Length ? m_sources[use] : null;
+                            TerrainSource src = biome < m_sources.Length ? m_sources[biome] : null;
                             // Without real ground the noise is read at made-up coordinates,
                             // shifted 5000 m per biome so biomes don't share one pattern.
-                            Vector2 p2 = src != null ? SourcePoint(src, x, worldZ) : new Vector2(x + 5000f * use, worldZ);
+                            Vector2 p2 = src != null ? SourcePoint(src, x, worldZ) : new Vector2(x + 5000f * biome, worldZ);
                             Vector3 p = new Vector3(p2.x, 0f, p2.y);
                             if (c.m_inForest && WorldGenerator.GetForestFactor(p) is float f
                                 && (f < c.m_forestTresholdMin || f > c.m_forestTresholdMax)) continue;
@@ -548,11 +548,11 @@ namespace SnakewaySurfer
                                 if (ir == null || ir.m_mesh == null || ir.m_material == null) continue;
                                 // A new batch starts when this type has none yet or its matrix
                                 // array is full. Full batches stay in m_grass.
-                                if (!full.TryGetValue(i, out GrassBatch b) || b.Count >= b.Matrices.Length)
+                                if (!current.TryGetValue(i, out GrassBatch b) || b.Count >= b.Matrices.Length)
                                 {
                                     b = new GrassBatch { Owner = root, Mesh = ir.m_mesh, Material = ir.m_material,
                                         Shadows = ir.m_shadowCasting, Z = g.CenterZ };
-                                    full[i] = b;
+                                    current[i] = b;
                                     m_grass.Add(b);
                                 }
                                 // The matrix is built in stage space and carried into the world by

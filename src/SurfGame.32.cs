@@ -176,14 +176,14 @@ namespace SnakewaySurfer
             m_totemLane = m_lane;
             // This 2 s default stands when no animation timing is available.
             m_totemCharge = 2f;
-            CreatureAttack pray = BossAttackFor("beam");
-            if (pray != null && m_bossAnim != null && m_bossHidden <= 0f)
+            CreatureAttack beam = BossAttackFor("beam");
+            if (beam != null && m_bossAnim != null && m_bossHidden <= 0f)
             {
-                m_totemCharge = Mathf.Clamp(AnimTiming.Delay(m_bossAnim, pray.Animation, 2f), 1.4f, 3f);
+                m_totemCharge = Mathf.Clamp(AnimTiming.Delay(m_bossAnim, beam.Animation, 2f), 1.4f, 3f);
                 // The callback only adjusts a charge that is still counting down, and keeps it
                 // between 1 and 3 s.
-                TriggerWatched(m_bossAnim, pray.Animation, left => { if (m_totemCharge > 0f) m_totemCharge = Mathf.Clamp(left, 1f, 3f); });
-                AttackSound(pray);
+                TriggerWatched(m_bossAnim, beam.Animation, left => { if (m_totemCharge > 0f) m_totemCharge = Mathf.Clamp(left, 1f, 3f); });
+                AttackSound(beam);
             }
             m_totemMarker = MakeMarker(m_totemLane, m_z + 3f, 8f, m_markerMaterial);
             // The next boss attack waits until at least 1.2 s after this beam lands.
@@ -310,11 +310,11 @@ namespace SnakewaySurfer
             float pressure = Mathf.Clamp01(m_totemCharge / 2f);
             float ringSize = radius * (1f + pressure * 1.5f);
             // GUI.color is saved and restored so the tint does not spill into later GUI drawing.
-            Color warning = GUI.color;
+            Color keep = GUI.color;
             GUI.color = hit ? new Color(0.5f, 1f, 0.55f, 0.9f * s_guiAlpha) : new Color(1f, 0.45f, 0.2f, 0.7f * s_guiAlpha);
             GUI.DrawTexture(new Rect(center.x - ringSize, center.y - ringSize, ringSize * 2f, ringSize * 2f), CueRing());
             GUI.DrawTexture(new Rect(center.x - radius, center.y - radius, radius * 2f, radius * 2f), CueRing());
-            GUI.color = warning;
+            GUI.color = keep;
             float size = 64 * k * (hit ? 1.15f : 1f);
             DrawSprite(new Rect(aim.x - size * 0.5f, aim.y - size * 0.5f, size, size), icon, s_guiAlpha);
         }
@@ -330,15 +330,15 @@ namespace SnakewaySurfer
         private bool NearTrader(float z, float within)
         {
             // The comparison is strict, so a stop exactly `within` away does not count.
-            foreach (var roost in m_traderStops) if (Mathf.Abs(roost.Z - z) < within) return true;
+            foreach (var stop in m_traderStops) if (Mathf.Abs(stop.Z - z) < within) return true;
             return false;
         }
 
         // Is a trader stop near z on this side of the track?
         private bool TraderSide(float z, int side)
         {
-            foreach (var roost in m_traderStops)
-                if (roost.Side == side && Mathf.Abs(roost.Z - z) < 20f) return true;
+            foreach (var stop in m_traderStops)
+                if (stop.Side == side && Mathf.Abs(stop.Z - z) < 20f) return true;
             return false;
         }
 
@@ -366,13 +366,13 @@ namespace SnakewaySurfer
 
                 // The free stretch: from the segment's start (and past the horizon) up to its middle,
                 // split in two around a crypt that overlaps it.
-                float crypt = s.End < float.MaxValue ? s.End : s.Start + Plugin.BiomeLength.Value;
+                float end = s.End < float.MaxValue ? s.End : s.Start + Plugin.BiomeLength.Value;
                 // The stretch starts at least GroundTile into the segment and at least 50 m beyond
                 // the current horizon.
                 float a = Mathf.Max(s.Start + GroundTile, horizon + 50f);
                 // The stretch ends at the segment's middle, but at least 60 m after a and never
-                // within 60 m of the end. Example: a = 100 and crypt = 400 give b = 200.
-                float b = Mathf.Min(crypt - 60f, Mathf.Max(a + 60f, s.Start + (crypt - s.Start) * 0.5f));
+                // within 60 m of the end. Example: a = 100 and end = 400 give b = 200.
+                float b = Mathf.Min(end - 60f, Mathf.Max(a + 60f, s.Start + (end - s.Start) * 0.5f));
                 var spots = new List<(float A, float B)> { (a, b) };
                 // A crypt overlapping the stretch splits it, leaving 35 m of clearance on each
                 // side.
@@ -505,7 +505,7 @@ namespace SnakewaySurfer
                 if (r.bounds.size.x > 26f || r.bounds.size.z > 26f) r.enabled = false;
             foreach (Renderer r in camp.GetComponentsInChildren<Renderer>(true)) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
-            float nearest = 8f;
+            float half = 8f;
             if (Pictures.MeshBounds(camp, out Bounds meshes))
             {
                 // Set back from his booth: nothing of it past the inset.
@@ -519,10 +519,10 @@ namespace SnakewaySurfer
                 p.y = HillHeight(p.x, t.Z) - 0.2f;    // a camp's tents and fire sit down in the ground
                 camp.transform.localPosition = p;
                 // The scenery half-length is half the camp's depth, kept between 4 and 16.
-                nearest = Mathf.Clamp(meshes.size.z * 0.5f, 4f, 16f);
+                half = Mathf.Clamp(meshes.size.z * 0.5f, 4f, 16f);
             }
             LightUp(camp);
-            m_things.Add(new Thing { Go = camp, Kind = Kind.Scenery, Z = t.Z, HalfLength = nearest });
+            m_things.Add(new Thing { Go = camp, Kind = Kind.Scenery, Z = t.Z, HalfLength = half });
         }
 
         private void UpdateTraders(float dt)

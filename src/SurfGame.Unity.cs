@@ -20,10 +20,10 @@ internal sealed partial class SurfGame
         if (Console.instance != null && Console.IsVisible())
             Console.instance.m_chatWindow.gameObject.SetActive(false);
 
-        var aim = player.transform.position + UnityEngine.Vector3.up * Plugin.StageHeight.Value;
+        var stagePos = player.transform.position + UnityEngine.Vector3.up * Plugin.StageHeight.Value;
         m_stage = new GameObject("Stage").transform;
         m_stage.SetParent(transform, false);
-        m_stage.position = aim;
+        m_stage.position = stagePos;
 
         var templates = new GameObject("Templates");
         // Anything placed under the inactive templates object stays inactive, so it neither
@@ -118,7 +118,7 @@ internal sealed partial class SurfGame
             EnterMenu();
         }
         CoverNow();
-        Plugin.Log.LogInfo($"Surf's up: stage at {aim}, layer {m_layer}.");
+        Plugin.Log.LogInfo($"Surf's up: stage at {stagePos}, layer {m_layer}.");
     }
 
     private void OnDestroy()
@@ -334,10 +334,10 @@ internal sealed partial class SurfGame
         }
 
         // The biome's ground colour chooses a close match among the game's own slices.
-        var defColors = BiomeGroundColor(biome);
-        if (defColors.HasValue)
+        var groundColor = BiomeGroundColor(biome);
+        if (groundColor.HasValue)
         {
-            var color = defColors.Value;
+            var color = groundColor.Value;
             var texture = TerrainSlice(color, out var off);
             // A colour match is only taken when its score is under 0.1. Otherwise the
             // property-name search below decides.
@@ -504,8 +504,8 @@ internal sealed partial class SurfGame
         if (style.StartsWith("hoed"))
         {
             style = style.Contains("paved") ? "paved" : "dirt";
-            var connect = style == "paved" ? new Color(0f, 0f, 1f, 1f) : new Color(0.7f, 0f, 0f, 1f);
-            m_trackMask = MaskTexture(new Color(0f, 0f, 0f, 1f), connect);
+            var pathColor = style == "paved" ? new Color(0f, 0f, 1f, 1f) : new Color(0.7f, 0f, 0f, 1f);
+            m_trackMask = MaskTexture(new Color(0f, 0f, 0f, 1f), pathColor);
             m_terrainTrack = new Material(source) { name = "SurfTerrainPath" };
             PrepareTerrain(m_terrainTrack, source);
             m_terrainTrack.SetTexture("_ClearedMaskTex", m_trackMask);
