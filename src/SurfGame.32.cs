@@ -543,8 +543,7 @@ namespace SnakewaySurfer
                 // LookRotation needs a non-zero direction.
                 if (d.sqrMagnitude > 0.01f)
                 {
-                    Quaternion look = Quaternion.LookRotation(d);
-                    t.Figure.transform.localRotation = Quaternion.Slerp(t.Figure.transform.localRotation, look, dt * 4f);
+                    t.Figure.transform.localRotation = Quaternion.Slerp(t.Figure.transform.localRotation, Quaternion.LookRotation(d), dt * 4f);
                 }
 
                 if (!t.Greeted && distance < 40f)

@@ -337,8 +337,7 @@ internal sealed partial class SurfGame
         var groundColor = BiomeGroundColor(biome);
         if (groundColor.HasValue)
         {
-            var color = groundColor.Value;
-            var texture = TerrainSlice(color, out var off);
+            var texture = TerrainSlice(groundColor.Value, out var off);
             // A colour match is only taken when its score is under 0.1. Otherwise the
             // property-name search below decides.
             if (texture is not null && off < 0.1f) return texture;
