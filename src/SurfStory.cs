@@ -132,7 +132,7 @@ namespace SnakewaySurfer
 
         // ----- Saved state -----
 
-        private static int GetInt(Player p, string key, int fallback = StageNone)
+        private static int GetInt(Player p, string key, int fallback = 0)
         {
             // Missing or unreadable values read as the fallback, which is 0.
             return p.m_customData.TryGetValue(key, out string v) && int.TryParse(v, out int r) ? r : fallback;
@@ -422,8 +422,8 @@ namespace SnakewaySurfer
             if (Stage(p) == StageSlept)
             {
                 Set(p, StageKey, StageNone);
-                Set(p, EpisodeKey, StageNone);
-                Set(p, BurstKey, StageNone);
+                Set(p, EpisodeKey, 0);
+                Set(p, BurstKey, 0);
                 // AgainKey keeps the login check in Update from marking this new story as dreamed
                 // straight away.
                 Set(p, AgainKey, 1);
@@ -696,8 +696,8 @@ namespace SnakewaySurfer
                 {
                     // Episode and burst start over at 0 each time Munin joins.
                     Set(p, StageKey, StageMunin);
-                    Set(p, EpisodeKey, StageNone);
-                    Set(p, BurstKey, StageNone);
+                    Set(p, EpisodeKey, 0);
+                    Set(p, BurstKey, 0);
                     Plugin.Log.LogInfo("Munin joins Hugin.");
                     NextBurst(p, gap);
                     return;
@@ -1400,8 +1400,8 @@ namespace SnakewaySurfer
             if (sub == "reset")
             {
                 Set(p, StageKey, StageNone);
-                Set(p, EpisodeKey, StageNone);
-                Set(p, BurstKey, StageNone);
+                Set(p, EpisodeKey, 0);
+                Set(p, BurstKey, 0);
                 if (Instance != null)
                 {
                     Instance.RemoveBirds();
@@ -1447,8 +1447,8 @@ namespace SnakewaySurfer
             {
                 Set(p, StageKey, StageMunin);
                 // Negative episodes become 0.
-                Set(p, EpisodeKey, args.Length > 2 && int.TryParse(args[2], out int ep) ? Mathf.Max(0, ep) : StageNone);
-                Set(p, BurstKey, StageNone);
+                Set(p, EpisodeKey, args.Length > 2 && int.TryParse(args[2], out int ep) ? Mathf.Max(0, ep) : 0);
+                Set(p, BurstKey, 0);
                 if (Instance != null)
                 {
                     Instance.m_nextTalk = 1f;
