@@ -247,26 +247,26 @@ namespace SnakewaySurfer
             // Per-release defaults: the first start after each update moves
             // any config still on the older release's defaults to the new
             // ones (anything tuned keeps its value).
-            var versioned = Config.Bind("9 - Debug", "Balance Version", 0,
+            var balanceVersion = Config.Bind("9 - Debug", "Balance Version", 0,
                 "Internal: which release's default changes have been applied to this file. Leave it alone.");
             // Each step runs only once, because it raises Balance Version inside its own block and
             // the next start skips it. Steps must stay in rising order, and a new one takes the
             // next unused number. A file at 2 runs steps 3, 4 and 5 in that order; one at 5 runs
             // none of them.
-            if (versioned.Value < 1)
+            if (balanceVersion.Value < 1)
             {
                 // Mathf.Approximately is used rather than == because a float read back from the
                 // config file may differ from the literal in its last bits. Only a value still on
                 // the old default is moved.
                 if (Mathf.Approximately(RunLevelsPerBiome.Value, 1f)) RunLevelsPerBiome.Value = 0.25f;
-                versioned.Value = 1;
+                balanceVersion.Value = 1;
             }
-            if (versioned.Value < 2)
+            if (balanceVersion.Value < 2)
             {
                 if (Mathf.Approximately(MonsterHeight.Value, 2.2f)) MonsterHeight.Value = 4.2f;
-                versioned.Value = 2;
+                balanceVersion.Value = 2;
             }
-            if (versioned.Value < 3)
+            if (balanceVersion.Value < 3)
             {
                 // Real creature spawn tables replace the hand lists on the
                 // biomes still using their defaults (tuned lists stay).
@@ -284,21 +284,21 @@ namespace SnakewaySurfer
                 // up to 4.2 becomes 9. A file still on the old 2.2 default goes to 4.2 in step 2
                 // and then to 9 here.
                 if (MonsterHeight.Value <= 4.2f) MonsterHeight.Value = 9f;
-                versioned.Value = 3;
+                balanceVersion.Value = 3;
             }
-            if (versioned.Value < 4)
+            if (balanceVersion.Value < 4)
             {
                 // This chains with step 1: a file on the oldest default goes from 1 to 0.25 there
                 // and from 0.25 to 0.08 here. Any other value is left alone.
                 if (Mathf.Approximately(RunLevelsPerBiome.Value, 0.25f)) RunLevelsPerBiome.Value = 0.08f;
-                versioned.Value = 4;
+                balanceVersion.Value = 4;
             }
-            if (versioned.Value < 5)
+            if (balanceVersion.Value < 5)
             {
                 // Only this exact earlier default string for the first biome is replaced with the
                 // current default; any edited value is kept.
                 if (s_landmarks[0].Value == "Greyling: Spawner_GreydwarfNest") s_landmarks[0].Value = Biomes.Defaults[0].Landmarks;
-                versioned.Value = 5;
+                balanceVersion.Value = 5;
             }
             // Entries bound from here on come after balance steps 1 to 5, so those steps cannot
             // read or change them.
@@ -383,9 +383,9 @@ namespace SnakewaySurfer
                 "Boar: hurdle charger; Neck: hurdle waiter; Greyling: hurdle charger; Deer: crosser; Hare: crosser; Greydwarf: swarm charger; Greydwarf_Elite: sweep stomper waiter; Greydwarf_Shaman: gas2 waiter; Troll: lob smash stomper charger; Skeleton: shooter waiter; Skeleton_NoArcher: waiter; Skeleton_Poison: waiter; Bjorn: charger sweep; Draugr: shooter waiter charger sideline; Draugr_Elite: waiter charger; Draugr_Ranged: shooter waiter sideline; Blob: hurdle gas3 waiter; BlobElite: hurdle gas3 waiter; Leech: hurdle swarm switcher behind; Abomination: ambush smash sweep; Wraith: chaser; Wolf: hurdle switcher swarm charger; Fenring: leaper; Ulv: leaper; Fenring_Cultist: fire waiter; StoneGolem: ambush smash; Hatchling: flyshooter; Goblin: swarm shooter charger line; GoblinArcher: shooter waiter; GoblinBrute: slams stomper waiter; GoblinShaman: fire waiter; Lox: herd stomper charger; Deathsquito: behind; BlobTar: shooter tar hurdle waiter; Unbjorn: charger sweep gas2; Seeker: switcher swarm leaper charger; SeekerBrute: charger sweep; Tick: hurdle swarm headleap charger; Gjall: bomb tickdrop; Charred_Archer: shooter waiter sideline; Charred_Mage: fire waiter; Dverger*: helper talk",
                 "What each creature does, as \"Prefab: tags; Prefab: tags\" (a trailing * matches a name start). Tags: charger, waiter, switcher, swarm, herd, line, crosser, shooter, flyshooter, sweep, gas2, gas3, smash, slams, lob, fire, tar, bomb, tickdrop, leaper, headleap, hurdle, stomper, ambush, chaser, behind, helper, talk, sideline. Creatures not listed behave as before.");
             // Older schema values are brought up to date, one release at a time.
-            if (versioned.Value < 6) { CreatureSchemas.Value = Schemas.Upgrade(CreatureSchemas.Value); versioned.Value = 6; }
-            if (versioned.Value < 7) { CreatureSchemas.Value = Schemas.Upgrade(CreatureSchemas.Value); versioned.Value = 7; }
-            if (versioned.Value < 8) { CreatureSchemas.Value = Schemas.Upgrade(CreatureSchemas.Value); versioned.Value = 8; }
+            if (balanceVersion.Value < 6) { CreatureSchemas.Value = Schemas.Upgrade(CreatureSchemas.Value); balanceVersion.Value = 6; }
+            if (balanceVersion.Value < 7) { CreatureSchemas.Value = Schemas.Upgrade(CreatureSchemas.Value); balanceVersion.Value = 7; }
+            if (balanceVersion.Value < 8) { CreatureSchemas.Value = Schemas.Upgrade(CreatureSchemas.Value); balanceVersion.Value = 8; }
             LoopBiomes = Config.Bind("1 - Run", "Loop Biomes", 6, new ConfigDescription(
                 "How many biomes one lap of the run has (6 = Meadows to the Mistlands). After the last one the run goes back to the Meadows with 1-star creatures, then 2, then 3. 0: no loop, the run goes through every biome and stays in the last.", new AcceptableValueRange<int>(0, 8)));
             BossFights = Config.Bind("1 - Run", "Boss Fights", true,

@@ -49,9 +49,9 @@ namespace SnakewaySurfer
         // The stamp is written only after paying out. Invariant ticks match the invariant parse in
         // Cooldown.
         player.m_customData[key] = DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
-        string name2 = item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        string itemName = item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
         // E.g. amount 3 gives "Name x3"; a single unit gets no suffix.
-        return (Localization.instance != null ? Localization.instance.Localize(name2) : name2) + (amount > 1 ? $" x{amount}" : "");
+        return (Localization.instance != null ? Localization.instance.Localize(itemName) : itemName) + (amount > 1 ? $" x{amount}" : "");
     }
 
     public static TimeSpan LootCooldownLeft(Player player)
@@ -104,7 +104,7 @@ namespace SnakewaySurfer
                     // one from the highest biome, or the first lower one that has food.
                     List<string> gave = new List<string>();
 
-                        string giveoff = null;
+                        string fallbackGift = null;
                         if (biomesRun != null && biomesRun.Count > 0)
                         {
                             // The collection is copied so sorting does not reorder the caller's
@@ -123,8 +123,8 @@ namespace SnakewaySurfer
                         // anything.
                         if (gave.Count == 0)
                         {
-                            giveoff = GiveFood(player, highestBiome, biomes, true);
-                            if (giveoff != null) gave.Add(giveoff);
+                            fallbackGift = GiveFood(player, highestBiome, biomes, true);
+                            if (fallbackGift != null) gave.Add(fallbackGift);
                         }
 
                         if (gave.Count > 0)
@@ -168,10 +168,10 @@ namespace SnakewaySurfer
         // Stops at level 100, or after 200 threshold steps at most.
         for (int guard = 0; remaining > 0.0001f && skill.m_level < 100f && guard < 200; guard++)
         {
-            float nextLevel = skill.GetNextLevelRequirement();
-            if (nextLevel <= 0f) break;
+            float required = skill.GetNextLevelRequirement();
+            if (required <= 0f) break;
             // E.g. 12 needed, 3 held, 1.5 per raise gives 6 raises.
-            float neededRaises = Mathf.Max(0f, nextLevel - skill.m_accumulator) / perRaise;
+            float neededRaises = Mathf.Max(0f, required - skill.m_accumulator) / perRaise;
 
             // The extra epsilon carries this raise past the level threshold, so RaiseSkill
             // itself levels the skill up.
@@ -218,8 +218,8 @@ namespace SnakewaySurfer
             if (inv.CanAddItem(gift, 1)) inv.AddItem(gift, 1);
             else UnityEngine.Object.Instantiate(gift, player.transform.position + player.transform.forward + Vector3.up,
                 Quaternion.identity);
-            string name2 = gift.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-            return Localization.instance != null ? Localization.instance.Localize(name2) : name2;
+            string itemName = gift.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            return Localization.instance != null ? Localization.instance.Localize(itemName) : itemName;
         }
         return null;
     }

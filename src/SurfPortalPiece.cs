@@ -247,9 +247,9 @@ namespace SnakewaySurfer
             // Only exactly two integers count as a checkpoint: "2:5" gives Progress.Describe(2,
             // 5), while "", "x" or "1:2:3" mean the dream.
             string[] parts = target.Split(':');
-            int a, b;
-            if (parts.Length == 2 && int.TryParse(parts[0], out a) && int.TryParse(parts[1], out b))
-                return Progress.Describe(a, b);
+            int biome, stars;
+            if (parts.Length == 2 && int.TryParse(parts[0], out biome) && int.TryParse(parts[1], out stars))
+                return Progress.Describe(biome, stars);
             return "the dream (sleep to dream the run)";
         }
 
@@ -266,13 +266,13 @@ namespace SnakewaySurfer
         {
             if (hold || m_nview == null || !m_nview.IsValid() || user != Player.m_localPlayer) return false;
             Player player = (Player)user;
-            List<(int a, int b)> checkpoints = Progress.Checkpoints(player);
-            // Checkpoints are sorted by b, then a: (3,1), (1,2), (2,2).
-            checkpoints.Sort((x, y) => x.b != y.b ? x.b.CompareTo(y.b) : x.a.CompareTo(y.a));
+            List<(int biome, int stars)> checkpoints = Progress.Checkpoints(player);
+            // Checkpoints are sorted by stars, then biome: (3,1), (1,2), (2,2).
+            checkpoints.Sort((x, y) => x.stars != y.stars ? x.stars.CompareTo(y.stars) : x.biome.CompareTo(y.biome));
             // The dream comes first, so choices cycle through the dream, then the checkpoints,
             // then the dream again.
             List<string> options = new List<string> { "" };
-            foreach ((int a, int b) in checkpoints) options.Add(a + ":" + b);
+            foreach ((int biome, int stars) in checkpoints) options.Add(biome + ":" + stars);
 
             int current = options.IndexOf(Target);
             // A saved target no longer in the list gives -1, which wraps to index 0, the dream.
@@ -309,13 +309,13 @@ namespace SnakewaySurfer
             m_cool = 3f;
 
             string[] parts = Target.Split(':');
-            int run, n;
-            // The saved run number is one lower than the command takes: "0:4" begins with
+            int biome, stars;
+            // The saved biome number is one lower than the command takes: "0:4" begins with
             // "surfsup", "1", "4".
-            if (parts.Length == 2 && int.TryParse(parts[0], out run) && int.TryParse(parts[1], out n))
+            if (parts.Length == 2 && int.TryParse(parts[0], out biome) && int.TryParse(parts[1], out stars))
             {
                 // A run checkpoint: start the run from there.
-                SurfGame.Begin(player, null, new[] { "surfsup", (run + 1).ToString(), n.ToString() });
+                SurfGame.Begin(player, null, new[] { "surfsup", (biome + 1).ToString(), stars.ToString() });
                 return;
             }
 

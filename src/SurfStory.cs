@@ -744,7 +744,7 @@ namespace SnakewaySurfer
                 return;
             }
 
-            string[] line = episodes[episode][burst];
+            string[] lines = episodes[episode][burst];
             burst++;
             // Burst back at 0 after this step means the episode just ended; the talk timer below
             // relies on that.
@@ -757,14 +757,14 @@ namespace SnakewaySurfer
             Set(p, BurstKey, burst);
 
             // A burst of just "~N" is a pause of N minutes instead of the ravens saying anything.
-            if (line.Length == 1 && line[0].StartsWith("~") &&
-                float.TryParse(line[0].Substring(1), out float pauseMinutes))
+            if (lines.Length == 1 && lines[0].StartsWith("~") &&
+                float.TryParse(lines[0].Substring(1), out float pauseMinutes))
             {
                 m_nextTalk = pauseMinutes * 60f;
                 return;
             }
 
-            Say(line);
+            Say(lines);
             // A longer breath after an episode's last burst.
             m_nextTalk = gap * (burst == 0 ? UnityEngine.Random.Range(1.2f, 1.8f) : UnityEngine.Random.Range(0.5f, 0.9f));
         }

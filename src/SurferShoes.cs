@@ -172,12 +172,12 @@ namespace SnakewaySurfer
             // and to the left.
             Color emblem = new Color(1f, 0.97f, 0.85f, 1f);
             Vector2 start = new Vector2(w * 0.86f, h * 0.14f);
-            for (int side = 0; side < 3; side++)
+            for (int stroke = 0; stroke < 3; stroke++)
             {
                 // The strokes run at 150°, 128° and 106°, each shorter than the last: for w = 64
                 // they are about 21.8, 17.9 and 14.1 pixels long.
-                float ang = (150f - side * 22f) * Mathf.Deg2Rad;
-                float len = w * (0.34f - side * 0.06f);
+                float ang = (150f - stroke * 22f) * Mathf.Deg2Rad;
+                float len = w * (0.34f - stroke * 0.06f);
                 Vector2 dir = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang));
                 for (float t = 0f; t <= 1f; t += 0.5f / len)
                 {
