@@ -77,8 +77,7 @@ namespace SnakewaySurfer
             // A spawn entry found in several lists counts once.
             HashSet<SpawnSystem.SpawnData> seen = new HashSet<SpawnSystem.SpawnData>();
             // FindObjectsOfTypeAll also returns lists on inactive objects.
-            SpawnSystemList[] all = Resources.FindObjectsOfTypeAll<SpawnSystemList>();
-            foreach (SpawnSystemList list in all)
+            foreach (SpawnSystemList list in Resources.FindObjectsOfTypeAll<SpawnSystemList>())
             {
                 if (list == null || list.m_spawners == null) continue;
                 foreach (SpawnSystem.SpawnData data in list.m_spawners)
