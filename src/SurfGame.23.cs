@@ -284,7 +284,7 @@ namespace SnakewaySurfer
                 m_rippleDrift = new Vector2(Mathf.Repeat(m_rippleDrift.x, 1f), Mathf.Repeat(m_rippleDrift.y, 1f));
                 // The mesh UVs run one tile per 9 units, so adding the snapped offset over 9 keeps
                 // the texture fixed to the world while the patch jumps from snap to snap.
-                Vector2 uv = m_rippleDrift + new Vector2(snappedX, snappedZ) / 9f;
+                Vector2 uv = m_rippleDrift + new Vector2(snappedX, snappedZ) / RippleTile;
                 m_oceanMaterial.mainTextureOffset = new Vector2(Mathf.Repeat(uv.x, 1f), Mathf.Repeat(uv.y, 1f));
             }
 
@@ -352,7 +352,7 @@ namespace SnakewaySurfer
                         vz *= 8f;
                     }
                     m_oceanVerts[i * OceanN + j] = new Vector3(vx, SeaY, vz);
-                    uvs[i * OceanN + j] = new Vector2(vx / 9f, vz / 9f);
+                    uvs[i * OceanN + j] = new Vector2(vx / RippleTile, vz / RippleTile);
                 }
 
             // Row i runs along z and column j along x. Each cell is split into triangles a-c-d and

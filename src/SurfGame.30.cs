@@ -24,7 +24,7 @@ namespace SnakewaySurfer {
             // DeltaAngle gives the signed shortest turn, so the clamp holds across the 0/360 seam.
             // For example, heading 350 and aim 20 give +30, stored as 380. The angle is kept as
             // heading plus offset and is not wrapped.
-            m_aimWorld = m_heading + Mathf.Clamp(Mathf.DeltaAngle(m_heading, m_aimWorld), -80f, AimArc);
+            m_aimWorld = m_heading + Mathf.Clamp(Mathf.DeltaAngle(m_heading, m_aimWorld), -AimArc, AimArc);
             if (m_aimLine == null)
             {
                 GameObject g = new GameObject("BallistaAim"); g.layer = m_layer;
@@ -47,7 +47,7 @@ namespace SnakewaySurfer {
             for (int i = 0; i < 14; i++)
             {
                 float f = i / 13f;
-                Vector2 p = from + dir * (2f + f * 30f);
+                Vector2 p = from + dir * (2f + f * AimReach);
                 m_aimLine.SetPosition(i, new Vector3(p.x, y - f * 0.9f, p.y));
             }
             // The line shows at full strength only while the ballista is reloaded.
