@@ -383,7 +383,7 @@ namespace SnakewaySurfer
 
             UpdateRaven(dt);
             m_iconPulse = Mathf.MoveTowards(m_iconPulse, 0f, dt * 2f);
-            m_flash2 = Mathf.MoveTowards(m_flash2, 0f, dt * 1.6f);
+            m_screenFlash = Mathf.MoveTowards(m_screenFlash, 0f, dt * 1.6f);
             if (m_avatar == null && m_stateTime > 0.2f) MakeAvatar();
 
             switch (m_state)

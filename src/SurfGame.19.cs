@@ -566,7 +566,7 @@ namespace SnakewaySurfer
             m_blockSlow = 0f;
             m_blockXp = 0f;
             m_dodgeXp = 0f;
-            m_flash2 = 0f;
+            m_screenFlash = 0f;
             m_iconPulse = 0f;
             AvatarBool("blocking", false);
         }

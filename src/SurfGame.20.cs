@@ -140,7 +140,7 @@ internal sealed partial class SurfGame : MonoBehaviour
     private void Flash(Color color, float strength)
     {
         m_flashColor = color;
-        m_flash2 = Mathf.Max(m_flash2, strength);
+        m_screenFlash = Mathf.Max(m_screenFlash, strength);
     }
 
     // Edge vignette, generated once.
@@ -229,11 +229,11 @@ internal sealed partial class SurfGame : MonoBehaviour
 
     private void HudGui(float k, float w, float h)
     {
-        if (m_flash2 > 0.001f)
+        if (m_screenFlash > 0.001f)
         {
             Color prev = GUI.color;
             GUI.color = new Color(m_flashColor.r, m_flashColor.g, m_flashColor.b,
-                Mathf.Clamp01(m_flash2) * s_guiAlpha);
+                Mathf.Clamp01(m_screenFlash) * s_guiAlpha);
             GUI.DrawTexture(new Rect(0f, 0f, w, h), Vignette(), ScaleMode.StretchToFill, true);
             GUI.color = prev;
         }

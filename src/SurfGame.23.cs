@@ -559,10 +559,10 @@ namespace SnakewaySurfer
 
         private void UpdateFoam(float dt)
         {
-            m_fv.Clear();
-            m_fuv.Clear();
-            m_fc.Clear();
-            m_ft.Clear();
+            m_foamVerts.Clear();
+            m_foamUvs.Clear();
+            m_foamColors.Clear();
+            m_foamTris.Clear();
             for (int i = m_foam.Count - 1; i >= 0; i--)
             {
                 Foam f = m_foam[i];
@@ -607,10 +607,10 @@ namespace SnakewaySurfer
 
             if (m_foamMesh == null) return;
             m_foamMesh.Clear();
-            m_foamMesh.SetVertices(m_fv.ToArray());
-            m_foamMesh.SetUVs(0, m_fuv.ToArray());
-            m_foamMesh.SetColors(m_fc.ToArray());
-            m_foamMesh.SetTriangles(m_ft.ToArray(), 0);
+            m_foamMesh.SetVertices(m_foamVerts.ToArray());
+            m_foamMesh.SetUVs(0, m_foamUvs.ToArray());
+            m_foamMesh.SetColors(m_foamColors.ToArray());
+            m_foamMesh.SetTriangles(m_foamTris.ToArray(), 0);
             // Bounds are recomputed because the foam moves every frame.
             m_foamMesh.RecalculateBounds();
         }
@@ -619,22 +619,22 @@ namespace SnakewaySurfer
         {
             // Near-invisible quads are not built.
             if (alpha <= 0.01f) return;
-            int b = m_fv.Count;
+            int b = m_foamVerts.Count;
             Color c = new Color(0.95f, 0.97f, 1f, Mathf.Clamp01(alpha));
             for (int i = 0; i < 4; i++)
             {
                 Vector2 corner = centre + (i < 2 ? -halfAlong : halfAlong) + (i == 1 || i == 2 ? halfSide : -halfSide);
                 // Each corner rides 0.07 above the sea at its own spot, so the quad follows the
                 // waves.
-                m_fv.Add(new Vector3(corner.x, SeaHeight(corner.x, corner.y) + 0.07f, corner.y));
-                m_fuv.Add(new Vector2(i == 1 || i == 2 ? 1f : 0f, i < 2 ? 0f : 1f));
-                m_fc.Add(c);
+                m_foamVerts.Add(new Vector3(corner.x, SeaHeight(corner.x, corner.y) + 0.07f, corner.y));
+                m_foamUvs.Add(new Vector2(i == 1 || i == 2 ? 1f : 0f, i < 2 ? 0f : 1f));
+                m_foamColors.Add(c);
             }
             // Both windings, so the quad shows from either side.
-            m_ft.Add(b); m_ft.Add(b + 1); m_ft.Add(b + 2);
-            m_ft.Add(b); m_ft.Add(b + 2); m_ft.Add(b + 3);
-            m_ft.Add(b); m_ft.Add(b + 2); m_ft.Add(b + 1);
-            m_ft.Add(b); m_ft.Add(b + 3); m_ft.Add(b + 2);
+            m_foamTris.Add(b); m_foamTris.Add(b + 1); m_foamTris.Add(b + 2);
+            m_foamTris.Add(b); m_foamTris.Add(b + 2); m_foamTris.Add(b + 3);
+            m_foamTris.Add(b); m_foamTris.Add(b + 2); m_foamTris.Add(b + 1);
+            m_foamTris.Add(b); m_foamTris.Add(b + 3); m_foamTris.Add(b + 2);
         }
 
         private Roller SpawnRoller(Vector2 dir, float height, float eta,

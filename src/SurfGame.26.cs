@@ -439,7 +439,7 @@ namespace SnakewaySurfer
                 }
             }
 
-            m_groundZ = float.MaxValue;
+            m_landfallZ = float.MaxValue;
             m_heading = 0f;
             m_sail = Sail.Half;
             m_sailPos = 0f;
@@ -681,7 +681,7 @@ namespace SnakewaySurfer
                 m_deckRun *= 3f;
             }
 
-            m_leapToZ = m_groundZ + 6f;
+            m_leapToZ = m_landfallZ + 6f;
             m_audio.Play("sfx_ship_impact|sfx_wood_hit", 0.8f, 0.8f, false);
             m_shake = Mathf.Max(m_shake, 0.3f);
             m_lurchV += UnityEngine.Random.Range(-20f, 20f);

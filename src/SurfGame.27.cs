@@ -170,17 +170,17 @@ namespace SnakewaySurfer
                 {
                     // The landfall z is searched for once per coast. ResetSea puts it back to
                     // MaxValue so a later coast searches again.
-                    if (m_groundZ == float.MaxValue)
+                    if (m_landfallZ == float.MaxValue)
                     {
-                        m_groundZ = seg.End + 35f;
+                        m_landfallZ = seg.End + 35f;
                         // Steps ashore 1 m at a time to the first z where the road rises to -2.2.
                         // If none is found within ShoreRamp, 35 m past the end is used.
                         for (float s = seg.End; s < seg.End + ShoreRamp; s += 1f)
-                            if (RoadY(s) >= -2.2f) { m_groundZ = s; break; }
+                            if (RoadY(s) >= -2.2f) { m_landfallZ = s; break; }
                     }
                     // She grounds when her bow, half a length ahead of centre, reaches the shore
                     // z.
-                    if ((ShipCenter() + h * (m_shipLength * 0.5f)).y >= m_groundZ)
+                    if ((ShipCenter() + h * (m_shipLength * 0.5f)).y >= m_landfallZ)
                         Land();
                 }
             }
@@ -547,7 +547,7 @@ namespace SnakewaySurfer
                     m_audio.Play("sfx_ship_waterimpact|sfx_land_water", 0.7f, 1f);
                     SpawnSplash(center + HeadingVector() * (m_shipLength * 0.4f), 0.9f);
                     m_lurchV += UnityEngine.Random.Range(-15f, 15f);
-                    m_flash2 = Mathf.Max(m_flash2, 0.15f);
+                    m_screenFlash = Mathf.Max(m_screenFlash, 0.15f);
                     m_flashColor = new Color(0.8f, 0.95f, 1f);
                 }
             }
@@ -618,7 +618,7 @@ namespace SnakewaySurfer
             m_storm = 0f;
             m_surf = 0f;
             m_lurch = m_lurchV = 0f;
-            m_groundZ = float.MaxValue;
+            m_landfallZ = float.MaxValue;
             AvatarBool(m_attachAnim, false);
             StopSeaLoops();
             DestroyShip();

@@ -465,7 +465,7 @@ namespace SnakewaySurfer
                 // The far shore is set at least 200 units ahead, or 35% of the crossing length if
                 // that is more. This only happens while the segment is still open.
                 CloseSegment(m_shipSeg, m_z + Mathf.Max(200f, Plugin.OceanLength.Value * .35f));
-                m_groundZ = float.MaxValue;
+                m_landfallZ = float.MaxValue;
             }
         }
 

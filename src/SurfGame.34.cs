@@ -199,10 +199,10 @@ namespace SnakewaySurfer
         private readonly List<Foam> m_foam = new List<Foam>();
         private float m_beachNear = float.NaN;
         private float m_beachFar = float.NaN;
-        private readonly List<Vector3> m_fv = new List<Vector3>();
-        private readonly List<Vector2> m_fuv = new List<Vector2>();
-        private readonly List<Color> m_fc = new List<Color>();
-        private readonly List<int> m_ft = new List<int>();
+        private readonly List<Vector3> m_foamVerts = new List<Vector3>();
+        private readonly List<Vector2> m_foamUvs = new List<Vector2>();
+        private readonly List<Color> m_foamColors = new List<Color>();
+        private readonly List<int> m_foamTris = new List<int>();
         private string m_ravenText = "";
         private float m_ravenLeave = -1f;
         private string m_prevBanner = "";
@@ -217,7 +217,7 @@ namespace SnakewaySurfer
         /// <summary>
         /// Starts above every finite z, so any real position compares smaller than it.
         /// </summary>
-        private float m_groundZ = float.MaxValue;
+        private float m_landfallZ = float.MaxValue;
         private float m_deckRun = 1f;
         private float m_shipLength = 16f;
         private float m_shipBeam = 2.2f;

@@ -171,7 +171,7 @@ internal sealed partial class SurfGame : MonoBehaviour
     float m_blockXp;
     float m_dodgeXp;
 
-    float m_flash2;
+    float m_screenFlash;
     static Texture2D s_vignette;
 
     float m_iconPulse;
@@ -351,7 +351,7 @@ internal sealed partial class SurfGame : MonoBehaviour
     GUIStyle m_shopNote;
 
     static readonly Dictionary<GUIStyle, GUIStyle> s_left = new();
-    static readonly Dictionary<string, (string pattern, string json)[]> s_sights = new();
+    static readonly Dictionary<string, (string vars, string guard)[]> s_sights = new();
     float m_nextSightZ;
     bool m_lastSightCrypt;
     const float SeaLevel = 30f;

@@ -59,7 +59,7 @@ namespace SnakewaySurfer
         /// <summary>
         /// Time.time before which the portal isn't placed again.
         /// </summary>
-        private float m_portalLooked;
+        private float m_nextPortalLook;
         /// <summary>
         /// Seconds into the trip, or -1 while there is no trip.
         /// </summary>
@@ -346,10 +346,10 @@ namespace SnakewaySurfer
 
             if (m_portal == null)
             {
-                if (m_playTime >= Plugin.PortalMinutes.Value * 60f && Time.time >= m_portalLooked)
+                if (m_playTime >= Plugin.PortalMinutes.Value * 60f && Time.time >= m_nextPortalLook)
                 {
                     // Also holds off the next try for 20 s when no spot fits.
-                    m_portalLooked = Time.time + 20f; // not every frame
+                    m_nextPortalLook = Time.time + 20f; // not every frame
                     TrySpawnPortal(p);
                 }
                 return;
@@ -1421,7 +1421,7 @@ namespace SnakewaySurfer
                     // Large play time and a 20 s hold: if placing fails, the usual placing tries
                     // again soon, from wherever the player is.
                     Instance.m_playTime = 99999f;
-                    Instance.m_portalLooked = Time.time + 20f;
+                    Instance.m_nextPortalLook = Time.time + 20f;
                     if (!Instance.SpawnPortalNow(p))
                     {
                         return "Couldn't place the strange portal here. Try in the open.";
