@@ -191,7 +191,7 @@ namespace SnakewaySurfer
             if (!holdsWeapon)
             {
                 // A troll rolled as armed was made at plain scale, so when arming fails it is
-                // enlarged here to match the size an unarmed troll gets at creation.
+                // shrunk here to match the size an unarmed troll gets at creation.
                 if (armed != null) troll.transform.localScale *= 0.6f;
                 armed = null;
                 clubPivot = ClassicClub(host.transform, trollX, side, b, 0.6f);

@@ -36,7 +36,7 @@ namespace SnakewaySurfer
         }
 
         /// <summary>Returns 0 while the breath goes on, 1 when it is over and
-        /// 2 when it ended the run.</summary>
+        /// 2 when its hit was parried.</summary>
         private int UpdateBreath(SeaFoe f, float dt, string why)
         {
             float windup = BreathWindup(f);
@@ -94,8 +94,8 @@ namespace SnakewaySurfer
             if (!f.Struck)
             {
                 // The beam is sampled every 1.5 units and tested against the hull with half the
-                // beam width. Struck allows only one hit per breath, even when that hit does not
-                // end the run.
+                // beam width. Struck allows only one hit per breath, even when that hit is not
+                // parried.
                 for (float o = 0f; o <= length; o += 1.5f)
                 {
                     if (ShipDistance(mouth + fwd * o) < width * .5f)
@@ -108,7 +108,7 @@ namespace SnakewaySurfer
                 }
             }
             // The breath lasts 1.1 s after the windup, so it always returns 1 on a frame where it
-            // did not end the run.
+            // was not parried.
             if (blow >= BreathTime)
             {
                 HideMarkers(f);

@@ -515,8 +515,8 @@ namespace SnakewaySurfer
             return Array.IndexOf(def.StarMoves, "branches") >= 0;
         }
 
-        // Extra road height where a boss with branch attacks is fought: it ramps up over
-        // the first 30 metres of his segment, and down again over those of the next.
+        // Extra flat width beside the road where a boss with branch attacks is fought: it ramps
+        // up over the first 30 metres of his segment, and down again over those of the next.
         private float ExtraFlat(float z)
         {
             if (!Plugin.BossFights.Value || m_segments.Count == 0) return 0f;
@@ -526,8 +526,8 @@ namespace SnakewaySurfer
             float ramp = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((z - seg.Start) / 30f));
             bool now = seg.Boss && Progress.BossOf(seg.Biome) is BossDef cur && HasBranches(cur);
             bool last = seg.PrevBoss && Progress.BossOf(seg.PrevBiome) is BossDef prv && HasBranches(prv);
-            // With branch bosses both here and in the last segment, the full height is held. With
-            // only the current one, the height ramps up. With only the last one, it ramps down.
+            // With branch bosses both here and in the last segment, the full width is held. With
+            // only the current one, the width ramps up. With only the last one, it ramps down.
             return (now ? (last ? 1f : ramp) : (last ? 1f - ramp : 0f)) * 7.1f;
         }
 
